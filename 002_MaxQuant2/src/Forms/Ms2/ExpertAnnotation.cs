@@ -1,0 +1,20 @@
+using System.Xml.Serialization;
+using MsLib.Annot;
+using MsLib.Serialization;
+
+namespace MaxQuant2.Forms.Ms2
+{
+    /// <summary>
+    /// Annotation shown only when the style is expert or regularPlusExpert.
+    /// </summary>
+    public class ExpertAnnotation : Annotation
+    {
+        public ExpertAnnotation(PeakAnnotation peakAnnotation)
+            : base(peakAnnotation) { }
+
+        protected override string TypeName
+        {
+            get { return "expert"; }
+        }     
+    }
+}

@@ -1,0 +1,11 @@
+namespace MaxQuant2.QcModel.Chromatography
+{
+    /// <summary>
+    /// Gradient is member zero and therefore the default value.
+    /// </summary>
+    public enum StartWith
+    {
+        Gradient,
+        SampleLoad
+    }
+}

@@ -1,0 +1,32 @@
+namespace MaxQuant2.Realtime
+{
+    /// <summary>
+    /// Represents a peak match with two times: Query & template.
+    /// </summary>
+    public sealed class RealTimePeakMatch
+    {
+        private readonly float _queryTime;
+        private readonly float _templateTime;
+
+#pragma warning disable 1591
+        public float QueryTime { get { return _queryTime;} }
+        public float TemplateTime { get { return _templateTime;} }
+        /// <summary>
+        /// Query minus template, so it is positive when the query elutes later than the template.
+        /// </summary>
+        public float TimeDiff { get { return _queryTime - _templateTime; } }
+#pragma warning restore 1591
+
+
+        /// <summary>
+        /// Ctr.
+        /// </summary>
+        /// <param name="queryTime">Time of query peak, seconds.</param>
+        /// <param name="templateTime">Time of template peak, seconds.</param>
+        public RealTimePeakMatch(float queryTime, float templateTime)
+        {
+            _templateTime = templateTime;
+            _queryTime = queryTime;
+        }
+    }
+}
