@@ -48,7 +48,7 @@ namespace Utils.Forms.Bar {
             Data.GetProperties(out groups, out properties);
             foreach (var bar in Data.Bars) {
                 var index = groups.IndexOf(bar.Group);
-                if (BarStyle == BarStyle.BorderOnly || BarStyle == BarStyle.FilledAndOutline ){
+                if (BarStyle == BarStyle.Outline || BarStyle == BarStyle.FilledAndOutline ){
                     pen.Color = properties[index].BorderColor;
                 }
 

@@ -62,7 +62,7 @@ namespace Utils.Forms.Histogram
             IList<BarProperties> gp;
             Data.GetProperties(out groups, out gp);
 
-            foreach (Bar bar in Data.Bars)
+            foreach (Basic.Bar bar in Data.Bars)
             {
                 // Groups are taken from these same bars, so each bar's group has an entry in the
                 // group properties.
@@ -171,8 +171,8 @@ namespace Utils.Forms.Histogram
             }
         }
 
-        private List<Bar> bars;
-        public List<Bar> Bars
+        private List<Basic.Bar> bars;
+        public List<Basic.Bar> Bars
         {
             get { return bars; }
             set { bars = value; }

@@ -1,0 +1,12 @@
+namespace Utils
+{
+	/// <summary>
+	/// Where a task of a work stage runs.
+	/// </summary>
+	public enum WorkType
+	{
+		Local,
+		External,
+		Cluster
+	}
+}

@@ -1,0 +1,13 @@
+// Stand-in for BasicLib.Forms.Axis.AxisZoomType of the maker's library, which can't be had.
+namespace BasicLib.Forms.Axis
+{
+	/// <summary>
+	/// Who sets an axis' visible range: nobody (it stays), the user, or the data's range.
+	/// </summary>
+	public enum AxisZoomType
+	{
+		None,
+		User,
+		AutoRange
+	}
+}

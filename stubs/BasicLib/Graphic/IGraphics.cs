@@ -1,0 +1,31 @@
+// Stand-in for BasicLib.Graphic.IGraphics of the maker's library, which can't be had: the drawing
+// surface the controls paint on, so one painting routine serves the screen and exported images.
+using System;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+
+namespace BasicLib.Graphic
+{
+	public interface IGraphics : IDisposable
+	{
+		SmoothingMode SmoothingMode { get; set; }
+		CompositingMode CompositingMode { get; set; }
+		void DrawLine(Pen pen, float x1, float y1, float x2, float y2);
+		void DrawLines(Pen pen, Point[] points);
+		void DrawRectangle(Pen pen, float x, float y, float width, float height);
+		void DrawRectangle(Pen pen, Rectangle rectangle);
+		void FillRectangle(Brush brush, float x, float y, float width, float height);
+		void FillRectangle(Brush brush, Rectangle rectangle);
+		void DrawEllipse(Pen pen, float x, float y, float width, float height);
+		void FillEllipse(Brush brush, float x, float y, float width, float height);
+		void FillPolygon(Brush brush, Point[] points);
+		void DrawCurve(Pen pen, Point[] points);
+		void FillClosedCurve(Brush brush, Point[] points);
+		void DrawString(string s, Font font, Brush brush, float x, float y);
+		void DrawString(string s, Font font, Brush brush, float x, float y, StringFormat format);
+		void DrawString(string s, Font font, Brush brush, RectangleF layoutRectangle, StringFormat format);
+		SizeF MeasureString(string text, Font font);
+		void DrawImageUnscaled(Image image, int x, int y);
+		void SetClippingMask(int width, int height, int x, int y);
+	}
+}

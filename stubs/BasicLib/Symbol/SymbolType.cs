@@ -1,0 +1,44 @@
+// Stand-in for BasicLib.Symbol.SymbolType of the maker's library, which can't be had: a point
+// symbol's shape, drawn centred on a point.
+using BasicLib.Graphic;
+using System.Drawing;
+
+namespace BasicLib.Symbol
+{
+	public class SymbolType
+	{
+		public static readonly SymbolType filledCircle = new SymbolType(true, false);
+		public static readonly SymbolType filledSquare = new SymbolType(true, true);
+		public static readonly SymbolType circle = new SymbolType(false, false);
+		public static readonly SymbolType square = new SymbolType(false, true);
+		/// <summary>
+		/// The predefined shapes, in the order their indices name them.
+		/// </summary>
+		public static readonly SymbolType[] allSymbols = { filledCircle, filledSquare, circle, square };
+
+		private readonly bool filled;
+		private readonly bool isSquare;
+
+		private SymbolType(bool filled, bool isSquare)
+		{
+			this.filled = filled;
+			this.isSquare = isSquare;
+		}
+
+		public void Draw(int size, int x, int y, IGraphics g, Pen pen, Brush brush)
+		{
+			float left = x - size / 2f;
+			float top = y - size / 2f;
+			if (isSquare)
+			{
+				if (filled) g.FillRectangle(brush, left, top, size, size);
+				else g.DrawRectangle(pen, left, top, size, size);
+			}
+			else
+			{
+				if (filled) g.FillEllipse(brush, left, top, size, size);
+				else g.DrawEllipse(pen, left, top, size, size);
+			}
+		}
+	}
+}

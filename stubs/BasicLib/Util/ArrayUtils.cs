@@ -1,0 +1,199 @@
+// Stand-in for BasicLib.Util.ArrayUtils of the maker's library, which can't be had: array and
+// list helpers (sub-arrays, extremes, order, unique values, searches in sorted arrays).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace BasicLib.Util
+{
+	public static class ArrayUtils
+	{
+		/// <summary>
+		/// The elements at the given indices, in the order of the indices.
+		/// </summary>
+		public static T[] SubArray<T>(this IList<T> array, IList<int> indices)
+		{
+			T[] result = new T[indices.Count];
+			for (int i = 0; i < result.Length; i++)
+			{
+				result[i] = array[indices[i]];
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// The elements from start up to, but not including, end.
+		/// </summary>
+		public static T[] SubArray<T>(this IList<T> array, int start, int end)
+		{
+			T[] result = new T[end - start];
+			for (int i = 0; i < result.Length; i++)
+			{
+				result[i] = array[start + i];
+			}
+			return result;
+		}
+
+		public static double Min(this IList<double> x)
+		{
+			return x.Count == 0 ? double.NaN : x.Min();
+		}
+
+		public static double Max(this IList<double> x)
+		{
+			return x.Count == 0 ? double.NaN : x.Max();
+		}
+
+		/// <summary>
+		/// The index of the largest value (the first one where several are equal), or -1 for none.
+		/// </summary>
+		public static int MaxInd(this IList<double> x)
+		{
+			int result = -1;
+			for (int i = 0; i < x.Count; i++)
+			{
+				if (result == -1 || x[i] > x[result]) result = i;
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// The indices that put the values in ascending order; equal values keep their order.
+		/// </summary>
+		public static int[] Order<T>(this IList<T> x) where T : IComparable<T>
+		{
+			return Enumerable.Range(0, x.Count).OrderBy(i => x[i], Comparer<T>.Default).ToArray();
+		}
+
+		/// <summary>
+		/// The distinct values in the order they are first seen.
+		/// </summary>
+		public static T[] UniqueValues<T>(this IList<T> x)
+		{
+			return x.Distinct().ToArray();
+		}
+
+		/// <summary>
+		/// The indices at which the value stands.
+		/// </summary>
+		public static int[] IndicesOf<T>(this IList<T> x, T value)
+		{
+			List<int> result = new List<int>();
+			for (int i = 0; i < x.Count; i++)
+			{
+				if (Equals(x[i], value)) result.Add(i);
+			}
+			return result.ToArray();
+		}
+
+		/// <summary>
+		/// All arrays one after the other.
+		/// </summary>
+		public static T[] Concat<T>(this IEnumerable<IList<T>> x)
+		{
+			return x.SelectMany(a => a).ToArray();
+		}
+
+		/// <summary>
+		/// In an ascending array, the index of the first value not below the given one, or -1.
+		/// </summary>
+		public static int CeilIndex(this float[] array, float value)
+		{
+			int i = LowerBound(array, value);
+			return i < array.Length ? i : -1;
+		}
+
+		/// <summary>
+		/// In an ascending array, the index of the last value not above the given one, or -1.
+		/// </summary>
+		public static int FloorIndex(this float[] array, float value)
+		{
+			int lo = 0, hi = array.Length;
+			while (lo < hi)
+			{
+				int mid = (lo + hi) / 2;
+				if (array[mid] <= value) lo = mid + 1;
+				else hi = mid;
+			}
+			return lo - 1;
+		}
+
+		public static int[] ConsecutiveInts(this int n)
+		{
+			return Enumerable.Range(0, n).ToArray();
+		}
+
+		/// <summary>
+		/// Whether both hold equal elements in the same order.
+		/// </summary>
+		public static bool EqualArrays<T>(this IList<T> a, IList<T> b)
+		{
+			return a.Count == b.Count && a.SequenceEqual(b);
+		}
+
+		public static double Mean(this IList<double> x)
+		{
+			return x.Count == 0 ? double.NaN : x.Average();
+		}
+
+		public static double Mean(this IList<float> x)
+		{
+			return x.Count == 0 ? double.NaN : x.Average();
+		}
+
+		/// <summary>
+		/// The middle value, or the mean of the two middle values for an even count; NaN for none.
+		/// </summary>
+		public static double Median(this IList<double> x)
+		{
+			if (x.Count == 0) return double.NaN;
+			double[] s = x.OrderBy(v => v).ToArray();
+			int n = s.Length;
+			return n % 2 == 1 ? s[n / 2] : (s[n / 2 - 1] + s[n / 2]) / 2;
+		}
+
+		public static double Median(this IList<float> x)
+		{
+			return x.Select(v => (double)v).ToList().Median();
+		}
+
+		public static double Median(this IList<int> x)
+		{
+			return x.Select(v => (double)v).ToList().Median();
+		}
+
+		/// <summary>
+		/// The quantiles at the given fractions, interpolated linearly between the sorted values.
+		/// </summary>
+		public static float[] Quantiles(this IList<float> x, params double[] fractions)
+		{
+			float[] s = x.OrderBy(v => v).ToArray();
+			float[] result = new float[fractions.Length];
+			for (int i = 0; i < fractions.Length; i++)
+			{
+				if (s.Length == 0)
+				{
+					result[i] = float.NaN;
+					continue;
+				}
+				double pos = fractions[i] * (s.Length - 1);
+				int lo = (int)Math.Floor(pos);
+				int hi = Math.Min(lo + 1, s.Length - 1);
+				result[i] = (float)(s[lo] + (pos - lo) * (s[hi] - s[lo]));
+			}
+			return result;
+		}
+
+		private static int LowerBound(float[] array, float value)
+		{
+			int lo = 0, hi = array.Length;
+			while (lo < hi)
+			{
+				int mid = (lo + hi) / 2;
+				if (array[mid] < value) lo = mid + 1;
+				else hi = mid;
+			}
+			return lo;
+		}
+	}
+}

@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Utils.Num.Classification;
+using Utils.Util;
+using Xunit;
+
+namespace Tests
+{
+	public class UtilsTests
+	{
+		private static string TempFile(params string[] lines)
+		{
+			string path = Path.GetTempFileName();
+			File.WriteAllLines(path, lines);
+			return path;
+		}
+
+		[Fact]
+		public void ExcludeListRoundTripKeepsIdsAndStopIndex()
+		{
+			string path = Path.GetTempFileName();
+			int stop = 42;
+			ConverterUtils.WriteExcludedIds(new HashSet<int> { 3, 7 }, path, ref stop);
+			HashSet<int> read = new HashSet<int>();
+			int readStop = -1;
+			ConverterUtils.ReadExcludedIds(read, path, ref readStop);
+			Assert.Equal(new HashSet<int> { 3, 7 }, read);
+			Assert.Equal(42, readStop);
+		}
+
+		[Fact]
+		public void ConverterLogGivesLatestScansSinceStart()
+		{
+			string log = TempFile("<start>", "1\tfull", "2\tms2", "3\tms2", "4\tfull", "skip", "5\tms2");
+			ConverterUtils.ReadLastScannumbers(log, out int ms1, out int ms2, out bool started, out bool finished);
+			Assert.True(started);
+			Assert.False(finished);
+			Assert.Equal(4, ms1);
+			Assert.Equal(5, ms2);
+			ConverterUtils.ReadLastScannumbers(TempFile("<start>", "1\tfull", "<end>"), out ms1, out ms2, out started, out finished);
+			Assert.True(finished);
+			Assert.Equal(-1, ms1);
+		}
+
+		[Fact]
+		public void ClassifierByNameTrainsAndPredicts()
+		{
+			ClassificationMethod knn = ClassificationMethod.GetByName("KNN");
+			double[][] x = { new[] { 0.0, 0.0 }, new[] { 0.1, 0.2 }, new[] { 5.0, 5.0 }, new[] { 5.2, 4.9 } };
+			int[][] y = { new[] { 0 }, new[] { 0 }, new[] { 1 }, new[] { 1 } };
+			BasicLib.Param.Parameters param = knn.GetParameters();
+			((BasicLib.Param.IntParam)param.GetParam("Number of neighbours")).Value = 1;
+			ClassificationModel model = knn.Train(x, y, 2, param);
+			Assert.Equal(1, model.PredictClass(new[] { 4.8, 5.1 }));
+			Assert.Equal(0, model.PredictClass(new[] { 0.2, 0.0 }));
+			Assert.Null(knn.CheckInput(x, y, 2));
+		}
+
+		[Fact]
+		public void UnknownClassifierAndBadInputAreRefused()
+		{
+			Exception e = Assert.Throws<Exception>(() => ClassificationMethod.GetByName("none"));
+			Assert.Contains("Unknown type", e.Message);
+			ClassificationMethod knn = ClassificationMethod.Get(1);
+			Assert.Equal("Number of groups has to be at least two.", knn.CheckInput(new double[0][], new int[0][], 1));
+			Assert.Equal("At least one group has no training example.", knn.CheckInput(new[] { new[] { 1.0 } }, new[] { new[] { 1 } }, 2));
+		}
+	}
+}
