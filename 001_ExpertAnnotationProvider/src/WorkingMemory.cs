@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using MsLib.Annot;
 using MsLib.Annot.Ions;
 using MsLib.Data;
-using MsLib.LC;
 using MsLib.Mol;
 using System;
 using System.Linq;

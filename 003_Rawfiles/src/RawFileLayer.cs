@@ -6,9 +6,6 @@ using System.Windows.Forms;
 
 using BasicLib.Util;
 using BasicLib.Num;
-using BasicLib.Par;
-using BasicLib.Geom;
-using BasicLib.Mol;
 
 using MsLib.Enums;
 using MsLib.Data;

@@ -5,7 +5,8 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using BasicLib.Util;
-using MsLib;
+using Enums = MsLib.Enums;
+using Fragment = MsLib.Fragment;
 using MsLib.Data;
 using Utils;
 using Utils.Util;
@@ -445,7 +446,7 @@ namespace Rawfiles
         {
             var path = FileUtils.executablePath;
             // Only DLLs in the executable folder whose names start with PLUGINRAW are considered.
-            string[] plugins = Directory.GetFiles(path, "PLUGINRAW*.DLL");
+            string[] plugins = Directory.GetFiles(path).Where(f => Path.GetFileName(f).ToUpperInvariant().StartsWith("PLUGINRAW") && f.ToUpperInvariant().EndsWith(".DLL")).ToArray();
 
             var types = new Dictionary<string, Type>();
 
@@ -453,7 +454,7 @@ namespace Rawfiles
             {
                 // This takes the file name without its folder or the ".dll" ending, and loads it
                 // as an assembly name.
-                string pname = p.Substring(p.LastIndexOf("\\") + 1, p.ToLower().IndexOf(".dll", StringComparison.InvariantCulture) - p.LastIndexOf("\\") - 1);
+                string pname = p.Substring(p.LastIndexOf(Path.DirectorySeparatorChar) + 1, p.ToLower().IndexOf(".dll", StringComparison.InvariantCulture) - p.LastIndexOf(Path.DirectorySeparatorChar) - 1);
                 Assembly assembly = Assembly.Load(pname);
                 Type[] typeset = assembly.GetTypes();
 
@@ -596,7 +597,7 @@ namespace Rawfiles
             {
                 // The log supplies the last MS1 scan number (try1), the last MS2 scan number
                 // (try2), whether the start line was written, and whether the run completed.
-                ConverterUtils.ReadLastScannumbers(logfile, ref try1, ref try2, ref reachedLast, ref status);
+                ConverterUtils.ReadLastScannumbers(logfile, out try1, out try2, out reachedLast, out status);
                 if (status)
                 {
                     return;
@@ -606,7 +607,7 @@ namespace Rawfiles
             // and if it already shows completion it is promoted to the final log.
             if (File.Exists(tempfile))
             {
-                ConverterUtils.ReadLastScannumbers(tempfile, ref try1, ref try2, ref reachedLast, ref status);
+                ConverterUtils.ReadLastScannumbers(tempfile, out try1, out try2, out reachedLast, out status);
                 if (status)
                 {
                     File.Move(tempfile, logfile);
@@ -686,7 +687,7 @@ namespace Rawfiles
                         {
                             throw new Exception(string.Format("Masses not in correct order: {0} != [{1}]", j,
                                 StringUtils.Concat(", ",
-                                    ArrayUtils.SubArray(order, j == 0 ? 0 : j - 1, j == 0 ? 2 : 3))));
+                                    ArrayUtils.SubArray(order, j == 0 ? 0 : j - 1, j == 0 ? 2 : j + 2))));
                         }
                     }
 
@@ -763,7 +764,7 @@ namespace Rawfiles
                     {
                         throw new Exception(string.Format("Masses not in correct order: {0} != [{1}]", x,
                             StringUtils.Concat(", ",
-                                ArrayUtils.SubArray(order, x == 0 ? 0 : x - 1, x == 0 ? 2 : 3))));
+                                ArrayUtils.SubArray(order, x == 0 ? 0 : x - 1, x == 0 ? 2 : x + 2))));
                     }
                 }
 

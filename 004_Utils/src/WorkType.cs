@@ -5,7 +5,7 @@ namespace Utils
 	/// </summary>
 	public enum WorkType
 	{
-		Local,
+		local,
 		External,
 		Cluster
 	}

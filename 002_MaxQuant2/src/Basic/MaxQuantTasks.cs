@@ -10,7 +10,6 @@ using BasicLib.Util;
 using Rawfiles;
 using MaxQuant2.Data;
 using MaxQuant2.Search;
-using MaxQuant2.Util;
 using MaxQuant2.Work;
 using MaxQuant2.Worker;
 using MsLib.Decoy;

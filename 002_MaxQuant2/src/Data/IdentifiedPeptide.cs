@@ -5,7 +5,6 @@ using System.Linq;
 using BasicLib.Attr;
 using BasicLib.Data;
 using BasicLib.Util;
-using MaxQuant2.Attr;
 using MaxQuant2.Basic;
 using MaxQuant2.Evidence;
 using MaxQuant2.Features;

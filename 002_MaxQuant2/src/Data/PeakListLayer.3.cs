@@ -7,7 +7,6 @@ using BasicLib.Num;
 using BasicLib.Proteomics.Mol;
 using BasicLib.Util;
 using MaxQuant2.Search;
-using MaxQuant2.Search.Feature;
 using ProteomicsTrafo;
 using Rawfiles;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MaxQuant2.Orbitrap.Aggregation;
 using Utils.Num;
 using MaxQuant2.Basic;
 using MaxQuant2.Features;
@@ -9,7 +8,6 @@ using BasicLib.Num;
 using BasicLib.Util;
 using MsLib.IO;
 using MsLib.Mol;
-using MaxQuant2.Features.Clustering;
 using System.IO;
 using Rawfiles;
 using Utils;

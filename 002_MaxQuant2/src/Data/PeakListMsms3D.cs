@@ -41,7 +41,7 @@ namespace MaxQuant2.Data
             public int ScanNumberMax = Int32.MinValue;
             public double IsolationWindow = -1;
             public MassAnalyzerEnum Analyzer = MassAnalyzerEnum.ITMS;
-            public Fragment.FragmentationTypeEnum Fragmentation = Fragment.FragmentationTypeEnum.unknown;
+            public MsLib.Fragment.FragmentationTypeEnum Fragmentation = MsLib.Fragment.FragmentationTypeEnum.unknown;
             public int CoelutingPeptides = -1;
             /// <summary>
             /// Match tolerance in m/z for this region, taken from the first scan of the region.

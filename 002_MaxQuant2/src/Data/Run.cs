@@ -1,9 +1,6 @@
 using System;
 using System.IO;
-using MaxQuant2.Data.Graphics;
 using MaxQuant2.QcModel.Chromatography;
-using MaxQuant2.Util.Param;
-using MaxQuant2.Util.Render;
 using Rawfiles;
 
 

@@ -5,7 +5,6 @@ using MaxQuant2.Basic;
 using MaxQuant2.Denovo;
 using MaxQuant2.Features;
 using MaxQuant2.Search;
-using MaxQuant2.Utils;
 using MsLib;
 using MsLib.Data;
 using MsLib.Enums;

@@ -4,7 +4,6 @@ using System.Linq;
 
 namespace MaxQuant2.Features {
     using BasicLib.Util;
-    using MaxQuant2.FeatureList;
     using MsLib;
     using MsLib.Mol;
     using MsLib.MsDataFiles;

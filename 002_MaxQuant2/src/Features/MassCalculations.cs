@@ -7,12 +7,9 @@ using MaxQuant2.Data;
 using MsLib.Mol;
 using Rawfiles;
 using Utils.Num;
-using MaxQuant2.LayerPrediction;
 using Utils;
 using MzCalibration;
-using MaxQuant2.LayerClusters;
 using BasicLib.Param;
-using MaxQuant2.LayerGlueing;
 using BasicLib.Mathem;
 
 namespace MaxQuant2.Features

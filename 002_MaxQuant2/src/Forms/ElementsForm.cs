@@ -1,7 +1,6 @@
 using System.Windows.Forms;
 using System.Drawing;
 using Utils.Num;
-using Utils.Mine;
 using MsLib.Mol;
 using System.ComponentModel;
 

@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using System.Drawing;
 using BasicLib.Forms.Table;
 using Utils.Num;
-using Utils.Mine;
 using MsLib.Mol;
 using BasicLib.Forms.Scroll;
 

@@ -1,8 +1,5 @@
 using System;
-using BasicLib.FastaParser;
 using BasicLib.Forms;
-using BasicLib.Forms.Edit;
-using BasicLib.Forms.Support;
 using MaxQuant2.Enums;
 using MaxQuant2.Work;
 

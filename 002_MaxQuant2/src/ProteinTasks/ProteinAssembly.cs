@@ -5,8 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
-using BasicLib.Parameters;
-using BasicLib.Parameters.Exceptions;
 using BasicLib.Util;
 using MaxQuant2.Basic;
 using MaxQuant2.Data;
@@ -15,14 +13,10 @@ using MaxQuant2.Matching;
 using MaxQuant2.Search;
 using MaxQuant2.Work;
 using MaxQuant2.Worker;
-using MsLib.Bfabric;
 using MsLib.Data;
 using MsLib.Search;
-using Utils.Mail;
 using Utils.Num;
 using Utils.Parser;
-using Utils.Statistics;
-using Separation = MaxQuant2.Data.Separation;
 
 namespace MaxQuant2.ProteinTasks 
 {

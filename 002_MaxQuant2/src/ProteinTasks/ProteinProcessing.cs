@@ -1,6 +1,5 @@
 using MaxQuant2.Basic;
 using MaxQuant2.Data;
-using MaxQuant2.Task;
 using BasicLib.Data;
 using BasicLib.Util;
 using MsLib;

@@ -6,8 +6,6 @@ using BasicLib.Util;
 using MaxQuant2.Basic;
 using MaxQuant2.Data;
 using MaxQuant2.Evidence;
-using MaxQuant2.Quantification;
-using MaxQuant2.Task;
 using Utils.Num;
 using Utils.Num.Test;
 

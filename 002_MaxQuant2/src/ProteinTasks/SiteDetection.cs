@@ -4,14 +4,10 @@ using MaxQuant2.Data;
 using MaxQuant2.Basic;
 using MaxQuant2.Evidence;
 using MaxQuant2.Search;
-using BasicLib.Numeric;
-using BasicLib.Tuples;
 using BasicLib.Util;
 using MsLib.Data;
 using MsLib.Mol;
 using System.Linq;
-using IO;
-using Various = MaxQuant2.Basic.SummedMaxQuantParams.Various;
 
 namespace MaxQuant2.ProteinTasks
 {

@@ -7,10 +7,8 @@ using MsLib.Enums;
 using BasicLib.Util;
 using MsLib.Data;
 using MaxQuant2.Basic;
-using BasicLib.Global;
 using MsLib.Mol;
 using BasicLib.Data;
-using MsLib.Modifications;
 using Rawfiles;
 
 namespace MaxQuant2.Table

@@ -505,8 +505,8 @@ namespace MaxQuant2.Table
             document.Add(tableDesc);
             document.Add(new Paragraph(" "));
 
-            Font font = new Font(Font.FontFamily.HELVETICA, 8);
-            Font boldFont = new Font(Font.FontFamily.HELVETICA, 8, Font.BOLD);
+            Font font = new Font(Font.HELVETICA, 8);
+            Font boldFont = new Font(Font.HELVETICA, 8, Font.BOLD);
             PdfPTable columns = new PdfPTable(3);
             columns.TotalWidth = 250f;
             // The relative widths give the Description column the most room: 1.75 : 0.75 : 3.

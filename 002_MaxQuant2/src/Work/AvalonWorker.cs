@@ -1,13 +1,11 @@
 using MaxQuant2.Evidence;
 using MaxQuant2.Basic;
 using BasicLib.Util;
-using BasicLib.Tuples;
 using MsLib.Data;
 using MsLib.Mol;
 using MaxQuant2.Data;
 using System.Windows.Forms;
 using MaxQuant2.Lfq;
-using IO;
 
 namespace MaxQuant2.Work
 {

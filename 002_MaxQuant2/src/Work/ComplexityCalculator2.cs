@@ -1,12 +1,5 @@
 using MaxQuant2.Basic;
-using BasicLib.Numeric;
-using BasicLib.Extensions;
-using BasicLib.Geometry;
-using BasicLib.Parameters;
-using BasicLib.Tuples;
-using BasicLib.Mathematics;
 using MaxQuant2.Data;
-using TitleDescriptions = MaxQuant2.Basic.SummedMaxQuantParams.TitleDescriptions;
 using MaxQuant2.Search;
 
 namespace MaxQuant2.Work

@@ -1,12 +1,8 @@
 using BasicLib.Util;
 using MaxQuant2.Basic;
 using MaxQuant2.Search;
-using BasicLib.Tuples;
 using System.Windows.Forms;
-using BasicLib.Numeric;
-using BasicLib.Mathematics;
 using MsLib.Mol;
-using IO;
 using Utils;
 
 namespace MaxQuant2.Worker

@@ -1,7 +1,6 @@
 using BasicLib.Util;
 using MaxQuant2.Basic;
 using Utils;
-using BasicLib.HPC;
 using MsLib.Enums;
 
 namespace MaxQuant2.Worker

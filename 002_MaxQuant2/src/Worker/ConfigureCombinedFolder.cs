@@ -1,8 +1,6 @@
 using System.Windows.Forms;
 using BasicLib.Util;
 using MaxQuant2.Basic;
-using IO;
-using UtilNs;
 using Utils;
 
 namespace MaxQuant2.Worker

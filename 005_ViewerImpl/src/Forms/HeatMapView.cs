@@ -8,7 +8,6 @@ using MaxQuant2.Basic;
 using MaxQuant2.Data;
 using MaxQuant2.Features;
 using MaxQuant2.Realtime;
-using MsLib.Base;
 using MsLib.Data;
 using MsLib.Fragment;
 using Rawfiles;

@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using BasicLib.Graphic;
 using BasicLib.Util;
 using MaxQuant2.Forms.Ms2;
-using MaxQuant2.Masses;
 using MsLib.Annot;
 using Utils;
 using ViewerImpl.SpectrumView;

@@ -10,7 +10,6 @@ using BasicLib.Util;
 using MsLib.Data;
 using MsLib.Enums;
 using ViewerImpl.Forms;
-using Peptide=ViewerImpl.Forms.Peptide;
 
 namespace ViewerImpl.SpectrumView
 {

@@ -1,6 +1,5 @@
 using System.IO;
 
-using BasicLib.Chem.Pro;
 
 namespace ViewerImpl.SpectrumView
 {

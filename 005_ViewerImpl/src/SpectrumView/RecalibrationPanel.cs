@@ -4,7 +4,6 @@ using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.Windows.Forms;
 using BasicLib.Graphic;
-using BasicLib.Mathematics.function;
 using Utils;
 
 namespace ViewerImpl.SpectrumView

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows.Media.Media3D;
 using BasicLib.Util;
 using MaxQuant2.Data;
 using MaxQuant2.Forms;
@@ -11,8 +10,6 @@ using MsLib.Analyzer;
 using MsLib.Data;
 using MsLib.Enums;
 using MsLib.Fragment;
-using MsLib.Fragment.Denovo;
-using MsLib.Quantitation;
 using ViewerImpl.Forms;
 using System.IO;
 

@@ -11,7 +11,6 @@ using MaxQuant2.Forms.Ms2;
 using MsLib.Data;
 using Utils;
 using ViewerImpl.SpectrumView;
-using MaxQuant2.Forms.Base;
 using BasicLib.Util;
 
 namespace ViewerImpl.SpectrumView

@@ -5,15 +5,10 @@ using MsLib.Mol;
 using MaxQuant2.Data;
 using MaxQuant2.Forms.Ms2;
 using MaxQuant2.Search;
-using BasicLib.Math;
 using MaxQuant2.Basic;
 using MaxQuant2.Features;
-using MaxQuant2.Score;
-using MaxQuant2.Pars;
-using MsLib.Spec.Disp;
 using BasicLib.Util;
 using MsLib.Fragment;
-using MsLib.Le;
 using MsLib.Data;
 using ViewerImpl.Forms;
 

@@ -27,6 +27,7 @@ namespace BasicLib.Graphic
 		}
 
 		public void DrawLine(Pen pen, float x1, float y1, float x2, float y2) { graphics.DrawLine(pen, x1, y1, x2, y2); }
+		public void DrawLine(Pen pen, float x1, float y1, float x2, float y2, string title, string description) { graphics.DrawLine(pen, x1, y1, x2, y2); }
 		public void DrawLines(Pen pen, Point[] points) { graphics.DrawLines(pen, points); }
 		public void DrawRectangle(Pen pen, float x, float y, float width, float height) { graphics.DrawRectangle(pen, x, y, width, height); }
 		public void DrawRectangle(Pen pen, Rectangle rectangle) { graphics.DrawRectangle(pen, rectangle); }

@@ -11,6 +11,11 @@ namespace BasicLib.Graphic
 		SmoothingMode SmoothingMode { get; set; }
 		CompositingMode CompositingMode { get; set; }
 		void DrawLine(Pen pen, float x1, float y1, float x2, float y2);
+		/// <summary>
+		/// A line that carries a title and a description (shown as its tool tip where the
+		/// output format has them).
+		/// </summary>
+		void DrawLine(Pen pen, float x1, float y1, float x2, float y2, string title, string description);
 		void DrawLines(Pen pen, Point[] points);
 		void DrawRectangle(Pen pen, float x, float y, float width, float height);
 		void DrawRectangle(Pen pen, Rectangle rectangle);

@@ -36,12 +36,12 @@ namespace BasicLib.Util
 
 		public static double Min(this IList<double> x)
 		{
-			return x.Count == 0 ? double.NaN : x.Min();
+			return x.Count == 0 ? double.NaN : Enumerable.Min(x);
 		}
 
 		public static double Max(this IList<double> x)
 		{
-			return x.Count == 0 ? double.NaN : x.Max();
+			return x.Count == 0 ? double.NaN : Enumerable.Max(x);
 		}
 
 		/// <summary>
@@ -71,6 +71,14 @@ namespace BasicLib.Util
 		public static T[] UniqueValues<T>(this IList<T> x)
 		{
 			return x.Distinct().ToArray();
+		}
+
+		/// <summary>
+		/// The items of a collection as an array, in the order it gives them.
+		/// </summary>
+		public static T[] ToArray<T>(IEnumerable<T> x)
+		{
+			return new List<T>(x).ToArray();
 		}
 
 		/// <summary>
@@ -182,6 +190,79 @@ namespace BasicLib.Util
 				result[i] = (float)(s[lo] + (pos - lo) * (s[hi] - s[lo]));
 			}
 			return result;
+		}
+
+		/// <summary>
+		/// The elements from start to the end.
+		/// </summary>
+		public static T[] SubArrayFrom<T>(this IList<T> array, int start)
+		{
+			return SubArray(array, start, array.Count);
+		}
+
+		/// <summary>
+		/// The largest value; int.MinValue for none.
+		/// </summary>
+		public static int Max(this IList<int> x)
+		{
+			return x.Count == 0 ? int.MinValue : Enumerable.Max(x);
+		}
+
+		public static double Sum(IList<float> x)
+		{
+			double sum = 0;
+			foreach (float v in x) sum += v;
+			return sum;
+		}
+
+		/// <summary>
+		/// The index of the first element equal to the value, or -1.
+		/// </summary>
+		public static int IndexOf<T>(this IList<T> x, T value)
+		{
+			for (int i = 0; i < x.Count; i++)
+			{
+				if (Equals(x[i], value)) return i;
+			}
+			return -1;
+		}
+
+		public static K[] GetKeys<K, V>(this IDictionary<K, V> dictionary)
+		{
+			return dictionary.Keys.ToArray();
+		}
+
+		public static V[] GetValues<K, V>(this IDictionary<K, V> dictionary)
+		{
+			return dictionary.Values.ToArray();
+		}
+
+		/// <summary>
+		/// In an ascending array, the index of the last value not above the given one, or -1.
+		/// </summary>
+		public static int FloorIndex<T>(this T[] array, T value) where T : IComparable<T>
+		{
+			int lo = 0, hi = array.Length;
+			while (lo < hi)
+			{
+				int mid = (lo + hi) / 2;
+				if (array[mid].CompareTo(value) <= 0) lo = mid + 1;
+				else hi = mid;
+			}
+			return lo - 1;
+		}
+
+		/// <summary>
+		/// In an ascending array, the index of the value nearest to the given one, or -1 for an
+		/// empty array.
+		/// </summary>
+		public static int ClosestIndex(this float[] array, float value)
+		{
+			if (array.Length == 0) return -1;
+			int i = LowerBound(array, value);
+			if (i == array.Length) return i - 1;
+			if (i > 0 && value - array[i - 1] < array[i] - value) return i - 1;
+			return i;
 		}
 
 		private static int LowerBound(float[] array, float value)

@@ -6,6 +6,11 @@ namespace BasicLib.Util
 {
 	public static class Logger
 	{
+		public static void Debug(string source, string message)
+		{
+			Write("DEBUG", source, message);
+		}
+
 		public static void Info(string source, string message)
 		{
 			Write("INFO", source, message);
@@ -19,6 +24,11 @@ namespace BasicLib.Util
 		public static void Warn(string source, Exception e)
 		{
 			Write("WARN", source, e.ToString());
+		}
+
+		public static void Error(string source, string message)
+		{
+			Write("ERROR", source, message);
 		}
 
 		private static void Write(string level, string source, string message)

@@ -12,5 +12,18 @@ namespace BasicLib.Util
 		{
 			return string.Join(separator, items);
 		}
+
+		/// <summary>
+		/// How often the character stands in the text.
+		/// </summary>
+		public static int OccurenceCount(string s, char c)
+		{
+			int count = 0;
+			foreach (char x in s)
+			{
+				if (x == c) count++;
+			}
+			return count;
+		}
 	}
 }

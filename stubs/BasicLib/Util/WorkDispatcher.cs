@@ -4,8 +4,10 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using Microsoft.Hpc.Scheduler;
+using Utils;
 
 namespace BasicLib.Util
 {
@@ -50,6 +52,14 @@ namespace BasicLib.Util
 		}
 
 		protected virtual string GetCommandArguments(int taskIndex)
+		{
+			return "";
+		}
+
+		/// <summary>
+		/// What task taskIndex works on, shown beside the stage's name while it runs.
+		/// </summary>
+		protected virtual string GetComment(int taskIndex)
 		{
 			return "";
 		}
@@ -114,24 +124,50 @@ namespace BasicLib.Util
 			}
 		}
 
+		/// <summary>
+		/// Runs one task. Where the info folder exists, the task leaves there the marker files of
+		/// Utils.StreamHandler (named after the stage and the task) that ProcessInfo reads: the
+		/// command line holds the stage's name and the task's comment, the job id is the process
+		/// of an external task and -1 for a task in this process.
+		/// </summary>
 		private void RunTask(int taskIndex)
 		{
-			if (!ExternalCalculation())
+			DateTime start = DateTime.Now;
+			string title = GetMessagePrefix().Trim();
+			string outfile = string.Join("_", (title + " " + taskIndex).Split(Path.GetInvalidFileNameChars()));
+			string command = title + "\t" + GetComment(taskIndex);
+			bool log = !string.IsNullOrEmpty(infoFolder) && Directory.Exists(infoFolder);
+			int jobId = -1;
+			try
 			{
-				InternalCalculation(taskIndex);
-				return;
-			}
-			ProcessStartInfo info = new ProcessStartInfo(GetCommandFilename().Trim('"'), GetCommandArguments(taskIndex)) { UseShellExecute = false, CreateNoWindow = true };
-			using (Process p = Process.Start(info))
-			{
-				lock (processes) processes.Add(p);
-				p.WaitForExit();
-				lock (processes) processes.Remove(p);
-				if (p.ExitCode != 0 && !aborted)
+				if (!ExternalCalculation())
 				{
-					throw new Exception(info.FileName + " " + info.Arguments + " ended with " + p.ExitCode);
+					if (log) StreamHandler.StartLog(outfile, infoFolder, jobId, Environment.MachineName, command, WorkType.local, start);
+					InternalCalculation(taskIndex);
+				}
+				else
+				{
+					ProcessStartInfo info = new ProcessStartInfo(GetCommandFilename().Trim('"'), GetCommandArguments(taskIndex)) { UseShellExecute = false, CreateNoWindow = true };
+					using (Process p = Process.Start(info))
+					{
+						jobId = p.Id;
+						if (log) StreamHandler.StartLog(outfile, infoFolder, jobId, Environment.MachineName, command, WorkType.local, start);
+						lock (processes) processes.Add(p);
+						p.WaitForExit();
+						lock (processes) processes.Remove(p);
+						if (p.ExitCode != 0 && !aborted)
+						{
+							throw new Exception(info.FileName + " " + info.Arguments + " ended with " + p.ExitCode);
+						}
+					}
 				}
 			}
+			catch (Exception e)
+			{
+				if (log) StreamHandler.ErrorLog(outfile, infoFolder, jobId, Environment.MachineName, command, WorkType.local, start, DateTime.Now, e.Message);
+				throw;
+			}
+			if (log) StreamHandler.EndLog(outfile, infoFolder, jobId, Environment.MachineName, command, WorkType.local, start, DateTime.Now);
 		}
 
 		/// <summary>

@@ -25,10 +25,18 @@ namespace MaxQuant2.Forms.Ms2
 
         public static Dictionary<string, Type> GetProviderTypes()
         {
-            // Only DLLs next to the executable whose names end in "AnnotationProvider.dll" are
-            // scanned.
+            // Besides the program's own types, only DLLs next to the executable whose names end in
+            // "AnnotationProvider.dll" are scanned.
             var dllfiles = Directory.GetFiles(FileUtils.executablePath, "*ANNOTATIONPROVIDER.DLL");
             var dict = new Dictionary<string, Type>();
+            // Providers built into the program itself are found among its own concrete subclasses.
+            foreach (Type type in typeof(AnnotationProvider).Assembly.GetTypes())
+            {
+                if (type.IsSubclassOf(typeof(AnnotationProvider)) && !type.IsAbstract)
+                {
+                    dict.Add(((AnnotationProvider)Activator.CreateInstance(type)).Name, type);
+                }
+            }
 
             foreach (string file in dllfiles)
             {

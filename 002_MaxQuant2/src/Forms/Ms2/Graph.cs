@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using BasicLib.Util;
-using MsLib.Serialization;
 using Utils;
 
 namespace MaxQuant2.Forms.Ms2

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using BasicLib.Forms.Picture;
 using MaxQuant2.Data;
 using MsLib.Data;
 

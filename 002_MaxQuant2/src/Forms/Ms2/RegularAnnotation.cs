@@ -1,6 +1,5 @@
 using System.Xml.Serialization;
 using MsLib.Annot;
-using MsLib.Serialization;
 
 namespace MaxQuant2.Forms.Ms2
 {

@@ -9,14 +9,12 @@ namespace MaxQuant2.Forms.Ms2
 	using MsLib.Analyzer.MassAnalyzer;
 	using MsLib.Annot;
 	using MsLib.Annot.Ions;
-	using MsLib.Annot.Al;
 	using MsLib.Enums;
 
 	using BasicLib.Forms.Colors;
 
 	using Utils;
 	using MaxQuant2.Properties;
-	using Utils.R;
 
 	public class ViewerStyleSheet {
 

@@ -3,18 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Xml;
 using System.Xml.Serialization;
-using BasicLib.Calculator;
-using BasicLib.SciParams;
 using BasicLib.Util;
-using BasicLib.Util.XmlParser;
 
 namespace MaxQuant2.QcModel.Chromatography {
-    public enum StartWith {
-        Flow,
-        Gradient
-    }
-
-
     [Serializable]
     [XmlType(AnonymousType = true)]
     [XmlRoot(ElementName = "Chromatography", IsNullable = false)]

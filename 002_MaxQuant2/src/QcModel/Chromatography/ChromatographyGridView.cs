@@ -4,8 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using BasicLib.Graphic;
-using BasicLib.Util.SciParams;
-using MaxQuant2.Util.Gui;
 using Utils;
 using Utils.Util;
 

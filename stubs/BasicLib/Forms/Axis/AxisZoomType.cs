@@ -8,6 +8,14 @@ namespace BasicLib.Forms.Axis
 	{
 		None,
 		User,
-		AutoRange
+		AutoRange,
+		/// <summary>
+		/// Zoomed by the user like any axis of y values.
+		/// </summary>
+		Y,
+		/// <summary>
+		/// Zoomed by the user with its lower end fixed, as intensities start at zero.
+		/// </summary>
+		Intensity
 	}
 }

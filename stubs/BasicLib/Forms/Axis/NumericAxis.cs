@@ -32,7 +32,7 @@ namespace BasicLib.Forms.Axis
 		{
 			NumericAxisView v = GetView();
 			double[][] tics = v.GetTics(Width, Height);
-			using (Pen pen = new Pen(ForeColor))
+			using (Pen pen = new Pen(ForeColor, v.LineWidth))
 			using (Brush brush = new SolidBrush(ForeColor))
 			{
 				bool vertical = v.IsVertical;
@@ -45,7 +45,7 @@ namespace BasicLib.Forms.Axis
 						foreach (double t in tics[k])
 						{
 							float pos = (float)((t - v.ZoomMin) / (v.ZoomMax - v.ZoomMin) * (vertical ? Height : Width));
-							int len = k == 0 ? 6 : 3;
+							int len = k == 0 ? v.MajorTickLength : v.MinorTickLength;
 							if (vertical)
 							{
 								pos = Height - pos;
@@ -58,18 +58,18 @@ namespace BasicLib.Forms.Axis
 							if (k == 0)
 							{
 								string s = t.ToString("G4", CultureInfo.InvariantCulture);
-								SizeF size = g.MeasureString(s, Font);
-								if (vertical) g.DrawString(s, Font, brush, Width - 8 - size.Width, pos - size.Height / 2);
-								else g.DrawString(s, Font, brush, pos - size.Width / 2, 7);
+								SizeF size = g.MeasureString(s, v.numbersFont.GetFont());
+								if (vertical) g.DrawString(s, v.numbersFont.GetFont(), brush, Width - 8 - size.Width, pos - size.Height / 2);
+								else g.DrawString(s, v.numbersFont.GetFont(), brush, pos - size.Width / 2, 7);
 							}
 						}
 					}
 				}
 				if (!string.IsNullOrEmpty(Text))
 				{
-					SizeF size = g.MeasureString(Text, Font);
-					if (vertical) g.DrawString(Text, Font, brush, 0, Math.Max(0, (Height - size.Height) / 2));
-					else g.DrawString(Text, Font, brush, (Width - size.Width) / 2, Height - size.Height);
+					SizeF size = g.MeasureString(Text, v.labelFont.GetFont());
+					if (vertical) g.DrawString(Text, v.labelFont.GetFont(), brush, 0, Math.Max(0, (Height - size.Height) / 2));
+					else g.DrawString(Text, v.labelFont.GetFont(), brush, (Width - size.Width) / 2, Height - size.Height);
 				}
 			}
 		}

@@ -10,11 +10,18 @@ namespace BasicLib.Forms.Axis
 		private readonly object owner;
 		public event ZoomChangeHandler OnZoomChange;
 		public AxisZoomType ZoomType { get; set; }
-		public double TotalMin { get; private set; }
-		public double TotalMax { get; private set; }
-		public double ZoomMin { get; private set; }
-		public double ZoomMax { get; private set; }
+		public double TotalMin { get; set; }
+		public double TotalMax { get; set; }
+		public double ZoomMin { get; set; }
+		public double ZoomMax { get; set; }
 		public bool IsVertical { get; set; }
+		public float LineWidth { get; set; } = 1;
+		public int MajorTickLength { get; set; } = 6;
+		public int MinorTickLength { get; set; } = 3;
+		public float MajorTickLineWidth { get; set; } = 1;
+		public float MinorTickLineWidth { get; set; } = 1;
+		public AxisFont numbersFont = new AxisFont(8.25f);
+		public AxisFont labelFont = new AxisFont(8.25f);
 
 		public NumericAxisView(object owner)
 		{
@@ -50,6 +57,56 @@ namespace BasicLib.Forms.Axis
 		{
 			ZoomMin = min;
 			ZoomMax = max;
+		}
+
+		/// <summary>
+		/// Widens the total range to include min to max; the visible range becomes all of it when
+		/// asked to.
+		/// </summary>
+		public void WidenRange(double min, double max, bool fullZoom)
+		{
+			bool empty = !(TotalMax > TotalMin);
+			UpdateRange(empty ? min : Math.Min(min, TotalMin), empty ? max : Math.Max(max, TotalMax), fullZoom);
+		}
+
+		public void FullZoom()
+		{
+			SetZoom(TotalMin, TotalMax);
+		}
+
+		/// <summary>
+		/// Halves the visible range around its centre (an intensity axis keeps its lower end).
+		/// </summary>
+		public void ZoomIn(int length)
+		{
+			double w = (ZoomMax - ZoomMin) / 4;
+			if (ZoomType == AxisZoomType.Intensity) SetZoom(ZoomMin, ZoomMax - 2 * w);
+			else SetZoom(ZoomMin + w, ZoomMax - w);
+		}
+
+		/// <summary>
+		/// Doubles the visible range around its centre, inside the total range.
+		/// </summary>
+		public void ZoomOut(int length)
+		{
+			double w = (ZoomMax - ZoomMin) / 2;
+			double min = ZoomType == AxisZoomType.Intensity ? ZoomMin : Math.Max(TotalMin, ZoomMin - w);
+			SetZoom(min, Math.Min(TotalMax, ZoomMax + w));
+		}
+
+		/// <summary>
+		/// Shifts the visible range up by a tenth of it, or less at the end of the total range.
+		/// </summary>
+		public void MoveUp(int length)
+		{
+			double d = Math.Min((ZoomMax - ZoomMin) / 10, Math.Max(0, TotalMax - ZoomMax));
+			SetZoom(ZoomMin + d, ZoomMax + d);
+		}
+
+		public void MoveDown(int length)
+		{
+			double d = Math.Min((ZoomMax - ZoomMin) / 10, Math.Max(0, ZoomMin - TotalMin));
+			SetZoom(ZoomMin - d, ZoomMax - d);
 		}
 
 		/// <summary>

@@ -1,0 +1,37 @@
+using MaxQuant2.Basic;
+using MaxQuant2.ProteinTasks;
+
+namespace MaxQuant2.Work
+{
+    /// <summary>
+    /// Processes the peptide splits for protein assembly. Each task covers a block of Ncores files starting at taskIndex * Ncores.
+    /// </summary>
+    internal class ProteinAssembler : MaxQuantWorkDispatcher
+    {
+        private readonly ExecutionParams epar;
+
+        internal ProteinAssembler(ExecutionParams epar)
+            : base(epar.Nthreads, epar.MainTasks, epar.InfoFolder, epar.RunOnCluster)
+        {
+            this.epar = epar;
+        }
+
+        internal ProteinAssembler()
+        {
+        }
+
+        protected override int Id { get { return 91; } }
+
+        protected override string MessagePrefix { get { return "Assembling proteins"; } }
+
+        internal override void Calculation(string[] args)
+        {
+            ProteinAssembly.ProcessPeptidesMain(args[0], args[1], int.Parse(args[2]), args[3], bool.Parse(args[4]), int.Parse(args[5]), int.Parse(args[6]));
+        }
+
+        protected override object[] GetArguments(int taskIndex)
+        {
+            return new object[] { epar.CombinedFolder, epar.ParameterFile, taskIndex * epar.Ncores, infoFolder, epar.RunOnCluster, epar.Ncores, epar.Nfiles };
+        }
+    }
+}

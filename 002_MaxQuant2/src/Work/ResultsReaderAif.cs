@@ -1,0 +1,37 @@
+using MaxQuant2.Basic;
+using MaxQuant2.Search;
+
+namespace MaxQuant2.Work
+{
+    /// <summary>
+    /// Reads the search results of the all-ion-fragmentation files. Each task covers a block of Ncores files starting at taskIndex * Ncores.
+    /// </summary>
+    internal class ResultsReaderAif : MaxQuantWorkDispatcher
+    {
+        private readonly ExecutionParams epar;
+
+        internal ResultsReaderAif(ExecutionParams epar)
+            : base(epar.Nthreads, epar.MainTasks, epar.InfoFolder, epar.RunOnCluster)
+        {
+            this.epar = epar;
+        }
+
+        internal ResultsReaderAif()
+        {
+        }
+
+        protected override int Id { get { return 81; } }
+
+        protected override string MessagePrefix { get { return "Reading search engine results (AIF)"; } }
+
+        internal override void Calculation(string[] args)
+        {
+            ReadAndromedaResults.ReadSearchEngineResultsAifMain(args[0], args[1], int.Parse(args[2]), args[3], bool.Parse(args[4]), int.Parse(args[5]), int.Parse(args[6]));
+        }
+
+        protected override object[] GetArguments(int taskIndex)
+        {
+            return new object[] { epar.ParameterFile, epar.CombinedFolder, taskIndex * epar.Ncores, infoFolder, epar.RunOnCluster, epar.Ncores, epar.Nfiles };
+        }
+    }
+}

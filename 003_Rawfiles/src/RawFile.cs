@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+
+namespace Rawfiles {
+	/// <summary>
+	/// A raw file as a reader plug-in gives it. RawFileUtil.CreateRawFile creates the subclass that
+	/// is registered for the file's suffix and calls Init, which has the reader open the file and
+	/// collects the header of every scan, from FirstScanNumber to LastScanNumber, into one layer
+	/// per polarity. Spectra are read from the reader when asked for.
+	/// </summary>
+	public abstract class RawFile : IDisposable {
+		private RawFileLayer posLayer;
+		private RawFileLayer negLayer;
+
+		/// <summary>
+		/// The name of the file type, as a file dialog shows it.
+		/// </summary>
+		public abstract string Name { get; }
+
+		/// <summary>
+		/// The file ending, in lower case with its dot, e.g. ".raw".
+		/// </summary>
+		public abstract string Suffix { get; }
+
+		public abstract int FirstScanNumber { get; }
+
+		public abstract int LastScanNumber { get; }
+
+		/// <summary>
+		/// Opens the file; Init calls it before any scan is asked for.
+		/// </summary>
+		protected abstract void Open(string path);
+
+		/// <summary>
+		/// The header of the scan, or null where the file holds no scan of that number.
+		/// </summary>
+		protected abstract ScanInfo GetScanInfo(int scanNumber, out bool positive);
+
+		public abstract void GetSpectrum(int scanNumber, bool readCentroids, out double[] masses, out float[] intensities);
+
+		public abstract ScanHeaderInfo GetScanHeaderInfoForScanNum(int scanNumber);
+
+		/// <summary>
+		/// The labelled extra values of the scan (see the TRAILER_LBL_ names of RawfileConstants).
+		/// </summary>
+		public abstract Dictionary<string, string> GetTrailerExtraForScanNum(int scanNumber);
+
+		public abstract bool HasAccuratePrecursorMzs();
+
+		public abstract bool HasSimTrackingData();
+
+		public void Init(string path, RawFileParams rfParams) {
+			Open(path);
+			InfoLists posLists = new InfoLists(FirstScanNumber);
+			InfoLists negLists = new InfoLists(FirstScanNumber);
+			float posMax = 0, negMax = 0;
+			for (int i = FirstScanNumber; i <= LastScanNumber; i++) {
+				bool positive;
+				ScanInfo scanInfo = GetScanInfo(i, out positive);
+				if (scanInfo == null || (rfParams.IgnoreMs2 && scanInfo.msLevel == MsLevel.ms2)) {
+					continue;
+				}
+				if (rfParams.TreatSimAsFull) {
+					scanInfo.isSim = false;
+				}
+				(positive ? posLists : negLists).Add(scanInfo, i, HasSimTrackingData());
+				if (positive) {
+					posMax = Math.Max(posMax, scanInfo.basepeakIntensity);
+				} else {
+					negMax = Math.Max(negMax, scanInfo.basepeakIntensity);
+				}
+			}
+			posLayer = new RawFileLayer(this);
+			posLayer.SetData(posLists, posMax, null);
+			negLayer = new RawFileLayer(this);
+			negLayer.SetData(negLists, negMax, null);
+		}
+
+		public RawFileLayer GetLayer(bool positive) {
+			return positive ? posLayer : negLayer;
+		}
+
+		public RawFileLayer GetPosLayer() {
+			return posLayer;
+		}
+
+		public virtual void Dispose() {
+			if (posLayer != null) posLayer.Dispose();
+			if (negLayer != null) negLayer.Dispose();
+			posLayer = null;
+			negLayer = null;
+		}
+	}
+}

@@ -1,0 +1,209 @@
+// Stand-in for MsLib.Mol.Modification of the maker's library, which can't be had: a modification
+// of a residue or terminus, with its name, its index in Tables.ModificationList and its mass change.
+using System.Collections.Generic;
+using MsLib.Enums;
+
+namespace MsLib.Mol
+{
+	public class Modification
+	{
+		public Modification(string name, ushort index, double deltaMass)
+		{
+			Name = name;
+			Index = index;
+			DeltaMass = deltaMass;
+		}
+
+		public string Name { get; }
+		public ushort Index { get; }
+		public double DeltaMass { get; }
+
+		public string Title
+		{
+			get { return Name; }
+		}
+
+		/// <summary>
+		/// A label (its name starts with "Arg", "Lys", "Leu" or "ICAT" and names a heavy form, such as
+		/// "Arg10") or an ordinary modification.
+		/// </summary>
+		public ModificationType ModificationType
+		{
+			get { return System.Text.RegularExpressions.Regex.IsMatch(Name, "^(Arg|Lys|Leu|Ile|DimethLys|DimethNter|ICAT|Ala|Pro)[0-9]") ? ModificationType.Label : ModificationType.Normal; }
+		}
+
+		/// <summary>
+		/// The residues the modification may sit on, the letters in brackets at the end of its name
+		/// ("Phospho (STY)" gives "STY"); a label names its residue first ("Arg10" gives "R"). Empty for
+		/// a modification of a terminus alone.
+		/// </summary>
+		public string Sites
+		{
+			get
+			{
+				if (ModificationType == ModificationType.Label)
+				{
+					AminoAcid aa = System.Array.Find(AminoAcid.AminoAcids, x => Name.StartsWith(x.Abbreviation));
+					return aa == null ? "" : aa.Letter.ToString();
+				}
+				int open = Name.LastIndexOf('(');
+				int close = Name.LastIndexOf(')');
+				if (open < 0 || close < open) return "";
+				string inner = Name.Substring(open + 1, close - open - 1);
+				foreach (char c in inner)
+				{
+					if (c < 'A' || c > 'Z') return "";
+				}
+				return inner;
+			}
+		}
+
+		public int AaCount
+		{
+			get { return Sites.Length; }
+		}
+
+		public char GetAaAt(int index)
+		{
+			return Sites[index];
+		}
+
+		public bool IsNterminal
+		{
+			get { return Name.Contains("N-term"); }
+		}
+
+		public bool IsCterminal
+		{
+			get { return Name.Contains("C-term"); }
+		}
+
+		public bool IsInternal
+		{
+			get { return !IsNterminal && !IsCterminal; }
+		}
+
+		public ModificationPosition Position
+		{
+			get
+			{
+				bool protein = Name.Contains("Protein");
+				if (IsNterminal) return protein ? ModificationPosition.ProteinNterm : ModificationPosition.AnyNterm;
+				if (IsCterminal) return protein ? ModificationPosition.ProteinCterm : ModificationPosition.AnyCterm;
+				return ModificationPosition.Anywhere;
+			}
+		}
+
+		public static Modification[] FromIndices(IList<ushort> indices)
+		{
+			return Tables.ToModifications(indices);
+		}
+
+		/// <summary>
+		/// The modifications of the names; an unknown name throws a KeyNotFoundException.
+		/// </summary>
+		public static Modification[] FromStrings(IList<string> names)
+		{
+			Modification[] result = new Modification[names.Count];
+			for (int i = 0; i < result.Length; i++)
+			{
+				result[i] = Tables.Modifications[names[i]];
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Each residue that one of the (fixed) modifications sits on, with the index of that
+		/// modification; where two sit on one residue, the last one wins.
+		/// </summary>
+		public static Dictionary<char, ushort> ToDictionary(IList<Modification> mods)
+		{
+			Dictionary<char, ushort> result = new Dictionary<char, ushort>();
+			foreach (Modification mod in mods)
+			{
+				for (int i = 0; i < mod.AaCount; i++)
+				{
+					result[mod.GetAaAt(i)] = mod.Index;
+				}
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// The residues that more than one of the named modifications sits on.
+		/// </summary>
+		public static HashSet<char> GetConflictingAas(IList<string> names)
+		{
+			HashSet<char> seen = new HashSet<char>();
+			HashSet<char> result = new HashSet<char>();
+			foreach (Modification mod in FromStrings(names))
+			{
+				foreach (char aa in mod.Sites)
+				{
+					if (!seen.Add(aa)) result.Add(aa);
+				}
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// For each residue that more than one of the named (fixed) modifications sits on, the summed
+		/// mass change those modifications put on it.
+		/// </summary>
+		public static Dictionary<char, double> GetConflictingModMasses(IList<string> names)
+		{
+			Dictionary<char, double> result = new Dictionary<char, double>();
+			HashSet<char> conflicts = GetConflictingAas(names);
+			foreach (Modification mod in FromStrings(names))
+			{
+				foreach (char aa in mod.Sites)
+				{
+					if (!conflicts.Contains(aa)) continue;
+					double old;
+					result.TryGetValue(aa, out old);
+					result[aa] = old + mod.DeltaMass;
+				}
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Sets nterm and cterm to the named modifications that sit on the peptide's N- and
+		/// C-terminus alone; those not found stay as they are.
+		/// </summary>
+		/// <summary>
+		/// The named modifications that sit on the peptide's N- and C-terminus alone, null where none.
+		/// </summary>
+		public static void GetTerminalModifications(string[] names, out Modification nterm, out Modification cterm)
+		{
+			GetTerminalModifications(FromStrings(names), out nterm, out cterm);
+		}
+
+		public static void GetTerminalModifications(IList<Modification> mods, out Modification nterm, out Modification cterm)
+		{
+			nterm = null;
+			cterm = null;
+			foreach (Modification mod in mods)
+			{
+				if (mod.AaCount > 0) continue;
+				if (mod.IsNterminal) nterm = mod;
+				else if (mod.IsCterminal) cterm = mod;
+			}
+		}
+
+		public static void GetTerminalModifications(IList<string> names, ref Modification nterm, ref Modification cterm)
+		{
+			foreach (Modification mod in FromStrings(names))
+			{
+				if (mod.AaCount > 0) continue;
+				if (mod.IsNterminal) nterm = mod;
+				else if (mod.IsCterminal) cterm = mod;
+			}
+		}
+
+		public override string ToString()
+		{
+			return Name;
+		}
+	}
+}
