@@ -45,6 +45,54 @@ namespace Rawfiles {
 		/// </summary>
 		public abstract Dictionary<string, string> GetTrailerExtraForScanNum(int scanNumber);
 
+		/// <summary>
+		/// The scan filter line, e.g. "FTMS + c Full ms [300.00-2000.00]"; MS/MS scans hold " ms2 ".
+		/// </summary>
+		public abstract string GetFilterForScanNum(int scanNumber);
+
+		/// <summary>
+		/// The labelled instrument readings logged at the scan.
+		/// </summary>
+		public abstract Dictionary<string, string> GetStatusLogForScanNum(int scanNumber);
+
+		public abstract int GetNumTuneData();
+
+		/// <summary>
+		/// The labelled settings of the tune data block (see the TUNE_LBL_ names of RawfileConstants).
+		/// </summary>
+		public abstract Dictionary<string, string> GetTuneData(int index);
+
+		/// <summary>
+		/// The texts of the mass spectrometry and chromatography methods, or null where the file
+		/// holds none.
+		/// </summary>
+		public abstract InstrumentMethod GetInstrumentMethod();
+
+		/// <summary>
+		/// The path of the instrument method named in the file's sequence row, or null.
+		/// </summary>
+		public abstract string GetSeqRowInstrumentMethod();
+
+		public abstract double GetSeqRowInjectionVolume();
+
+		public abstract string GetInstModel();
+
+		public abstract string GetInstSerialNumber();
+
+		public string Instrument {
+			get {
+				InstrumentMethod method = GetInstrumentMethod();
+				return method == null || method.massSpectrometry == null ? null : method.massSpectrometry.instrument;
+			}
+		}
+
+		public string TuneMethod {
+			get {
+				InstrumentMethod method = GetInstrumentMethod();
+				return method == null || method.massSpectrometry == null ? null : method.massSpectrometry.tuneMethod;
+			}
+		}
+
 		public abstract bool HasAccuratePrecursorMzs();
 
 		public abstract bool HasSimTrackingData();

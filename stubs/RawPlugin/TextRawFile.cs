@@ -3,7 +3,8 @@
 //   S <scan number> <MS level 1 or 2> <retention time, min> [<precursor m/z> <charge>]
 //   <m/z> <intensity>    (one line per peak)
 // Blank lines and lines starting with '#' are skipped. All scans count as positive and FTMS;
-// MS1 spectra as FTMS signal, MS/MS spectra as centroids of HCD fragmentation.
+// MS1 spectra as FTMS signal, MS/MS spectra as centroids of HCD fragmentation. The file holds no
+// instrument method, tune data or status log.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -151,6 +152,46 @@ namespace PluginRawText {
 				trailer.Add(RawfileConstants.TRAILER_LBL_MONOMZ, scan.mz.ToString(CultureInfo.InvariantCulture));
 			}
 			return trailer;
+		}
+
+		public override string GetFilterForScanNum(int scanNumber) {
+			Scan scan = scans[scanNumber];
+			return string.Format(CultureInfo.InvariantCulture, scan.level == 1 ? "FTMS + c Full ms [{1:F2}-{2:F2}]" :
+				"FTMS + c Full ms2 {0:F2}@hcd [{1:F2}-{2:F2}]", scan.mz, LowMass(scan), HighMass(scan));
+		}
+
+		// The format holds no status log, tune data, instrument method or sequence row.
+
+		public override Dictionary<string, string> GetStatusLogForScanNum(int scanNumber) {
+			return new Dictionary<string, string>();
+		}
+
+		public override int GetNumTuneData() {
+			return 0;
+		}
+
+		public override Dictionary<string, string> GetTuneData(int index) {
+			throw new ArgumentOutOfRangeException("index", "A text raw file holds no tune data.");
+		}
+
+		public override InstrumentMethod GetInstrumentMethod() {
+			return null;
+		}
+
+		public override string GetSeqRowInstrumentMethod() {
+			return null;
+		}
+
+		public override double GetSeqRowInjectionVolume() {
+			return double.NaN;
+		}
+
+		public override string GetInstModel() {
+			return null;
+		}
+
+		public override string GetInstSerialNumber() {
+			return null;
 		}
 
 		public override bool HasAccuratePrecursorMzs() {

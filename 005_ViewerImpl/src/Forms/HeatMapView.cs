@@ -612,15 +612,15 @@ namespace ViewerImpl.Forms {
         // The peak list and raw file are wrapped to match the scan type being shown, so peaks line
         // up with the intensity grid for FullScan, Aif or Sim. Any other VisibleData value throws.
         switch (visibleData) {
-          case VisibleData.FullScan:
+          case VisibleData.ms:
             peakList2 = new PeakListFullScan(peakList1, rawFile1);
             rawFile2 = new RawFileFullScan(rawFile1);
             break;
-          case VisibleData.Aif:
+          case VisibleData.msms:
             peakList2 = new PeakListAif(peakList1, rawFile1);
             rawFile2 = new RawFileAif(rawFile1);
             break;
-          case VisibleData.Sim:
+          case VisibleData.sim:
             peakList2 = new PeakListSim(peakList1, rawFile1);
             rawFile2 = new RawFileSim(rawFile1);
             break;

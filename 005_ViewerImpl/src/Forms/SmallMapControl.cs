@@ -290,15 +290,15 @@ namespace ViewerImpl.Forms {
                 IPeakListLayer visiblePeakList;
                 IRawFileLayer visibleRawFile;
                 switch (VisibleData) {
-                    case VisibleData.FullScan:
+                    case VisibleData.ms:
                         visiblePeakList = new PeakListFullScan(peakList, rawFile);
                         visibleRawFile = new RawFileFullScan(rawFile);
                         break;
-                    case VisibleData.Aif:
+                    case VisibleData.msms:
                         visiblePeakList = new PeakListAif(peakList, rawFile);
                         visibleRawFile = new RawFileAif(rawFile);
                         break;
-                    case VisibleData.Sim:
+                    case VisibleData.sim:
                         visiblePeakList = new PeakListSim(peakList, rawFile);
                         visibleRawFile = new RawFileSim(rawFile);
                         break;

@@ -1159,21 +1159,21 @@ namespace ViewerImpl.Forms
         private void ShowMsToolStripMenuItemClick(object sender, EventArgs e)
         {
             DeselectDataVisibility();
-            heatMap.VisibleData = VisibleData.MSData;
+            heatMap.VisibleData = VisibleData.ms;
             showMsToolStripMenuItem.Checked = true;
         }
 
         private void ShowSimToolStripMenuItemClick(object sender, EventArgs e)
         {
             DeselectDataVisibility();
-            heatMap.VisibleData = VisibleData.SimData;
+            heatMap.VisibleData = VisibleData.sim;
             showSimToolStripMenuItem.Checked = true;
         }
 
         private void ShowMsmsToolStripMenuItemClick(object sender, EventArgs e)
         {
             DeselectDataVisibility();
-            heatMap.VisibleData = VisibleData.MSMSData;
+            heatMap.VisibleData = VisibleData.msms;
             showMsmsToolStripMenuItem.Checked = true;
         }
 

@@ -266,17 +266,17 @@ namespace ViewerImpl.SpectrumView
 
 
         /// <summary>
-        /// Gives the lowest mass over the visible spectra that fit the display mode. Dda covers
+        /// Gives the lowest mass over the visible spectra that fit the display mode. All covers
         /// every visible spectrum, whatever its type. The result is NaN when no visible spectrum
         /// fits.
         /// </summary>
         public double MinMass(DataStyle dataStyle)
         {
 
-            if (dataStyle == DataStyle.Dda && this.Spectrum.Count(a => a.Visible) > 0)
+            if (dataStyle == DataStyle.All && this.Spectrum.Count(a => a.Visible) > 0)
                 return this.Spectrum.Where(a => a.Visible).Min(a => a.MinMass);
-            else if ((dataStyle == DataStyle.Aif) && this.Spectrum.Count(a => (a.Visible && (a.Type == SpectrumType.AifSim))) > 0)
-                return this.Spectrum.Where(a => (a.Visible && (a.Type == SpectrumType.AifSim))).Min(a => a.MinMass);
+            else if ((dataStyle == DataStyle.Aif) && this.Spectrum.Count(a => (a.Visible && (a.Type == SpectrumType.Aif))) > 0)
+                return this.Spectrum.Where(a => (a.Visible && (a.Type == SpectrumType.Aif))).Min(a => a.MinMass);
             else if ((dataStyle == DataStyle.Filtered) && this.FilteredSpectrum != null)
                 return this.Spectrum.Where(a => (a.Visible && (a.Type == SpectrumType.Filtered))).Min(a => a.MinMass);
             else if ((dataStyle == DataStyle.Raw) && this.RawSpectrum != null)
@@ -291,10 +291,10 @@ namespace ViewerImpl.SpectrumView
         /// </summary>
         public double MaxMass(DataStyle dataStyle)
         {
-            if (dataStyle == DataStyle.Dda && this.Spectrum.Count(a => a.Visible) > 0)
+            if (dataStyle == DataStyle.All && this.Spectrum.Count(a => a.Visible) > 0)
                 return this.Spectrum.Where(a => a.Visible).Max(a => a.MaxMass);
-            else if (dataStyle == DataStyle.Aif && this.Spectrum.Count(a => (a.Visible && (a.Type == SpectrumType.AifSim))) > 0)
-                return this.Spectrum.Where(a => (a.Visible && (a.Type == SpectrumType.AifSim))).Max(a => a.MaxMass);
+            else if (dataStyle == DataStyle.Aif && this.Spectrum.Count(a => (a.Visible && (a.Type == SpectrumType.Aif))) > 0)
+                return this.Spectrum.Where(a => (a.Visible && (a.Type == SpectrumType.Aif))).Max(a => a.MaxMass);
             else if (dataStyle == DataStyle.Filtered && this.FilteredSpectrum != null)
                 return this.Spectrum.Where(a => (a.Visible && (a.Type == SpectrumType.Filtered))).Max(a => a.MaxMass);
             else if (dataStyle == DataStyle.Raw && this.RawSpectrum != null)

@@ -50,7 +50,7 @@ namespace ViewerImpl.SpectrumView
                 index = run.RawFileLayer.GetMs2IndexFromScanNumber(sn);
                 spectrum = run.RawFileLayer.GetMs2Spectrum(index, false);
                 Normalize(ref spectrum);
-                temp = new AbstractSpectrum(spectrum.masses, spectrum.intensities, SpectrumType.Raw, PeakType.Raw);
+                temp = new AbstractSpectrum(spectrum.masses, spectrum.intensities, SpectrumType.Raw, PeakType.Normal);
                 // Raw traces are added in scan-number order, which makes Spectrum[0] the first
                 // scan. The filtered spectrum copies its analyzer and fragmentation.
                 Spectrum.Add(temp);
@@ -61,7 +61,7 @@ namespace ViewerImpl.SpectrumView
             // This runs after every raw trace has been added, because GetFilteredSpectrum reads
             // them back from Spectrum.
             Spectrum spec = GetFilteredSpectrum(run, scannumbers, mqpar);
-            AbstractSpectrum spec2 = new AbstractSpectrum(spec.masses, spec.intensities, SpectrumType.FilteredPeaks, PeakType.Simple);
+            AbstractSpectrum spec2 = new AbstractSpectrum(spec.masses, spec.intensities, SpectrumType.Filtered, PeakType.Filtered);
             Spectrum.Add(spec2);
             spec2.Analyzer = Spectrum[0].Analyzer;
             spec2.Fragmentation = Spectrum[0].Fragmentation;

@@ -64,8 +64,8 @@ namespace ViewerImpl.SpectrumView
             return new AbstractSpectrum(
                 masses,
                 intensities,
-                SpectrumType.Ms2,
-                PeakType.Raw
+                SpectrumType.Filtered,
+                PeakType.Filtered
                 )
             {
                 Visible = true,
@@ -73,8 +73,8 @@ namespace ViewerImpl.SpectrumView
         }
 
         /// <summary>
-        /// Keeps only peaks with positive intensity. The result is labelled Ms1/Centroid even
-        /// though it comes from an MS2 scan.
+        /// Keeps only peaks with positive intensity. The result is the raw spectrum of the MS2
+        /// scan.
         /// </summary>
         public static AbstractSpectrum GetMs2Spectrum(int index, RawFileLayer rawFile)
         {
@@ -92,7 +92,7 @@ namespace ViewerImpl.SpectrumView
                 }
             }
 
-            return new AbstractSpectrum(masses.ToArray(), intensities.ToArray(), SpectrumType.Ms1, PeakType.Centroid)
+            return new AbstractSpectrum(masses.ToArray(), intensities.ToArray(), SpectrumType.Raw, PeakType.Normal)
             {
                 Analyzer = rawFile.GetMs2MassAnalyzer(index),
                 SignalType = rawFile.GetMs2SignalType(index),

@@ -41,7 +41,11 @@ namespace BasicLib.Graphic
 		public void DrawString(string s, Font font, Brush brush, float x, float y) { graphics.DrawString(s, font, brush, x, y); }
 		public void DrawString(string s, Font font, Brush brush, float x, float y, StringFormat format) { graphics.DrawString(s, font, brush, x, y, format); }
 		public void DrawString(string s, Font font, Brush brush, RectangleF layoutRectangle, StringFormat format) { graphics.DrawString(s, font, brush, layoutRectangle, format); }
+		public void DrawLines(Pen pen, PointF[] points) { graphics.DrawLines(pen, points); }
+		public void DrawString(string s, Font font, Brush brush, PointF point) { graphics.DrawString(s, font, brush, point); }
+		public void DrawString(string s, Font font, Brush brush, RectangleF layoutRectangle) { graphics.DrawString(s, font, brush, layoutRectangle); }
 		public SizeF MeasureString(string text, Font font) { return graphics.MeasureString(text, font); }
+		public SizeF MeasureString(string text, Font font, int width) { return graphics.MeasureString(text, font, width); }
 		public void DrawImageUnscaled(Image image, int x, int y) { graphics.DrawImageUnscaled(image, x, y); }
 
 		public void SetClippingMask(int width, int height, int x, int y)

@@ -17,6 +17,7 @@ namespace BasicLib.Graphic
 		/// </summary>
 		void DrawLine(Pen pen, float x1, float y1, float x2, float y2, string title, string description);
 		void DrawLines(Pen pen, Point[] points);
+		void DrawLines(Pen pen, PointF[] points);
 		void DrawRectangle(Pen pen, float x, float y, float width, float height);
 		void DrawRectangle(Pen pen, Rectangle rectangle);
 		void FillRectangle(Brush brush, float x, float y, float width, float height);
@@ -29,7 +30,13 @@ namespace BasicLib.Graphic
 		void DrawString(string s, Font font, Brush brush, float x, float y);
 		void DrawString(string s, Font font, Brush brush, float x, float y, StringFormat format);
 		void DrawString(string s, Font font, Brush brush, RectangleF layoutRectangle, StringFormat format);
+		void DrawString(string s, Font font, Brush brush, PointF point);
+		void DrawString(string s, Font font, Brush brush, RectangleF layoutRectangle);
 		SizeF MeasureString(string text, Font font);
+		/// <summary>
+		/// The size of the text wrapped at the given width.
+		/// </summary>
+		SizeF MeasureString(string text, Font font, int width);
 		void DrawImageUnscaled(Image image, int x, int y);
 		void SetClippingMask(int width, int height, int x, int y);
 	}

@@ -157,6 +157,26 @@ namespace BasicLib.Graphic
 			DrawString(s, font, brush, x, y, format);
 		}
 
+		public void DrawLines(Pen pen, PointF[] points)
+		{
+			DrawLines(pen, Array.ConvertAll(points, Point.Round));
+		}
+
+		public void DrawString(string s, Font font, Brush brush, PointF point)
+		{
+			DrawString(s, font, brush, point.X, point.Y, null);
+		}
+
+		public void DrawString(string s, Font font, Brush brush, RectangleF r)
+		{
+			DrawString(s, font, brush, r, null);
+		}
+
+		public SizeF MeasureString(string text, Font font, int width)
+		{
+			lock (measure) return measure.MeasureString(text, font, width);
+		}
+
 		public SizeF MeasureString(string text, Font font)
 		{
 			lock (measure) return measure.MeasureString(text, font);

@@ -25,6 +25,34 @@ namespace BasicLib.Symbol
 			this.isSquare = isSquare;
 		}
 
+		/// <summary>
+		/// The pixels of the symbol's outline (or, when filled, of its whole area) as offsets from
+		/// its centre.
+		/// </summary>
+		public void GetPath(int size, out int[] xCoords, out int[] yCoords)
+		{
+			System.Collections.Generic.List<int> xs = new System.Collections.Generic.List<int>();
+			System.Collections.Generic.List<int> ys = new System.Collections.Generic.List<int>();
+			int r = System.Math.Max(1, size / 2);
+			for (int dx = -r; dx <= r; dx++)
+			{
+				for (int dy = -r; dy <= r; dy++)
+				{
+					bool inside = isSquare || dx * dx + dy * dy <= r * r;
+					bool edge = isSquare ? System.Math.Abs(dx) == r || System.Math.Abs(dy) == r :
+						(dx - 1) * (dx - 1) + dy * dy > r * r || (dx + 1) * (dx + 1) + dy * dy > r * r ||
+						dx * dx + (dy - 1) * (dy - 1) > r * r || dx * dx + (dy + 1) * (dy + 1) > r * r;
+					if (inside && (filled || edge))
+					{
+						xs.Add(dx);
+						ys.Add(dy);
+					}
+				}
+			}
+			xCoords = xs.ToArray();
+			yCoords = ys.ToArray();
+		}
+
 		public void Draw(int size, int x, int y, IGraphics g, Pen pen, Brush brush)
 		{
 			float left = x - size / 2f;

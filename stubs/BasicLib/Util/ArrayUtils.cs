@@ -11,6 +11,22 @@ namespace BasicLib.Util
 		/// <summary>
 		/// The elements at the given indices, in the order of the indices.
 		/// </summary>
+		/// <summary>An array of n elements, element i being f(i).</summary>
+		public static T[] FillArray<T>(Func<int, T> f, int n)
+		{
+			var result = new T[n];
+			for (int i = 0; i < n; i++) result[i] = f(i);
+			return result;
+		}
+
+		/// <summary>An array of n elements, all equal to value.</summary>
+		public static T[] FillArray<T>(T value, int n)
+		{
+			var result = new T[n];
+			for (int i = 0; i < n; i++) result[i] = value;
+			return result;
+		}
+
 		public static T[] SubArray<T>(this IList<T> array, IList<int> indices)
 		{
 			T[] result = new T[indices.Count];

@@ -41,6 +41,17 @@ namespace MsLib.Annot
 			get { return NeutralLosses.Count; }
 		}
 
+		/// <summary>
+		/// Stores the ion it lost from and the last loss.
+		/// </summary>
+		public override void Write(System.IO.BinaryWriter writer)
+		{
+			writer.Write(Parent is LossPeakAnnotation ? 1 : 0);
+			Parent.Write(writer);
+			writer.Write(NeutralLosses[NeutralLosses.Count - 1].Formula);
+			writer.Write(NeutralLosses[NeutralLosses.Count - 1].By);
+		}
+
 		public override string GetSequence(string peptideSequence)
 		{
 			return Parent.GetSequence(peptideSequence);

@@ -60,6 +60,30 @@ namespace MsLib.Annot
 		/// </summary>
 		internal abstract string Label { get; }
 
+		/// <summary>
+		/// Stores the ion for MsLib.Data.MsmsHit.ReadAnnotation: its series name, index, mass and charge.
+		/// </summary>
+		public virtual void Write(System.IO.BinaryWriter writer)
+		{
+			writer.Write(IonType == null ? "" : IonType.Name);
+			writer.Write(Index);
+			writer.Write(Mass);
+			writer.Write(Charge);
+		}
+
+		/// <summary>
+		/// Two annotations are equal where they are of one kind and name the same ion at one charge.
+		/// </summary>
+		public override bool Equals(object obj)
+		{
+			return obj != null && obj.GetType() == GetType() && obj.ToString() == ToString();
+		}
+
+		public override int GetHashCode()
+		{
+			return ToString().GetHashCode();
+		}
+
 		public object Clone()
 		{
 			return MemberwiseClone();

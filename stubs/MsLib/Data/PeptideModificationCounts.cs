@@ -23,6 +23,24 @@ namespace MsLib.Data
 			get { return new List<ushort>(counts.Keys).ToArray(); }
 		}
 
+		public override bool Equals(object obj)
+		{
+			var other = obj as PeptideModificationCounts;
+			if (other == null || other.counts.Count != counts.Count) return false;
+			foreach (KeyValuePair<ushort, int> p in counts)
+			{
+				if (other.GetModificationCount(p.Key) != p.Value) return false;
+			}
+			return true;
+		}
+
+		public override int GetHashCode()
+		{
+			int h = 17;
+			foreach (KeyValuePair<ushort, int> p in counts) h = unchecked(h * 31 + p.Key * 7 + p.Value);
+			return h;
+		}
+
 		public int GetModificationCount(ushort modification)
 		{
 			int n;

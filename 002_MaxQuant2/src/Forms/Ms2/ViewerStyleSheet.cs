@@ -6,7 +6,7 @@ namespace MaxQuant2.Forms.Ms2
 	using System.Drawing;
 	using System.Drawing.Text;
 
-	using MsLib.Analyzer.MassAnalyzer;
+	using static MsLib.Analyzer.MassAnalyzer;
 	using MsLib.Annot;
 	using MsLib.Annot.Ions;
 	using MsLib.Enums;

@@ -7,6 +7,11 @@ namespace BasicLib.Forms.Base
 {
 	public static class FormUtil
 	{
+		/// <summary>
+		/// The font of texts in tables and panels.
+		/// </summary>
+		public static readonly Font defaultFont = new Font("Microsoft Sans Serif", 8.25f);
+
 		private static readonly Color[] predefinedColors =
 		{
 			Color.Blue, Color.Red, Color.Green, Color.Orange, Color.Purple, Color.Brown, Color.Magenta,

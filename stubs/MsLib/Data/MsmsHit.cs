@@ -1,0 +1,255 @@
+// Stand-in for MsLib.Data.MsmsHit (maker's library, not available): the match of the best
+// candidate peptide to one MS/MS scan and precursor, with where the scan came from and, once
+// rescored, the Andromeda score, the matched peaks and the localization of the modifications.
+using System.Collections.Generic;
+using System.IO;
+using MsLib.Annot;
+using MsLib.Enums;
+using MsLib.Fragment;
+using MsLib.Mol;
+using MsLib.Search;
+
+namespace MsLib.Data
+{
+    public class MsmsHit : IMsmsHit
+    {
+        private readonly SearchEnginePeptide[] candidates;
+        private Dictionary<ushort, float[]> modProbabilities = new Dictionary<ushort, float[]>();
+        private Dictionary<ushort, float[]> modScoreDiffs = new Dictionary<ushort, float[]>();
+
+        /// <param name="candidates">The candidates of the scan, best first; there must be one.</param>
+        public MsmsHit(SearchEnginePeptide[] candidates, int scanNumber, byte precursor, int scanEventIndex, int rawFileIndex,
+            QueryType type, int multipletId, float retentionTime, float mixtureB, double parentMz, double monoisotopicMz,
+            ushort[] fixedModifications, byte multiplicity, string[][] labels, int fragmentationTypeIndex, int massAnalyzerIndex,
+            float intensityFractionWindow, float intensityFractionTotal, float basePeakFraction, int monoMeasured,
+            float precursorIntensityFraction, float inverseK0, int monoisotopicCharge, float maxRetentionTime, bool multiplex,
+            int scanIndex)
+        {
+            this.candidates = candidates;
+            ScanNumber = scanNumber;
+            PrecursorIndex = precursor;
+            ScanEventIndex = scanEventIndex;
+            RawFileIndex = rawFileIndex;
+            Type = type;
+            MultipletId = multipletId;
+            RetentionTime = retentionTime;
+            MixtureB = mixtureB;
+            Mz = parentMz;
+            MonoisotopicMz = monoisotopicMz;
+            FixedModifications = fixedModifications;
+            Multiplicity = multiplicity;
+            Labels = labels;
+            FragmentationTypeIndex = fragmentationTypeIndex;
+            MassAnalyzerIndex = massAnalyzerIndex;
+            IntensityFractionWindow = intensityFractionWindow;
+            IntensityFractionTotal = intensityFractionTotal;
+            BasePeakFraction = basePeakFraction;
+            MonoMeasured = monoMeasured;
+            PrecursorIntensityFraction = precursorIntensityFraction;
+            InverseK0 = inverseK0;
+            MonoisotopicCharge = monoisotopicCharge;
+            MaxRetentionTime = maxRetentionTime;
+            Multiplex = multiplex;
+            ScanIndex = scanIndex;
+            SearchEnginePeptide best = candidates[0];
+            Sequence = best.Sequence;
+            Score = best.Score;
+            Pep = best.Pep;
+            Charge = best.Charge;
+            MassErrorPpm = best.MassErrorPpm;
+            TrueModifications = best.Modifications.GetTrueModifications();
+            DeltaScore = best.Score;
+            for (int i = 1; i < candidates.Length; i++)
+            {
+                if (candidates[i].Sequence == best.Sequence) continue;
+                DeltaScore = best.Score - candidates[i].Score;
+                break;
+            }
+            Annotation = new PeakAnnotation[0];
+            Intensities = new float[0];
+            MassDiffs = new float[0];
+            Masses = new double[0];
+        }
+
+        public string Sequence { get; }
+        public int ScanNumber { get; }
+        public byte PrecursorIndex { get; }
+        public int ScanEventIndex { get; }
+        public int ScanIndex { get; }
+        public int RawFileIndex { get; }
+        public QueryType Type { get; }
+        public int MultipletId { get; }
+        public int IsotopeId { get; set; } = -1;
+        public float RetentionTime { get; }
+        public float MixtureB { get; }
+        public double Mz { get; }
+        public double MonoisotopicMz { get; }
+        public ushort[] FixedModifications { get; }
+        public byte Multiplicity { get; }
+        public string[][] Labels { get; }
+        public int FragmentationTypeIndex { get; }
+        public int MassAnalyzerIndex { get; }
+        public float IntensityFractionWindow { get; }
+        public float IntensityFractionTotal { get; }
+        public float BasePeakFraction { get; }
+        public int MonoMeasured { get; }
+        public float PrecursorIntensityFraction { get; }
+        public float InverseK0 { get; }
+        public int MonoisotopicCharge { get; }
+        public float MaxRetentionTime { get; }
+        public bool Multiplex { get; }
+        public int Id { get; set; }
+        public int EvidenceId { get; set; } = -1;
+        public int Charge { get; }
+        public double Pep { get; set; }
+        public float Score { get; private set; }
+        public float DeltaScore { get; private set; }
+        public double MassErrorPpm { get; }
+        public PeptideModificationState TrueModifications { get; set; }
+
+        /// <summary>
+        /// How many placements of the modifications the rescoring tried.
+        /// </summary>
+        public int Combinatorics { get; private set; }
+
+        public PeakAnnotation[] Annotation { get; private set; }
+        public float[] Intensities { get; private set; }
+        public float[] MassDiffs { get; private set; }
+        public double[] Masses { get; private set; }
+        public int Nloss { get; private set; }
+
+        /// <summary>
+        /// The share of the spectrum's intensity that the matched peaks explain.
+        /// </summary>
+        public float IntensityCoverage { get; private set; }
+
+        public FragmentationType GetFragmentationType()
+        {
+            return FragmentationType.AllTypes[FragmentationTypeIndex];
+        }
+
+        /// <summary>
+        /// The probability that the modification sits at the position; 0 where it was not placed.
+        /// </summary>
+        public double GetPositionalProbability(ushort mod, int pos)
+        {
+            return modProbabilities.ContainsKey(mod) ? modProbabilities[mod][pos] : 0;
+        }
+
+        /// <summary>
+        /// The best score with the modification at the position minus the best without; NaN where it
+        /// was not placed.
+        /// </summary>
+        public double GetScoreDiff(ushort mod, int pos)
+        {
+            return modScoreDiffs.ContainsKey(mod) ? modScoreDiffs[mod][pos] : double.NaN;
+        }
+
+        /// <summary>
+        /// Rescores the best candidate and the best one of another sequence against the spectrum;
+        /// the score, delta score, placement and matched peaks are replaced by the results.
+        /// </summary>
+        public void CalcAndromedaScore(double ms2Tol, string ms2TolUnit, int topx, double topxWindow, string[] fixedModifications,
+            double[] specMasses, float[] specIntensities, FragmentationType fragType, bool higherCharges, bool includeWater,
+            bool includeAmmonia, bool dependentLosses, Enzyme[] enzymes, EnzymeMode enzymeMode)
+        {
+            var fixedList = new List<Modification>(Modification.FromStrings(fixedModifications));
+            foreach (Modification m in Modification.FromIndices(FixedModifications ?? new ushort[0]))
+            {
+                if (!fixedList.Contains(m)) fixedList.Add(m);
+            }
+            Modification nterm, cterm;
+            Modification.GetTerminalModifications(fixedList, out nterm, out cterm);
+            double best = Rescore(candidates[0], ms2Tol, ms2TolUnit, topx, topxWindow, fixedList.ToArray(), specMasses,
+                specIntensities, fragType, higherCharges, includeWater, includeAmmonia, dependentLosses, enzymes, enzymeMode, nterm, cterm, true);
+            double next = 0;
+            for (int i = 1; i < candidates.Length; i++)
+            {
+                if (candidates[i].Sequence == candidates[0].Sequence) continue;
+                next = Rescore(candidates[i], ms2Tol, ms2TolUnit, topx, topxWindow, fixedList.ToArray(), specMasses,
+                    specIntensities, fragType, higherCharges, includeWater, includeAmmonia, dependentLosses, enzymes, enzymeMode, nterm, cterm, false);
+                break;
+            }
+            Score = (float) best;
+            DeltaScore = (float) (best - next);
+        }
+
+        private double Rescore(SearchEnginePeptide p, double ms2Tol, string ms2TolUnit, int topx, double topxWindow,
+            Modification[] fixedMods, double[] specMasses, float[] specIntensities, FragmentationType fragType, bool higherCharges,
+            bool includeWater, bool includeAmmonia, bool dependentLosses, Enzyme[] enzymes, EnzymeMode enzymeMode,
+            Modification nterm, Modification cterm, bool keep)
+        {
+            PeptideModificationCounts counts = p.Modifications.GetTrueModifications().ProjectToCounts();
+            ushort[] types = counts.ModificationTypes;
+            var varMods = new Modification[types.Length];
+            var varCounts = new int[types.Length];
+            for (int i = 0; i < types.Length; i++)
+            {
+                varMods[i] = Tables.ModificationList[types[i]];
+                varCounts[i] = counts.GetModificationCount(types[i]);
+            }
+            bool consecutive = false;
+            int ncleave = enzymeMode != EnzymeMode.Specific ? 0 : DigestionUtil.GetNcleave(enzymes, p.Sequence, ref consecutive);
+            bool finished;
+            PeptideModificationState state;
+            int combinations;
+            float coverage;
+            PeakAnnotation[] annotations;
+            float[] intensities, diffs, correlations;
+            double[] masses;
+            Dictionary<ushort, float[]> probabilities, scoreDiffs;
+            int nloss;
+            double score = AndromedaScore.CalcAndromedaScore(ms2Tol, ms2TolUnit, topx, topxWindow, p.Sequence, fixedMods, varMods,
+                varCounts, specMasses, specIntensities, null, null, null, null, null, p.Charge, out finished, out state,
+                out combinations, out coverage, out annotations, out intensities, out diffs, out masses, out correlations,
+                out probabilities, out scoreDiffs, fragType, higherCharges, includeWater, includeAmmonia, dependentLosses, null,
+                false, p.Mass, ncleave, consecutive, out nloss, false, null, out _, out _, null, null, nterm, cterm);
+            if (keep)
+            {
+                TrueModifications = state;
+                Combinatorics = combinations;
+                IntensityCoverage = coverage;
+                Annotation = annotations;
+                Intensities = intensities;
+                MassDiffs = diffs;
+                Masses = masses;
+                Nloss = nloss;
+                modProbabilities = probabilities;
+                modScoreDiffs = scoreDiffs;
+            }
+            return score;
+        }
+
+        /// <summary>
+        /// The code an annotation is stored under: 1 for a neutral loss, 0 for any other ion.
+        /// </summary>
+        public static int GetAnnotType(PeakAnnotation annotation)
+        {
+            return annotation is LossPeakAnnotation ? 1 : 0;
+        }
+
+        /// <summary>
+        /// Reads back an annotation that PeakAnnotation.Write stored under the code.
+        /// </summary>
+        public static PeakAnnotation ReadAnnotation(int annotType, BinaryReader reader)
+        {
+            if (annotType == 1)
+            {
+                PeakAnnotation parent = ReadAnnotation(reader.ReadInt32(), reader);
+                string formula = reader.ReadString();
+                string by = reader.ReadString();
+                return new LossPeakAnnotation(parent, new NeutralLossLib(formula, by));
+            }
+            string name = reader.ReadString();
+            int index = reader.ReadInt32();
+            double mass = reader.ReadDouble();
+            int charge = reader.ReadInt32();
+            IonType ionType = null;
+            foreach (IonType t in new[] {IonType.A, IonType.B, IonType.C, IonType.X, IonType.Y, IonType.Z, IonType.Parent})
+            {
+                if (t.Name == name) ionType = t;
+            }
+            return new MsmsPeakAnnotation(ionType, index, mass, charge);
+        }
+    }
+}
