@@ -17,5 +17,10 @@ namespace Utils
 		public static bool externalCalculations = false;
 
 		public static bool debug = false;
+
+		/// <summary>
+		/// The product this build is; parts of the program are shown only in some of them.
+		/// </summary>
+		public static VersionType versionType = VersionType.MaxQuant;
 	}
 }

@@ -10,7 +10,9 @@ namespace Utils
 	{
 		PublicRelease,
 		InternalRelease,
-		Development
+		Development,
+		MaxQuant,
+		Valvabex
 	}
 
 	/// <summary>

@@ -34,5 +34,12 @@ namespace MaxQuant2.Basic
         /// </summary>
         [XmlElement("maxCharge")]
 		public int maxCharge = 7;
+
+        /// <summary>
+        /// Resolving power (m/z over the full width at half maximum) of a time-of-flight
+        /// instrument.
+        /// </summary>
+        [XmlElement("tofMsFwhm")]
+		public double tofMsFwhm = 20000;
 	}
 }

@@ -1,7 +1,6 @@
 using MaxQuant2.Features;
 using BasicLib.Param;
 using System.Windows.Forms;
-using MsLib.Chemistry;
 using BasicLib.Util;
 using BasicLib.Data;
 

@@ -606,7 +606,7 @@ namespace MaxQuant2.Basic {
 
             HashSet<int> excludedIds = new HashSet<int>();
             if (File.Exists(excludeFilename)) {
-                ConverterUtils.ReadExcludedIds(excludedIds, excludeFilename, out scanIndex);
+                ConverterUtils.ReadExcludedIds(excludedIds, excludeFilename, ref scanIndex);
             }
 
             // A leftover temp file means the earlier run stopped without finishing. If it was
@@ -626,7 +626,7 @@ namespace MaxQuant2.Basic {
                     return;
                 }
                 excludedIds.Add(firstAnalyzedMsScan);
-                ConverterUtils.WriteExcludedIds(excludedIds, excludeFilename, out scanIndex);
+                ConverterUtils.WriteExcludedIds(excludedIds, excludeFilename, ref scanIndex);
             }
 
             // The temp file is opened for append, so lines from an interrupted run are kept. The

@@ -3,7 +3,6 @@ using System;
 using BasicLib.Data;
 using Rawfiles;
 using MsLib.Data;
-using MsLib.Formulas;
 using BasicLib.Util;
 using MsLib.Enums;
 using MsLib.Fragment;

@@ -18,9 +18,9 @@ namespace MaxQuant2.Data
         float[] Intensities { get; set; }
         float[] MinTimes { get; set; }
         float[] MaxTimes { get; set; }
-        int[] IsotopeClusterIndices { get; }
+        int[] IsotopeClusterIndices { get; set; }
         IsotopeCluster[] IsotopeClusters { get; set; }
-        int[][] IsoClusterIdsByCharge { get; }
+        int[][] IsoClusterIdsByCharge { get; set; }
         int IsotopeClusterCount { get; }
         Dictionary<int, List<Tuple<int, byte>>> IsotopeClusterIndexToMsmsScanNumbers { get; }
         Multiplet[] Multiplets { get; set; }

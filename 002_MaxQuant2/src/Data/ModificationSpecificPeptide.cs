@@ -7,7 +7,6 @@ using MaxQuant2.Evidence;
 using MaxQuant2.Features;
 using MaxQuant2.ProteinTasks;
 using MaxQuant2.Search;
-using BasicLib.Mol;
 using BasicLib.Util;
 using MsLib.Data;
 using MsLib.Enums;
@@ -686,7 +685,7 @@ namespace MaxQuant2.Data
 			{
 				return new int[0];
 			}
-			ModifiedPeptide peptideAt = data.GetPeptideAt(PeptideId);
+			IdentifiedPeptide peptideAt = data.GetPeptideAt(PeptideId);
 			return peptideAt.GetSiteIds(imod, data);
 		}
 

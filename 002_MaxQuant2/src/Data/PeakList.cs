@@ -5,21 +5,16 @@ using System.Linq;
 using System.Windows.Forms;
 using BasicLib;
 using BasicLib.Num;
-using BasicLib.Statistics;
 using BasicLib.Util;
 using MaxQuant2.Data;
 using MaxQuant2.Features;
 using MsLib.Enums;
-using MsLib.Files.Raw;
-using MsLib.Ms;
 using MsLib.Mol;
-using MsLib.Quant;
 using MsLib.Search;
 using Rawfiles;
 using MsLib.Data;
 using MsLib.Annot;
 using MsLib.Fragment;
-using MsLib.Ml;
 
 namespace MaxQuant2.Data
 {

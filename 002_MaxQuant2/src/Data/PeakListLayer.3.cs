@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using BasicLib.Mol;
 using BasicLib.Num;
-using BasicLib.Proteomics.Mol;
 using BasicLib.Util;
 using MaxQuant2.Search;
-using ProteomicsTrafo;
 using Rawfiles;
 
 namespace MaxQuant2.Data {

@@ -6,7 +6,6 @@ using MaxQuant2.Basic;
 using MaxQuant2.Features;
 using BasicLib.Num;
 using BasicLib.Util;
-using MsLib.IO;
 using MsLib.Mol;
 using System.IO;
 using Rawfiles;

@@ -8,6 +8,7 @@ using MsLib;
 using MsLib.Data;
 using MsLib.Enums;
 using MsLib.Search;
+using Fragment = MsLib.Fragment;
 using Rawfiles;
 using Utils;
 
@@ -41,7 +42,7 @@ namespace MaxQuant2.Data
             public int ScanNumberMax = Int32.MinValue;
             public double IsolationWindow = -1;
             public MassAnalyzerEnum Analyzer = MassAnalyzerEnum.ITMS;
-            public MsLib.Fragment.FragmentationTypeEnum Fragmentation = MsLib.Fragment.FragmentationTypeEnum.unknown;
+            public Fragment.FragmentationTypeEnum Fragmentation = Fragment.FragmentationTypeEnum.unknown;
             public int CoelutingPeptides = -1;
             /// <summary>
             /// Match tolerance in m/z for this region, taken from the first scan of the region.

@@ -621,7 +621,7 @@ namespace MaxQuant2.Data
             {
                 if (mqpar.quantMode != QuantMode.All && !RazorPeptide[j]) continue;
                 var peptide = peptides[j];
-                if (mqpar.quantMode == MaxQuant2.Basic.QuantMode.Unique && !peptide.UniqueGroup) continue;
+                if (mqpar.quantMode == MaxQuant2.Data.QuantMode.Unique && !peptide.UniqueGroup) continue;
                 // Without counterparts, a peptide is dropped entirely if any of its modified forms
                 // carries a non-quantifiable modification. With counterparts, only those forms are
                 // skipped in the loop below.
@@ -664,7 +664,7 @@ namespace MaxQuant2.Data
             {
                 if (mqpar.quantMode != QuantMode.All && !RazorPeptide[j]) continue;
                 var peptide = peptides[j];
-                if (mqpar.quantMode == MaxQuant2.Basic.QuantMode.Unique && !peptide.UniqueGroup) continue;
+                if (mqpar.quantMode == MaxQuant2.Data.QuantMode.Unique && !peptide.UniqueGroup) continue;
                 if (!mqpar.useCounterparts)
                 {
                     var arr1 = peptide.ModifcationSpecificPeptides;
@@ -704,7 +704,7 @@ namespace MaxQuant2.Data
             {
                 if (mqpar.quantMode != QuantMode.All && !RazorPeptide[j]) continue;
                 var peptide = peptides[j];
-                if (mqpar.quantMode == MaxQuant2.Basic.QuantMode.Unique && !peptide.UniqueGroup) continue;
+                if (mqpar.quantMode == MaxQuant2.Data.QuantMode.Unique && !peptide.UniqueGroup) continue;
                 if (!mqpar.useCounterparts)
                 {
                     var arr1 = peptide.ModifcationSpecificPeptides;
@@ -763,7 +763,7 @@ namespace MaxQuant2.Data
             {
                 if (mqpar.quantMode != QuantMode.All && !RazorPeptide[j]) continue;
                 var peptide = peptides[j];
-                if (mqpar.quantMode == MaxQuant2.Basic.QuantMode.Unique && !peptide.UniqueGroup) continue;
+                if (mqpar.quantMode == MaxQuant2.Data.QuantMode.Unique && !peptide.UniqueGroup) continue;
                 if (!mqpar.useCounterparts)
                 {
                     var arr1 = peptide.ModifcationSpecificPeptides;
@@ -806,7 +806,7 @@ namespace MaxQuant2.Data
             {
                 if (mqpar.quantMode != QuantMode.All && !RazorPeptide[j]) continue;
                 var peptide = peptides[j];
-                if (mqpar.quantMode == MaxQuant2.Basic.QuantMode.Unique && !peptide.UniqueGroup) continue;
+                if (mqpar.quantMode == MaxQuant2.Data.QuantMode.Unique && !peptide.UniqueGroup) continue;
                 if (!mqpar.useCounterparts)
                 {
                     var arr1 = peptide.ModifcationSpecificPeptides;
@@ -868,7 +868,7 @@ namespace MaxQuant2.Data
             {
                 if (mqpar.quantMode != QuantMode.All && !RazorPeptide[j]) continue;
                 var peptide = peptides[j];
-                if (mqpar.quantMode == MaxQuant2.Basic.QuantMode.Unique && !peptide.UniqueGroup) continue;
+                if (mqpar.quantMode == MaxQuant2.Data.QuantMode.Unique && !peptide.UniqueGroup) continue;
                 if (!mqpar.useCounterparts)
                 {
                     var arr1 = peptide.ModifcationSpecificPeptides;

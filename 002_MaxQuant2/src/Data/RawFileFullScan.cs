@@ -89,7 +89,7 @@ namespace MaxQuant2.Data
         public double[] GetMassRange(int i)
         {
             var index = new double[2];
-            layer.GetMs1MassRange(i, ref index[0], ref index[1]);
+            layer.GetMs1MassRange(i, out index[0], out index[1]);
             return index;
         }
 

@@ -1,5 +1,4 @@
 using BasicLib.Util;
-using MsLib.Composition;
 using MsLib.Mol;
 
 namespace MaxQuant2.Dependent

@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using MsLib.Data;
 
 namespace MaxQuant2.Evidence
 {
@@ -18,6 +21,72 @@ namespace MaxQuant2.Evidence
         public float MixtureB { get; private set; }
 
         public float RetentionTimeLength { get { return RetentionTimeMax - RetentionTimeMin; } }
+
+        /// <summary>The number of this evidence in the combined results.</summary>
+        public int Id { get; set; } = -1;
+        public int ModifiedPeptideId { get; set; } = -1;
+        /// <summary>The MS/MS identifications this evidence rests on.</summary>
+        public List<MsmsHit> MsmsHits { get; private set; } = new List<MsmsHit>();
+
+        public IEnumerable<int> MsmsHitIds
+        {
+            get { return MsmsHits.Select(h => h.Id); }
+        }
+
+        public void AddMsmsHit(MsmsHit hit)
+        {
+            MsmsHits.Add(hit);
+        }
+
+        /// <summary>The hit with the lowest posterior error probability, or null without hits.</summary>
+        public MsmsHit GetBestPepMsmsHit()
+        {
+            return MsmsHits.OrderBy(h => h.Pep).FirstOrDefault();
+        }
+
+        /// <summary>The hit with the highest score, or null without hits.</summary>
+        public MsmsHit GetBestScoreMsmsHit()
+        {
+            return MsmsHits.OrderByDescending(h => h.Score).FirstOrDefault();
+        }
+
+        /// <summary>The hit with the highest delta score, or null without hits.</summary>
+        public MsmsHit GetBestDeltaScoreMsmsHit()
+        {
+            return MsmsHits.OrderByDescending(h => h.DeltaScore).FirstOrDefault();
+        }
+
+        /// <summary>The highest delta score of the hits; NaN without hits.</summary>
+        public double GetDeltaScore()
+        {
+            MsmsHit hit = GetBestDeltaScoreMsmsHit();
+            return hit != null ? hit.DeltaScore : double.NaN;
+        }
+
+        /// <summary>How many placements of the modifications the best-scoring hit tried; NaN without hits.</summary>
+        public double GetScoreCombinatorics()
+        {
+            MsmsHit hit = GetBestScoreMsmsHit();
+            return hit != null ? hit.Combinatorics : double.NaN;
+        }
+
+        /// <summary>The precursor mass error of the most probable hit in ppm; NaN without hits.</summary>
+        public double GetMassErrorPpm()
+        {
+            MsmsHit hit = GetBestPepMsmsHit();
+            return hit != null ? hit.MassErrorPpm : double.NaN;
+        }
+
+        /// <summary>The multiplets the hits of this evidence were found on, ascending.</summary>
+        public int[] GetMultipletIndices()
+        {
+            return MsmsHits.Select(h => h.MultipletId).Where(i => i >= 0).Distinct().OrderBy(i => i).ToArray();
+        }
+
+        public void Dispose()
+        {
+            MsmsHits = null;
+        }
 
         protected AbstractEvidence(int rawFileIndex, float retentionTime, float retentionTimeMin, float retentionTimeMax,
             float calibratedRetentionTime, int charge, float mixtureB)
@@ -40,6 +109,13 @@ namespace MaxQuant2.Evidence
             CalibratedRetentionTime = reader.ReadSingle();
             Charge = reader.ReadInt32();
             MixtureB = reader.ReadSingle();
+            Id = reader.ReadInt32();
+            ModifiedPeptideId = reader.ReadInt32();
+            int n = reader.ReadInt32();
+            for (int i = 0; i < n; i++)
+            {
+                MsmsHits.Add(new MsmsHit(reader));
+            }
         }
 
         public virtual void Write(BinaryWriter writer)
@@ -51,6 +127,13 @@ namespace MaxQuant2.Evidence
             writer.Write(CalibratedRetentionTime);
             writer.Write(Charge);
             writer.Write(MixtureB);
+            writer.Write(Id);
+            writer.Write(ModifiedPeptideId);
+            writer.Write(MsmsHits.Count);
+            foreach (MsmsHit hit in MsmsHits)
+            {
+                hit.Write(writer);
+            }
         }
 
         /// <summary>
@@ -83,16 +166,18 @@ namespace MaxQuant2.Evidence
         /// <summary>The kind of evidence as shown in the tables, e.g. "MSMS".</summary>
         public abstract string Type { get; }
 
-        /// <summary>Evidence without a score of its own has none.</summary>
+        /// <summary>The score of the best-scoring hit; NaN without hits.</summary>
         public virtual float GetScore()
         {
-            return float.NaN;
+            MsmsHit hit = GetBestScoreMsmsHit();
+            return hit != null ? hit.Score : float.NaN;
         }
 
-        /// <summary>Evidence without a posterior error probability of its own has none.</summary>
+        /// <summary>The posterior error probability of the most probable hit; NaN without hits.</summary>
         public virtual double GetPep()
         {
-            return double.NaN;
+            MsmsHit hit = GetBestPepMsmsHit();
+            return hit != null ? hit.Pep : double.NaN;
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic; 
 using System.Linq; 
 using System.Windows.Forms; 
-using BasicLib.MathPhys; 
 using BasicLib.Util; 
 using MaxQuant2.Basic; 
 using MaxQuant2.Data; 

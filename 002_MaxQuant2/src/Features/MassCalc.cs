@@ -6,7 +6,6 @@ namespace MaxQuant2.Features {
     using BasicLib.Util;
     using MsLib;
     using MsLib.Mol;
-    using MsLib.MsDataFiles;
     using MaxQuant2.Data;
     using Utils.Util;
 

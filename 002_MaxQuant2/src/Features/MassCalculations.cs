@@ -8,9 +8,7 @@ using MsLib.Mol;
 using Rawfiles;
 using Utils.Num;
 using Utils;
-using MzCalibration;
 using BasicLib.Param;
-using BasicLib.Mathem;
 
 namespace MaxQuant2.Features
 {

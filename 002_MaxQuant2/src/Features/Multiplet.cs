@@ -190,6 +190,9 @@ namespace MaxQuant2.Features
         public float RetentionTimeMin { get; set; }
         public float RetentionTimeMax { get; set; }
         public float RetentionTimeFwhm { get; set; }
+        public float RetentionTimeLength { get { return RetentionTimeMax - RetentionTimeMin; } }
+        /// <summary>The mass as it stands, calibrated or not.</summary>
+        public double MassUnchecked { get { return Mass; } }
         public float MixtureB { get; set; }
         public float Resolution { get; set; }
         /// <summary>Factor the intensities are multiplied with to correct for m/z and time dependence.</summary>

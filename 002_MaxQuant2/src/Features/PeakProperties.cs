@@ -89,7 +89,7 @@ namespace MaxQuant2.Features
                 {
                     try
                     {
-                        rawFile.GetMs1SpectrumArray(scanIndex, ref mzs, ref intensities);
+                        rawFile.GetMs1SpectrumArray(scanIndex, out mzs, out intensities);
                         spectrumIndex = scanIndex;
                     }
                     catch (Exception)
@@ -444,7 +444,7 @@ namespace MaxQuant2.Features
                 {
                     try
                     {
-                        rawFile.GetMs1SpectrumArray(ms1IndexMemory, ref mzs, ref intensities);
+                        rawFile.GetMs1SpectrumArray(ms1IndexMemory, out mzs, out intensities);
                         ms1IndexInFile = ms1IndexMemory;
                     }
                     catch (Exception)
@@ -689,7 +689,7 @@ namespace MaxQuant2.Features
                     {
                         try
                         {
-                            rawFile.GetMs1SpectrumArray(xnu, ref mzs, ref intensities);
+                            rawFile.GetMs1SpectrumArray(xnu, out mzs, out intensities);
                             ms1IndexInFile = xnu;
                         }
                         catch (Exception)
@@ -723,7 +723,7 @@ namespace MaxQuant2.Features
 
                         try
                         {
-                            rawFile.GetMs1SpectrumArray(xnu, ref mzs, ref intensities);
+                            rawFile.GetMs1SpectrumArray(xnu, out mzs, out intensities);
                             ms1IndexInFile = xnu;
                         }
                         catch (Exception)

@@ -430,7 +430,7 @@ namespace MaxQuant2.Features
 				int researchScan = tuple.Item1;
 				int researchPeak = tuple.Item2;
 
-				MsmsHit thishit = combinedData.GetMsmsHit(mqpar, run.RawFileName, researchScan, researchPeak);
+				MsmsHit thishit = combinedData.GetMsmsHit(mqpar, run.RawFileName, researchScan, (byte)researchPeak);
 
 				// A score from the combined MS/MS hit, when one exists, replaces the score
 				// returned by IsIdentified.

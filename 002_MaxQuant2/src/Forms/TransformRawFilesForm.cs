@@ -598,7 +598,7 @@ namespace MaxQuant2.Forms
                     logWriter.Flush();
                     Spectrum masses = layer.GetMs1Spectrum(i);
                     double low = 0, high = 0;
-                    layer.GetMs1MassRange(i, ref low, ref high);
+                    layer.GetMs1MassRange(i, out low, out high);
                     converter.AddSpectrum(scanNumber, 0, masses.masses, masses.intensities, low, high, layer.Ms1Rt[i], layer.Ms1Tic[i], new double[0], 0, false, true,
                        FragmentationTypeEnum.UNKNOWN, layer.GetMs1MassAnalyzer(i));
 
@@ -633,7 +633,7 @@ namespace MaxQuant2.Forms
                         logWriter.WriteLine(scanNumber_ + "\tmsms\t" + index);
                         logWriter.Flush();
                         Spectrum masses2 = layer.GetMs2Spectrum(index, false);
-                        layer.GetMs2MassRange(index, ref low, ref high);
+                        layer.GetMs2MassRange(index, out low, out high);
                         converter.AddSpectrum(scanNumber_, 0, masses2.masses, masses2.intensities, low, high, layer.Ms2Rt[index], layer.Ms2Tic[index],
                            layer.GetMs2ParentMz(index), layer.GetMs2MonoisotopicMz(index), true, layer.GetMs2SignalType(index) == SignalType.PROFILE,
                            layer.GetMs2FragmentationType(index)[0], layer.GetMs2MassAnalyzer(index));

@@ -7,8 +7,6 @@ using System.IO;
 using BasicLib.Num;
 using MaxQuant2.Basic;
 using Utils.Num;
-using Utils.Num.Voronoi;
-using BasicLib.Mol;
 
 namespace MaxQuant2.Matching
 {

@@ -6,7 +6,6 @@ using MsLib.Data;
 using MsLib.Mol;
 using MsLib.Search;
 using MsLib.Enums;
-using MsLib.Ms;
 using MsLib.Fragment;
 using MsLib.Annot;
 

@@ -6,7 +6,6 @@ using MaxQuant2.Basic;
 using MaxQuant2.Data;
 using MaxQuant2.Features;
 using MaxQuant2.Work;
-using MsLib.MassFeatures;
 using MsLib.Mol;
 using Rawfiles;
 using Utils.Num;

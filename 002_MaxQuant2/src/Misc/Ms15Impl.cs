@@ -1,10 +1,8 @@
 using System;
-using BasicLib.IO;
 using BasicLib.Num;
 using BasicLib.Util;
 using MaxQuant2.Basic;
 using MaxQuant2.Data;
-using MaxQuant2.Header;
 using MaxQuant2.Worker;
 using Rawfiles;
 

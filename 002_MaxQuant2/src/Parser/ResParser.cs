@@ -19,9 +19,9 @@ namespace MaxQuant2.Parser
     /// </summary>
     public static void Parse(IList<string> rawFiles, IList<string> resFiles, int minPepLen, ProteinSet proteinSet, int index)
     {
-      // The split helper's grouping is not shown here; only the group at index is read, so other
-      // groups must be handled by separate calls with their own index.
-      var resFilesSplit = resFiles.Split<string>(nsplit);
+      // At most nsplit groups of equal size; only the group at index is read, so other groups
+      // must be handled by separate calls with their own index.
+      var resFilesSplit = ArrayUtil.Split(resFiles, (resFiles.Count + nsplit - 1) / nsplit);
       var resFile = resFilesSplit[index];
 
       ParseFiles(rawFiles, resFile, minPepLen, proteinSet, index);
@@ -29,7 +29,7 @@ namespace MaxQuant2.Parser
 
     public static void ParseSp(string[] rawFiles, string[] resFiles, int minPepLen, ProteinSet proteinSet, int index)
     {
-      var resFilesSplit = resFiles.Split<string>(nsplit);
+      var resFilesSplit = ArrayUtil.Split(resFiles, (resFiles.Length + nsplit - 1) / nsplit);
       var resFile = resFilesSplit[index];
 
       ParseFilesSp(rawFiles, resFile, minPepLen, proteinSet, index);
@@ -37,7 +37,7 @@ namespace MaxQuant2.Parser
 
     public static void ParseAif(IList<string> rawFiles, IList<string> resFiles, int minPepLen, ProteinSet proteinSet, int index)
     {
-      var resFilesSplit = resFiles.Split<string>(nsplit);
+      var resFilesSplit = ArrayUtil.Split(resFiles, (resFiles.Count + nsplit - 1) / nsplit);
       var resFile = resFilesSplit[index];
 
       ParseFilesAif(rawFiles, resFile, minPepLen, proteinSet, index);

@@ -460,7 +460,7 @@ namespace MaxQuant2.QcModel
                 // Share of full cycles in percent. Example: 800 of 1000 gradient full scans with
                 // TopX equal to x give 80.
                 run.Summary.FullScan.TopX = (double)ms1.Count(entry => entry.TopX == x) / (double)ms1.Count() * 100;
-                run.Summary.FullScan.MaxOut = (double)ms1.Where(entry => entry.MaxOut).Select(entry => entry.MaxOut).Count(entry => entry.MaxOut) / (double)ms1.Count() * 100;
+                run.Summary.FullScan.MaxOut = (double)ms1.Where(entry => entry.MaxOut).Select(entry => entry.MaxOut).Count(entry => entry) / (double)ms1.Count() * 100;
                 run.Summary.FullScan.IonInjectTime = Median(ms1.Select(entry => entry.IonInjectTime));
                 run.Summary.FullScan.BasePeakIntensity = Median(ms1.Select(entry => entry.BasePeakIntensity));
                 run.Summary.FullScan.TotalIonCurrent = Median(ms1.Select(entry => entry.TotalIonCurrent));
@@ -484,7 +484,7 @@ namespace MaxQuant2.QcModel
                     t.GradientScans = m2.Count();
                     // The denominator is the gradient MS/MS count over all events. The per-event
                     // values thus add up to the overall max-out share.
-                    t.MaxOut = (double)m2.Where(entry => entry.MaxOut).Select(entry => entry.MaxOut).Count(entry => entry.MaxOut) / (double)ms2.Count() * 100;
+                    t.MaxOut = (double)m2.Where(entry => entry.MaxOut).Select(entry => entry.MaxOut).Count(entry => entry) / (double)ms2.Count() * 100;
                     t.IonInjectTime = Median(m2.Select(entry => entry.IonInjectTime));
                     t.BasePeakIntensity = Median(m2.Select(entry => entry.BasePeakIntensity));
                     t.TotalIonCurrent = Median(m2.Select(entry => entry.TotalIonCurrent));

@@ -48,7 +48,7 @@ namespace MaxQuant2.QcModel
         /// filterproperty every row is returned. An empty file gives no rows and leaves header
         /// null.
         /// </summary>
-        public static object[][] ReadFile(string filename, out string[] header, string[] filterproperty, object[] filtervalue)
+        public static object[][] ReadFile(string filename, out string[] header, string[] filterproperty = null, object[] filtervalue = null)
         {
             header = null;
             if (File.Exists(filename))

@@ -1653,16 +1653,16 @@ namespace MaxQuant2.Realtime
             double[] pair_diffErr2 = null;
             for (int diffInd = 0; diffInd < labelCombinations.PartitionCount; diffInd++)
             {
-                double[] diff1;
-                double[] diffErr1;
-                double[] diff2;
-                double[] diffErr2;
+                double[] diff1 = null;
+                double[] diffErr1 = null;
+                double[] diff2 = null;
+                double[] diffErr2 = null;
                 double[][] distr1 = labelCombinations.GetIsotopeDistribution1(diffInd);
                 double[][] distr2 = labelCombinations.GetIsotopeDistribution2(diffInd);
                 // Each pattern is convolved with the other partner's label difference, so both
                 // become comparable to the same labelled molecule.
-                Molecule.ConvoluteWithoutErrors(pattern1[0], pattern1[1], distr2[0], distr2[1], 1, 1, out diff1, out diffErr1);
-                Molecule.ConvoluteWithoutErrors(pattern2[0], pattern2[1], distr1[0], distr1[1], 1, 1, out diff2, out diffErr2);
+                Molecule.ConvoluteWithoutErrors(pattern1[0], pattern1[1], distr2[0], distr2[1], 1, 1, ref diff1, ref diffErr1);
+                Molecule.ConvoluteWithoutErrors(pattern2[0], pattern2[1], distr1[0], distr1[1], 1, 1, ref diff2, ref diffErr2);
                 if (LabelAssembly.IsotopePatternsMatch(diff1, diffErr1, diff2, diffErr2, silacIsotopeCorrelationThreshold,
                                                        out isotopeCorrelation, new Tolerance(ppmTol, Unit.Ppm)))
                 {

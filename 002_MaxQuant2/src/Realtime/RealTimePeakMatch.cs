@@ -12,9 +12,9 @@ namespace MaxQuant2.Realtime
         public float QueryTime { get { return _queryTime;} }
         public float TemplateTime { get { return _templateTime;} }
         /// <summary>
-        /// Query minus template, so it is positive when the query elutes later than the template.
+        /// Template minus query, so it is positive when the template elutes later than the query.
         /// </summary>
-        public float TimeDiff { get { return _queryTime - _templateTime; } }
+        public float TimeDiff { get { return _templateTime - _queryTime; } }
 #pragma warning restore 1591
 
 

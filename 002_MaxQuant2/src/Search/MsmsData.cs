@@ -117,6 +117,18 @@ namespace MaxQuant2.Search
             return masses == null ? 0 : masses.Length;
         }
 
+        /// <summary>
+        /// Whether the index of the spectra could be read, i.e. the spectrum files exist.
+        /// </summary>
+        public bool IsInitialized()
+        {
+            if (ScanNumbers == null)
+            {
+                ReadIndex();
+            }
+            return ScanNumbers != null;
+        }
+
         private int IndexOf(int scanNumber)
         {
             if (ScanNumbers == null)

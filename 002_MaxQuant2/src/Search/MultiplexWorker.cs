@@ -419,12 +419,12 @@ namespace MaxQuant2.Search
             Cache<MassListKey, MassListValue> localMassListCache = null;
             double medianDaDiff;
             bool[] ions = AndromedaScore.CalcBins(out medianDaDiff, spectrum.masses, settings.Tolerance.Value,
-                settings.Tolerance.Unit == Unit.AMU);
+                settings.Tolerance.Unit == Unit.Ppm);
 
             try
             {
                 PeptideModificationState modState;
-                float andromedaPm = (float)AndromedaScore.CalcAndromedaScore(settings.Tolerance.Value, settings.Tolerance.Unit == Unit.AMU, settings.Topx, this.sp.TopxWindow, peptideSequence,
+                float andromedaPm = (float)AndromedaScore.CalcAndromedaScore(settings.Tolerance.Value, settings.Tolerance.Unit == Unit.Ppm, settings.Topx, this.sp.TopxWindow, peptideSequence,
                     fixedModifications, mods, mods2, spectrum.masses, topxs, ionCounterI, ionCounterJ, ionCounterName, ionMatches, ionIntensities, precursorCharge,
                     out modState, fragType, settings.HigherCharges, this.sp.AllIonFragmentation, lmodShifts, settings.IncludeWater, settings.IncludeAmmonia, settings.DependentLosses,
                     this.sp.MaxCombinations, localMassListCache, mass, minEnzInt, digestionFocus, this.sp.EmpiricalCorrection, (double d, int a1, int b, bool b3) =>

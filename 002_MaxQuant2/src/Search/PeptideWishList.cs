@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BasicLib.Mol;
 using BasicLib.Util;
 using MaxQuant2.Basic;
 using MaxQuant2.Worker;

@@ -8,7 +8,10 @@ namespace MaxQuant2.Table {
     /// <summary>
     /// Writes a table twice: as tab-separated text for the user, and row by row as serialized cell
     /// arrays, whose start positions GetFilePos gives, so that a viewer can read any row directly.
-    /// With verbose column headers a second header line holds the column descriptions.
+    /// With verbose column headers a second header line holds the column descriptions. A row is
+    /// written when the next row is started or added, or at GetFilePos or Close, so that values
+    /// set on it just after AddRow still reach the files; a row added again unchanged in object
+    /// but with new values is written with the values it had when it was first added.
     /// </summary>
     public class DataTableWriterSerializer : IDataTable, ITable {
         private const string separator = "\t";
@@ -25,6 +28,8 @@ namespace MaxQuant2.Table {
         private readonly Dictionary<string, int> nameMapping = new Dictionary<string, int>();
 
         private DataRow2 rowModel;
+        private DataRow2 pendingRow;
+        private object[] pendingValues;
         private bool first;
 
         public DataTableWriterSerializer(string txtPath, string serPath, bool verboseColumnHeaders)
@@ -60,6 +65,7 @@ namespace MaxQuant2.Table {
         /// before the next NewRow.
         /// </summary>
         public DataRow2 NewRow() {
+            WritePending();
             if (rowModel == null)
                 rowModel = new DataRow2(columnNames.Count, nameMapping);
             for (int j = 0; j < rowModel.ItemArray.Length; j++)
@@ -68,6 +74,19 @@ namespace MaxQuant2.Table {
         }
 
         public void AddRow(DataRow2 row) {
+            if (pendingRow != null)
+                Write(pendingRow == row ? pendingValues : pendingRow.ItemArray);
+            pendingRow = row;
+            pendingValues = (object[]) row.ItemArray.Clone();
+        }
+
+        private void WritePending() {
+            if (pendingRow == null) return;
+            Write(pendingRow.ItemArray);
+            pendingRow = null;
+        }
+
+        private void Write(object[] values) {
             if (first) {
                 writer.WriteLine(StringUtils.Concat(separator, columnNames));
                 if (verboseColumnHeaders)
@@ -76,10 +95,10 @@ namespace MaxQuant2.Table {
             }
             string[] items = new string[columnNames.Count];
             for (int i = 0; i < items.Length; i++)
-                items[i] = ToText(row[i]);
+                items[i] = ToText(values[i]);
             writer.WriteLine(StringUtils.Concat(separator, items));
             filePos.Add(serStream.Position - startPos);
-            formatter.Serialize(serStream, row.ItemArray.Clone());
+            formatter.Serialize(serStream, values.Clone());
         }
 
         /// <summary>
@@ -98,6 +117,7 @@ namespace MaxQuant2.Table {
         /// The start of each written row in the serialized file.
         /// </summary>
         public long[] GetFilePos() {
+            WritePending();
             return filePos.ToArray();
         }
 
@@ -107,6 +127,7 @@ namespace MaxQuant2.Table {
         public void Clear() {}
 
         public void Close() {
+            WritePending();
             writer.Close();
             serStream.Close();
         }

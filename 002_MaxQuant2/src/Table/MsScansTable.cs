@@ -359,9 +359,8 @@ namespace MaxQuant2.Table
                 double ms1RawOvFtT = 0;
                 float ms1ActualAgcFill = 0;
 
-                // The diagnostic values are filled by reference. They remain 0 if the call does
-                // not set them.
-                layer.RawFileLayer.GetMs1DiagnosticData(ms1Index, ref ms1IntensCompFactor, ref ms1CTCDCompensation, ref ms1RawOvFtT, ref ms1ActualAgcFill);
+                // The call fills the diagnostic values.
+                layer.RawFileLayer.GetMs1DiagnosticData(ms1Index, out ms1IntensCompFactor, out ms1CTCDCompensation, out ms1RawOvFtT, out ms1ActualAgcFill);
                 row["Intens Comp Factor"] = ms1IntensCompFactor;
                 row["CTCD Comp"] = ms1CTCDCompensation;
                 row["RawOvFtT"] = ms1RawOvFtT;

@@ -550,8 +550,8 @@ namespace MaxQuant2.Table {
                         }
                     }
                     runLayer.RawFileLayer.GetMs2DiagnosticData(
-                        mi, ref ionCurrent, ref maxInjectedIonCurrent, ref ionInjectionTime,
-                        ref massCalibrationFactor);
+                        mi, out ionCurrent, out maxInjectedIonCurrent, out ionInjectionTime,
+                        out massCalibrationFactor);
                     // Here short.MaxValue means no fraction is configured. A real fraction value
                     // equal to short.MaxValue would also be skipped.
                     if (fraction != short.MaxValue) {

@@ -80,8 +80,8 @@ namespace MaxQuant2.Table
             {
                 foreach (var enzymes in combinedData.AllEnzymes)
                 {
-                    string names = StringUtils.Concat(",", enzymes.Array);
-                    table.AddColumn("Missed cleavages (" + names + ")", 45, ColumnType.Integer,
+                    string enzymeNames = StringUtils.Concat(",", enzymes.Array);
+                    table.AddColumn("Missed cleavages (" + enzymeNames + ")", 45, ColumnType.Integer,
                         "Number of missed enzymatic cleavages.", Visibility.Shown);
                 }
             }

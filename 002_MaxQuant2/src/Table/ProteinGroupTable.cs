@@ -54,7 +54,7 @@ namespace MaxQuant2.Table
             // correlation columns are added only when that parameter is false. Fill computes the
             // same flag the same way, so the columns created here and the cells written there stay
             // in step.
-            bool report = Utils.BuildType.versionType != Utils.VersionType.release;
+            bool report = Utils.BuildType.versionType != Utils.VersionType.PublicRelease;
 
             table.AddColumn("Protein IDs", 180, ColumnType.String, new ColumnDescription(";", "Identifier(s) of protein(s) contained in the protein group. They are sorted by number of identified peptides in descending order."));
             table.AddColumn("Majority protein IDs", 180, ColumnType.String, new ColumnDescription(";", "These are the IDs of those proteins that have at least half of the peptides that the leading protein has."));
@@ -695,7 +695,7 @@ namespace MaxQuant2.Table
             // This must be computed exactly as in CreateColumns. The ratio fill methods write the
             // correlation cells only under the same condition that created those columns, and a
             // row cannot be assigned a column that does not exist.
-            bool report = Utils.BuildType.versionType != Utils.VersionType.release;
+            bool report = Utils.BuildType.versionType != Utils.VersionType.PublicRelease;
 
             LabelFreeQuantResult[] lfqResult = cdata.LabelFreeResult;
             int length = cdata.ProteinGroupCount;
@@ -1058,9 +1058,9 @@ namespace MaxQuant2.Table
         {
             // ePepCounts[exp] relies on every experiment having been added in Fill, with -1 where
             // no enzyme was found.
-            double ibaqL = group.GetIbaq(cdata, mqpar.GetFileIndices(exp), 0, ePepCounts[exp], ir.GetIbaqA(exp), ir.GetIbaqB(exp), mqpar.ibaqLogFit, mqpar, peptideMap);
-            double ibaqM = group.GetIbaq(cdata, mqpar.GetFileIndices(exp), 1, ePepCounts[exp], ir.GetIbaqA(exp), ir.GetIbaqB(exp), mqpar.ibaqLogFit, mqpar, peptideMap);
-            double ibaqH = group.GetIbaq(cdata, mqpar.GetFileIndices(exp), 2, ePepCounts[exp], ir.GetIbaqA(exp), ir.GetIbaqB(exp), mqpar.ibaqLogFit, mqpar, peptideMap);
+            double ibaqL = group.GetIbaq(cdata, mqpar.GetFileIndices(exp), 0, ePepCounts[exp], ir.GetIbaqA(exp), ir.GetIbaqB(exp), mqpar.ibaqLogFit, mqpar, peptideMap, false);
+            double ibaqM = group.GetIbaq(cdata, mqpar.GetFileIndices(exp), 1, ePepCounts[exp], ir.GetIbaqA(exp), ir.GetIbaqB(exp), mqpar.ibaqLogFit, mqpar, peptideMap, false);
+            double ibaqH = group.GetIbaq(cdata, mqpar.GetFileIndices(exp), 2, ePepCounts[exp], ir.GetIbaqA(exp), ir.GetIbaqB(exp), mqpar.ibaqLogFit, mqpar, peptideMap, false);
 
             // The unlabeled iBAQ value is the sum of the label values. For example, L = 10, M = 20
             // and H = 30 give 60.
@@ -1073,8 +1073,8 @@ namespace MaxQuant2.Table
         private static void FillDoubletIbaq(ProteinGroup group, CombinedData cdata, MaxQuantParams mqpar, DataRow2 row, IbaqResult ir,
            string exp, IDictionary<string, int> ePepCounts, IDictionary<int, IdentifiedPeptide> peptideMap)
         {
-            double ibaqL = group.GetIbaq(cdata, mqpar.GetFileIndices(exp), 0, ePepCounts[exp], ir.GetIbaqA(exp), ir.GetIbaqB(exp), mqpar.ibaqLogFit, mqpar, peptideMap);
-            double ibaqH = group.GetIbaq(cdata, mqpar.GetFileIndices(exp), 1, ePepCounts[exp], ir.GetIbaqA(exp), ir.GetIbaqB(exp), mqpar.ibaqLogFit, mqpar, peptideMap);
+            double ibaqL = group.GetIbaq(cdata, mqpar.GetFileIndices(exp), 0, ePepCounts[exp], ir.GetIbaqA(exp), ir.GetIbaqB(exp), mqpar.ibaqLogFit, mqpar, peptideMap, false);
+            double ibaqH = group.GetIbaq(cdata, mqpar.GetFileIndices(exp), 1, ePepCounts[exp], ir.GetIbaqA(exp), ir.GetIbaqB(exp), mqpar.ibaqLogFit, mqpar, peptideMap, false);
 
             TableUtils.SetDouble(row, "iBAQ " + exp, ibaqL + ibaqH, 5);
             TableUtils.SetDouble(row, "iBAQ L " + exp, ibaqL, 5);
@@ -1084,16 +1084,16 @@ namespace MaxQuant2.Table
         private static void FillSingletIbaq(ProteinGroup group, CombinedData cdata, MaxQuantParams mqpar, DataRow2 row, IbaqResult ir,
            string exp, IDictionary<string, int> ePepCounts, IDictionary<int, IdentifiedPeptide> peptideMap)
         {
-            double ibaq = group.GetIbaq(cdata, mqpar.GetFileIndices(exp), 0, ePepCounts[exp], ir.GetIbaqA(exp), ir.GetIbaqB(exp), mqpar.ibaqLogFit, mqpar, peptideMap);
+            double ibaq = group.GetIbaq(cdata, mqpar.GetFileIndices(exp), 0, ePepCounts[exp], ir.GetIbaqA(exp), ir.GetIbaqB(exp), mqpar.ibaqLogFit, mqpar, peptideMap, false);
 
             TableUtils.SetDouble(row, "iBAQ " + exp, ibaq, 5);
         }
 
         private static void FillTripletIbaq(ProteinGroup group, CombinedData cdata, MaxQuantParams mqpar, DataRow2 row, IbaqResult ir, int tPepCount, IDictionary<int, IdentifiedPeptide> peptideMap)
         {
-            double ibaqL = group.GetIbaq(cdata, 0, tPepCount, ir.IbaqA, ir.IbaqB, mqpar.ibaqLogFit, mqpar, peptideMap);
-            double ibaqM = group.GetIbaq(cdata, 1, tPepCount, ir.IbaqA, ir.IbaqB, mqpar.ibaqLogFit, mqpar, peptideMap);
-            double ibaqH = group.GetIbaq(cdata, 2, tPepCount, ir.IbaqA, ir.IbaqB, mqpar.ibaqLogFit, mqpar, peptideMap);
+            double ibaqL = group.GetIbaq(cdata, 0, tPepCount, ir.IbaqA, ir.IbaqB, mqpar.ibaqLogFit, mqpar, peptideMap, false);
+            double ibaqM = group.GetIbaq(cdata, 1, tPepCount, ir.IbaqA, ir.IbaqB, mqpar.ibaqLogFit, mqpar, peptideMap, false);
+            double ibaqH = group.GetIbaq(cdata, 2, tPepCount, ir.IbaqA, ir.IbaqB, mqpar.ibaqLogFit, mqpar, peptideMap, false);
 
             TableUtils.SetDouble(row, "iBAQ", ibaqL + ibaqM + ibaqH, 5);
             TableUtils.SetDouble(row, "iBAQ L", ibaqL, 5);
@@ -1103,8 +1103,8 @@ namespace MaxQuant2.Table
 
         private static void FillDoubletIbaq(ProteinGroup group, CombinedData cdata, MaxQuantParams mqpar, DataRow2 row, IbaqResult ir, int tPepCount, IDictionary<int, IdentifiedPeptide> peptideMap)
         {
-            double ibaqL = group.GetIbaq(cdata, 0, tPepCount, ir.IbaqA, ir.IbaqB, mqpar.ibaqLogFit, mqpar, peptideMap);
-            double ibaqH = group.GetIbaq(cdata, 1, tPepCount, ir.IbaqA, ir.IbaqB, mqpar.ibaqLogFit, mqpar, peptideMap);
+            double ibaqL = group.GetIbaq(cdata, 0, tPepCount, ir.IbaqA, ir.IbaqB, mqpar.ibaqLogFit, mqpar, peptideMap, false);
+            double ibaqH = group.GetIbaq(cdata, 1, tPepCount, ir.IbaqA, ir.IbaqB, mqpar.ibaqLogFit, mqpar, peptideMap, false);
 
             TableUtils.SetDouble(row, "iBAQ", ibaqL + ibaqH, 5);
             TableUtils.SetDouble(row, "iBAQ L", ibaqL, 5);
@@ -1113,7 +1113,7 @@ namespace MaxQuant2.Table
 
         private static void FillSingletIbaq(ProteinGroup group, CombinedData cdata, MaxQuantParams mqpar, DataRow2 row, IbaqResult ir, int tPepCount, IDictionary<int, IdentifiedPeptide> peptideMap)
         {
-            double ibaq = group.GetIbaq(cdata, 0, tPepCount, ir.IbaqA, ir.IbaqB, mqpar.ibaqLogFit, mqpar, peptideMap);
+            double ibaq = group.GetIbaq(cdata, 0, tPepCount, ir.IbaqA, ir.IbaqB, mqpar.ibaqLogFit, mqpar, peptideMap, false);
 
             TableUtils.SetDouble(row, "iBAQ", ibaq, 5);
         }

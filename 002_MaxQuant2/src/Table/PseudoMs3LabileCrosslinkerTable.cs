@@ -226,7 +226,7 @@ namespace MaxQuant2.Table
                         if (fragmentSet.fragments[0].UniprotIds.Length > 0 && fragmentSet.fragments[1].UniprotIds.Length > 0)
                         {
                             linkType = fragmentSet.fragments[0].UniprotIds[0].CompareTo(fragmentSet.fragments[1].UniprotIds[0]) == 0 ?
-                                PseudoMs3LabileCrosslinker.LinkerType.IntraLink : PseudoMs3LabileCrosslinker.LinkerType.InterLink;
+                                PseudoMs3LabileCrosslinker.LinkerType.IntraProtein : PseudoMs3LabileCrosslinker.LinkerType.InterProtein;
                         }
                         row[COL_AB_LINKTYPE] = linkType;
                         row[COL_AB_MODIFICATIONTYPE] = fragmentSet.relationType;

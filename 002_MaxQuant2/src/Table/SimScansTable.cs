@@ -173,7 +173,7 @@ namespace MaxQuant2.Table
                 table.AddRow(row);
 
                 float agcFill = new float();
-                rawFileLayer.GetSimDiagnosticData(j, ref agcFill);
+                rawFileLayer.GetSimDiagnosticData(j, out agcFill);
                 row["AGC Fill"] = agcFill;
             }
         }

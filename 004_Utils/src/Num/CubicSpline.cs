@@ -6,7 +6,7 @@ namespace Utils.Num
 	/// <summary>
 	/// Cubic spline through the points (x, y), with the first derivatives at both ends given.
 	/// CalcSpline computes the second derivatives; before that, or with fewer than three points,
-	/// the function is the constant given at construction or linear between the points.
+	/// the function is linear between the points, and 0 without points.
 	/// </summary>
 	public class CubicSpline
 	{
@@ -16,8 +16,8 @@ namespace Utils.Num
 		private readonly double ypn;
 		private double[] y2;
 
-		/// <summary>The constant function with the given value.</summary>
-		public CubicSpline(double constant) : this(new[] { 0.0 }, new[] { constant }, 0, 0)
+		/// <summary>A spline of n points at 0; with none it is 0 everywhere.</summary>
+		public CubicSpline(int n) : this(new double[n], new double[n], 0, 0)
 		{
 		}
 
@@ -58,6 +58,12 @@ namespace Utils.Num
 			writer.Write(yp1);
 			writer.Write(ypn);
 			writer.Write(y2 != null);
+		}
+
+		/// <summary>The number of points.</summary>
+		public int Length
+		{
+			get { return x.Length; }
 		}
 
 		/// <summary>Solves the tridiagonal system for the second derivatives at the points.</summary>

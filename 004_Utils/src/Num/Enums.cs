@@ -7,12 +7,14 @@ namespace Utils.Num
 	}
 
 	/// <summary>
-	/// Which tail or tails of a test to use.
+	/// Which tail or tails of a test to use; or, for a spread around a mean, that it is one sample
+	/// standard deviation on either side.
 	/// </summary>
 	public enum SignificanceType
 	{
 		upper,
 		lower,
-		both
+		both,
+		SampleStandardDeviation
 	}
 }

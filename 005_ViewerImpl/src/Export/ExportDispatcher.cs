@@ -4,7 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Threading;
 using BasicLib.Util;
-using MaxQuant2.Forms.Ms2;
+using MsLib.Enums;
 using ViewerImpl.Forms;
 
 namespace ViewerImpl.Export

@@ -18,6 +18,7 @@ namespace BasicLib.Graphic
 		private readonly string filename;
 		private readonly int width, height;
 		private readonly StringBuilder content = new StringBuilder();
+		private readonly List<string> pages = new List<string>();
 		private readonly List<byte[]> images = new List<byte[]>();
 		private readonly List<Size> imageSizes = new List<Size>();
 		private readonly Graphics measure = Graphics.FromImage(new Bitmap(1, 1));
@@ -270,29 +271,48 @@ namespace BasicLib.Graphic
 		}
 
 		/// <summary>
+		/// Ends the current page; what is drawn next goes onto a new page of the same size.
+		/// </summary>
+		public void NewPage()
+		{
+			content.Append("Q\n");
+			pages.Add(content.ToString());
+			content.Clear();
+			content.Append("1 0 0 -1 0 " + height + " cm\nq\n");
+		}
+
+		/// <summary>
 		/// Writes the document.
 		/// </summary>
 		public void Dispose()
 		{
 			content.Append("Q\n");
+			pages.Add(content.ToString());
 			List<byte[]> objects = new List<byte[]>();
 			Func<string, byte[]> ascii = s => Array.ConvertAll(s.ToCharArray(), ch => (byte)ch);
-			StringBuilder xobjects = new StringBuilder();
-			for (int i = 0; i < images.Count; i++) xobjects.Append("/Im" + i + " " + (6 + i) + " 0 R ");
+			// Objects: catalog, page tree, the two fonts, the images, then a page and its contents
+			// for each page.
+			int firstPage = 5 + images.Count;
+			StringBuilder xobjects = new StringBuilder(), kids = new StringBuilder();
+			for (int i = 0; i < images.Count; i++) xobjects.Append("/Im" + i + " " + (5 + i) + " 0 R ");
+			for (int p = 0; p < pages.Count; p++) kids.Append((firstPage + 2 * p) + " 0 R ");
 			objects.Add(ascii("<< /Type /Catalog /Pages 2 0 R >>"));
-			objects.Add(ascii("<< /Type /Pages /Kids [3 0 R] /Count 1 >>"));
-			objects.Add(ascii("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 " + width + " " + height + "] /Contents 4 0 R " +
-				"/Resources << /Font << /F1 5 0 R /F2 " + (6 + images.Count) + " 0 R >> /XObject << " + xobjects + ">> >> >>"));
-			byte[] c = ascii(content.ToString());
-			objects.Add(Concat(ascii("<< /Length " + c.Length + " >>\nstream\n"), c, ascii("\nendstream")));
+			objects.Add(ascii("<< /Type /Pages /Kids [" + kids + "] /Count " + pages.Count + " >>"));
 			objects.Add(ascii("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>"));
+			objects.Add(ascii("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>"));
 			for (int i = 0; i < images.Count; i++)
 			{
 				objects.Add(Concat(ascii("<< /Type /XObject /Subtype /Image /Width " + imageSizes[i].Width + " /Height " +
 					imageSizes[i].Height + " /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /FlateDecode /Length " +
 					images[i].Length + " >>\nstream\n"), images[i], ascii("\nendstream")));
 			}
-			objects.Add(ascii("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>"));
+			for (int p = 0; p < pages.Count; p++)
+			{
+				objects.Add(ascii("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 " + width + " " + height + "] /Contents " +
+					(firstPage + 2 * p + 1) + " 0 R /Resources << /Font << /F1 3 0 R /F2 4 0 R >> /XObject << " + xobjects + ">> >> >>"));
+				byte[] c = ascii(pages[p]);
+				objects.Add(Concat(ascii("<< /Length " + c.Length + " >>\nstream\n"), c, ascii("\nendstream")));
+			}
 			using (FileStream f = File.Create(filename))
 			{
 				List<long> offsets = new List<long>();

@@ -42,6 +42,12 @@ namespace BasicLib.Num {
 			writer.Write(flatEnds);
 		}
 
+		/// <summary>Releases the points; the function can't be evaluated afterwards.</summary>
+		public void Dispose() {
+			x = null;
+			y = null;
+		}
+
 		/// <summary>Beyond the first and last point the function stays at the end values instead of extrapolating.</summary>
 		public void FlattenEnds() {
 			flatEnds = true;

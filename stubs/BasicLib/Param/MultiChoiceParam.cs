@@ -40,6 +40,15 @@ namespace BasicLib.Param
 			}
 		}
 
+		/// <summary>Adds the item of the index to the chosen ones.</summary>
+		public void AddSelectedIndex(int index)
+		{
+			if (!Value.Contains(index))
+			{
+				Value = Value.Concat(new[] { index }).OrderBy(i => i).ToArray();
+			}
+		}
+
 		/// <summary>Names a set of items that can be chosen together.</summary>
 		public void AddDefaultSelector(string name, params string[] items)
 		{

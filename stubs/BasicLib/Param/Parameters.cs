@@ -65,6 +65,12 @@ namespace BasicLib.Param
 			return AllParameters.FirstOrDefault(p => p.Name == name);
 		}
 
+		/// <summary>The setting of this name, or null; the same as GetParam.</summary>
+		public Parameter FindParameter(string name)
+		{
+			return GetParam(name);
+		}
+
 		public IntParam GetIntParam(string name) { return (IntParam)GetParam(name); }
 		public DoubleParam GetDoubleParam(string name) { return (DoubleParam)GetParam(name); }
 		public BoolParam GetBoolParam(string name) { return (BoolParam)GetParam(name); }

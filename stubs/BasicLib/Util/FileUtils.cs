@@ -31,7 +31,7 @@ namespace BasicLib.Util
 		// The arrays and lists below are written as their length followed by the values; the
 		// Read methods read them back in the same form.
 
-		public static void Write(IList<int> x, BinaryWriter writer)
+		public static void Write(this IList<int> x, BinaryWriter writer)
 		{
 			writer.Write(x.Count);
 			foreach (int v in x) writer.Write(v);
@@ -73,7 +73,7 @@ namespace BasicLib.Util
 			foreach (double[] v in x) Write(v, writer);
 		}
 
-		public static int[] ReadInt32Array(BinaryReader reader)
+		public static int[] ReadInt32Array(this BinaryReader reader)
 		{
 			int[] x = new int[reader.ReadInt32()];
 			for (int i = 0; i < x.Length; i++) x[i] = reader.ReadInt32();
@@ -99,7 +99,7 @@ namespace BasicLib.Util
 			return ReadSingleArray(reader);
 		}
 
-		public static double[] ReadDoubleArray(BinaryReader reader)
+		public static double[] ReadDoubleArray(this BinaryReader reader)
 		{
 			double[] x = new double[reader.ReadInt32()];
 			for (int i = 0; i < x.Length; i++) x[i] = reader.ReadDouble();
@@ -118,6 +118,113 @@ namespace BasicLib.Util
 			double[][] x = new double[reader.ReadInt32()][];
 			for (int i = 0; i < x.Length; i++) x[i] = ReadDoubleArray(reader);
 			return x;
+		}
+
+		/// <summary>
+		/// A reader of an existing file; its stream can seek.
+		/// </summary>
+		public static BinaryReader GetBinaryReader(string filename)
+		{
+			return new BinaryReader(new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read));
+		}
+
+		/// <summary>
+		/// A text reader of a file; a file whose name ends in ".gz" is read through gzip.
+		/// </summary>
+		public static StreamReader GetReader(string filename)
+		{
+			Stream stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
+			if (filename.EndsWith(".gz")) stream = new System.IO.Compression.GZipStream(stream, System.IO.Compression.CompressionMode.Decompress);
+			return new StreamReader(stream);
+		}
+
+		/// <summary>The filter of the file dialogs that pick fasta files.</summary>
+		public const string fastaFilter = "Fasta file (*.fasta;*.fas;*.fa)|*.fasta;*.fas;*.fa|All files (*.*)|*.*";
+
+		/// <summary>The fasta file of the common contaminants, in the configuration folder.</summary>
+		public static string GetContaminantFilePath()
+		{
+			return Path.Combine(GetConfigPath(), "contaminants.fasta");
+		}
+
+		/// <summary>The rule that takes the identifier from a fasta header of the contaminant file: the first word.</summary>
+		public static string GetContaminantParseRule()
+		{
+			return ">([^ ]*)";
+		}
+
+		/// <summary>A text, or null, written with a flag for null first.</summary>
+		public static void WriteString(string s, BinaryWriter writer)
+		{
+			writer.Write(s != null);
+			if (s != null) writer.Write(s);
+		}
+
+		public static string ReadString(BinaryReader reader)
+		{
+			return reader.ReadBoolean() ? reader.ReadString() : null;
+		}
+
+		public static void Write(IList<string> x, BinaryWriter writer)
+		{
+			writer.Write(x.Count);
+			foreach (string s in x) WriteString(s, writer);
+		}
+
+		public static string[] ReadStringArray(BinaryReader reader)
+		{
+			var x = new string[reader.ReadInt32()];
+			for (int i = 0; i < x.Length; i++) x[i] = ReadString(reader);
+			return x;
+		}
+
+		public static void Write(IList<byte> x, BinaryWriter writer)
+		{
+			writer.Write(x.Count);
+			foreach (byte b in x) writer.Write(b);
+		}
+
+		public static byte[] ReadByteArray(BinaryReader reader)
+		{
+			return reader.ReadBytes(reader.ReadInt32());
+		}
+
+		public static void Write(this IList<int[]> x, BinaryWriter writer)
+		{
+			writer.Write(x.Count);
+			foreach (int[] a in x) Write(a, writer);
+		}
+
+		public static int[][] Read2DInt32Array(this BinaryReader reader)
+		{
+			var x = new int[reader.ReadInt32()][];
+			for (int i = 0; i < x.Length; i++) x[i] = ReadInt32Array(reader);
+			return x;
+		}
+
+		/// <summary>Deletes the folder with all it holds, where it exists.</summary>
+		public static void Rmdir(string dir)
+		{
+			if (Directory.Exists(dir)) Directory.Delete(dir, true);
+		}
+
+		/// <summary>Copies a file into a folder, or to a file of the given name where target is not a folder.</summary>
+		public static void Copy(string file, string target, bool overwrite = false)
+		{
+			if (Directory.Exists(target)) target = Path.Combine(target, Path.GetFileName(file));
+			File.Copy(file, target, overwrite);
+		}
+
+		/// <summary>Moves a file into a folder.</summary>
+		public static void Move(string file, string folder)
+		{
+			File.Move(file, Path.Combine(folder, Path.GetFileName(file)));
+		}
+
+		/// <summary>Moves a folder into another folder.</summary>
+		public static void MoveFolder(string dir, string folder)
+		{
+			Directory.Move(dir, Path.Combine(folder, Path.GetFileName(dir.TrimEnd('/', '\\'))));
 		}
 
 		/// <summary>

@@ -31,6 +31,11 @@ namespace BasicLib.Util
 			Write("ERROR", source, message);
 		}
 
+		public static void Error(string source, Exception e)
+		{
+			Write("ERROR", source, e.ToString());
+		}
+
 		private static void Write(string level, string source, string message)
 		{
 			Console.Error.WriteLine("{0:yyyy-MM-dd HH:mm:ss} {1} {2}: {3}", DateTime.Now, level, source, message);

@@ -35,6 +35,11 @@ namespace MsLib.Annot
 		/// </summary>
 		public int NeutralLossLevel { get; protected set; }
 
+		/// <summary>
+		/// How strongly the annotation provider believes in the ion; NaN where it gave no score.
+		/// </summary>
+		public double Score { get; set; } = double.NaN;
+
 		public bool IsNTerminal
 		{
 			get { return IonType != null && IonType.IsNTerminal; }
@@ -92,6 +97,16 @@ namespace MsLib.Annot
 		public override string ToString()
 		{
 			return Charge > 1 ? Label + "(" + Charge + "+)" : Label;
+		}
+
+		/// <summary>
+		/// The texts of the annotations.
+		/// </summary>
+		public static string[] ToStrings(System.Collections.Generic.IList<PeakAnnotation> annotations)
+		{
+			string[] result = new string[annotations.Count];
+			for (int i = 0; i < result.Length; i++) result[i] = annotations[i].ToString();
+			return result;
 		}
 
 		/// <summary>

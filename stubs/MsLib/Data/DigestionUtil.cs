@@ -49,5 +49,17 @@ namespace MsLib.Data
                 fullyCleavedOnly ? 0 : maxMissed, enzymes, (s, n, c, start) => result.Add(s));
             return result.ToArray();
         }
+
+        /// <summary>
+        /// The number of fully cleaved peptides of the sequence with minLen to maxLen residues.
+        /// The fixed modifications don't change which peptides there are.
+        /// </summary>
+        public static int CountPeptides(string sequence, IList<Enzyme> enzymes, IList<Modification> fixedMods, int minLen, int maxLen)
+        {
+            int n = 0;
+            foreach (string p in Digest(sequence, minLen, enzymes, 0, true))
+                if (p.Length <= maxLen) n++;
+            return n;
+        }
     }
 }

@@ -1,41 +1,36 @@
-// Stand-in for MsLib.Data.LabelModification of the maker's library, which can't be had: the stable
-// isotope labels of amino acids ("Arg10" is arginine with six 13C and four 15N), by name, with
-// the residue they label and the mass they add.
-using System;
+// Stand-in for MsLib.Data.LabelModification of the maker's library, which can't be had: a stable
+// isotope label of an amino acid ("Arg10" is arginine with six 13C and four 15N), one of the
+// labels of Tables, with the residue it sits on.
 using MsLib.Mol;
 
 namespace MsLib.Data
 {
 	public class LabelModification
 	{
-		private const double c13 = 1.0033548378;
-		private const double n15 = 0.9970348934;
-		private const double h2 = 1.0062767603;
+		private readonly Modification modification;
 
-		private static readonly LabelModification[] labels =
+		private LabelModification(Modification modification)
 		{
-			new LabelModification("Arg6", 'R', 6 * c13), new LabelModification("Arg10", 'R', 6 * c13 + 4 * n15),
-			new LabelModification("Lys4", 'K', 4 * h2), new LabelModification("Lys6", 'K', 6 * c13),
-			new LabelModification("Lys8", 'K', 6 * c13 + 2 * n15)
-		};
-
-		private LabelModification(string name, char aa, double deltaMass)
-		{
-			Name = name;
-			Aa = aa;
-			DeltaMass = deltaMass;
+			this.modification = modification;
 		}
 
-		public string Name { get; }
-		public char Aa { get; }
-		public double DeltaMass { get; }
+		public string Name
+		{
+			get { return modification.Name; }
+		}
+
+		public char Aa
+		{
+			get { return modification.Sites[0].Aa; }
+		}
 
 		/// <summary>
 		/// The label of this name, or null where none is known.
 		/// </summary>
 		public static LabelModification GetLabelByName(string name)
 		{
-			return Array.Find(labels, l => l.Name == name);
+			Modification m;
+			return Tables.LabelModifications.TryGetValue(name, out m) ? new LabelModification(m) : null;
 		}
 
 		/// <summary>

@@ -71,6 +71,202 @@ namespace MsLib.Data
             Masses = new double[0];
         }
 
+        /// <summary>
+        /// Reads a hit written by Write. The peak annotation is not stored; it stays empty until
+        /// the hit is rescored.
+        /// </summary>
+        public MsmsHit(BinaryReader reader)
+        {
+            candidates = new SearchEnginePeptide[reader.ReadInt32()];
+            for (int i = 0; i < candidates.Length; i++) candidates[i] = new SearchEnginePeptide(reader);
+            modProbabilities = ReadModDictionary(reader);
+            modScoreDiffs = ReadModDictionary(reader);
+            Sequence = reader.ReadString();
+            ScanNumber = reader.ReadInt32();
+            PrecursorIndex = reader.ReadByte();
+            ScanEventIndex = reader.ReadInt32();
+            ScanIndex = reader.ReadInt32();
+            RawFileIndex = reader.ReadInt32();
+            Type = (QueryType) reader.ReadInt32();
+            MultipletId = reader.ReadInt32();
+            IsotopeId = reader.ReadInt32();
+            RetentionTime = reader.ReadSingle();
+            MixtureB = reader.ReadSingle();
+            Mz = reader.ReadDouble();
+            MonoisotopicMz = reader.ReadDouble();
+            FixedModifications = new ushort[reader.ReadInt32()];
+            for (int i = 0; i < FixedModifications.Length; i++) FixedModifications[i] = reader.ReadUInt16();
+            Multiplicity = reader.ReadByte();
+            Labels = new string[reader.ReadInt32()][];
+            for (int i = 0; i < Labels.Length; i++)
+            {
+                Labels[i] = new string[reader.ReadInt32()];
+                for (int j = 0; j < Labels[i].Length; j++) Labels[i][j] = reader.ReadString();
+            }
+            FragmentationTypeIndex = reader.ReadInt32();
+            MassAnalyzerIndex = reader.ReadInt32();
+            IntensityFractionWindow = reader.ReadSingle();
+            IntensityFractionTotal = reader.ReadSingle();
+            BasePeakFraction = reader.ReadSingle();
+            MonoMeasured = reader.ReadInt32();
+            PrecursorIntensityFraction = reader.ReadSingle();
+            InverseK0 = reader.ReadSingle();
+            MonoisotopicCharge = reader.ReadInt32();
+            MaxRetentionTime = reader.ReadSingle();
+            Multiplex = reader.ReadBoolean();
+            Id = reader.ReadInt32();
+            EvidenceId = reader.ReadInt32();
+            Charge = reader.ReadInt32();
+            Pep = reader.ReadDouble();
+            Score = reader.ReadSingle();
+            DeltaScore = reader.ReadSingle();
+            MassErrorPpm = reader.ReadDouble();
+            TrueModifications = PeptideModificationState.Read(reader);
+            Combinatorics = reader.ReadInt32();
+            Nloss = reader.ReadInt32();
+            IntensityCoverage = reader.ReadSingle();
+            Intensities = new float[reader.ReadInt32()];
+            for (int i = 0; i < Intensities.Length; i++) Intensities[i] = reader.ReadSingle();
+            MassDiffs = new float[reader.ReadInt32()];
+            for (int i = 0; i < MassDiffs.Length; i++) MassDiffs[i] = reader.ReadSingle();
+            Masses = new double[reader.ReadInt32()];
+            for (int i = 0; i < Masses.Length; i++) Masses[i] = reader.ReadDouble();
+            Annotation = new PeakAnnotation[0];
+        }
+
+        public void Write(BinaryWriter writer)
+        {
+            writer.Write(candidates.Length);
+            foreach (SearchEnginePeptide c in candidates) c.Write(writer);
+            WriteModDictionary(modProbabilities, writer);
+            WriteModDictionary(modScoreDiffs, writer);
+            writer.Write(Sequence ?? "");
+            writer.Write(ScanNumber);
+            writer.Write(PrecursorIndex);
+            writer.Write(ScanEventIndex);
+            writer.Write(ScanIndex);
+            writer.Write(RawFileIndex);
+            writer.Write((int) Type);
+            writer.Write(MultipletId);
+            writer.Write(IsotopeId);
+            writer.Write(RetentionTime);
+            writer.Write(MixtureB);
+            writer.Write(Mz);
+            writer.Write(MonoisotopicMz);
+            ushort[] fixedMods = FixedModifications ?? new ushort[0];
+            writer.Write(fixedMods.Length);
+            foreach (ushort m in fixedMods) writer.Write(m);
+            writer.Write(Multiplicity);
+            string[][] labels = Labels ?? new string[0][];
+            writer.Write(labels.Length);
+            foreach (string[] state in labels)
+            {
+                writer.Write(state.Length);
+                foreach (string l in state) writer.Write(l);
+            }
+            writer.Write(FragmentationTypeIndex);
+            writer.Write(MassAnalyzerIndex);
+            writer.Write(IntensityFractionWindow);
+            writer.Write(IntensityFractionTotal);
+            writer.Write(BasePeakFraction);
+            writer.Write(MonoMeasured);
+            writer.Write(PrecursorIntensityFraction);
+            writer.Write(InverseK0);
+            writer.Write(MonoisotopicCharge);
+            writer.Write(MaxRetentionTime);
+            writer.Write(Multiplex);
+            writer.Write(Id);
+            writer.Write(EvidenceId);
+            writer.Write(Charge);
+            writer.Write(Pep);
+            writer.Write(Score);
+            writer.Write(DeltaScore);
+            writer.Write(MassErrorPpm);
+            TrueModifications.Write(writer);
+            writer.Write(Combinatorics);
+            writer.Write(Nloss);
+            writer.Write(IntensityCoverage);
+            writer.Write(Intensities.Length);
+            foreach (float x in Intensities) writer.Write(x);
+            writer.Write(MassDiffs.Length);
+            foreach (float x in MassDiffs) writer.Write(x);
+            writer.Write(Masses.Length);
+            foreach (double x in Masses) writer.Write(x);
+        }
+
+        private static Dictionary<ushort, float[]> ReadModDictionary(BinaryReader reader)
+        {
+            var d = new Dictionary<ushort, float[]>();
+            int n = reader.ReadInt32();
+            for (int i = 0; i < n; i++)
+            {
+                ushort key = reader.ReadUInt16();
+                var values = new float[reader.ReadInt32()];
+                for (int j = 0; j < values.Length; j++) values[j] = reader.ReadSingle();
+                d.Add(key, values);
+            }
+            return d;
+        }
+
+        private static void WriteModDictionary(Dictionary<ushort, float[]> d, BinaryWriter writer)
+        {
+            writer.Write(d.Count);
+            foreach (KeyValuePair<ushort, float[]> kv in d)
+            {
+                writer.Write(kv.Key);
+                writer.Write(kv.Value.Length);
+                foreach (float v in kv.Value) writer.Write(v);
+            }
+        }
+
+        /// <summary>The mass error in ppm of each candidate, best first.</summary>
+        public double[] MassErrorPpmArray => System.Array.ConvertAll(candidates, c => c.MassErrorPpm);
+
+        /// <summary>
+        /// For each candidate, best first, the label state whose labels it carries: the first state
+        /// with a label among the candidate's modifications, else the first state without labels
+        /// (0 where all states have labels).
+        /// </summary>
+        public int[] MultipletIndexArray => System.Array.ConvertAll(candidates, c => GetLabelState(c.Modifications));
+
+        private int GetLabelState(PeptideModificationState mods)
+        {
+            string[][] labels = Labels ?? new string[0][];
+            var names = new HashSet<string>();
+            if (mods != null)
+            {
+                foreach (ushort m in mods.Modifications)
+                {
+                    if (m < Tables.ModificationList.Length) names.Add(Tables.ModificationList[m].Name);
+                }
+            }
+            for (int j = 0; j < labels.Length; j++)
+            {
+                foreach (string l in labels[j])
+                {
+                    if (names.Contains(l)) return j;
+                }
+            }
+            for (int j = 0; j < labels.Length; j++)
+            {
+                if (labels[j].Length == 0) return j;
+            }
+            return 0;
+        }
+
+        /// <summary>How often the modification occurs in the true modifications of the hit.</summary>
+        public int GetModCount(ushort modification)
+        {
+            return TrueModifications == null ? 0 : TrueModifications.ProjectToCounts().GetModificationCount(modification);
+        }
+
+        /// <summary>
+        /// The sequences, scores and true modifications of all candidates of the scan, best first.
+        /// </summary>
+        public string[] sequencesArray => System.Array.ConvertAll(candidates, c => c.Sequence);
+        public float[] scoresArray => System.Array.ConvertAll(candidates, c => c.Score);
+        public PeptideModificationState[] TrueModificationArray => System.Array.ConvertAll(candidates, c => c.Modifications.GetTrueModifications());
+
         public string Sequence { get; }
         public int ScanNumber { get; }
         public byte PrecursorIndex { get; }

@@ -21,5 +21,21 @@ namespace MsLib.Data
 		/// How long the expert annotation of the hit took.
 		/// </summary>
 		public TimeSpan ExpertTime { get; set; }
+
+		/// <summary>
+		/// Two hits are equal where sequence, charge and both modification states are, so that
+		/// fragment masses computed for one serve the other.
+		/// </summary>
+		public override bool Equals(object obj)
+		{
+			PeptideHit other = obj as PeptideHit;
+			return other != null && other.Sequence == Sequence && other.Charge == Charge &&
+			       Equals(other.FixMods?.ToString(), FixMods?.ToString()) && Equals(other.VarMods?.ToString(), VarMods?.ToString());
+		}
+
+		public override int GetHashCode()
+		{
+			return (Sequence + "|" + Charge + "|" + FixMods + "|" + VarMods).GetHashCode();
+		}
 	}
 }

@@ -8,6 +8,47 @@ namespace MsLib.Data
 	{
 		private readonly SortedDictionary<ushort, int> counts = new SortedDictionary<ushort, int>();
 
+		public PeptideModificationCounts()
+		{
+		}
+
+		/// <summary>Reads counts written by Write.</summary>
+		public PeptideModificationCounts(System.IO.BinaryReader reader)
+		{
+			int n = reader.ReadInt32();
+			for (int i = 0; i < n; i++)
+			{
+				ushort mod = reader.ReadUInt16();
+				counts[mod] = reader.ReadInt32();
+			}
+		}
+
+		public void Write(System.IO.BinaryWriter writer)
+		{
+			writer.Write(counts.Count);
+			foreach (KeyValuePair<ushort, int> p in counts)
+			{
+				writer.Write(p.Key);
+				writer.Write(p.Value);
+			}
+		}
+
+		/// <summary>The mass the modifications add together.</summary>
+		public double DeltaMass
+		{
+			get
+			{
+				double mass = 0;
+				foreach (KeyValuePair<ushort, int> p in counts) mass += p.Value * MsLib.Mol.Tables.ModificationList[p.Key].DeltaMass;
+				return mass;
+			}
+		}
+
+		public void Dispose()
+		{
+			counts.Clear();
+		}
+
 		public void Add(ushort modification)
 		{
 			int old;

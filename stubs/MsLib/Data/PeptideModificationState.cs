@@ -209,6 +209,68 @@ namespace MsLib.Data
 			return result;
 		}
 
+		/// <summary>
+		/// Puts each fixed modification on the residues of the sequence it sits on, and a terminal one
+		/// on its terminus; one of the protein's terminus only where the peptide stands there.
+		/// </summary>
+		public void ApplyFixedModifications(System.Collections.Generic.IList<MsLib.Mol.Modification> mods, string sequence, bool proteinNterm, bool proteinCterm)
+		{
+			foreach (MsLib.Mol.Modification mod in mods)
+			{
+				for (int i = 0; i < sequence.Length && i < Length; i++)
+				{
+					if (mod.SiteLetters.IndexOf(sequence[i]) >= 0) Modifications[i] = mod.Index;
+				}
+				if (mod.AaCount > 0) continue;
+				bool protein = mod.Position == MsLib.Enums.ModificationPosition.ProteinNterm || mod.Position == MsLib.Enums.ModificationPosition.ProteinCterm;
+				if (mod.IsNterminal && (!protein || proteinNterm)) NTermModification = mod.Index;
+				if (mod.IsCterminal && (!protein || proteinCterm)) CTermModification = mod.Index;
+			}
+		}
+
+		/// <summary>
+		/// The summed mass change of all modifications.
+		/// </summary>
+		public double GetDeltaMass()
+		{
+			double d = 0;
+			foreach (ushort m in All())
+			{
+				d += MsLib.Mol.Tables.ModificationList[m].DeltaMass;
+			}
+			return d;
+		}
+
+		/// <summary>
+		/// The modifications of the residues, termini left out.
+		/// </summary>
+		public ushort[] GetAllInternalModifications()
+		{
+			return System.Array.FindAll(Modifications, m => m != ushort.MaxValue);
+		}
+
+		/// <summary>
+		/// The label modifications among the peptide's own and those of the fixed modifications
+		/// (fixedMods) that are labels and sit on its residues.
+		/// </summary>
+		public PeptideModificationState GetLabelModifications(ushort[] fixedMods, string sequence)
+		{
+			var result = new PeptideModificationState(Length);
+			for (int i = 0; i < Length; i++)
+			{
+				if (Modifications[i] != ushort.MaxValue && IsLabel(Modifications[i])) result.Modifications[i] = Modifications[i];
+			}
+			foreach (MsLib.Mol.Modification mod in MsLib.Mol.Modification.FromIndices(fixedMods ?? new ushort[0]))
+			{
+				if (mod.ModificationType != MsLib.Mol.ModificationType.Label) continue;
+				for (int i = 0; i < sequence.Length && i < Length; i++)
+				{
+					if (mod.SiteLetters.IndexOf(sequence[i]) >= 0) result.Modifications[i] = mod.Index;
+				}
+			}
+			return result;
+		}
+
 		public void Dispose()
 		{
 			Modifications = new ushort[0];

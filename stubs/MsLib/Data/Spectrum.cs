@@ -13,6 +13,20 @@ namespace MsLib.Data {
 			this.intensities = intensities;
 		}
 
+		/// <summary>
+		/// An empty spectrum, for a derived class that is read from XML.
+		/// </summary>
+		protected Spectrum() {
+		}
+
+		/// <summary>
+		/// Lets go of the peaks; the spectrum is empty afterwards.
+		/// </summary>
+		public void Dispose() {
+			masses = null;
+			intensities = null;
+		}
+
 		public int Count {
 			get { return masses == null ? 0 : masses.Length; }
 		}
@@ -23,6 +37,59 @@ namespace MsLib.Data {
 
 		public double MaxMass {
 			get { return Count == 0 ? double.NaN : masses[Count - 1]; }
+		}
+
+		public double[] GetMasses() {
+			return masses ?? new double[0];
+		}
+
+		public float[] GetIntensities() {
+			return intensities ?? new float[0];
+		}
+
+		/// <summary>
+		/// Orders the peaks by ascending mass.
+		/// </summary>
+		public void SortMasses() {
+			if (Count == 0) return;
+			System.Array.Sort(masses, intensities);
+		}
+
+		/// <summary>
+		/// Puts the peaks in ascending order of mass where they are not, so that binary searches work.
+		/// </summary>
+		public void EnsureMonotony() {
+			for (int i = 1; i < Count; i++) {
+				if (masses[i] < masses[i - 1]) {
+					SortMasses();
+					return;
+				}
+			}
+		}
+
+		/// <summary>
+		/// The spectrum with only the topx most intense peaks of each window of the given width.
+		/// </summary>
+		public Spectrum TopX(int topx, double window) {
+			var keep = new System.Collections.Generic.List<int>();
+			var byWindow = new System.Collections.Generic.Dictionary<long, System.Collections.Generic.List<int>>();
+			for (int i = 0; i < Count; i++) {
+				long w = (long) System.Math.Floor(masses[i] / window);
+				if (!byWindow.ContainsKey(w)) byWindow.Add(w, new System.Collections.Generic.List<int>());
+				byWindow[w].Add(i);
+			}
+			foreach (var peaks in byWindow.Values) {
+				peaks.Sort((a, b) => intensities[b].CompareTo(intensities[a]));
+				for (int r = 0; r < peaks.Count && r < topx; r++) keep.Add(peaks[r]);
+			}
+			keep.Sort();
+			var m = new double[keep.Count];
+			var f = new float[keep.Count];
+			for (int i = 0; i < keep.Count; i++) {
+				m[i] = masses[keep[i]];
+				f[i] = intensities[keep[i]];
+			}
+			return new Spectrum(m, f);
 		}
 
 		public double GetMass(int index) {

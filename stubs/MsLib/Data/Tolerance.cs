@@ -20,8 +20,23 @@ namespace MsLib.Data
 		{
 		}
 
+		/// <summary>
+		/// A tolerance in ppm.
+		/// </summary>
+		public Tolerance(double value) : this(value, Unit.Ppm)
+		{
+		}
+
 		public double Value { get; set; }
 		public Unit Unit { get; }
+
+		/// <summary>
+		/// The largest deviation allowed from the given mass in Dalton.
+		/// </summary>
+		public double Delta(double mass)
+		{
+			return Unit == Unit.Ppm ? Value * 1e-6 * mass : Value;
+		}
 
 		/// <summary>
 		/// Whether the computed value lies within the tolerance of the measured one.

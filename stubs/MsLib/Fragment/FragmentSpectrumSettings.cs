@@ -64,6 +64,15 @@ namespace MsLib.Fragment
 			return clone;
 		}
 
+		/// <summary>
+		/// With higherResolution the match must lie within half the tolerance.
+		/// </summary>
+		public bool MassMatch(double m1, double m2, bool higherResolution)
+		{
+			if (!higherResolution) return MassMatch(m1, m2);
+			return new Tolerance(Tolerance.Value / 2, Tolerance.Unit).Matches(m1, m2);
+		}
+
 		public bool MassMatch(double measured, double computed)
 		{
 			return Tolerance.Matches(measured, computed);

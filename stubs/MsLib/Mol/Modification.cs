@@ -37,7 +37,7 @@ namespace MsLib.Mol
 		/// ("Phospho (STY)" gives "STY"); a label names its residue first ("Arg10" gives "R"). Empty for
 		/// a modification of a terminus alone.
 		/// </summary>
-		public string Sites
+		public string SiteLetters
 		{
 			get
 			{
@@ -58,15 +58,52 @@ namespace MsLib.Mol
 			}
 		}
 
+		/// <summary>
+		/// The sites of the residues it may sit on; a terminal modification that may sit on any residue
+		/// has the one site '-'.
+		/// </summary>
+		public ModificationSite[] Sites
+		{
+			get
+			{
+				string letters = SiteLetters;
+				if (letters.Length == 0) return new[] {new ModificationSite('-')};
+				ModificationSite[] sites = new ModificationSite[letters.Length];
+				for (int i = 0; i < sites.Length; i++) sites[i] = new ModificationSite(letters[i]);
+				return sites;
+			}
+		}
+
 		public int AaCount
 		{
-			get { return Sites.Length; }
+			get { return SiteLetters.Length; }
 		}
 
 		public char GetAaAt(int index)
 		{
-			return Sites[index];
+			return SiteLetters[index];
 		}
+
+		/// <summary>Whether the modification sits on the N-terminus, so that it is searched as a step of its own.</summary>
+		public bool IsNterminalStep
+		{
+			get { return IsNterminal; }
+		}
+
+		/// <summary>Whether the modification sits on the C-terminus, so that it is searched as a step of its own.</summary>
+		public bool IsCterminalStep
+		{
+			get { return IsCterminal; }
+		}
+
+		/// <summary>
+		/// For an isobaric label, the percentages of its reporter ion found 2 and 1 Da below and 1
+		/// and 2 Da above the reporter mass (isotope impurities); 0 for other modifications.
+		/// </summary>
+		public double ReporterCorrectionM2 { get; set; }
+		public double ReporterCorrectionM1 { get; set; }
+		public double ReporterCorrectionP1 { get; set; }
+		public double ReporterCorrectionP2 { get; set; }
 
 		public bool IsNterminal
 		{
@@ -113,6 +150,27 @@ namespace MsLib.Mol
 		}
 
 		/// <summary>
+		/// The indices of the modifications of the names; an unknown name throws.
+		/// </summary>
+		public static ushort[] FromStringsToInds(IList<string> names)
+		{
+			ushort[] result = new ushort[names.Count];
+			for (int i = 0; i < result.Length; i++) result[i] = Tables.Modifications[names[i]].Index;
+			return result;
+		}
+
+		/// <summary>
+		/// Those of the indexed modifications that sit on residues, not on a terminus.
+		/// </summary>
+		public static ushort[] GetInternalModifications(IList<ushort> indices)
+		{
+			List<ushort> result = new List<ushort>();
+			foreach (ushort i in indices)
+				if (Tables.ModificationList[i].IsInternal) result.Add(i);
+			return result.ToArray();
+		}
+
+		/// <summary>
 		/// Each residue that one of the (fixed) modifications sits on, with the index of that
 		/// modification; where two sit on one residue, the last one wins.
 		/// </summary>
@@ -138,7 +196,7 @@ namespace MsLib.Mol
 			HashSet<char> result = new HashSet<char>();
 			foreach (Modification mod in FromStrings(names))
 			{
-				foreach (char aa in mod.Sites)
+				foreach (char aa in mod.SiteLetters)
 				{
 					if (!seen.Add(aa)) result.Add(aa);
 				}
@@ -156,7 +214,7 @@ namespace MsLib.Mol
 			HashSet<char> conflicts = GetConflictingAas(names);
 			foreach (Modification mod in FromStrings(names))
 			{
-				foreach (char aa in mod.Sites)
+				foreach (char aa in mod.SiteLetters)
 				{
 					if (!conflicts.Contains(aa)) continue;
 					double old;

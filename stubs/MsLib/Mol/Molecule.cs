@@ -1,6 +1,7 @@
 // Stand-in for MsLib.Mol.Molecule of the maker's library, which can't be had: a molecule given by
 // its sum formula, such as "C2H3N1O1"; a symbol with "x" (Hx, Cx, Nx, Ox) is the heavy isotope
 // (2H, 13C, 15N, 18O).
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -25,6 +26,135 @@ namespace MsLib.Mol
 				counts.TryGetValue(m.Groups[1].Value, out int old);
 				counts[m.Groups[1].Value] = old + n;
 			}
+		}
+
+		/// <summary>The natural isotopes (mass, abundance) of the elements whose isotope patterns are computed.</summary>
+		private static readonly Dictionary<string, double[][]> naturalIsotopes = new Dictionary<string, double[][]>
+		{
+			{"H", new[] {new[] {1.00782503207, 2.0141017778}, new[] {0.999885, 0.000115}}},
+			{"C", new[] {new[] {12.0, 13.0033548378}, new[] {0.9893, 0.0107}}},
+			{"N", new[] {new[] {14.0030740048, 15.0001088982}, new[] {0.99636, 0.00364}}},
+			{"O", new[] {new[] {15.99491461956, 16.99913170, 17.9991610}, new[] {0.99757, 0.00038, 0.00205}}},
+			{"S", new[] {new[] {31.97207100, 32.97145876, 33.96786690, 35.96708076}, new[] {0.9499, 0.0075, 0.0425, 0.0001}}},
+			{"P", new[] {new[] {30.97376163}, new[] {1.0}}}
+		};
+
+		/// <summary>A molecule of the given atom counts; counts of 0 are left out.</summary>
+		public Molecule(IDictionary<string, int> atomCounts)
+		{
+			foreach (var kv in atomCounts)
+			{
+				if (kv.Value != 0) counts[kv.Key] = kv.Value;
+			}
+		}
+
+		/// <summary>The atoms of both molecules together.</summary>
+		public static Molecule Sum(Molecule a, Molecule b)
+		{
+			var c = new Dictionary<string, int>(a.counts);
+			foreach (var kv in b.counts)
+			{
+				c.TryGetValue(kv.Key, out int n);
+				c[kv.Key] = n + kv.Value;
+			}
+			return new Molecule(c);
+		}
+
+		/// <summary>For each element, the larger of the two numbers of atoms.</summary>
+		public static Molecule Max(Molecule a, Molecule b)
+		{
+			var c = new Dictionary<string, int>();
+			foreach (string symbol in a.counts.Keys.Union(b.counts.Keys))
+			{
+				c[symbol] = Math.Max(a.GetCount(symbol), b.GetCount(symbol));
+			}
+			return new Molecule(c);
+		}
+
+		/// <summary>The atoms a has more than b, and the atoms b has more than a.</summary>
+		public static Tuple<Molecule, Molecule> GetDifferences(Molecule a, Molecule b)
+		{
+			var ab = new Dictionary<string, int>();
+			var ba = new Dictionary<string, int>();
+			foreach (string symbol in a.counts.Keys.Union(b.counts.Keys))
+			{
+				int d = a.GetCount(symbol) - b.GetCount(symbol);
+				if (d > 0) ab[symbol] = d;
+				if (d < 0) ba[symbol] = -d;
+			}
+			return Tuple.Create(new Molecule(ab), new Molecule(ba));
+		}
+
+		/// <summary>
+		/// The isotope pattern: masses, ascending, and their abundances, which sum to 1. Masses
+		/// closer than the resolution are merged into their abundance-weighted mean; the heavy
+		/// isotope symbols count as pure.
+		/// </summary>
+		public double[][] GetIsotopeDistribution(double resolution)
+		{
+			double[][] result = {new[] {0.0}, new[] {1.0}};
+			foreach (var kv in counts)
+			{
+				double[][] element = naturalIsotopes.TryGetValue(kv.Key, out double[][] iso)
+					? iso
+					: new[] {new[] {new Molecule(kv.Key + "1").MonoIsotopicMass}, new[] {1.0}};
+				double[][] power = element;
+				for (int n = kv.Value; n > 0; n >>= 1)
+				{
+					if ((n & 1) == 1) result = Convolute(result, power, resolution, 1e-12);
+					if (n > 1) power = Convolute(power, power, resolution, 1e-12);
+				}
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// The pattern of the sum of two molecules (or of a measured pattern and the atoms added to
+		/// it): every pair of peaks gives the sum of the masses with the product of the
+		/// abundances. Masses closer than the bin width are merged into their weighted mean, and
+		/// abundances below the threshold are dropped.
+		/// </summary>
+		public static double[][] Convolute(double[][] a, double[][] b, double binWidth, double threshold)
+		{
+			double[] masses = null;
+			double[] weights = null;
+			ConvoluteWithoutErrors(a[0], a[1], b[0], b[1], binWidth, threshold, ref masses, ref weights);
+			return new[] {masses, weights};
+		}
+
+		/// <summary>Convolute on the masses and abundances given separately; the result goes to masses and weights.</summary>
+		public static void ConvoluteWithoutErrors(double[] masses1, double[] weights1, double[] masses2, double[] weights2,
+			double binWidth, double threshold, ref double[] masses, ref double[] weights)
+		{
+			var sums = new List<Tuple<double, double>>();
+			for (int i = 0; i < masses1.Length; i++)
+			{
+				for (int j = 0; j < masses2.Length; j++)
+				{
+					sums.Add(Tuple.Create(masses1[i] + masses2[j], weights1[i] * weights2[j]));
+				}
+			}
+			sums.Sort((x, y) => x.Item1.CompareTo(y.Item1));
+			var m = new List<double>();
+			var w = new List<double>();
+			int k = 0;
+			while (k < sums.Count)
+			{
+				double start = sums[k].Item1;
+				double sw = 0, smw = 0;
+				for (; k < sums.Count && sums[k].Item1 - start < binWidth; k++)
+				{
+					sw += sums[k].Item2;
+					smw += sums[k].Item1 * sums[k].Item2;
+				}
+				if (sw >= threshold && sw > 0)
+				{
+					m.Add(smw / sw);
+					w.Add(sw);
+				}
+			}
+			masses = m.ToArray();
+			weights = w.ToArray();
 		}
 
 		/// <summary>

@@ -44,9 +44,9 @@ namespace MsLib.Search
         /// that hold a peak, as a quick test whether a mass can match; medianDaDiff is the median
         /// distance between neighbouring peaks.
         /// </summary>
-        public static bool[] CalcBins(out double medianDaDiff, double[] masses, double tolerance, bool isDa)
+        public static bool[] CalcBins(out double medianDaDiff, double[] masses, double tolerance, bool isPpm)
         {
-            double width = isDa ? tolerance : tolerance * 1e-3;
+            double width = isPpm ? tolerance * 1e-3 : tolerance;
             var diffs = new List<double>();
             for (int i = 1; i < masses.Length; i++) diffs.Add(masses[i] - masses[i - 1]);
             diffs.Sort();
@@ -183,7 +183,7 @@ namespace MsLib.Search
                 }
                 for (int i = 0; i < sequence.Length; i++)
                 {
-                    if (mod.Sites.IndexOf(sequence[i]) >= 0) sites.Add(i);
+                    if (mod.SiteLetters.IndexOf(sequence[i]) >= 0) sites.Add(i);
                 }
                 var next = new List<PeptideModificationState>();
                 foreach (PeptideModificationState state in result)
@@ -409,12 +409,144 @@ namespace MsLib.Search
         }
 
         /// <summary>
+        /// The peptide of the modified database peptide, cached by its index, with the variable
+        /// modifications it counts put on the first residues (or terminus) they may sit on; sequence
+        /// is its sequence. Where the peptide occurs in proteins, the result's peptideIndex is its
+        /// index in the peptide set. Label and dependent modifications are not put on here: labels
+        /// are scored through their mass shifts.
+        /// </summary>
+        public static ModifiedPeptide GetModPep(PeptideSet peptideSet, DatabaseModifiedPeptide dmp, Modification[] vmods, Modification[][] lMods,
+            bool hasDependentMods, Modification[][][] dependentMods, IDictionary<char, ushort> fmods, ushort ntermMod, ushort ctermMod,
+            Cache<long, Peptide> peptideCache, out string sequence, bool hasAddVmods, Modification[] allVmods, bool hasAllDependentMods,
+            Modification[][][] allDependentMods, double[] fixedMasses, char[] fixedMassesAas, Modification fixedNtermMod, Modification fixedCtermMod)
+        {
+            Peptide peptide;
+            if (peptideCache == null || !peptideCache.TryGetValue(dmp.PeptideIndex, out peptide))
+            {
+                peptide = peptideSet.GetPeptide(dmp.PeptideIndex);
+                if (peptideCache != null) peptideCache.Add(dmp.PeptideIndex, peptide);
+            }
+            sequence = peptide.Sequence;
+            var state = new PeptideModificationState(sequence.Length);
+            for (int k = 0; k < dmp.ModificationTypes.Length; k++)
+            {
+                Modification mod = Tables.ModificationList[dmp.ModificationTypes[k]];
+                int left = dmp.ModificationCounts[k];
+                if (mod.AaCount == 0)
+                {
+                    if (mod.IsNterminal) state.NTermModification = mod.Index;
+                    else state.CTermModification = mod.Index;
+                    continue;
+                }
+                for (int i = 0; i < sequence.Length && left > 0; i++)
+                {
+                    if (state.Modifications[i] != ushort.MaxValue || mod.SiteLetters.IndexOf(sequence[i]) < 0) continue;
+                    state.Modifications[i] = mod.Index;
+                    left--;
+                }
+            }
+            return new ModifiedPeptide(dmp.Mass, dmp.PeptideIndex, sequence.Length) {modifications = state};
+        }
+
+        /// <summary>
+        /// Whether the sequence holds aac[i] of each amino acid aa[i]; a negative count is not checked,
+        /// and without counts every sequence is valid.
+        /// </summary>
+        public static bool IsValid(string sequence, char[] aa, int[] aac)
+        {
+            if (sequence == null) return false;
+            if (aa == null || aac == null) return true;
+            for (int i = 0; i < aa.Length && i < aac.Length; i++)
+            {
+                if (aac[i] < 0) continue;
+                int n = 0;
+                foreach (char c in sequence) if (c == aa[i]) n++;
+                if (n != aac[i]) return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// The proteins the peptide of the peptide set occurs in.
+        /// </summary>
+        public static int[] GetProteinIndices(long peptideIndex, IDictionary<char, ushort> fmods, ushort ntermMod, ushort ctermMod,
+            PeptideSet peptideSet, Cache<long, Peptide> peptideCache)
+        {
+            Peptide peptide;
+            if (peptideCache != null && peptideCache.TryGetValue(peptideIndex, out peptide)) return peptide.ProteinIndices;
+            return peptideSet.GetProteinIndices(peptideIndex);
+        }
+
+        /// <summary>
+        /// Whether every protein is a decoy.
+        /// </summary>
+        public static bool IsReverse(int[] proteins, ProteinSet proteinSet)
+        {
+            foreach (int p in proteins)
+            {
+                if (!proteinSet.Get(p).Decoy) return false;
+            }
+            return proteins.Length > 0;
+        }
+
+        /// <summary>
+        /// Whether one of the modifications that occur loses a neutral molecule on fragmentation:
+        /// phosphorylation (H3PO4) or methionine oxidation (CH4SO).
+        /// </summary>
+        public static bool HasNeutralLosses(IList<Modification> mods, IList<int> counts)
+        {
+            for (int i = 0; i < mods.Count; i++)
+            {
+                if (counts[i] > 0 && (mods[i].Name.StartsWith("Phospho") || mods[i].Name == "Oxidation (M)")) return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Scores one placement of the modifications (modState on top of fixedModState) against the
+        /// spectrum; matches gets the m/z of the matched peaks, annotations their fragments, and
+        /// peptideLength the sequence's length. The other outputs and the all-ion data are not used.
+        /// </summary>
+        public static double ScoreMain(double[] specMasses, float[] specIntensities, int[] specTopx, int[] specWeights, int[] specLabelStates,
+            string[] specAaCounts, bool[] specIsSinglyCharged, float[] specCorrelations, string sequence, PeptideModificationState fixedModState,
+            double tolerance, bool isPpm, int charge, int topx, PeptideModificationState modState, FragmentationType fragType, bool higherCharges,
+            bool allIonFragmentation, Dictionary<char, double>[] labelShifts, bool includeWater, bool includeAmmonia, bool dependentLosses,
+            ref PeakAnnotation[] annotations, ref float[] deltaScores, ref float[] deltaScoresRank2, ref double[] matches, ref float[] hyperScores,
+            bool hasNeutralLosses, Cache<MassListKey, MassListValue> massListCache, double mass, int nmods, int ncleave, bool consecutiveCleave,
+            ref int peptideLength, bool useCorrection, Func<double, int, int, bool, double> correction, ref float refScore1, ref float refScore2,
+            double[] aaMasses, char[] aas, Modification fixedNtermMod, Modification fixedCtermMod, double medianDaDiff)
+        {
+            var tol = new Tolerance(tolerance, isPpm ? MsLib.Enums.Unit.Ppm : MsLib.Enums.Unit.Da);
+            double[] extraMasses;
+            char[] extraAas;
+            ExtraMasses(labelShifts, aaMasses, aas, out extraMasses, out extraAas);
+            PeakAnnotation[] annots;
+            int[] dep;
+            double[] query = fragType.GetQueryMasses(sequence, fixedModState, modState, charge, out annots, out dep, true, true, higherCharges,
+                includeWater, includeAmmonia, dependentLosses, extraMasses, extraAas, fixedNtermMod, fixedCtermMod);
+            int[] peaks;
+            double score = BestScore(query, dependentLosses ? dep : null, specMasses, specTopx, tol, topx, out peaks);
+            var matched = new List<double>();
+            var matchedAnnots = new List<PeakAnnotation>();
+            for (int i = 0; i < peaks.Length; i++)
+            {
+                if (peaks[i] < 0) continue;
+                matched.Add(specMasses[peaks[i]]);
+                matchedAnnots.Add(annots[i]);
+            }
+            matches = matched.ToArray();
+            annotations = matchedAnnots.ToArray();
+            peptideLength = sequence.Length;
+            return useCorrection && correction != null && score > 0 ? correction(score, nmods, ncleave, consecutiveCleave) : score;
+        }
+
+        /// <summary>
         /// Scores the peptide against a spectrum whose window ranks (specTopx) are known already. Peaks
         /// that match at the best placement are marked in ionMatches; the other ion arrays are not
         /// used. The peak bins and median distance of CalcBins only speed up the matching and do not
         /// change the score; with empiricalCorrection the correction is applied to the score.
         /// </summary>
-        public static double CalcAndromedaScore(double tolerance, bool isDa, int topx, double topxWindow, string sequence,
+        public static double CalcAndromedaScore(double tolerance, bool isPpm, int topx, double topxWindow, string sequence,
             Modification[] fixedMods, Modification[] varMods, int[] varModCounts, double[] specMasses, int[] specTopx,
             int[] ionCounterI, int[] ionCounterJ, string[] ionCounterName, bool[] ionMatches, float[] ionIntensities, int charge,
             out PeptideModificationState state, FragmentationType fragType, bool higherCharges, bool allIonFragmentation,
@@ -423,7 +555,7 @@ namespace MsLib.Search
             Func<double, int, int, bool, double> correction, double[] aaMasses, char[] aas, Modification fixedNtermMod,
             Modification fixedCtermMod, bool[] bins, double medianDaDiff)
         {
-            var tol = new Tolerance(tolerance, isDa ? MsLib.Enums.Unit.Da : MsLib.Enums.Unit.Ppm);
+            var tol = new Tolerance(tolerance, isPpm ? MsLib.Enums.Unit.Ppm : MsLib.Enums.Unit.Da);
             PeptideModificationState fixedState = PeptideModificationState.FillFixedModifications(sequence, Modification.ToDictionary(fixedMods ?? new Modification[0]));
             double[] extraMasses;
             char[] extraAas;

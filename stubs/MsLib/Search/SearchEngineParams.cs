@@ -232,12 +232,12 @@ namespace MsLib.Search
                 "variableModifications=" + string.Join(";", VariableModifications), "fixedModifications=" + string.Join(";", FixedModifications),
                 "labelModifications=" + string.Join("|", Array.ConvertAll(LabelModifications, x => string.Join(";", x))),
                 "fastaFiles=" + string.Join(";", FastaFiles), "decoyMode=" + DecoyMode, "includeContaminants=" + IncludeContaminants,
-                "equalIl=" + EqualIl, "specialAas=" + SpecialAas, "peptideMassTol=" + PeptideMassTol, "maxCandidates=" + MaxCandidates,
+                "equalIl=" + EqualIl, "specialAas=" + SpecialAas, "peptideMassTol=" + PeptideMassTol.ToString(System.Globalization.CultureInfo.InvariantCulture), "maxCandidates=" + MaxCandidates,
                 "additionalVariableModifications=" + (HasAdditionalVariableModifications ? string.Join(";", AdditionalVariableModifications) : ""),
-                "topxWindow=" + TopxWindow, "maxPeptideMass=" + MaxPeptideMass, "maxNmods=" + MaxNmods,
+                "topxWindow=" + TopxWindow.ToString(System.Globalization.CultureInfo.InvariantCulture), "maxPeptideMass=" + MaxPeptideMass.ToString(System.Globalization.CultureInfo.InvariantCulture), "maxNmods=" + MaxNmods,
                 "allIonFragmentation=" + AllIonFragmentation, "minUnspecificLength=" + MinUnspecificLength,
                 "maxUnspecificLength=" + MaxUnspecificLength, "maxCombinations=" + MaxCombinations,
-                "numberOfCandidates=" + NumberOfCandidates, "fragmentationType=" + FragType, "fragmentIonTol=" + FragmentIonTol,
+                "numberOfCandidates=" + NumberOfCandidates, "fragmentationType=" + FragType, "fragmentIonTol=" + FragmentIonTol.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 "fragmentIonTolUnit=" + FragmentIonTolUnit, "topx=" + Topx, "higherCharges=" + HigherCharges,
                 "includeWater=" + IncludeWater, "includeAmmonia=" + IncludeAmmonia, "dependentLosses=" + DependentLosses
             };

@@ -130,6 +130,14 @@ namespace MsLib.Search
             return false;
         }
 
+        /// <summary>
+        /// The modifications the search placed, labels left out.
+        /// </summary>
+        public PeptideModificationState GetTrueModifications()
+        {
+            return Modifications.GetTrueModifications();
+        }
+
         public string[] GetProteinIds(ProteinSet proteinSet)
         {
             var result = new List<string>();
@@ -188,7 +196,7 @@ namespace MsLib.Search
                 var onResidue = new Dictionary<char, ushort>();
                 foreach (Modification label in Modification.FromStrings(labels[k]))
                 {
-                    foreach (char aa in label.Sites) onResidue[aa] = label.Index;
+                    foreach (char aa in label.SiteLetters) onResidue[aa] = label.Index;
                 }
                 for (int i = 0; i < Sequence.Length && fits; i++)
                 {

@@ -13,7 +13,7 @@ using Utils.Forms.Basic;
 
 namespace MaxQuant2.QcModel.Pages
 {
-    public class SummaryGraphPage : UserControl
+    public class SummaryGraphPage : QcPage
     {
         private TextBox textBox1;
         private TableLayoutPanel tableLayoutPanel1;
@@ -218,7 +218,7 @@ namespace MaxQuant2.QcModel.Pages
             barGraph.TitleBackColor = SystemColors.MenuHighlight;
             barGraph.TitleForeColor = SystemColors.Window;
             barGraph.TitleFont = font;
-            barGraph.BarStyle = BarStyle.YValues | BarStyle.MeanMarker;
+            barGraph.BarStyle = BarStyle.Filled;
 
             // Bar plots never need an extra page.
             extraPage.Add(false);
@@ -290,7 +290,7 @@ namespace MaxQuant2.QcModel.Pages
             rawFileLegend.Location = new Point(134, 0);
             rawFileLegend.Margin = new Padding(0);
             rawFileLegend.Name = "rawFileLegend";
-            rawFileLegend.Positioning = LegendPositioning.Horizontal;
+            rawFileLegend.Positioning = LegendPositioning.Top;
             rawFileLegend.Size = new Size(721, 20);
             rawFileLegend.TabIndex = 7;
             // 

@@ -204,7 +204,7 @@ namespace MaxQuant2.QcModel.Summary {
                     var path = QcRun.CalcBasePath(sum.RawFilePath) + "_" + fileextension + ".txt";
                     IList<double> ydata;
                     IList<double> xdata;
-                    IList<object> groupbyData;
+                    IList<double> groupbyData;
                     TableUtil.GetDoubleValues(path, xcolname, ycolname, groupByColName, out ydata, out xdata, out groupbyData);
                     if (xdata != null && ydata != null) {
                         // Points are paired by index and the loop stops at the shorter list. For

@@ -27,6 +27,12 @@ namespace Utils.Forms.Bar {
             this.groupproperty = groupproperty;
         }
 
+        /// <summary>
+        /// Data without groups.
+        /// </summary>
+        public BarPlotData(string xproperty, string yproperty) : this(xproperty, yproperty, null) {
+        }
+
         public string xProperty {
             get { return xproperty; }
         }

@@ -8,6 +8,7 @@ namespace BasicLib.Forms.Axis
 	public class NumericAxisView
 	{
 		private readonly object owner;
+		private bool hasRange;
 		public event ZoomChangeHandler OnZoomChange;
 		public AxisZoomType ZoomType { get; set; }
 		public double TotalMin { get; set; }
@@ -36,6 +37,7 @@ namespace BasicLib.Forms.Axis
 		/// </summary>
 		public void UpdateRange(double min, double max, bool fullZoom)
 		{
+			hasRange = true;
 			TotalMin = min;
 			TotalMax = max;
 			if (fullZoom || ZoomMin < min || ZoomMax > max || ZoomMin >= ZoomMax)
@@ -61,12 +63,12 @@ namespace BasicLib.Forms.Axis
 
 		/// <summary>
 		/// Widens the total range to include min to max; the visible range becomes all of it when
-		/// asked to.
+		/// asked to, or when no range was set before.
 		/// </summary>
 		public void WidenRange(double min, double max, bool fullZoom)
 		{
-			bool empty = !(TotalMax > TotalMin);
-			UpdateRange(empty ? min : Math.Min(min, TotalMin), empty ? max : Math.Max(max, TotalMax), fullZoom);
+			if (!hasRange) UpdateRange(min, max, true);
+			else UpdateRange(Math.Min(min, TotalMin), Math.Max(max, TotalMax), fullZoom);
 		}
 
 		public void FullZoom()

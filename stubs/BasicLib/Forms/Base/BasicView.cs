@@ -44,11 +44,14 @@ namespace BasicLib.Forms.Base
 		}
 
 		/// <summary>
-		/// Asks the showing control, if any, to repaint.
+		/// Asks the showing control, if any, to repaint; from any thread.
 		/// </summary>
 		public void Invalidate()
 		{
-			Host?.Invalidate();
+			BasicControl host = Host;
+			if (host == null || host.IsDisposed) return;
+			if (host.InvokeRequired) host.BeginInvoke(new Action(host.Invalidate));
+			else host.Invalidate();
 		}
 
 		/// <summary>

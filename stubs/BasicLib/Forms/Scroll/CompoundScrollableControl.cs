@@ -92,15 +92,6 @@ namespace BasicLib.Forms.Scroll
 			}
 		}
 
-		/// <summary>
-		/// Repaints all regions, for instance after the area has changed.
-		/// </summary>
-		public new void Invalidate()
-		{
-			UpdateScrollBars();
-			base.Invalidate(true);
-		}
-
 		private void UpdateScrollBars()
 		{
 			hScroll.Maximum = Math.Max(0, TotalWidth);

@@ -4,8 +4,8 @@ namespace BasicLib.Forms.Table
 {
 	public enum ColumnType
 	{
-		String, STRING, Text, StringArray, TextArray, Int, Integer, IntArray, IntegerArray, MultiInteger,
-		LNumber, Number, Numeric, Double, DoubleTwoDigits, DoubleArray, DoubleArrayAbs,
+		String, STRING, Text, StringArray, TextArray, Int, Int16, Integer, IntArray, IntegerArray, MultiInteger,
+		LNumber, Number, Number2, Numeric, Double, Double1, DoubleTwoDigits, DoubleArray, DoubleArrayAbs,
 		DoubleArrayWithNaNAndInfinity, Float, FloatLog, FloatWithInfinity, FloatArray, FloatArrayAbs,
 		Percentage, Bool, Boolean, Flag, Indicator, Parameter, Object
 	}

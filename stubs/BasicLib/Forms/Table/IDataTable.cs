@@ -2,7 +2,7 @@
 // that is filled row by row.
 namespace BasicLib.Forms.Table
 {
-	public interface IDataTable
+	public interface IDataTable : ITable
 	{
 		DataRow2 NewRow();
 		void AddRow(DataRow2 row);

@@ -46,7 +46,29 @@ namespace BasicLib.Forms.Table
 				UpdateRows();
 			};
 			grid.SelectionChanged += (s, e) => SelectionChanged?.Invoke(this, e);
+			grid.MouseUp += (s, e) =>
+			{
+				if (e.Button == MouseButtons.Right && HasRemoveRowsMenuItems && tableModel is DataTable2)
+				{
+					var menu = new ContextMenuStrip();
+					menu.Items.Add("Remove selected rows", null, (o, a) => RemoveSelectedRows());
+					menu.Show(grid, e.Location);
+				}
+			};
 			Controls.Add(grid);
+		}
+
+		/// <summary>
+		/// Removes the selected rows from a table that holds its rows.
+		/// </summary>
+		private void RemoveSelectedRows()
+		{
+			DataTable2 table = (DataTable2)tableModel;
+			var rows = new List<DataRow2>();
+			foreach (int i in GetSelectedRows()) rows.Add(table.GetRow(i));
+			foreach (DataRow2 row in rows) table.RemoveRow(row);
+			visibleRows = null;
+			UpdateRows();
 		}
 
 		public ITableModel TableModel
@@ -156,6 +178,17 @@ namespace BasicLib.Forms.Table
 			if (first >= 0) grid.FirstDisplayedScrollingRowIndex = first;
 		}
 
+		/// <summary>
+		/// Selects only the row shown at the given position and scrolls it into view.
+		/// </summary>
+		public void SetSetectedViewIndex(int index)
+		{
+			if (index < 0 || index >= grid.Rows.Count) return;
+			grid.ClearSelection();
+			grid.Rows[index].Selected = true;
+			grid.FirstDisplayedScrollingRowIndex = index;
+		}
+
 		public void DisableContent() => grid.Enabled = false;
 
 		public void EnableContent() => grid.Enabled = true;
@@ -220,7 +253,7 @@ namespace BasicLib.Forms.Table
 		{
 			switch (type)
 			{
-				case ColumnType.Int: case ColumnType.Integer: case ColumnType.LNumber: case ColumnType.Number:
+				case ColumnType.Int: case ColumnType.Int16: case ColumnType.Integer: case ColumnType.LNumber: case ColumnType.Number: case ColumnType.Number2: case ColumnType.Double1:
 				case ColumnType.Numeric: case ColumnType.Double: case ColumnType.DoubleTwoDigits: case ColumnType.Float:
 				case ColumnType.FloatLog: case ColumnType.FloatWithInfinity: case ColumnType.Percentage:
 					return true;
