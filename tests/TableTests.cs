@@ -11,6 +11,7 @@ using MaxQuant2.Parser;
 using MaxQuant2.ProteinTasks;
 using MaxQuant2.QcModel.Summary;
 using MaxQuant2.Reporter;
+using MaxQuant2.Search;
 using MaxQuant2.Table;
 using MsLib.Data;
 using Xunit;

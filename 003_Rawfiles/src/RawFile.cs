@@ -128,6 +128,28 @@ namespace Rawfiles {
 			return positive ? posLayer : negLayer;
 		}
 
+		/// <summary>
+		/// The m/z range, time range and highest intensity over the layers (polarities) that hold
+		/// MS1 scans; NaN where none does.
+		/// </summary>
+		public double Ms1MassMin => Over(l => l.Ms1MassMin, false);
+		public double Ms1MassMax => Over(l => l.Ms1MassMax, true);
+		public float StartTime => (float) Over(l => l.StartTime, false);
+		public float EndTime => (float) Over(l => l.EndTime, true);
+		public float MaxIntensity => (float) Over(l => l.MaxIntensity, true);
+
+		private double Over(Func<RawFileLayer, double> value, bool max) {
+			double result = double.NaN;
+			foreach (RawFileLayer l in new[] {posLayer, negLayer}) {
+				if (l == null || l.Ms1Count == 0) {
+					continue;
+				}
+				double v = value(l);
+				result = double.IsNaN(result) ? v : max ? Math.Max(result, v) : Math.Min(result, v);
+			}
+			return result;
+		}
+
 		public RawFileLayer GetPosLayer() {
 			return posLayer;
 		}

@@ -12,7 +12,11 @@ namespace Utils
 		InternalRelease,
 		Development,
 		MaxQuant,
-		Valvabex
+		Valvabex,
+		Full,
+		StandardNormalFlow,
+		Internal = InternalRelease,
+		release = PublicRelease
 	}
 
 	/// <summary>

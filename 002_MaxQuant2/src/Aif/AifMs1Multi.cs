@@ -394,15 +394,15 @@ namespace MaxQuant2.Aif
                 else
                 {
                     int[] aacounts = ms2Sil.AaCounts;
-                    double[] masses = ms2Sil.Mz;
+                    double[] mzs = ms2Sil.Mz;
                     float[] intensities = ms2Sil.Intensities;
                     string[] aacountss = new string[aacounts.Length];
                     for (int j = 0; j < aacountss.Length; j++)
                         aacountss[j] = aas[j].ToString() + aacounts[j];
                     string aacountst = StringUtils.Concat(";", aacountss);
-                    for (int j = 0; j < masses.Length; j++)
+                    for (int j = 0; j < mzs.Length; j++)
                     {
-                        massList.Add(masses[j]);
+                        massList.Add(mzs[j]);
                         intensityList.Add(intensities[j]);
                         weightList.Add(ap.aifSilWeight);
                         // Each member records its position inside the multiplet as its state,
@@ -447,12 +447,12 @@ namespace MaxQuant2.Aif
             AifSpectrum spectrum = new AifSpectrum(
                 masses: ArrayUtils.SubArray(masses, inds),
                 intensities: ArrayUtils.SubArray(intensityList.ToArray(), inds),
-                multipletInds: ArrayUtils.SubArray(multipletStateList.ToArray(), inds),
-                weights: ArrayUtils.SubArray(weightList.ToArray(), inds),
+                multipletState: ArrayUtils.SubArray(multipletStateList.ToArray(), inds),
+                weight: ArrayUtils.SubArray(weightList.ToArray(), inds),
                 aacounts: ArrayUtils.SubArray(aacountsList.ToArray(), inds),
-                corrs: ArrayUtils.SubArray(correlationList.ToArray(), inds),
+                corr: ArrayUtils.SubArray(correlationList.ToArray(), inds),
                 isCharge1: ArrayUtils.SubArray(hasSilList.ToArray(), inds),
-                nScans: ArrayUtils.SubArray(nscansList.ToArray(), inds));
+                fragLengths: ArrayUtils.SubArray(nscansList.ToArray(), inds));
             // Redundant peaks are merged within the AIF MS/MS tolerance before the top-X
             // selection, so that duplicates do not take up top-X slots.
             spectrum.RemoveRedundancies(ap.aifMsmsTol);

@@ -19,6 +19,7 @@ using MaxQuant2.QcModel;
 using MaxQuant2.Work;
 using MaxQuant2.Worker;
 using Utils;
+using Utils.SSH;
 using Utils.WinCluster;
 
 namespace MaxQuant2.Basic

@@ -43,6 +43,8 @@ namespace MaxQuant2.Data
         double GetMultipletMassError(int id);
         double GetMultipletMassError(int id, double mass);
         double GetMassEstimate(int[] isoClusterIndices, int[] isoPatternStart, double[] massShifts);
+        double GetMassEstimate(int isoClusterIndex);
+        double GetCalibratedMultipletMass(int i);
         Dictionary<int, int> GetMultiplet2ChargePair();
         Dictionary<Tuple<int, int>, double>[] Vectorize(IsotopeCluster c, double[][] d1, double[] masses, float[][] intens,
             int[][] indices, double[][] d2, double approxMass);

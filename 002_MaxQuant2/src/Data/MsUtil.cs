@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Text;
 using MsLib.Data;
@@ -77,6 +78,63 @@ namespace MaxQuant2.Data
             {
                 sb.Append('(').Append(Tables.ModificationList[mod].Name).Append(')');
             }
+        }
+    
+
+        /// <summary>
+        /// The intensities of the MS1 (ms), MS/MS (msms) or SIM (sim) scans of a raw file binned onto a
+        /// grid of yCount retention time rows, from yMin in steps of yStep, and xCount m/z columns,
+        /// from xMin in steps of xStep. A cell holds the highest intensity that falls into it, and
+        /// each scan also fills the blur rows on either side of its own. Times (and the masses of
+        /// MS1 scans) are recalibrated with the peak list when asked to and a peak list is given.
+        /// </summary>
+        public static float[,] GetValuesOnGrid(Rawfiles.RawFileLayer rawFile, PeakListLayer peakList, double yMin,
+            double yStep, int yCount, double xMin, double xStep, int xCount, int blur, VisibleData visibleData,
+            bool recalMasses, bool recalTimes)
+        {
+            float[,] values = new float[Math.Max(0, yCount), Math.Max(0, xCount)];
+            if (rawFile == null || yCount <= 0 || xCount <= 0) return values;
+            int count = visibleData == VisibleData.ms ? rawFile.Ms1Count :
+                visibleData == VisibleData.sim ? rawFile.SimCount : rawFile.Ms2Count;
+            for (int scan = 0; scan < count; scan++)
+            {
+                double[] masses;
+                float[] intensities;
+                float time;
+                if (visibleData == VisibleData.ms)
+                {
+                    time = rawFile.GetMs1Time(scan);
+                    rawFile.GetMs1SpectrumArray(scan, out masses, out intensities);
+                    if (recalMasses && peakList != null && peakList.ScanDependentCalibration != null)
+                    {
+                        masses = MaxQuant2.Search.MsmsPreparationUtil.Recalibrate(new MsLib.Data.Spectrum(masses, intensities), rawFile,
+                            peakList, scan, peakList.ScanDependentCalibration[scan]).masses;
+                    }
+                }
+                else if (visibleData == VisibleData.sim)
+                {
+                    time = rawFile.GetSimTime(scan);
+                    rawFile.GetSimSpectrumArray(scan, out masses, out intensities);
+                }
+                else
+                {
+                    time = rawFile.GetMs2Time(scan);
+                    rawFile.GetMs2SpectrumArray(scan, false, out masses, out intensities);
+                }
+                if (recalTimes && peakList != null) time = peakList.GetCalibratedRtFromRt(time);
+                int row = (int)Math.Floor((time - yMin) / yStep);
+                if (row + blur < 0 || row - blur >= yCount || masses == null) continue;
+                for (int k = 0; k < masses.Length; k++)
+                {
+                    int col = (int)Math.Floor((masses[k] - xMin) / xStep);
+                    if (col < 0 || col >= xCount) continue;
+                    for (int r = Math.Max(0, row - blur); r <= Math.Min(yCount - 1, row + blur); r++)
+                    {
+                        if (intensities[k] > values[r, col]) values[r, col] = intensities[k];
+                    }
+                }
+            }
+            return values;
         }
     }
 }

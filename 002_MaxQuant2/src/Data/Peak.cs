@@ -97,6 +97,11 @@ namespace MaxQuant2.Data
             return ScanIndex[i];
         }
 
+        public double GetCenterMz(int i)
+        {
+            return CenterMz[i];
+        }
+
         public double GetMinMz(int i)
         {
             return MinMz[i];

@@ -8,6 +8,7 @@ using MsLib;
 using MsLib.Data;
 using MsLib.Enums;
 using MsLib.Search;
+using MaxQuant2.Search;
 using Fragment = MsLib.Fragment;
 using Rawfiles;
 using Utils;

@@ -380,6 +380,16 @@ namespace MaxQuant2.Data
                 massShifts);
         }
 
+        public double GetMassEstimate(int isoClusterIndex)
+        {
+            return GetMassEstimate(new[] { isoClusterIndex }, new[] { GetIsotopeCluster(isoClusterIndex).IsotopePatternStart }, new[] { 0d });
+        }
+
+        public double GetCalibratedMultipletMass(int i)
+        {
+            return lcmsRunType.GetCalibratedMultipletMass(i);
+        }
+
         public int GetPeakIndexForMsmsScanNumber(int scanNumber, int precursor)
         {
             return lcmsRunType.GetPeakIndexForMsmsScanNumber(scanNumber, precursor);

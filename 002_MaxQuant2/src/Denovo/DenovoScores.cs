@@ -26,7 +26,7 @@ namespace MaxQuant2.Denovo
             for (int i = 0; i < n; i++)
             {
                 var mods = new List<Modification>(fixedMods);
-                if (groupParams.multiplicity > 0) mods.AddRange(groupParams.GetModificationsByLabels(i));
+                if (groupParams.labels != null && i < groupParams.labels.Length) mods.AddRange(groupParams.GetModificationsByLabels(i));
                 var inner = new List<KeyValuePair<double, string>>();
                 var nterm = new List<KeyValuePair<double, string>>();
                 var cterm = new List<KeyValuePair<double, string>>();

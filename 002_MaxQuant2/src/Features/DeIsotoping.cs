@@ -23,7 +23,9 @@ namespace MaxQuant2.Features
         /// tolerance given in ppm, their time ranges overlap and their intensity profiles
         /// correlate by at least the time correlation. Each cluster is a chain of neighbours of
         /// one charge, from the lowest m/z up, that ends where the intensity rises again by more
-        /// than the valley factor after falling.
+        /// than the valley factor after falling, and whose intensities agree with the isotope
+        /// pattern of an average peptide of its mass at least by the theoretical isotope
+        /// correlation.
         /// </summary>
         public static void FindIsotopeClusters(int minCharge, byte maxCharge, double timeCorrelation, double valleyFactor,
             IPeakListLayer peakList, string dataPath, ref BinaryReader dataReader, IRawFileLayer rawFile,
@@ -58,6 +60,12 @@ namespace MaxQuant2.Features
             var charges = new List<byte>();
             for (int a = 0; a < order.Length; a++)
             {
+                // Chains only run upwards in m/z, so the peak before this one is not needed again.
+                if (a > 0 && profiles.TryGetValue(order[a - 1], out Peak done))
+                {
+                    done.Dispose();
+                    profiles.Remove(order[a - 1]);
+                }
                 int start = order[a];
                 if (!valid[start] || taken[start])
                 {
@@ -102,7 +110,12 @@ namespace MaxQuant2.Features
                         chain.Add(next);
                         current = next;
                     }
-                    if (chain.Count > best.Length)
+                    if (chain.Count <= best.Length)
+                    {
+                        continue;
+                    }
+                    FitPattern(chain, charge, mz, intensities, out double corr);
+                    if (corr >= theorIsotopeCorrelation)
                     {
                         best = chain.ToArray();
                         bestCharge = (byte)charge;
@@ -144,7 +157,8 @@ namespace MaxQuant2.Features
             for (int c = 0; c < clusters.Count; c++)
             {
                 int[] members = clusters[c].OrderBy(i => layer.CenterMz[i]).ToArray();
-                var ic = new IsotopeCluster(members, charges[c], 0);
+                var ic = new IsotopeCluster(members, charges[c],
+                    FitPattern(members, charges[c], layer.CenterMz, layer.Intensities, out double corr));
                 double sum = 0;
                 double rt = 0;
                 float rtMin = float.MaxValue;
@@ -175,6 +189,19 @@ namespace MaxQuant2.Features
             layer.IsotopeClusters = result;
             layer.IsotopeClusterIndices = peakToCluster;
             layer.IsoClusterIdsByCharge = byCharge.Select(l => l.ToArray()).ToArray();
+        }
+
+        /// <summary>
+        /// Places the isotope pattern of an average peptide of the mass on the intensities of the
+        /// peaks: the isotope number of the first peak (negative where it lies below the
+        /// monoisotopic peak), and in corr how well the two agree.
+        /// </summary>
+        public static int FitPattern(IList<int> peaks, int charge, IList<double> mz, IList<float> intensities, out double corr)
+        {
+            double mass = (mz[peaks[0]] - MsLib.Mol.MolUtil.MassProton) * charge;
+            double[][] pattern = MsLib.Mol.MolUtil.GetAverageIsotopePattern(mass, true);
+            double[] measured = peaks.Select(i => (double)intensities[i]).ToArray();
+            return BasicLib.Num.NumUtils.Fit(pattern[1], measured, out corr);
         }
 
         /// <summary>

@@ -65,7 +65,7 @@ namespace MaxQuant2.Features
 
         /// <summary>
         /// Detects the peaks of one kind of scans, writes them one after the other to the data
-        /// file and returns, for each peak, its m/z, intensity, time range, file position and
+        /// file (and its copy for label assembly) and returns, for each peak, its m/z, intensity, time range, file position and
         /// apex time.
         /// </summary>
         private static void Detect(IRawFileLayer scans, string dataPath, bool slicePeaks, double matchPpm,
@@ -97,6 +97,10 @@ namespace MaxQuant2.Features
                     widths.AddRange(mz.Select(m => (float)(2 * m * matchPpm * 1e-6)));
                 }
                 var extended = new HashSet<OpenPeak>();
+                // The open peaks ordered by their last m/z, so that the candidates of a centroid
+                // are found by binary search.
+                OpenPeak[] sorted = open.OrderBy(p => p.mzs[p.mzs.Count - 1]).ToArray();
+                double[] lastMz = sorted.Select(p => p.mzs[p.mzs.Count - 1]).ToArray();
                 for (int i = 0; i < mz.Length; i++)
                 {
                     if (!(ints[i] > 0))
@@ -105,13 +109,14 @@ namespace MaxQuant2.Features
                     }
                     OpenPeak best = null;
                     double bestDiff = double.MaxValue;
-                    foreach (OpenPeak p in open)
+                    double tol = mz[i] * matchPpm * 1e-6;
+                    int k = Array.BinarySearch(lastMz, mz[i] - tol);
+                    for (k = k < 0 ? ~k : k; k < lastMz.Length && lastMz[k] <= mz[i] + tol; k++)
                     {
-                        double last = p.mzs[p.mzs.Count - 1];
-                        double diff = Math.Abs(mz[i] - last);
-                        if (!extended.Contains(p) && diff <= last * matchPpm * 1e-6 && diff < bestDiff)
+                        double diff = Math.Abs(mz[i] - lastMz[k]);
+                        if (!extended.Contains(sorted[k]) && diff < bestDiff)
                         {
-                            best = p;
+                            best = sorted[k];
                             bestDiff = diff;
                         }
                     }
@@ -170,6 +175,9 @@ namespace MaxQuant2.Features
                     p.Write(writer);
                 }
             }
+            // Label assembly reads the records, in peak order, from a copy of its own (the data
+            // path with "_t2" appended), beside the file the peak list keeps open.
+            File.Copy(dataPath, dataPath + "_t2", true);
         }
 
         /// <summary>

@@ -52,7 +52,7 @@ namespace MaxQuant2.Features
 
         /// <summary>The ratio of the second to the first cluster of a labeling pair, and the scan shift used.</summary>
         public static void CalcRatiosDoublets(int[] inds, double[][][] addPatterns, int scanIndexOffset, out double ratio,
-            out int scanShift, IPeakListLayer peakList, IsotopeCluster[] isotopeClusters, double[] centerMz, bool rtShift)
+            out int scanShift, IPeakListLayer peakList, IList<IsotopeCluster> isotopeClusters, double[] centerMz, bool rtShift)
         {
             var v0 = GetVector(inds[0], addPatterns[0], 0, peakList, isotopeClusters);
             CalcRatio(v0, inds[1], addPatterns[1], scanIndexOffset, rtShift, peakList, isotopeClusters, out ratio, out scanShift);
@@ -61,7 +61,7 @@ namespace MaxQuant2.Features
         /// <summary>The ratios 1/0, 2/0 and 2/1 of a triplet; NaN where a form is missing.</summary>
         public static void CalcRatiosTriplets(int[] inds, double[][][] addPatterns, IList<int> scanIndexOffsets,
             out double ratio01, out double ratio02, out double ratio12, out int scanShift01, out int scanShift02,
-            out int scanShift12, IPeakListLayer peakList, IsotopeCluster[] isotopeClusters, double[] centerMz, bool rtShift)
+            out int scanShift12, IPeakListLayer peakList, IList<IsotopeCluster> isotopeClusters, double[] centerMz, bool rtShift)
         {
             CalcPair(inds, addPatterns, 1, 0, scanIndexOffsets[0], rtShift, peakList, isotopeClusters, out ratio01, out scanShift01);
             CalcPair(inds, addPatterns, 2, 0, scanIndexOffsets[1], rtShift, peakList, isotopeClusters, out ratio02, out scanShift02);
@@ -73,7 +73,7 @@ namespace MaxQuant2.Features
         /// found when the pair was formed, int.MaxValue where there was no pair.
         /// </summary>
         public static void CalcRatiosNplets(int[] inds, double[][][] addPatterns, IList<int[]> offsets, out double[][] ratios,
-            out int[][] scanShifts, IPeakListLayer peakList, IsotopeCluster[] isotopeClusters, double[] centerMz, bool rtShift)
+            out int[][] scanShifts, IPeakListLayer peakList, IList<IsotopeCluster> isotopeClusters, double[] centerMz, bool rtShift)
         {
             int n = inds.Length;
             ratios = new double[n][];
@@ -91,7 +91,7 @@ namespace MaxQuant2.Features
         }
 
         private static void CalcPair(int[] inds, double[][][] addPatterns, int j, int k, int offset, bool rtShift,
-            IPeakListLayer peakList, IsotopeCluster[] isotopeClusters, out double ratio, out int scanShift)
+            IPeakListLayer peakList, IList<IsotopeCluster> isotopeClusters, out double ratio, out int scanShift)
         {
             scanShift = 0;
             ratio = double.NaN;
@@ -109,7 +109,7 @@ namespace MaxQuant2.Features
         /// taken; otherwise the given offset is used.
         /// </summary>
         private static void CalcRatio(Dictionary<Tuple<int, int>, double> reference, int ind, double[][] addPattern,
-            int offset, bool rtShift, IPeakListLayer peakList, IsotopeCluster[] isotopeClusters, out double ratio, out int scanShift)
+            int offset, bool rtShift, IPeakListLayer peakList, IList<IsotopeCluster> isotopeClusters, out double ratio, out int scanShift)
         {
             scanShift = offset;
             double best = double.NegativeInfinity;
@@ -153,7 +153,7 @@ namespace MaxQuant2.Features
         }
 
         private static Dictionary<Tuple<int, int>, double> GetVector(int clusterIndex, double[][] addPattern, int scanShift,
-            IPeakListLayer peakList, IsotopeCluster[] isotopeClusters)
+            IPeakListLayer peakList, IList<IsotopeCluster> isotopeClusters)
         {
             var v = new Dictionary<Tuple<int, int>, double>();
             int[] members = isotopeClusters[clusterIndex].Members;

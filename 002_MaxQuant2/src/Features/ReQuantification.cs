@@ -151,6 +151,18 @@ namespace MaxQuant2.Features
             }
         }
 
+        /// <summary>How often the amino acid occurs in the sequence.</summary>
+        public static int GetAaCount(char aa, string sequence)
+        {
+            return sequence.Count(c => c == aa);
+        }
+
+        /// <summary>The mass differences of all label states to the state i1.</summary>
+        public static double[] CalcDeltasForNplets(int i1, IList<double> masses)
+        {
+            return masses.Select(m => m - masses[i1]).ToArray();
+        }
+
         private static double LabelMass(IEnumerable<Modification> label, char residue)
         {
             return label.Where(m => Residues(m).Contains(residue)).Sum(m => m.DeltaMass);

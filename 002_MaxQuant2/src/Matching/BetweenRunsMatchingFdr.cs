@@ -7,6 +7,7 @@ using System.IO;
 using BasicLib.Num;
 using MaxQuant2.Basic;
 using Utils.Num;
+using Utils.Num.Voronoi;
 
 namespace MaxQuant2.Matching
 {

@@ -48,10 +48,10 @@ namespace MaxQuant2.Misc
             double mz11 = 0;
             // The mass ranges of the first two scans are reused for every low and high spectrum
             // written.
-            rfl.GetMs2MassRange(0, ref mz10, ref mz11);
+            rfl.GetMs2MassRange(0, out mz10, out mz11);
             double mz20 = 0;
             double mz21 = 0;
-            rfl.GetMs2MassRange(1, ref mz20, ref mz21);
+            rfl.GetMs2MassRange(1, out mz20, out mz21);
 
             int[] indices = new int[numScans];
             for (int i = 0; i < numScans; i++)
@@ -77,12 +77,12 @@ namespace MaxQuant2.Misc
                         if (indices[j] == i)
                         {
                             // first bin
-                            rfl.GetMs2SpectrumArray(2 * j, false, ref rawMasses, ref rawIntens);
+                            rfl.GetMs2SpectrumArray(2 * j, false, out rawMasses, out rawIntens);
 
                             writer.AddSpectrum(j, 0, rawMasses, rawIntens, mz10, mz11,
                                 rts[2*j], tics[2*j], new double[0], 1000d, false, true,
                                 MsLib.Fragment.FragmentationTypeEnum.Unknown, MsLib.Enums.MassAnalyzerEnum.FTMS);
-                            rfl.GetMs2SpectrumArray(2 * j + 1, false, ref rawMasses, ref rawIntens);
+                            rfl.GetMs2SpectrumArray(2 * j + 1, false, out rawMasses, out rawIntens);
 
                             // second bin
                             writer.AddSpectrum(j, 0, rawMasses, rawIntens, mz20, mz21, 
@@ -97,7 +97,7 @@ namespace MaxQuant2.Misc
                     {
                         if (indices[j] == i)
                         {
-                            rfl.GetMs2SpectrumArray(j, false, ref rawMasses, ref rawIntens);
+                            rfl.GetMs2SpectrumArray(j, false, out rawMasses, out rawIntens);
 
                             // split down the middle
                             double[] fullMasses;

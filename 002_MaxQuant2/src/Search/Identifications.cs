@@ -420,6 +420,7 @@ namespace MaxQuant2.Search
             GroupParams param = mqpar.GetGroupParamsForFile(fileIndex);
             Enzyme[] enzymes = Tables.ToEnzymes(param.enzymes);
             EnzymeMode mode = param.enzymeMode;
+            IPeakListLayer fullScan = new PeakListFullScan(peakList, rf);
             for (int query = 0; query < peptides.Length; query++)
             {
                 SearchEnginePeptide[] isos = peptides[query];
@@ -500,7 +501,7 @@ namespace MaxQuant2.Search
                     }
                 }
                 identifiedPeptides[seqIndex].AddSearchEngineHit(msmsHit, mqpar, param, isos, fileIndex, type, multipletId, isotopeId,
-                    multiplet, isotopeCluster, retTime, mixtureB, peakList, monoMz, reQuantResult, null, null, float.NaN, float.NaN);
+                    multiplet, isotopeCluster, retTime, mixtureB, fullScan, monoMz, reQuantResult, null, null, float.NaN, float.NaN);
                 identifiedPeptides[seqIndex].UniqueProtein = isos[0].ProteinIndex.Length == 1;
                 identifiedPeptides[seqIndex].UniqueGroup = groupIndices.Count == 1;
             }

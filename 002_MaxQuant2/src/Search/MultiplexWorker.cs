@@ -309,7 +309,7 @@ namespace MaxQuant2.Search
                 var tmppep = ident.GetPeptidesByScanNumber(scannumber, precursor);
                 if (tmppep != null)
                 {
-                    tmppep = tmppep.Where(x => x.Score > 0f);
+                    tmppep = tmppep.Where(x => x.Score > 0f).ToArray();
                     if (tmppep.Count() == 0)
                     {
                         continue;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using BasicLib.Util;
@@ -40,7 +41,7 @@ namespace MaxQuant2.Work
 
         protected override void InternalCalculation(int taskIndex)
         {
-            Calculation(GetArguments(taskIndex).Select(Convert.ToString).ToArray());
+            Calculation(GetArguments(taskIndex).Select(a => Convert.ToString(a, CultureInfo.InvariantCulture)).ToArray());
         }
 
         protected override bool ExternalCalculation()
@@ -55,7 +56,7 @@ namespace MaxQuant2.Work
 
         protected override string GetCommandArguments(int taskIndex)
         {
-            return Id + " " + string.Join(" ", GetArguments(taskIndex).Select(a => "\"" + a + "\""));
+            return Id + " " + string.Join(" ", GetArguments(taskIndex).Select(a => "\"" + Convert.ToString(a, CultureInfo.InvariantCulture) + "\""));
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Utils.Num
 {
@@ -7,6 +8,29 @@ namespace Utils.Num
 	/// </summary>
 	public static class NumUtil
 	{
+		/// <summary>
+		/// The indices of the values that are numbers (neither NaN nor infinite).
+		/// </summary>
+		/// <summary>
+		/// The relative mass correction (in ppm) that the calibration spline of the mass range gives
+		/// at mz; 0 where the range has no spline.
+		/// </summary>
+		public static double RelativeCorrectionSpline(double mz, CubicSpline[] splines, int rangeIndex)
+		{
+			if (splines == null || rangeIndex < 0 || rangeIndex >= splines.Length || splines[rangeIndex] == null) return 0;
+			return splines[rangeIndex].Interpolate(mz);
+		}
+
+		public static int[] ValidEntries(IList<double> x)
+		{
+			List<int> valid = new List<int>();
+			for (int i = 0; i < x.Count; i++)
+			{
+				if (!double.IsNaN(x[i]) && !double.IsInfinity(x[i])) valid.Add(i);
+			}
+			return valid.ToArray();
+		}
+
 		/// <summary>
 		/// The value rounded to the given number of decimals, halves away from zero.
 		/// </summary>

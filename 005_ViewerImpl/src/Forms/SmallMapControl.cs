@@ -443,7 +443,7 @@ namespace ViewerImpl.Forms {
                     }
                     if (selected) {
                         symbolColor = HeatMapView.selectedColor;
-                        symbolType.GetPath(symbolSize, ref xs, ref ys);
+                        symbolType.GetPath(symbolSize, out xs, out ys);
                         // The symbol's y is the midpoint of the enclosing full scan's time span,
                         // e.g. a span of 10.0 to 10.4 places it at 10.2.
                         bitmap.DrawPath(symbolColor, xmass, ModelToViewY(Math.Min(ms1starttime, ms1endtime) + Math.Abs(ms1endtime - ms1starttime) / 2), xs, ys);
@@ -462,7 +462,7 @@ namespace ViewerImpl.Forms {
                             }
                         }
                     } else {
-                        symbolType.GetPath(symbolSize, ref xs, ref ys);
+                        symbolType.GetPath(symbolSize, out xs, out ys);
                         // Unselected symbols move to the span midpoint only when the span has both
                         // ends; otherwise the fragmentation time is used.
                         if (ms1span.Length == 2) {

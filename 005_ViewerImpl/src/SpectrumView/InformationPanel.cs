@@ -7,6 +7,7 @@ using System.Linq;
 using BasicLib.Forms.Base;
 using BasicLib.Graphic;
 using BasicLib.Util;
+using BasicLib.Num;
 using MsLib.Data;
 using MsLib.Enums;
 using ViewerImpl.Forms;

@@ -414,7 +414,7 @@ namespace ViewerImpl.SpectrumView
 
                     if (i == 0) // series
                     {
-                        var width = Margin.Left;
+                        float width = Margin.Left;
                         for (var j = 0; j < subtitle.Count; j++)
                         {
                             var colWidth = (float)cStyle[j] * TableWidth;
@@ -463,7 +463,7 @@ namespace ViewerImpl.SpectrumView
                 g.DrawLine(conturPen, Margin.Left, Margin.Top + (sequence.Length + 2) * Font.Height, Width,
                     Margin.Top + (sequence.Length + 2) * Font.Height);
 
-                var x = Margin.Left;
+                float x = Margin.Left;
                 for (var j = 0; j < subtitle.Count; j++)
                 {
                     var colWidth = (float)cStyle[j] * TableWidth;                    

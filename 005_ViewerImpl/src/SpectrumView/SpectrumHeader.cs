@@ -398,8 +398,8 @@ namespace ViewerImpl.SpectrumView
                         continue;
                     foreach (PeptideHit hit in tmp.Hits)
                     {
-                        if (hit.Uniprots != null && hit.Uniprots.Length > 0) 
-                            controlList.Add(CreateControl(StringUtils.Concat(";", hit.Uniprots), ContentAlignment.TopLeft, false));
+                        if (hit.ProteinIDs != null && hit.ProteinIDs.Length > 0) 
+                            controlList.Add(CreateControl(StringUtils.Concat(";", hit.ProteinIDs), ContentAlignment.TopLeft, false));
                     }
                 }
                 if (controlList.Count > 0)

@@ -78,6 +78,32 @@ namespace BasicLib.Num {
 			return dx == 0 ? y[i] : y[i - 1] + (t - x[i - 1]) * (y[i] - y[i - 1]) / dx;
 		}
 
+		/// <summary>
+		/// The value at t; dyda gets how it changes with each of the y values (the weights of the two
+		/// points around t).
+		/// </summary>
+		public double Get(double t, out double[] dyda) {
+			int n = x.Length;
+			dyda = new double[n];
+			if (n == 0) {
+				return double.NaN;
+			}
+			int i = Array.BinarySearch(x, t);
+			if (n == 1 || i >= 0) {
+				dyda[Math.Max(i, 0)] = 1;
+				return Get(t);
+			}
+			i = Math.Min(Math.Max(~i, 1), n - 1);
+			double dx = x[i] - x[i - 1];
+			double w = dx == 0 ? 1 : (t - x[i - 1]) / dx;
+			if (flatEnds) {
+				w = Math.Min(1, Math.Max(0, w));
+			}
+			dyda[i - 1] = 1 - w;
+			dyda[i] = w;
+			return Get(t);
+		}
+
 		private static int[] Order(double[] v) {
 			int[] o = new int[v.Length];
 			for (int i = 0; i < o.Length; i++) {

@@ -156,5 +156,76 @@ namespace BasicLib.Num
 			x[i1, j1] = x[i2, j2];
 			x[i2, j2] = t;
 		}
+	
+		/// <summary>The natural logarithm of 10, to turn powers of 10 into powers of e.</summary>
+		public const double log10 = 2.302585092994046;
+
+		/// <summary>
+		/// Hands each way of splitting n into k non-negative parts (as counts, in order) to action;
+		/// where prune is given, a partial split (its first j parts filled) for which it returns true
+		/// is not completed.
+		/// </summary>
+		public static void GetPartitions(int n, int k, Func<int[], int, bool> prune, Action<int[]> action)
+		{
+			Partition(new int[k], 0, n, prune, action);
+		}
+
+		private static void Partition(int[] parts, int j, int left, Func<int[], int, bool> prune, Action<int[]> action)
+		{
+			if (j == parts.Length - 1)
+			{
+				parts[j] = left;
+				action((int[]) parts.Clone());
+				return;
+			}
+			for (int c = 0; c <= left; c++)
+			{
+				parts[j] = c;
+				if (prune != null && prune(parts, j + 1)) continue;
+				Partition(parts, j + 1, left - c, prune, action);
+			}
+			parts[j] = 0;
+		}
+
+		/// <summary>The covariance matrix of the columns of the data (rows are observations).</summary>
+		public static double[,] CalcCovariance(double[,] data)
+		{
+			int n = data.GetLength(0), m = data.GetLength(1);
+			double[] mean = new double[m];
+			for (int i = 0; i < n; i++) for (int j = 0; j < m; j++) mean[j] += data[i, j] / n;
+			double[,] cov = new double[m, m];
+			for (int i = 0; i < n; i++)
+				for (int a = 0; a < m; a++)
+					for (int b = 0; b < m; b++) cov[a, b] += (data[i, a] - mean[a]) * (data[i, b] - mean[b]) / Math.Max(1, n - 1);
+			return cov;
+		}
+
+		/// <summary>The solution x of a x = b (Gauss-Jordan with partial pivoting; 0 where a column has no pivot).</summary>
+		public static double[] SolveLinearEquation(this double[,] a, double[] b)
+		{
+			int n = b.Length;
+			double[,] m = new double[n, n + 1];
+			for (int i = 0; i < n; i++)
+			{
+				for (int j = 0; j < n; j++) m[i, j] = a[i, j];
+				m[i, n] = b[i];
+			}
+			for (int c = 0; c < n; c++)
+			{
+				int p = c;
+				for (int r = c + 1; r < n; r++) if (Math.Abs(m[r, c]) > Math.Abs(m[p, c])) p = r;
+				for (int k = 0; k <= n; k++) { double t = m[c, k]; m[c, k] = m[p, k]; m[p, k] = t; }
+				if (m[c, c] == 0) continue;
+				for (int r = 0; r < n; r++)
+				{
+					if (r == c) continue;
+					double f = m[r, c] / m[c, c];
+					for (int k = c; k <= n; k++) m[r, k] -= f * m[c, k];
+				}
+			}
+			double[] x = new double[n];
+			for (int i = 0; i < n; i++) x[i] = m[i, i] == 0 ? 0 : m[i, n] / m[i, i];
+			return x;
+		}
 	}
 }

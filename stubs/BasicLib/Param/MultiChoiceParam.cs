@@ -40,6 +40,12 @@ namespace BasicLib.Param
 			}
 		}
 
+		/// <summary>Chooses none of the items.</summary>
+		public override void Clear()
+		{
+			Value = new int[0];
+		}
+
 		/// <summary>Adds the item of the index to the chosen ones.</summary>
 		public void AddSelectedIndex(int index)
 		{

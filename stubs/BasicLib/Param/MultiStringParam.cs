@@ -17,6 +17,11 @@ namespace BasicLib.Param
 
 		public override float Height { get { return 80; } }
 
+		public override void Clear()
+		{
+			Value = new string[0];
+		}
+
 		protected override Control Control
 		{
 			get

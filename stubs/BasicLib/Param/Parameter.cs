@@ -37,6 +37,12 @@ namespace BasicLib.Param
 		/// <summary>The height of the control in pixels.</summary>
 		public virtual float Height { get { return 26; } }
 
+		/// <summary>Whether the control of this setting has been made.</summary>
+		internal bool HasControl
+		{
+			get { return control != null; }
+		}
+
 		/// <summary>The control of this setting, made on first use.</summary>
 		public Control GetControl()
 		{

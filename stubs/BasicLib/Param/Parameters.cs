@@ -84,19 +84,19 @@ namespace BasicLib.Param
 		public BoolWithSubParams GetBoolWithSubParams(string name) { return (BoolWithSubParams)GetParam(name); }
 		public SingleChoiceWithSubParams GetSingleChoiceWithSubParams(string name) { return (SingleChoiceWithSubParams)GetParam(name); }
 
-		/// <summary>Shows every value in its control.</summary>
+		/// <summary>Shows every value in its control, where the control has been made.</summary>
 		public void UpdateControlsFromValue()
 		{
-			foreach (Parameter p in AllParameters)
+			foreach (Parameter p in AllParameters.Where(p => p.HasControl))
 			{
 				p.UpdateControlFromValue();
 			}
 		}
 
-		/// <summary>Takes every value from its control.</summary>
+		/// <summary>Takes every value from its control, where the control has been made.</summary>
 		public void SetValuesFromControl()
 		{
-			foreach (Parameter p in AllParameters)
+			foreach (Parameter p in AllParameters.Where(p => p.HasControl))
 			{
 				p.SetValueFromControl();
 			}

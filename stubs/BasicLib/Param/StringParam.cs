@@ -14,6 +14,11 @@ namespace BasicLib.Param
 		{
 		}
 
+		public override void Clear()
+		{
+			Value = "";
+		}
+
 		protected override Control Control
 		{
 			get { return new TextBox { Text = Value ?? "" }; }

@@ -12,13 +12,37 @@ namespace BasicLib.Util
 		/// The elements at the given indices, in the order of the indices.
 		/// </summary>
 		/// <summary>The elements that are not equal to the value.</summary>
+		/// <summary>
+		/// The elements of x without those at the given positions.
+		/// </summary>
+		public static T[] Remove<T>(IList<T> x, int[] indices)
+		{
+			HashSet<int> drop = new HashSet<int>(indices);
+			List<T> result = new List<T>();
+			for (int i = 0; i < x.Count; i++)
+			{
+				if (!drop.Contains(i)) result.Add(x[i]);
+			}
+			return result.ToArray();
+		}
+
+		/// <summary>
+		/// The number of true values.
+		/// </summary>
+		public static int Sum(this IList<bool> x)
+		{
+			int n = 0;
+			foreach (bool b in x) if (b) n++;
+			return n;
+		}
+
 		public static T[] Remove<T>(IList<T> x, T value)
 		{
 			return x.Where(v => !EqualityComparer<T>.Default.Equals(v, value)).ToArray();
 		}
 
 		/// <summary>Reverses the order of the elements in place.</summary>
-		public static void Revert<T>(IList<T> x)
+		public static void Revert<T>(this IList<T> x)
 		{
 			for (int i = 0, j = x.Count - 1; i < j; i++, j--)
 			{
@@ -673,6 +697,115 @@ namespace BasicLib.Util
 				else hi = mid;
 			}
 			return lo - 1;
+		}
+			/// <summary>The q-quantile of the values (linear between neighbours of the sorted values).</summary>
+		public static float Quantile(this IList<float> x, float q)
+		{
+			return Quantiles(x, q)[0];
+		}
+
+
+		/// <summary>The quantiles of the values at the fractions (linear between neighbours of the sorted values).</summary>
+		public static double[] Quantiles(this IList<double> x, params double[] fractions)
+		{
+			double[] sorted = new List<double>(x).ToArray();
+			Array.Sort(sorted);
+			double[] result = new double[fractions.Length];
+			for (int i = 0; i < fractions.Length; i++)
+			{
+				if (sorted.Length == 0) { result[i] = double.NaN; continue; }
+				double pos = fractions[i] * (sorted.Length - 1);
+				int lo = (int) Math.Floor(pos), hi = Math.Min(lo + 1, sorted.Length - 1);
+				result[i] = sorted[lo] + (pos - lo) * (sorted[hi] - sorted[lo]);
+			}
+			return result;
+		}
+
+
+		/// <summary>The mean of the values; stddev gets their standard deviation.</summary>
+		public static double MeanAndStddev(IList<double> x, ref double stddev)
+		{
+			double mean = 0;
+			foreach (double v in x) mean += v;
+			mean /= Math.Max(1, x.Count);
+			double sq = 0;
+			foreach (double v in x) sq += (v - mean) * (v - mean);
+			stddev = Math.Sqrt(sq / Math.Max(1, x.Count - 1));
+			return mean;
+		}
+
+
+		public static double[] ToDoubles(this IList<float> x)
+		{
+			double[] result = new double[x.Count];
+			for (int i = 0; i < result.Length; i++) result[i] = x[i];
+			return result;
+		}
+
+
+		public static double[] ToDoubles(this IList<int> x)
+		{
+			double[] result = new double[x.Count];
+			for (int i = 0; i < result.Length; i++) result[i] = x[i];
+			return result;
+		}
+
+
+		/// <summary>The values without those at the positions.</summary>
+		public static T[] Remove<T>(this IList<T> x, IList<int> positions)
+		{
+			HashSet<int> drop = new HashSet<int>(positions);
+			List<T> result = new List<T>();
+			for (int i = 0; i < x.Count; i++) if (!drop.Contains(i)) result.Add(x[i]);
+			return result.ToArray();
+		}
+
+
+		/// <summary>The values in consecutive pieces of the size (the last may be shorter).</summary>
+		public static T[][] Split<T>(this IList<T> x, int size)
+		{
+			List<T[]> result = new List<T[]>();
+			for (int i = 0; i < x.Count; i += size) result.Add(SubArray(x, i, Math.Min(i + size, x.Count)));
+			return result.ToArray();
+		}
+
+
+		public static T[] ToArray<T>(this HashSet<T> x)
+		{
+			T[] result = new T[x.Count];
+			x.CopyTo(result);
+			return result;
+		}
+
+
+		public static int MaxInd(this IList<int> x)
+		{
+			int best = -1;
+			for (int i = 0; i < x.Count; i++) if (best < 0 || x[i] > x[best]) best = i;
+			return best;
+		}
+
+
+		public static void MinMax(IList<double> x, out double min, out double max)
+		{
+			min = double.MaxValue;
+			max = double.MinValue;
+			foreach (double v in x)
+			{
+				min = Math.Min(min, v);
+				max = Math.Max(max, v);
+			}
+		}
+
+
+		/// <summary>Widens min and max so that they enclose the values.</summary>
+		public static void MinMax(float[] x, ref double min, ref double max)
+		{
+			foreach (float v in x)
+			{
+				min = Math.Min(min, v);
+				max = Math.Max(max, v);
+			}
 		}
 	}
 }

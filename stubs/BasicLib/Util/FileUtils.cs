@@ -15,6 +15,14 @@ namespace BasicLib.Util
 		/// <summary>
 		/// The folder of the configuration files, "conf" beside the program.
 		/// </summary>
+		/// <summary>
+		/// The name of the file of the path, with or without its extension.
+		/// </summary>
+		public static string GetFileName(string path, bool withExtension)
+		{
+			return withExtension ? Path.GetFileName(path) : Path.GetFileNameWithoutExtension(path);
+		}
+
 		public static string GetConfigPath()
 		{
 			return Path.Combine(executablePath, "conf");
@@ -233,6 +241,12 @@ namespace BasicLib.Util
 		public static void DeleteFile(string path)
 		{
 			if (File.Exists(path)) File.Delete(path);
+		}
+	
+		/// <summary>Moves the folder with all it holds to the new place, which must not exist yet.</summary>
+		public static void MoveFolderOld(string from, string to)
+		{
+			Directory.Move(from, to);
 		}
 	}
 }

@@ -38,6 +38,20 @@ namespace BasicLib.Util
 		/// Reads the text form of Concat with two separators back, e.g. "1,2;3" with ',' and ';'
 		/// gives {{1, 2}, {3}}; an empty part gives an empty array.
 		/// </summary>
+		/// <summary>
+		/// The number in superscript digits, with a superscript plus sign after it (or before it)
+		/// when asked to.
+		/// </summary>
+		public static string ToSuperscript(int n, bool withSign, bool signFirst)
+		{
+			const string digits = "\u2070\u00b9\u00b2\u00b3\u2074\u2075\u2076\u2077\u2078\u2079";
+			System.Text.StringBuilder sb = new System.Text.StringBuilder();
+			foreach (char c in System.Math.Abs(n).ToString(System.Globalization.CultureInfo.InvariantCulture)) sb.Append(digits[c - '0']);
+			string sign = n < 0 ? "\u207b" : "\u207a";
+			if (!withSign) return n < 0 ? sign + sb : sb.ToString();
+			return signFirst ? sign + sb : sb + sign;
+		}
+
 		public static int[][] SplitToInt(char separator, char separator2, string s)
 		{
 			string[] parts = s.Split(separator2);

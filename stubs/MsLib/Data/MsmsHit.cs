@@ -21,8 +21,8 @@ namespace MsLib.Data
         public MsmsHit(SearchEnginePeptide[] candidates, int scanNumber, byte precursor, int scanEventIndex, int rawFileIndex,
             QueryType type, int multipletId, float retentionTime, float mixtureB, double parentMz, double monoisotopicMz,
             ushort[] fixedModifications, byte multiplicity, string[][] labels, int fragmentationTypeIndex, int massAnalyzerIndex,
-            float intensityFractionWindow, float intensityFractionTotal, float basePeakFraction, int monoMeasured,
-            float precursorIntensityFraction, float inverseK0, int monoisotopicCharge, float maxRetentionTime, bool multiplex,
+            float intensityFractionWindow, float intensityFractionTotal, float basePeakFraction, int precursorFullScanNumber,
+            float precursorIntensity, float precursorApexFraction, int precursorApexOffset, float precursorApexOffsetTime, bool multiplex,
             int scanIndex)
         {
             this.candidates = candidates;
@@ -44,11 +44,11 @@ namespace MsLib.Data
             IntensityFractionWindow = intensityFractionWindow;
             IntensityFractionTotal = intensityFractionTotal;
             BasePeakFraction = basePeakFraction;
-            MonoMeasured = monoMeasured;
-            PrecursorIntensityFraction = precursorIntensityFraction;
-            InverseK0 = inverseK0;
-            MonoisotopicCharge = monoisotopicCharge;
-            MaxRetentionTime = maxRetentionTime;
+            PrecursorFullScanNumber = precursorFullScanNumber;
+            PrecursorIntensity = precursorIntensity;
+            PrecursorApexFraction = precursorApexFraction;
+            PrecursorApexOffset = precursorApexOffset;
+            PrecursorApexOffsetTime = precursorApexOffsetTime;
             Multiplex = multiplex;
             ScanIndex = scanIndex;
             SearchEnginePeptide best = candidates[0];
@@ -72,8 +72,7 @@ namespace MsLib.Data
         }
 
         /// <summary>
-        /// Reads a hit written by Write. The peak annotation is not stored; it stays empty until
-        /// the hit is rescored.
+        /// Reads a hit written by Write.
         /// </summary>
         public MsmsHit(BinaryReader reader)
         {
@@ -108,11 +107,11 @@ namespace MsLib.Data
             IntensityFractionWindow = reader.ReadSingle();
             IntensityFractionTotal = reader.ReadSingle();
             BasePeakFraction = reader.ReadSingle();
-            MonoMeasured = reader.ReadInt32();
-            PrecursorIntensityFraction = reader.ReadSingle();
-            InverseK0 = reader.ReadSingle();
-            MonoisotopicCharge = reader.ReadInt32();
-            MaxRetentionTime = reader.ReadSingle();
+            PrecursorFullScanNumber = reader.ReadInt32();
+            PrecursorIntensity = reader.ReadSingle();
+            PrecursorApexFraction = reader.ReadSingle();
+            PrecursorApexOffset = reader.ReadInt32();
+            PrecursorApexOffsetTime = reader.ReadSingle();
             Multiplex = reader.ReadBoolean();
             Id = reader.ReadInt32();
             EvidenceId = reader.ReadInt32();
@@ -125,13 +124,15 @@ namespace MsLib.Data
             Combinatorics = reader.ReadInt32();
             Nloss = reader.ReadInt32();
             IntensityCoverage = reader.ReadSingle();
+            PeakCoverage = reader.ReadSingle();
             Intensities = new float[reader.ReadInt32()];
             for (int i = 0; i < Intensities.Length; i++) Intensities[i] = reader.ReadSingle();
             MassDiffs = new float[reader.ReadInt32()];
             for (int i = 0; i < MassDiffs.Length; i++) MassDiffs[i] = reader.ReadSingle();
             Masses = new double[reader.ReadInt32()];
             for (int i = 0; i < Masses.Length; i++) Masses[i] = reader.ReadDouble();
-            Annotation = new PeakAnnotation[0];
+            Annotation = new PeakAnnotation[reader.ReadInt32()];
+            for (int i = 0; i < Annotation.Length; i++) Annotation[i] = ReadAnnotation(reader.ReadInt32(), reader);
         }
 
         public void Write(BinaryWriter writer)
@@ -169,11 +170,11 @@ namespace MsLib.Data
             writer.Write(IntensityFractionWindow);
             writer.Write(IntensityFractionTotal);
             writer.Write(BasePeakFraction);
-            writer.Write(MonoMeasured);
-            writer.Write(PrecursorIntensityFraction);
-            writer.Write(InverseK0);
-            writer.Write(MonoisotopicCharge);
-            writer.Write(MaxRetentionTime);
+            writer.Write(PrecursorFullScanNumber);
+            writer.Write(PrecursorIntensity);
+            writer.Write(PrecursorApexFraction);
+            writer.Write(PrecursorApexOffset);
+            writer.Write(PrecursorApexOffsetTime);
             writer.Write(Multiplex);
             writer.Write(Id);
             writer.Write(EvidenceId);
@@ -186,12 +187,19 @@ namespace MsLib.Data
             writer.Write(Combinatorics);
             writer.Write(Nloss);
             writer.Write(IntensityCoverage);
+            writer.Write(PeakCoverage);
             writer.Write(Intensities.Length);
             foreach (float x in Intensities) writer.Write(x);
             writer.Write(MassDiffs.Length);
             foreach (float x in MassDiffs) writer.Write(x);
             writer.Write(Masses.Length);
             foreach (double x in Masses) writer.Write(x);
+            writer.Write(Annotation.Length);
+            foreach (PeakAnnotation a in Annotation)
+            {
+                writer.Write(GetAnnotType(a));
+                a.Write(writer);
+            }
         }
 
         private static Dictionary<ushort, float[]> ReadModDictionary(BinaryReader reader)
@@ -254,6 +262,12 @@ namespace MsLib.Data
             return 0;
         }
 
+        /// <summary>How often the modification of the name occurs in the true modifications of the hit.</summary>
+        public int GetModCount(string modification)
+        {
+            return GetModCount(Tables.Modifications[modification].Index);
+        }
+
         /// <summary>How often the modification occurs in the true modifications of the hit.</summary>
         public int GetModCount(ushort modification)
         {
@@ -288,11 +302,11 @@ namespace MsLib.Data
         public float IntensityFractionWindow { get; }
         public float IntensityFractionTotal { get; }
         public float BasePeakFraction { get; }
-        public int MonoMeasured { get; }
-        public float PrecursorIntensityFraction { get; }
-        public float InverseK0 { get; }
-        public int MonoisotopicCharge { get; }
-        public float MaxRetentionTime { get; }
+        public int PrecursorFullScanNumber { get; }
+        public float PrecursorIntensity { get; }
+        public float PrecursorApexFraction { get; }
+        public int PrecursorApexOffset { get; }
+        public float PrecursorApexOffsetTime { get; }
         public bool Multiplex { get; }
         public int Id { get; set; }
         public int EvidenceId { get; set; } = -1;
@@ -318,6 +332,62 @@ namespace MsLib.Data
         /// The share of the spectrum's intensity that the matched peaks explain.
         /// </summary>
         public float IntensityCoverage { get; private set; }
+
+        /// <summary>
+        /// The share of the spectrum's peaks that the matched peaks explain.
+        /// </summary>
+        public float PeakCoverage { get; private set; }
+
+        /// <summary>
+        /// The lowest probability of a placed modification to sit where it was placed; NaN where no
+        /// placement was scored.
+        /// </summary>
+        public double LocalizationProb => MinOverPlacedSites(modProbabilities);
+
+        /// <summary>
+        /// The lowest score difference of a placed modification at its position; NaN where no
+        /// placement was scored.
+        /// </summary>
+        public double ScoreDiff => MinOverPlacedSites(modScoreDiffs);
+
+        private double MinOverPlacedSites(Dictionary<ushort, float[]> values)
+        {
+            double min = double.NaN;
+            for (int pos = 0; TrueModifications != null && pos < TrueModifications.Length; pos++)
+            {
+                float[] v;
+                if (!values.TryGetValue(TrueModifications.GetModificationAt(pos), out v) || pos >= v.Length) continue;
+                if (double.IsNaN(min) || v[pos] < min) min = v[pos];
+            }
+            return min;
+        }
+
+        /// <summary>
+        /// The label state of the best candidate as text, e.g. "1"; null where it has none.
+        /// </summary>
+        public string GetMultipletStateString()
+        {
+            int state = candidates.Length > 0 ? MultipletIndexArray[0] : -1;
+            return state < 0 ? null : state.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        public MsLib.Analyzer.MassAnalyzer GetMassAnalyzer()
+        {
+            return MsLib.Analyzer.MassAnalyzer.AllMassAnalyzers[MassAnalyzerIndex];
+        }
+
+        /// <summary>
+        /// Whether a diagnostic peak of the modification on the amino acid was matched.
+        /// </summary>
+        public bool HasDiagnosticPeak(ushort modType, char aa)
+        {
+            foreach (PeakAnnotation annot in Annotation)
+            {
+                var d = annot as DiagnosticPeakAnnotation;
+                if (d != null && d.ModInd == modType && d.Aa == aa) return true;
+            }
+            return false;
+        }
 
         public FragmentationType GetFragmentationType()
         {
@@ -405,6 +475,7 @@ namespace MsLib.Data
                 TrueModifications = state;
                 Combinatorics = combinations;
                 IntensityCoverage = coverage;
+                PeakCoverage = specMasses.Length == 0 ? 0 : (float) new HashSet<double>(masses).Count / specMasses.Length;
                 Annotation = annotations;
                 Intensities = intensities;
                 MassDiffs = diffs;

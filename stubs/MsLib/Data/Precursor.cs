@@ -22,6 +22,11 @@ namespace MsLib.Data
 		public FragmentationTypeEnum Fragmentation { get; set; }
 
 		/// <summary>
+		/// A line that tells where the precursor comes from.
+		/// </summary>
+		public string Header { get; set; }
+
+		/// <summary>
 		/// How the precursor was found: MULTI, ISO or PEAK.
 		/// </summary>
 		public string PrecursorType { get; set; }

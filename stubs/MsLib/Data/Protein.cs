@@ -49,7 +49,7 @@ namespace MsLib.Data
         /// Hands every peptide of the digestion to action as (sequence, at protein N-terminus, at
         /// protein C-terminus, start index). Specific: both ends at a cleavage site (or the protein's
         /// ends), with at most maxMissed sites inside; SemiSpecific: one end so; SemiN / SemiC: the N-
-        /// or C-terminal end so; NoCleavage: the whole protein; Unspecific: every stretch. Only peptides
+        /// or C-terminal end so; NoCleavage (Unspecific): every stretch, without a cleavage rule. Only peptides
         /// of minLen to maxLen residues are handed on.
         /// </summary>
         public void Digest(EnzymeMode mode, int minLen, int maxLen, int maxMissed, IList<Enzyme> enzymes,
@@ -79,10 +79,6 @@ namespace MsLib.Data
             };
             switch (mode)
             {
-                case EnzymeMode.NoCleavage:
-                    emit(0, n);
-                    break;
-                case EnzymeMode.Specific:
                 case EnzymeMode.Full:
                     for (int i = 0; i < cuts.Count - 1; i++)
                     {

@@ -112,5 +112,17 @@ namespace MsLib.Data {
 			}
 			return lo < Count ? lo : -1;
 		}
+
+		/// <summary>
+		/// The index of the peak closest to the mass; with withinRange, -1 where the mass lies
+		/// outside the masses of the spectrum. -1 for an empty spectrum.
+		/// </summary>
+		public int GetClosestIndex(double mass, bool withinRange) {
+			if (Count == 0 || (withinRange && (mass < masses[0] || mass > masses[Count - 1]))) return -1;
+			int ceil = GetCeilIndex(mass);
+			if (ceil == -1) return Count - 1;
+			if (ceil == 0) return 0;
+			return mass - masses[ceil - 1] <= masses[ceil] - mass ? ceil - 1 : ceil;
+		}
 	}
 }

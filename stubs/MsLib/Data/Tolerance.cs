@@ -7,6 +7,11 @@ namespace MsLib.Data
 {
 	public class Tolerance
 	{
+		/// <summary>A tolerance of 0 ppm, for reading one from a parameter file.</summary>
+		public Tolerance() : this(0, Unit.Ppm)
+		{
+		}
+
 		public Tolerance(double value, Unit unit)
 		{
 			Value = value;
@@ -28,7 +33,7 @@ namespace MsLib.Data
 		}
 
 		public double Value { get; set; }
-		public Unit Unit { get; }
+		public Unit Unit { get; set; }
 
 		/// <summary>
 		/// The largest deviation allowed from the given mass in Dalton.

@@ -13,6 +13,11 @@ namespace MsLib.Fragment
 		/// </summary>
 		public Tolerance Tolerance { get; set; }
 
+		/// <summary>Settings without a name, for reading them from a parameter file.</summary>
+		public FragmentSpectrumSettings() : this(null, 0, 0, true, false, false, false, false, false)
+		{
+		}
+
 		public FragmentSpectrumSettings(string name, int topx, double tolerance, bool inPpm, bool deisotope,
 			bool higherCharges, bool includeWater, bool includeAmmonia, bool dependentLosses)
 		{
@@ -40,6 +45,23 @@ namespace MsLib.Fragment
 		public bool IncludeWater { get; set; }
 		public bool IncludeAmmonia { get; set; }
 		public bool DependentLosses { get; set; }
+
+		/// <summary>
+		/// How far the measured m/z lies from the computed one (measured minus computed), in ppm
+		/// of the measured m/z or in Dalton.
+		/// </summary>
+		public static double CalcDeviation(MsLib.Enums.Unit unit, double computed, double measured)
+		{
+			return unit == MsLib.Enums.Unit.Ppm ? (measured - computed) / measured * 1e6 : measured - computed;
+		}
+
+		/// <summary>
+		/// The size of CalcDeviation.
+		/// </summary>
+		public static double CalcAbs(MsLib.Enums.Unit unit, double computed, double measured)
+		{
+			return Math.Abs(CalcDeviation(unit, computed, measured));
+		}
 
 		public bool InPpm
 		{

@@ -41,6 +41,19 @@ namespace MsLib.Fragment
 		public int Index { get; }
 
 		/// <summary>
+		/// How the MS/MS scans of this type are marked in maps: whether they are shown, and with
+		/// which symbol, size (pixels) and colour, for identified and unidentified scans apart.
+		/// </summary>
+		public bool SymbolVisibleIdentified { get; set; } = true;
+		public bool SymbolVisibleUnidentified { get; set; } = true;
+		public BasicLib.Symbol.SymbolType SymbolTypeIdentified { get; set; } = BasicLib.Symbol.SymbolType.filledSquare;
+		public BasicLib.Symbol.SymbolType SymbolTypeUnidentified { get; set; } = BasicLib.Symbol.SymbolType.square;
+		public int SymbolSizeIdentified { get; set; } = 5;
+		public int SymbolSizeUnidentified { get; set; } = 5;
+		public System.Drawing.Color SymbolColorIdentified { get; set; } = System.Drawing.Color.Blue;
+		public System.Drawing.Color SymbolColorUnidentified { get; set; } = System.Drawing.Color.DarkGray;
+
+		/// <summary>
 		/// The series the N-terminal and the C-terminal fragments of this type belong to.
 		/// </summary>
 		public IonType NTermIons { get; } = IonType.B;

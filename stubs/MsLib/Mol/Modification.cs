@@ -18,6 +18,29 @@ namespace MsLib.Mol
 		public ushort Index { get; }
 		public double DeltaMass { get; }
 
+		/// <summary>
+		/// The short name shown in modified sequences: the first two letters of the name in lower
+		/// case ("Oxidation (M)" gives "ox").
+		/// </summary>
+		public string Abbreviation
+		{
+			get { return Name.Substring(0, System.Math.Min(2, Name.Length)).ToLowerInvariant(); }
+		}
+
+		/// <summary>
+		/// The formula the modification adds (and, after " - ", the one it removes).
+		/// </summary>
+		public string Composition { get; set; }
+
+		/// <summary>
+		/// The letters of the residues it may sit on, as Sites has them.
+		/// </summary>
+		public char[] GetSiteArray()
+		{
+			string letters = SiteLetters;
+			return letters.Length == 0 ? new[] {'-'} : letters.ToCharArray();
+		}
+
 		public string Title
 		{
 			get { return Name; }
@@ -134,6 +157,14 @@ namespace MsLib.Mol
 		public static Modification[] FromIndices(IList<ushort> indices)
 		{
 			return Tables.ToModifications(indices);
+		}
+
+		/// <summary>The names of the modifications.</summary>
+		public static string[] ToStrings(IList<Modification> mods)
+		{
+			string[] result = new string[mods.Count];
+			for (int i = 0; i < result.Length; i++) result[i] = mods[i].Name;
+			return result;
 		}
 
 		/// <summary>

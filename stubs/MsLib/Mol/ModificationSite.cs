@@ -20,6 +20,9 @@ namespace MsLib.Mol
         /// </summary>
         public NeutralLossLib[] diagnostic_collection;
 
+        /// <summary>The neutral losses of the modification at this residue; null or empty for none.</summary>
+        public NeutralLossLib[] neutralloss_collection;
+
         public bool HasDiagnosticPeak
         {
             get { return diagnostic_collection.Length > 0; }

@@ -100,7 +100,10 @@ namespace MsLib.Mol
 			for (int i = 0; i < table.Length; i++)
 			{
 				double delta = MolUtil.CalcMonoMass(table[i][1]) - (table[i].Length > 2 ? MolUtil.CalcMonoMass(table[i][2]) : 0);
-				ModificationList[i] = new Modification(table[i][0], (ushort) i, delta);
+				ModificationList[i] = new Modification(table[i][0], (ushort) i, delta)
+				{
+					Composition = table[i][1] + (table[i].Length > 2 ? " - " + table[i][2] : "")
+				};
 				Modifications.Add(table[i][0], ModificationList[i]);
 			}
 		}
@@ -141,7 +144,7 @@ namespace MsLib.Mol
 			throw new KeyNotFoundException("Unknown enzyme: " + name);
 		}
 
-		public static Enzyme[] ToEnzymes(IList<string> names)
+		public static Enzyme[] ToEnzymes(this IList<string> names)
 		{
 			Enzyme[] result = new Enzyme[names.Count];
 			for (int i = 0; i < result.Length; i++)

@@ -15,11 +15,11 @@ namespace MsLib.Search
     {
         public SearchEngineParams(string[] enzymes, EnzymeMode enzymeMode, int maxMissedCleavages, string[] variableModifications,
             string[] fixedModifications, string[] fastaFiles, DecoyMode decoyMode, bool includeContaminants, bool equalIl,
-            string specialAas, double peptideMassTol, int maxCandidates, bool hasAdditionalVariableModifications,
+            string specialAas, double peptideMassTol, int minScore, bool hasAdditionalVariableModifications,
             string[][] additionalVariableModifications, string[][] additionalVariableModificationProteins, double topxWindow,
             double maxPeptideMass, int maxNmods, bool allIonFragmentation, int minUnspecificLength, int maxUnspecificLength)
             : this(enzymes, enzymeMode, maxMissedCleavages, variableModifications, fixedModifications, false, new string[0][],
-                fastaFiles, decoyMode, includeContaminants, equalIl, specialAas, peptideMassTol, maxCandidates,
+                fastaFiles, decoyMode, includeContaminants, equalIl, specialAas, peptideMassTol, minScore,
                 hasAdditionalVariableModifications, additionalVariableModifications, additionalVariableModificationProteins,
                 topxWindow, maxPeptideMass, maxNmods, allIonFragmentation, minUnspecificLength, maxUnspecificLength)
         {
@@ -28,7 +28,7 @@ namespace MsLib.Search
         /// <param name="hasLabels">Whether labels holds the label modifications of each label state.</param>
         public SearchEngineParams(string[] enzymes, EnzymeMode enzymeMode, int maxMissedCleavages, string[] variableModifications,
             string[] fixedModifications, bool hasLabels, string[][] labels, string[] fastaFiles, DecoyMode decoyMode,
-            bool includeContaminants, bool equalIl, string specialAas, double peptideMassTol, int maxCandidates,
+            bool includeContaminants, bool equalIl, string specialAas, double peptideMassTol, int minScore,
             bool hasAdditionalVariableModifications, string[][] additionalVariableModifications,
             string[][] additionalVariableModificationProteins, double topxWindow, double maxPeptideMass, int maxNmods,
             bool allIonFragmentation, int minUnspecificLength, int maxUnspecificLength)
@@ -45,7 +45,7 @@ namespace MsLib.Search
             EqualIl = equalIl;
             SpecialAas = specialAas;
             PeptideMassTol = peptideMassTol;
-            MaxCandidates = maxCandidates;
+            MinScore = minScore;
             HasAdditionalVariableModifications = hasAdditionalVariableModifications;
             additionalVariableModifications1 = additionalVariableModifications ?? new string[0][];
             AdditionalVariableModificationProteins = additionalVariableModificationProteins ?? new string[0][];
@@ -88,9 +88,11 @@ namespace MsLib.Search
         public double PeptideMassTol { get; set; }
 
         /// <summary>
-        /// The most candidate peptides the engine scores per spectrum.
+        /// The minimum score handed to the search engine with the settings; the in-process search
+        /// (MaxQuant2.Search.SearchEngineAnalysis) reports every candidate with a positive score and
+        /// leaves thresholds to the later filtering.
         /// </summary>
-        public int MaxCandidates { get; set; }
+        public int MinScore { get; set; }
 
         public bool HasAdditionalVariableModifications { get; set; }
 
@@ -232,7 +234,7 @@ namespace MsLib.Search
                 "variableModifications=" + string.Join(";", VariableModifications), "fixedModifications=" + string.Join(";", FixedModifications),
                 "labelModifications=" + string.Join("|", Array.ConvertAll(LabelModifications, x => string.Join(";", x))),
                 "fastaFiles=" + string.Join(";", FastaFiles), "decoyMode=" + DecoyMode, "includeContaminants=" + IncludeContaminants,
-                "equalIl=" + EqualIl, "specialAas=" + SpecialAas, "peptideMassTol=" + PeptideMassTol.ToString(System.Globalization.CultureInfo.InvariantCulture), "maxCandidates=" + MaxCandidates,
+                "equalIl=" + EqualIl, "specialAas=" + SpecialAas, "peptideMassTol=" + PeptideMassTol.ToString(System.Globalization.CultureInfo.InvariantCulture), "minScore=" + MinScore,
                 "additionalVariableModifications=" + (HasAdditionalVariableModifications ? string.Join(";", AdditionalVariableModifications) : ""),
                 "topxWindow=" + TopxWindow.ToString(System.Globalization.CultureInfo.InvariantCulture), "maxPeptideMass=" + MaxPeptideMass.ToString(System.Globalization.CultureInfo.InvariantCulture), "maxNmods=" + MaxNmods,
                 "allIonFragmentation=" + AllIonFragmentation, "minUnspecificLength=" + MinUnspecificLength,

@@ -51,6 +51,14 @@ namespace Utils.Forms.Basic
             get { return drawPanel; }
         }
 
+        /// <summary>
+        /// The part below the headers that holds the axes and the draw panel.
+        /// </summary>
+        public Control BottomPanel
+        {
+            get { return topbottomContainer.Panel2; }
+        }
+
         public NumericAxis TopAxis
         {
             get { return topAxis; }

@@ -179,6 +179,14 @@ namespace BasicLib.Forms.Table
 		}
 
 		/// <summary>
+		/// Tells the listeners that the selection has changed, as if the user had changed it.
+		/// </summary>
+		public void FireSelectionChange()
+		{
+			SelectionChanged?.Invoke(this, EventArgs.Empty);
+		}
+
+		/// <summary>
 		/// Selects only the row shown at the given position and scrolls it into view.
 		/// </summary>
 		public void SetSetectedViewIndex(int index)
