@@ -13,7 +13,7 @@ namespace MaxQuant2
 		{
 			Application.EnableVisualStyles();
 			Application.SetCompatibleTextRenderingDefault(false);
-			Application.Run(new Form { Text = "Proteomics workflow" });
+			Application.Run(new MainForm());
 		}
 	}
 }
