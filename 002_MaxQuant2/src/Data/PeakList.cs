@@ -50,9 +50,9 @@ namespace MaxQuant2.Data
 		}
 		
 		public static string CalcLayerPath(string basePath, bool positive, out string layerFolder) {
-			// basePath must contain a backslash; with none, i is -1 and Substring throws. For
+			// basePath must contain a backslash or slash; with none, i is -1 and Substring throws. For
 			// "C:\x\run.dat" the positive path is "C:\x\p0\run.dat".
-			int i = basePath.LastIndexOf('\\');
+			int i = basePath.LastIndexOfAny(new[] { '\\', '/' });
 			string folder = basePath.Substring(0, i);
 			string file = basePath.Substring(i + 1);
 			layerFolder = folder + @"\" + (positive ? "p0" : "n0");

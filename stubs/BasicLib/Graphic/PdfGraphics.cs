@@ -1,84 +1,93 @@
 // Stand-in for BasicLib.Graphic.PdfGraphics of the maker's library, which can't be had: an
-// IGraphics that writes what is drawn as a one-page PDF document (lines, shapes, text in the
-// standard Helvetica fonts and images) into a file when it is disposed. Transparency is dropped.
+// IGraphics that hands what is drawn on to iTextSharp (lines, shapes, text in the standard
+// Helvetica fonts and images), which writes it as a PDF document into a file; the document is
+// finished when this is disposed. Transparency of colours is dropped.
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Globalization;
+using System.Drawing.Imaging;
 using System.IO;
-using System.IO.Compression;
-using System.Text;
+using iTextSharp.text.pdf;
 
 namespace BasicLib.Graphic
 {
 	public class PdfGraphics : IGraphics
 	{
-		private const double kappa = 0.5523;
-		private readonly string filename;
-		private readonly int width, height;
-		private readonly StringBuilder content = new StringBuilder();
-		private readonly List<string> pages = new List<string>();
-		private readonly List<byte[]> images = new List<byte[]>();
-		private readonly List<Size> imageSizes = new List<Size>();
+		private readonly int height;
+		private readonly iTextSharp.text.Document document;
+		private readonly PdfContentByte cb;
+		private readonly BaseFont regular = BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.WINANSI, false);
+		private readonly BaseFont bold = BaseFont.CreateFont(BaseFont.HELVETICA_BOLD, BaseFont.WINANSI, false);
 		private readonly Graphics measure = Graphics.FromImage(new Bitmap(1, 1));
 
 		public PdfGraphics(string filename, int width, int height)
 		{
-			this.filename = filename;
-			this.width = width;
 			this.height = height;
-			content.Append("1 0 0 -1 0 " + height + " cm\nq\n");
+			document = new iTextSharp.text.Document(new iTextSharp.text.Rectangle(width, height), 0, 0, 0, 0);
+			PdfWriter writer = PdfWriter.GetInstance(document, new FileStream(filename, FileMode.Create));
+			document.Open();
+			cb = writer.DirectContent;
+			BeginPage();
 		}
 
 		public SmoothingMode SmoothingMode { get; set; }
 		public CompositingMode CompositingMode { get; set; }
 
-		private static string N(double v)
+		/// <summary>
+		/// Flips y so that the callers' coordinates count from the top left corner.
+		/// </summary>
+		private void BeginPage()
 		{
-			return v.ToString("0.###", CultureInfo.InvariantCulture);
+			cb.ConcatCtm(1, 0, 0, -1, 0, height);
+			cb.SaveState();
 		}
 
-		private static string Rgb(Color c)
+		private static iTextSharp.text.BaseColor Rgb(Color c)
 		{
-			return N(c.R / 255.0) + " " + N(c.G / 255.0) + " " + N(c.B / 255.0);
+			return new iTextSharp.text.BaseColor(c.R, c.G, c.B);
 		}
 
 		private void StrokeWith(Pen pen)
 		{
-			content.Append(Rgb(pen.Color) + " RG " + N(pen.Width) + " w\n");
+			cb.SetColorStroke(Rgb(pen.Color));
+			cb.SetLineWidth(pen.Width);
 		}
 
 		private void FillWith(Brush brush)
 		{
 			SolidBrush s = brush as SolidBrush;
 			LinearGradientBrush l = brush as LinearGradientBrush;
-			content.Append(Rgb(s != null ? s.Color : l != null ? l.LinearColors[0] : Color.Black) + " rg\n");
+			cb.SetColorFill(Rgb(s != null ? s.Color : l != null ? l.LinearColors[0] : Color.Black));
 		}
 
 		private void Path(Point[] points, bool close)
 		{
-			for (int i = 0; i < points.Length; i++)
-			{
-				content.Append(N(points[i].X) + " " + N(points[i].Y) + (i == 0 ? " m\n" : " l\n"));
-			}
-			if (close) content.Append("h\n");
+			cb.MoveTo(points[0].X, points[0].Y);
+			for (int i = 1; i < points.Length; i++) cb.LineTo(points[i].X, points[i].Y);
+			if (close) cb.ClosePath();
 		}
 
-		private void Ellipse(float x, float y, float w, float h)
+		/// <summary>
+		/// A cardinal spline of tension 0.5 through the points, as Graphics draws curves.
+		/// </summary>
+		private void Curve(Point[] p, bool closed)
 		{
-			double cx = x + w / 2.0, cy = y + h / 2.0, rx = w / 2.0, ry = h / 2.0;
-			content.Append(N(cx + rx) + " " + N(cy) + " m\n");
-			content.Append(N(cx + rx) + " " + N(cy + kappa * ry) + " " + N(cx + kappa * rx) + " " + N(cy + ry) + " " + N(cx) + " " + N(cy + ry) + " c\n");
-			content.Append(N(cx - kappa * rx) + " " + N(cy + ry) + " " + N(cx - rx) + " " + N(cy + kappa * ry) + " " + N(cx - rx) + " " + N(cy) + " c\n");
-			content.Append(N(cx - rx) + " " + N(cy - kappa * ry) + " " + N(cx - kappa * rx) + " " + N(cy - ry) + " " + N(cx) + " " + N(cy - ry) + " c\n");
-			content.Append(N(cx + kappa * rx) + " " + N(cy - ry) + " " + N(cx + rx) + " " + N(cy - kappa * ry) + " " + N(cx + rx) + " " + N(cy) + " c\n");
+			int n = p.Length;
+			Func<int, Point> at = i => p[closed ? (i + n) % n : Math.Max(0, Math.Min(n - 1, i))];
+			cb.MoveTo(p[0].X, p[0].Y);
+			for (int i = 0; i < (closed ? n : n - 1); i++)
+			{
+				Point a = at(i - 1), b = at(i), c = at(i + 1), d = at(i + 2);
+				cb.CurveTo(b.X + (c.X - a.X) / 6f, b.Y + (c.Y - a.Y) / 6f, c.X - (d.X - b.X) / 6f, c.Y - (d.Y - b.Y) / 6f, c.X, c.Y);
+			}
 		}
 
 		public void DrawLine(Pen pen, float x1, float y1, float x2, float y2)
 		{
 			StrokeWith(pen);
-			content.Append(N(x1) + " " + N(y1) + " m " + N(x2) + " " + N(y2) + " l S\n");
+			cb.MoveTo(x1, y1);
+			cb.LineTo(x2, y2);
+			cb.Stroke();
 		}
 
 		public void DrawLine(Pen pen, float x1, float y1, float x2, float y2, string title, string description)
@@ -91,13 +100,14 @@ namespace BasicLib.Graphic
 			if (points.Length == 0) return;
 			StrokeWith(pen);
 			Path(points, false);
-			content.Append("S\n");
+			cb.Stroke();
 		}
 
 		public void DrawRectangle(Pen pen, float x, float y, float w, float h)
 		{
 			StrokeWith(pen);
-			content.Append(N(x) + " " + N(y) + " " + N(w) + " " + N(h) + " re S\n");
+			cb.Rectangle(x, y, w, h);
+			cb.Stroke();
 		}
 
 		public void DrawRectangle(Pen pen, Rectangle r)
@@ -108,7 +118,8 @@ namespace BasicLib.Graphic
 		public void FillRectangle(Brush brush, float x, float y, float w, float h)
 		{
 			FillWith(brush);
-			content.Append(N(x) + " " + N(y) + " " + N(w) + " " + N(h) + " re f\n");
+			cb.Rectangle(x, y, w, h);
+			cb.Fill();
 		}
 
 		public void FillRectangle(Brush brush, Rectangle r)
@@ -119,15 +130,15 @@ namespace BasicLib.Graphic
 		public void DrawEllipse(Pen pen, float x, float y, float w, float h)
 		{
 			StrokeWith(pen);
-			Ellipse(x, y, w, h);
-			content.Append("S\n");
+			cb.Ellipse(x, y, x + w, y + h);
+			cb.Stroke();
 		}
 
 		public void FillEllipse(Brush brush, float x, float y, float w, float h)
 		{
 			FillWith(brush);
-			Ellipse(x, y, w, h);
-			content.Append("f\n");
+			cb.Ellipse(x, y, x + w, y + h);
+			cb.Fill();
 		}
 
 		public void FillPolygon(Brush brush, Point[] points)
@@ -135,20 +146,23 @@ namespace BasicLib.Graphic
 			if (points.Length == 0) return;
 			FillWith(brush);
 			Path(points, true);
-			content.Append("f\n");
+			cb.Fill();
 		}
 
-		/// <summary>
-		/// Curves are drawn through their points as straight segments.
-		/// </summary>
 		public void DrawCurve(Pen pen, Point[] points)
 		{
-			DrawLines(pen, points);
+			if (points.Length == 0) return;
+			StrokeWith(pen);
+			Curve(points, false);
+			cb.Stroke();
 		}
 
 		public void FillClosedCurve(Brush brush, Point[] points)
 		{
-			FillPolygon(brush, points);
+			if (points.Length == 0) return;
+			FillWith(brush);
+			Curve(points, true);
+			cb.Fill();
 		}
 
 		public void DrawString(string s, Font font, Brush brush, float x, float y)
@@ -164,16 +178,14 @@ namespace BasicLib.Graphic
 			else if (format != null && format.Alignment == StringAlignment.Far) x -= size.Width;
 			if (format != null && format.LineAlignment == StringAlignment.Center) y -= size.Height / 2;
 			else if (format != null && format.LineAlignment == StringAlignment.Far) y -= size.Height;
-			StringBuilder text = new StringBuilder();
-			foreach (char c in s)
-			{
-				if (c == '(' || c == ')' || c == '\\') text.Append('\\');
-				text.Append(c < 256 ? c : '?');
-			}
-			double pt = font.Size * (font.Unit == GraphicsUnit.Point ? 96 / 72.0 : 1);
+			float pt = font.Size * (font.Unit == GraphicsUnit.Point ? 96 / 72f : 1);
 			FillWith(brush);
-			content.Append("BT /" + (font.Bold ? "F2 " : "F1 ") + N(pt) + " Tf 1 0 0 -1 " + N(x) + " " + N(y + pt * 0.95) +
-				" Tm (" + text + ") Tj ET\n");
+			cb.BeginText();
+			cb.SetFontAndSize(font.Bold ? bold : regular, pt);
+			// The text matrix flips y back so that the letters stand upright.
+			cb.SetTextMatrix(1, 0, 0, -1, x, y + pt * 0.95f);
+			cb.ShowText(s);
+			cb.EndText();
 		}
 
 		public void DrawString(string s, Font font, Brush brush, RectangleF r, StringFormat format)
@@ -212,25 +224,11 @@ namespace BasicLib.Graphic
 
 		public void DrawImageUnscaled(Image image, int x, int y)
 		{
-			using (Bitmap bmp = new Bitmap(image))
+			// iTextSharp reads the image as PNG, keeping its transparency as a soft mask.
+			using (MemoryStream png = new MemoryStream())
 			{
-				byte[] rgb = new byte[bmp.Width * bmp.Height * 3];
-				int k = 0;
-				for (int j = 0; j < bmp.Height; j++)
-				{
-					for (int i = 0; i < bmp.Width; i++)
-					{
-						Color c = bmp.GetPixel(i, j);
-						// Transparent pixels are put on white.
-						rgb[k++] = (byte)(255 - (255 - c.R) * c.A / 255);
-						rgb[k++] = (byte)(255 - (255 - c.G) * c.A / 255);
-						rgb[k++] = (byte)(255 - (255 - c.B) * c.A / 255);
-					}
-				}
-				images.Add(Compress(rgb));
-				imageSizes.Add(bmp.Size);
-				content.Append("q " + bmp.Width + " 0 0 " + (-bmp.Height) + " " + x + " " + (y + bmp.Height) + " cm /Im" +
-					(images.Count - 1) + " Do Q\n");
+				image.Save(png, ImageFormat.Png);
+				cb.AddImage(iTextSharp.text.Image.GetInstance(png.ToArray()), image.Width, 0, 0, -image.Height, x, y + image.Height);
 			}
 		}
 
@@ -239,35 +237,11 @@ namespace BasicLib.Graphic
 		/// </summary>
 		public void SetClippingMask(int w, int h, int x, int y)
 		{
-			content.Append("Q q " + x + " " + y + " " + w + " " + h + " re W n\n");
-		}
-
-		/// <summary>
-		/// zlib data (as the FlateDecode filter reads it) of the bytes.
-		/// </summary>
-		private static byte[] Compress(byte[] data)
-		{
-			using (MemoryStream ms = new MemoryStream())
-			{
-				ms.WriteByte(0x78);
-				ms.WriteByte(0x9C);
-				using (DeflateStream d = new DeflateStream(ms, CompressionLevel.Optimal, true))
-				{
-					d.Write(data, 0, data.Length);
-				}
-				uint a = 1, b = 0;
-				foreach (byte x in data)
-				{
-					a = (a + x) % 65521;
-					b = (b + a) % 65521;
-				}
-				uint adler = (b << 16) | a;
-				ms.WriteByte((byte)(adler >> 24));
-				ms.WriteByte((byte)(adler >> 16));
-				ms.WriteByte((byte)(adler >> 8));
-				ms.WriteByte((byte)adler);
-				return ms.ToArray();
-			}
+			cb.RestoreState();
+			cb.SaveState();
+			cb.Rectangle(x, y, w, h);
+			cb.Clip();
+			cb.NewPath();
 		}
 
 		/// <summary>
@@ -275,76 +249,19 @@ namespace BasicLib.Graphic
 		/// </summary>
 		public void NewPage()
 		{
-			content.Append("Q\n");
-			pages.Add(content.ToString());
-			content.Clear();
-			content.Append("1 0 0 -1 0 " + height + " cm\nq\n");
+			cb.RestoreState();
+			document.NewPage();
+			BeginPage();
 		}
 
 		/// <summary>
-		/// Writes the document.
+		/// Finishes the document and closes its file.
 		/// </summary>
 		public void Dispose()
 		{
-			content.Append("Q\n");
-			pages.Add(content.ToString());
-			List<byte[]> objects = new List<byte[]>();
-			Func<string, byte[]> ascii = s => Array.ConvertAll(s.ToCharArray(), ch => (byte)ch);
-			// Objects: catalog, page tree, the two fonts, the images, then a page and its contents
-			// for each page.
-			int firstPage = 5 + images.Count;
-			StringBuilder xobjects = new StringBuilder(), kids = new StringBuilder();
-			for (int i = 0; i < images.Count; i++) xobjects.Append("/Im" + i + " " + (5 + i) + " 0 R ");
-			for (int p = 0; p < pages.Count; p++) kids.Append((firstPage + 2 * p) + " 0 R ");
-			objects.Add(ascii("<< /Type /Catalog /Pages 2 0 R >>"));
-			objects.Add(ascii("<< /Type /Pages /Kids [" + kids + "] /Count " + pages.Count + " >>"));
-			objects.Add(ascii("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>"));
-			objects.Add(ascii("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>"));
-			for (int i = 0; i < images.Count; i++)
-			{
-				objects.Add(Concat(ascii("<< /Type /XObject /Subtype /Image /Width " + imageSizes[i].Width + " /Height " +
-					imageSizes[i].Height + " /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /FlateDecode /Length " +
-					images[i].Length + " >>\nstream\n"), images[i], ascii("\nendstream")));
-			}
-			for (int p = 0; p < pages.Count; p++)
-			{
-				objects.Add(ascii("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 " + width + " " + height + "] /Contents " +
-					(firstPage + 2 * p + 1) + " 0 R /Resources << /Font << /F1 3 0 R /F2 4 0 R >> /XObject << " + xobjects + ">> >> >>"));
-				byte[] c = ascii(pages[p]);
-				objects.Add(Concat(ascii("<< /Length " + c.Length + " >>\nstream\n"), c, ascii("\nendstream")));
-			}
-			using (FileStream f = File.Create(filename))
-			{
-				List<long> offsets = new List<long>();
-				Write(f, ascii("%PDF-1.4\n"));
-				for (int i = 0; i < objects.Count; i++)
-				{
-					offsets.Add(f.Position);
-					Write(f, ascii((i + 1) + " 0 obj\n"));
-					Write(f, objects[i]);
-					Write(f, ascii("\nendobj\n"));
-				}
-				long xref = f.Position;
-				StringBuilder sb = new StringBuilder("xref\n0 " + (objects.Count + 1) + "\n0000000000 65535 f \n");
-				foreach (long o in offsets) sb.Append(o.ToString("D10") + " 00000 n \n");
-				sb.Append("trailer\n<< /Size " + (objects.Count + 1) + " /Root 1 0 R >>\nstartxref\n" + xref + "\n%%EOF\n");
-				Write(f, ascii(sb.ToString()));
-			}
+			cb.RestoreState();
+			document.Close();
 			measure.Dispose();
-		}
-
-		private static void Write(Stream s, byte[] b)
-		{
-			s.Write(b, 0, b.Length);
-		}
-
-		private static byte[] Concat(params byte[][] parts)
-		{
-			using (MemoryStream ms = new MemoryStream())
-			{
-				foreach (byte[] p in parts) ms.Write(p, 0, p.Length);
-				return ms.ToArray();
-			}
 		}
 	}
 }
