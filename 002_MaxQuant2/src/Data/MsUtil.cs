@@ -12,14 +12,16 @@ namespace MaxQuant2.Data
     public static class MsUtil
     {
         /// <summary>
-        /// The base of the paths of the files written for a raw file: the raw file path without
-        /// its extension, e.g. "C:\data\run1.raw" gives "C:\data\run1".
+        /// The base of the paths of the files written for a raw file: its name in the folder named
+        /// after the raw file path without its extension, e.g. "C:\data\run1.raw" gives
+        /// "C:\data\run1\run1".
         /// </summary>
         public static string CalcBasePath(string rawFilePath)
         {
-            int slash = rawFilePath.LastIndexOf('\\');
+            int slash = rawFilePath.LastIndexOfAny(new[] { '\\', '/' });
             int dot = rawFilePath.LastIndexOf('.');
-            return dot > slash ? rawFilePath.Substring(0, dot) : rawFilePath;
+            string folder = dot > slash ? rawFilePath.Substring(0, dot) : rawFilePath;
+            return folder + "\\" + folder.Substring(slash + 1);
         }
 
         /// <summary>The base path of the positive-mode layer of a raw file.</summary>
@@ -32,7 +34,7 @@ namespace MaxQuant2.Data
         /// <summary>The file that holds the number of precursors found in a raw file.</summary>
         public static string GetNumPrecusorFile(string rawFilePath)
         {
-            return CalcBasePath(rawFilePath) + ".numprec";
+            return Path.ChangeExtension(rawFilePath, ".numprec");
         }
 
         /// <summary>The text with every character that a file name can't hold replaced by '_'.</summary>

@@ -29,6 +29,7 @@ namespace MaxQuant2.Features
             double maxTime, bool debug)
         {
             PeakListLayer pl = run.PeakListLayer;
+            Directory.CreateDirectory(baseFolder);
             string dataPath = pl.basePath + ".peaks";
             Detect(new RawFileFullScan(rawFile), dataPath, slicePeaks, matchPpm, valleyFactor, instrument, minTime, maxTime,
                 out double[] cmz, out float[] ints, out float[] minT, out float[] maxT, out long[] pos, out pl.tmpTimes);

@@ -252,12 +252,12 @@ namespace MaxQuant2.Parser
     
     /// <summary>
     /// Returns the text between the last backslash and the last dot, e.g. "C:\\data\\run1.raw"
-    /// gives "run1". Forward slashes are not treated as separators, and a path with no dot, or
-    /// whose last dot comes before the last backslash, makes Substring throw.
+    /// gives "run1". Forward slashes count as separators too, and a path with no dot, or
+    /// whose last dot comes before the last separator, makes Substring throw.
     /// </summary>
     private static string GetBaseName(string filePath)
     {
-      var slashPos = filePath.LastIndexOf("\\");
+      var slashPos = filePath.LastIndexOfAny(new[] { '\\', '/' });
       var dotPos = filePath.LastIndexOf(".");
 
       return filePath.Substring(slashPos + 1, dotPos - slashPos - 1);

@@ -104,13 +104,14 @@ namespace MaxQuant2.Search
 
         /// <summary>
         /// Joins the peak lists of the raw files of each parameter group into the combined folder's
-        /// "aplfiles" folder, one set of files per fragmentation type, mass analyzer and kind, each
+        /// emptied "aplfiles" folder, one set of files per fragmentation type, mass analyzer and kind, each
         /// with the parameter file of the first raw file that has one.
         /// </summary>
         public static void WriteCombinedFiles(string parameterFile, string combinedFolder, bool firstSearch)
         {
             MaxQuantParams mqpar = MaxQuantParams.Read(parameterFile);
             string folder = Path.Combine(combinedFolder, "aplfiles");
+            FileUtils.Rmdir(folder);
             Directory.CreateDirectory(folder);
             var allAplFiles = new Dictionary<string, string>();
             foreach (KeyValuePair<string, int[]> group in GetNameMapping(mqpar))

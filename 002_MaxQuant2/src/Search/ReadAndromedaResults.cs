@@ -502,11 +502,11 @@ namespace MaxQuant2.Search {
     }
 
     /// <summary>
-    /// Takes the text between the last backslash and the last dot: "C:\d\run1.raw" gives "run1". A
+    /// Takes the text between the last backslash (or slash) and the last dot: "C:\d\run1.raw" gives "run1". A
     /// path without a dot gives a negative length and throws.
     /// </summary>
     private static string GetBaseName(string filePath) {
-      int slShashIndex = filePath.LastIndexOf("\\");
+      int slShashIndex = filePath.LastIndexOfAny(new[] { '\\', '/' });
       int dotIndex = filePath.LastIndexOf(".");
       return filePath.Substring(slShashIndex + 1, dotIndex - slShashIndex - 1);
     }

@@ -22,7 +22,7 @@ namespace Utils.Num
 		{
 		}
 
-		/// <param name="ndata">At most this many points of each class are used, evenly spaced.</param>
+		/// <param name="ndata">At most this many points of each class are used, evenly spaced; all where negative.</param>
 		/// <param name="cov">The kernel's covariance; null for Scott's rule.</param>
 		public BayesianInversion2D(IList<double> x, IList<double> y, IList<bool> correct, int nthreads, int ndata, double[,] cov)
 		{
@@ -48,7 +48,7 @@ namespace Utils.Num
 
 		private static double[][] Thin(List<double[]> points, int max)
 		{
-			if (points.Count <= max) return points.ToArray();
+			if (points.Count <= max || max < 0) return points.ToArray();
 			var result = new double[max][];
 			for (int i = 0; i < max; i++) result[i] = points[(int) ((long) i * points.Count / max)];
 			return result;
