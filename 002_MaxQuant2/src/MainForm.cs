@@ -157,6 +157,14 @@ namespace MaxQuant2
 			return jobs;
 		}
 
+		/// <summary>
+		/// Returns when the run that StartRun began has ended.
+		/// </summary>
+		public void WaitForRun()
+		{
+			runThread?.Join();
+		}
+
 		private void RunJobs(IList<WorkDispatcher> jobs)
 		{
 			string message = "Done";

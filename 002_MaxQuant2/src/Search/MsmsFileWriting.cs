@@ -62,7 +62,8 @@ namespace MaxQuant2.Search
 
         /// <summary>
         /// Writes the run's peak lists and their parameter files and, after the first search, its
-        /// processed spectra (.aplbin) with their index (.aplind).
+        /// processed spectra (.aplbin) with their index (.aplind) and the counts of the spectra
+        /// submitted per kind (.res).
         /// </summary>
         public static void PrepareMsms(RunLayer run, RawFileLayer rawFile, PeakListLayer peakList, GroupParams param, bool firstSearch,
             MaxQuantParams mqpar)
@@ -96,6 +97,7 @@ namespace MaxQuant2.Search
             if (!firstSearch)
             {
                 run.MsmsData = new MsmsData(run.BasePath + ".aplbin", run.BasePath + ".aplind", filePointers, scanNumbers);
+                new Results(run.BasePath + ".res", silacCount, isoCount, peakCount, polyCount).Write();
             }
             SearchEngineParams sp = param.GetSearchEngineParams(firstSearch, mqpar);
             MsmsPreparationUtil.WriteSearchEngineParams(sp, sil, iso, peak, param.labels ?? new string[0][], mqpar.msmsParams, firstSearch,

@@ -25,7 +25,8 @@ namespace MsLib.Data
             float precursorIntensity, float precursorApexFraction, int precursorApexOffset, float precursorApexOffsetTime, bool multiplex,
             int scanIndex)
         {
-            this.candidates = candidates;
+            // Own copies: the identifications that hand the candidates over dispose them later.
+            this.candidates = System.Array.ConvertAll(candidates, c => { var s = new MemoryStream(); c.Write(new BinaryWriter(s)); s.Position = 0; return new SearchEnginePeptide(new BinaryReader(s)); });
             ScanNumber = scanNumber;
             PrecursorIndex = precursor;
             ScanEventIndex = scanEventIndex;

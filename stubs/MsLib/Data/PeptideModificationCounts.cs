@@ -82,6 +82,17 @@ namespace MsLib.Data
 			return h;
 		}
 
+		/// <summary>
+		/// The text of the tables' "Modifications" columns: "Unmodified", or the names separated by ","
+		/// with the count before a name that occurs more than once ("2 Oxidation (M)").
+		/// </summary>
+		public override string ToString()
+		{
+			var parts = new List<string>();
+			foreach (KeyValuePair<ushort, int> p in counts) parts.Add((p.Value > 1 ? p.Value + " " : "") + MsLib.Mol.Tables.ModificationList[p.Key].Name);
+			return parts.Count == 0 ? "Unmodified" : string.Join(",", parts);
+		}
+
 		public int GetModificationCount(ushort modification)
 		{
 			int n;

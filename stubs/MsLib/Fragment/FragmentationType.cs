@@ -27,15 +27,16 @@ namespace MsLib.Fragment
 		}
 
 		public static readonly FragmentationType cid = new FragmentationType("CID", FragmentationTypeEnum.CID, 0, IonType.B, IonType.Y);
-		public static readonly FragmentationType hcd = new FragmentationType("HCD", FragmentationTypeEnum.HCD, 1, IonType.B, IonType.Y);
-		public static readonly FragmentationType etd = new FragmentationType("ETD", FragmentationTypeEnum.ETD, 2, IonType.C, IonType.Z);
+		public static readonly FragmentationType hcd = new FragmentationType("HCD", FragmentationTypeEnum.HCD, 2, IonType.B, IonType.Y);
+		public static readonly FragmentationType etd = new FragmentationType("ETD", FragmentationTypeEnum.ETD, 1, IonType.C, IonType.Z);
 		public static readonly FragmentationType pqd = new FragmentationType("PQD", FragmentationTypeEnum.PQD, 3, IonType.B, IonType.Y);
 		public static readonly FragmentationType unknown = new FragmentationType("Unknown", FragmentationTypeEnum.Unknown, 4, IonType.B, IonType.Y);
 
 		/// <summary>
-		/// Every fragmentation type, each at the position of its Index.
+		/// Every fragmentation type, each at the position of its Index, which is the code that
+		/// RawFileUtil.FragmentationTypeEnumToInt gives it.
 		/// </summary>
-		public static readonly FragmentationType[] AllTypes = {cid, hcd, etd, pqd, unknown};
+		public static readonly FragmentationType[] AllTypes = {cid, etd, hcd, pqd, unknown};
 
 		public FragmentationTypeEnum EnumValue { get; }
 		public int Index { get; }
