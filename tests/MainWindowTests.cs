@@ -18,18 +18,25 @@ namespace Tests
 			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mainwindow" + Path.GetRandomFileName())).FullName;
 			string[] files = { Path.Combine(folder, "a.mstxt"), Path.Combine(folder, "b.mstxt") };
 			foreach (string file in files) File.WriteAllLines(file, new[] { "S 1 1 0.5", "400.2 1000", "S 2 2 0.6 400.2 2", "120.1 50" });
-			MaxQuantWorkflowModel model = new MaxQuantWorkflowModel();
-			model.UpdateParameters(model.GetParameters());
-			model.BasicParams.FilePaths = files;
-			model.BasicParams.Experiments = new[] { "x", "y" };
-			model.BasicParams.Fractions = new short[] { 1, 2 };
-			model.BasicParams.ParamGroupIndices = new[] { 0, 0 };
 			string parFile = Path.Combine(folder, "par.xml");
-			model.WriteParameterFile(parFile);
+			using (MainForm writer = new MainForm())
+			{
+				writer.Show();
+				writer.ParameterPanel.AddRawFiles(files);
+				BasicLib.Param.Parameters group = writer.ParameterPanel.GroupSpecificPanel.GetParameters(0);
+				group.GetIntParam("Max. missed cleavages").Value = 3;
+				group.UpdateControlsFromValue();
+				writer.ParameterPanel.Parameters.GetBoolParam("Re-quantify").Value = true;
+				writer.ParameterPanel.Parameters.UpdateControlsFromValue();
+				writer.SaveParameterFile(parFile);
+			}
 			using (MainForm form = new MainForm())
 			{
+				form.Show();
 				form.LoadParameterFile(parFile);
 				Assert.Equal(files, form.ParameterPanel.GetFilenames());
+				Assert.True(form.ParameterPanel.Parameters.GetBoolParam("Re-quantify").Value);
+				Assert.Equal(3, form.ParameterPanel.GroupSpecificPanel.GetParameters(0).GetIntParam("Max. missed cleavages").Value);
 			}
 		}
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using BasicLib.Util;
@@ -108,6 +109,15 @@ namespace MaxQuant2
 				parameterPanel.AddRawFiles(p.FilePaths, p.Experiments, p.Fractions, p.ParamGroupIndices ?? new int[p.FilePaths.Length]);
 			}
 			model.SetParametersInGui(parameterPanel.Parameters);
+			for (int i = 0; i < GroupCount(p.ParamGroupIndices); i++)
+			{
+				model.SetGroupParamsInGui(i, parameterPanel.GroupSpecificPanel.GetParameters(i));
+			}
+		}
+
+		private static int GroupCount(int[] groupIndices)
+		{
+			return groupIndices == null || groupIndices.Length == 0 ? 1 : groupIndices.Max() + 1;
 		}
 
 		/// <summary>
@@ -128,6 +138,12 @@ namespace MaxQuant2
 			p.Experiments = experiments;
 			p.Fractions = fractions;
 			model.UpdateParameters(parameterPanel.Parameters);
+			BasicGroupParams[] groupParams = new BasicGroupParams[GroupCount(groups)];
+			for (int i = 0; i < groupParams.Length; i++)
+			{
+				groupParams[i] = model.GetGroupParams(parameterPanel.GroupSpecificPanel.GetParameters(i));
+			}
+			model.SetGroupParams(groupParams);
 		}
 
 		/// <summary>

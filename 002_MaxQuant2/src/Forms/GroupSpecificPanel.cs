@@ -37,16 +37,24 @@ namespace MaxQuant2.Forms
             tabControl.TabPages.Clear();
             foreach (int group in sorted)
             {
-                if (!groupParameters.ContainsKey(group))
-                {
-                    groupParameters.Add(group, model.GetGroupParameters());
-                }
                 ParameterPanel panel = new ParameterPanel { Dock = DockStyle.Fill, AutoScroll = true };
-                panel.Init(groupParameters[group]);
+                panel.Init(GetParameters(group));
                 TabPage page = new TabPage("Group " + group);
                 page.Controls.Add(panel);
                 tabControl.TabPages.Add(page);
             }
+        }
+
+        /// <summary>
+        /// The parameters of the group, made by the model the first time they are asked for.
+        /// </summary>
+        public Parameters GetParameters(int group)
+        {
+            if (!groupParameters.ContainsKey(group))
+            {
+                groupParameters.Add(group, model.GetGroupParameters());
+            }
+            return groupParameters[group];
         }
 
         public void Enable()
