@@ -112,8 +112,6 @@ namespace Tests
 			mqpar.Fractions = new short[] { 32767 };
 			mqpar.ParamGroupIndices = new[] { 0 };
 			mqpar.fastaFiles = new[] { Path.Combine(folder, "db.fasta") };
-			mqpar.secondPeptide = false;
-			mqpar.ibaq = false;
 			mqpar.groups = new[] { new GroupParams { multiplicity = 1, labels = new[] { new string[0] }, maxLabeledAa = 3, maxNmods = 5, maxCharge = 7,
 				enzymes = new[] { "Trypsin/P" }, maxMissedCleavages = 2, variableModifications = new[] { "Oxidation (M)" }, firstSearchTol = 20,
 				mainSearchTol = 4.5, enzymesFirstSearch = new string[0], variableModificationsFirstSearch = new string[0], isobaricLabels = new string[0],

@@ -151,13 +151,16 @@ namespace MaxQuant2.Search
                     }
                 }
             }
+            // The searches pair each peak list with the parameter file of the same name.
+            foreach (KeyValuePair<string, string> pair in allAplFiles)
+                File.Copy(pair.Value, pair.Key.Substring(0, pair.Key.Length - 4) + ".apar", true);
         }
 
         /// <summary>
         /// Copies the spectra of the peak list files into numbered files name0.apl, name1.apl, ...
-        /// of at most maxSize bytes (a single larger list gets its own file), each with a copy of the
-        /// parameter file as name0.apar, ..., and records each written peak list with its parameter
-        /// file in allAplFiles. Returns whether a file was written; lists without spectra are skipped.
+        /// of at most maxSize bytes (a single larger list gets its own file), and records each written
+        /// peak list with the parameter file aparFile in allAplFiles. Returns whether a file was
+        /// written; lists without spectra are skipped.
         /// </summary>
         public static bool WriteAplFiles(string name, IDictionary<string, string> allAplFiles, string aparFile, IList<string> aplFiles,
             long maxSize)
@@ -180,8 +183,7 @@ namespace MaxQuant2.Search
                 {
                     string chunk = name + index + ".apl";
                     writer = new StreamWriter(chunk);
-                    File.Copy(aparFile, name + index + ".apar", true);
-                    allAplFiles[chunk] = name + index + ".apar";
+                    allAplFiles[chunk] = aparFile;
                     size = 0;
                     written = true;
                 }

@@ -166,7 +166,7 @@ namespace MaxQuant2.Search {
       string suffix = basePath + ResParser.GetSuffixSp();
       // first file
       string f = suffix + "_" + 0;
-      IdentificationsSp fPrev = new IdentificationsSp(f);
+      IdentificationsSp fPrev = new IdentificationsSp(new SearchEngineQuerySp[0], f); // empty where no part was written
       fPrev.Read();
       File.Delete(f);
 
