@@ -63,11 +63,6 @@ namespace BasicLib.Graphic
 			else Bitmap.SetPixel(x, y, c);
 		}
 
-		public Color GetPixel(int x, int y)
-		{
-			return pixels != null ? Color.FromArgb(pixels[y * width + x]) : Bitmap.GetPixel(x, y);
-		}
-
 		/// <summary>
 		/// A line of the given width in pixels; a dotted line sets every other pixel.
 		/// </summary>

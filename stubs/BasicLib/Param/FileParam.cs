@@ -4,15 +4,8 @@ namespace BasicLib.Param
 {
 	public class FileParam : StringParam
 	{
-		public FileParam(string name) : this(name, "")
-		{
-		}
-
 		public FileParam(string name, string value) : base(name, value)
 		{
 		}
-
-		/// <summary>The file dialog filter, e.g. "Fasta file (*.fasta)|*.fasta".</summary>
-		public string Filter { get; set; }
 	}
 }

@@ -61,18 +61,6 @@ namespace BasicLib.Param
 			defaultSelectors[name] = items;
 		}
 
-		/// <summary>Chooses the items of the named set.</summary>
-		public void SelectDefault(string name)
-		{
-			SelectedValues = defaultSelectors[name];
-			UpdateControlFromValue();
-		}
-
-		public IEnumerable<string> DefaultSelectorNames
-		{
-			get { return defaultSelectors.Keys; }
-		}
-
 		public override float Height { get { return 100; } }
 
 		protected override Control Control

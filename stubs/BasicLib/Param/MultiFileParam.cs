@@ -8,10 +8,6 @@ namespace BasicLib.Param
 		{
 		}
 
-		public MultiFileParam(string name, string[] value) : base(name, value)
-		{
-		}
-
 		/// <summary>The file dialog filter, e.g. "Fasta file (*.fasta)|*.fasta".</summary>
 		public string Filter { get; set; }
 	}

@@ -32,12 +32,6 @@ namespace BasicLib.Param
 		/// <summary>Whether the group is shown folded.</summary>
 		public bool Collapsed { get; set; }
 
-		/// <summary>The groups added to this set; the settings of the set itself come first.</summary>
-		public IList<Parameters> Groups
-		{
-			get { return groups; }
-		}
-
 		/// <summary>The settings of this set and its groups, not those under a setting.</summary>
 		public IEnumerable<Parameter> AllParameters
 		{
@@ -90,15 +84,6 @@ namespace BasicLib.Param
 			foreach (Parameter p in AllParameters.Where(p => p.HasControl))
 			{
 				p.UpdateControlFromValue();
-			}
-		}
-
-		/// <summary>Takes every value from its control, where the control has been made.</summary>
-		public void SetValuesFromControl()
-		{
-			foreach (Parameter p in AllParameters.Where(p => p.HasControl))
-			{
-				p.SetValueFromControl();
 			}
 		}
 

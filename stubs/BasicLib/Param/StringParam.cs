@@ -6,10 +6,6 @@ namespace BasicLib.Param
 {
 	public class StringParam : Parameter<string>
 	{
-		public StringParam(string name) : this(name, "")
-		{
-		}
-
 		public StringParam(string name, string value) : base(name, value)
 		{
 		}

@@ -9,24 +9,6 @@ namespace BasicLib.Util
 	public static class ArrayUtils
 	{
 		/// <summary>
-		/// The elements at the given indices, in the order of the indices.
-		/// </summary>
-		/// <summary>The elements that are not equal to the value.</summary>
-		/// <summary>
-		/// The elements of x without those at the given positions.
-		/// </summary>
-		public static T[] Remove<T>(IList<T> x, int[] indices)
-		{
-			HashSet<int> drop = new HashSet<int>(indices);
-			List<T> result = new List<T>();
-			for (int i = 0; i < x.Count; i++)
-			{
-				if (!drop.Contains(i)) result.Add(x[i]);
-			}
-			return result.ToArray();
-		}
-
-		/// <summary>
 		/// The number of true values.
 		/// </summary>
 		public static int Sum(this IList<bool> x)
@@ -320,43 +302,11 @@ namespace BasicLib.Util
 		}
 
 		/// <summary>
-		/// The arrays one after the other.
-		/// </summary>
-		public static T[] Concat<T>(this T[][] x)
-		{
-			return x.SelectMany(a => a).ToArray();
-		}
-
-		/// <summary>
 		/// All arrays one after the other.
 		/// </summary>
 		public static T[] Concat<T>(this IEnumerable<IList<T>> x)
 		{
 			return x.SelectMany(a => a).ToArray();
-		}
-
-		/// <summary>
-		/// In an ascending array, the index of the first value not below the given one, or -1.
-		/// </summary>
-		public static int CeilIndex(this float[] array, float value)
-		{
-			int i = LowerBound(array, value);
-			return i < array.Length ? i : -1;
-		}
-
-		/// <summary>
-		/// In an ascending array, the index of the last value not above the given one, or -1.
-		/// </summary>
-		public static int FloorIndex(this float[] array, float value)
-		{
-			int lo = 0, hi = array.Length;
-			while (lo < hi)
-			{
-				int mid = (lo + hi) / 2;
-				if (array[mid] <= value) lo = mid + 1;
-				else hi = mid;
-			}
-			return lo - 1;
 		}
 
 		public static int[] ConsecutiveInts(this int n)

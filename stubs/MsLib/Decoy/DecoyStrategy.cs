@@ -25,14 +25,6 @@ namespace MsLib.Decoy
         public DecoyMode Mode { get; }
         public string SpecialAas { get; }
 
-        /// <summary>
-        /// Whether the strategy makes decoys at all.
-        /// </summary>
-        public bool MakesDecoys
-        {
-            get { return Mode != DecoyMode.None; }
-        }
-
         public string ProcessPeptide(string peptide)
         {
             if (Mode == DecoyMode.None || peptide.Length < 2)

@@ -10,11 +10,6 @@ namespace MsLib.Fragment
 {
 	public class FragmentationType
 	{
-		public FragmentationType(string name)
-		{
-			Name = name;
-		}
-
 		public string Name { get; }
 
 		private FragmentationType(string name, FragmentationTypeEnum value, int index, IonType nIons, IonType cIons)

@@ -105,11 +105,6 @@ namespace MsLib.Search
         public int[] ProteinIndex { get; private set; }
         public PeptideModificationState Modifications { get; set; }
 
-        public int Length
-        {
-            get { return Sequence.Length; }
-        }
-
         public double MassErrorPpm
         {
             get { return DeltaMass / Mass * 1e6; }

@@ -7,10 +7,6 @@ namespace BasicLib.Forms.Colors
 {
 	public class ColorStrip : BasicControl
 	{
-		public ColorStrip() : this(Color.White, Color.Black)
-		{
-		}
-
 		public ColorStrip(Color start, Color end) : base(new ColorStripView(start, end))
 		{
 		}
