@@ -26,7 +26,7 @@ namespace Rawfiles
         /// <exception cref="Exception"><see cref="Exception"/>.</exception>
         public static Fragment.FragmentationTypeEnum IntToFragmentationTypeEnum(int i)
         {
-            // The numbers 0 to 3 are the shared code used by the converters, so they must stay
+            // The numbers 0 to 5 are the shared code used by the converters, so they must stay
             // fixed and must match FragmentationTypeEnumToInt exactly; any other number throws.
             switch (i)
             {
@@ -34,6 +34,8 @@ namespace Rawfiles
                 case 1: return Fragment.FragmentationTypeEnum.ETD;
                 case 2: return Fragment.FragmentationTypeEnum.HCD;
                 case 3: return Fragment.FragmentationTypeEnum.PQD;
+                case 4: return Fragment.FragmentationTypeEnum.Unknown;
+                case 5: return Fragment.FragmentationTypeEnum.MS;
                 default: throw new Exception("Never get here.");
             }
         }
@@ -54,6 +56,8 @@ namespace Rawfiles
                 case Fragment.FragmentationTypeEnum.ETD: return 1;
                 case Fragment.FragmentationTypeEnum.HCD: return 2;
                 case Fragment.FragmentationTypeEnum.PQD: return 3;
+                case Fragment.FragmentationTypeEnum.Unknown: return 4;
+                case Fragment.FragmentationTypeEnum.MS: return 5;
                 default: throw new Exception("Never get here.");
             }
         }
@@ -66,7 +70,7 @@ namespace Rawfiles
         /// <exception cref="Exception"><see cref="Exception"/>.</exception>
         public static Enums.MassAnalyzerEnum IntToMassAnalyzerEnum(int i)
         {
-            // The numbers 0 to 3 form the stable mapping for mass analyzers and must mirror
+            // The numbers 0 to 4 form the stable mapping for mass analyzers and must mirror
             // MassAnalyzerEnumToInt; values outside that range throw.
             switch (i)
             {
@@ -74,6 +78,7 @@ namespace Rawfiles
                 case 1: return Enums.MassAnalyzerEnum.ITMS;
                 case 2: return Enums.MassAnalyzerEnum.TOFMS;
                 case 3: return Enums.MassAnalyzerEnum.Sector;
+                case 4: return Enums.MassAnalyzerEnum.FTICRMS;
                 default: throw new Exception("Never get here.");
             }
         }
@@ -92,6 +97,7 @@ namespace Rawfiles
                 case Enums.MassAnalyzerEnum.ITMS: return 1;
                 case Enums.MassAnalyzerEnum.TOFMS: return 2;
                 case Enums.MassAnalyzerEnum.Sector: return 3;
+                case Enums.MassAnalyzerEnum.FTICRMS: return 4;
                 default: throw new Exception("Never get here.");
             }
         }

@@ -963,6 +963,17 @@ namespace MaxQuant2.Basic
                     return new Forms.ScanFilterForm();
                 }), null));
             }
+            if (BuildType.versionType != VersionType.Valvabex)
+            {
+                menu.DropDownItems.Add(CreateFormMenuItem(ref this.rawFileConversionForm, "Convert raw files", new CreateForm(() =>
+                {
+                    return new Forms.TransformRawFilesForm(true) { MaxQuantParams = BasicParams, ClusterParams = clusterParams };
+                }), null));
+                menu.DropDownItems.Add(CreateFormMenuItem(ref this.rawFileTestForm, "Test raw files", new CreateForm(() =>
+                {
+                    return new Forms.TransformRawFilesForm(false) { MaxQuantParams = BasicParams, ClusterParams = clusterParams };
+                }), null));
+            }
             // The base folder is read once while the menu is built. If reading it throws, the form
             // gets an empty folder.
             if (BuildType.versionType != VersionType.Valvabex && BuildType.clusterVersion)
@@ -1159,7 +1170,8 @@ namespace MaxQuant2.Basic
                     // or shown.
                     prepare();
                 }
-                if (form1 == null)
+                // A window that disposed itself on closing is created anew.
+                if (form1 == null || form1.IsDisposed)
                 {
                     form1 = createForm();
                     if (form1 != null)

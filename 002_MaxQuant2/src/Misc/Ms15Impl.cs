@@ -28,8 +28,8 @@ namespace MaxQuant2.Misc
             float[] tics = rfl.Ms2Tic;
 
             // Different energies on the first two scans mean scans come in pairs, one per bin;
-            // this needs at least two scans.
-            bool isBins = energies[0][0] != energies[1][0];
+            // this needs at least two scans. Two unknown (NaN) energies count as the same.
+            bool isBins = !energies[0][0].Equals(energies[1][0]);
 
             for (int i = 0; i < len; i++)
             {
@@ -106,7 +106,7 @@ namespace MaxQuant2.Misc
                             // Peaks inside the isolation window are moved into the low-energy
                             // spectrum and zeroed in rawIntens.
                             Split(rawMasses, rawIntens,
-                                out fullMasses, out fullIntensities, precMasses[i] - precWidths[i], precMasses[i] + precWidths[i], out ticFraction);
+                                out fullMasses, out fullIntensities, precMasses[j] - precWidths[j], precMasses[j] + precWidths[j], out ticFraction);
 
                             // low energy
                             writer.AddSpectrum(j, 0, fullMasses, fullIntensities, mz10, mz11,
@@ -163,10 +163,9 @@ namespace MaxQuant2.Misc
 
         private static string CalcBasename(string filepath, string folder)
         {
-            string filename = filepath.Substring(filepath.LastIndexOf('\\') + 1);
-            // Assumes a Windows path and a three-letter extension: C:\d\run.raw in folder out
-            // gives out\run.
-            string basename = folder + "\\" + filename.Substring(0, filename.Length - 4);
+            // The file name without its extension, in the folder: d/run.raw in folder out gives
+            // out/run.
+            string basename = System.IO.Path.Combine(folder, System.IO.Path.GetFileNameWithoutExtension(filepath));
             return basename;
         }
 
