@@ -28,17 +28,6 @@ namespace MsLib.Mol
 			}
 		}
 
-		/// <summary>The natural isotopes (mass, abundance) of the elements whose isotope patterns are computed.</summary>
-		private static readonly Dictionary<string, double[][]> naturalIsotopes = new Dictionary<string, double[][]>
-		{
-			{"H", new[] {new[] {1.00782503207, 2.0141017778}, new[] {0.999885, 0.000115}}},
-			{"C", new[] {new[] {12.0, 13.0033548378}, new[] {0.9893, 0.0107}}},
-			{"N", new[] {new[] {14.0030740048, 15.0001088982}, new[] {0.99636, 0.00364}}},
-			{"O", new[] {new[] {15.99491461956, 16.99913170, 17.9991610}, new[] {0.99757, 0.00038, 0.00205}}},
-			{"S", new[] {new[] {31.97207100, 32.97145876, 33.96786690, 35.96708076}, new[] {0.9499, 0.0075, 0.0425, 0.0001}}},
-			{"P", new[] {new[] {30.97376163}, new[] {1.0}}}
-		};
-
 		/// <summary>A molecule of the given atom counts; counts of 0 are left out.</summary>
 		public Molecule(IDictionary<string, int> atomCounts)
 		{
@@ -95,8 +84,9 @@ namespace MsLib.Mol
 			double[][] result = {new[] {0.0}, new[] {1.0}};
 			foreach (var kv in counts)
 			{
-				double[][] element = naturalIsotopes.TryGetValue(kv.Key, out double[][] iso)
-					? iso
+				ChemElement e = ChemElement.Elements.FirstOrDefault(x => x.Symbol == kv.Key);
+				double[][] element = e != null
+					? new[] {e.IsotopeMasses, e.IsotopeAbundances}
 					: new[] {new[] {new Molecule(kv.Key + "1").MonoIsotopicMass}, new[] {1.0}};
 				double[][] power = element;
 				for (int n = kv.Value; n > 0; n >>= 1)
