@@ -1,5 +1,5 @@
 // Stand-in for BasicLib.Forms.Help.HelpToolStripButton of the maker's library, which can't be had:
-// a tool strip button whose tool tip is its help title and text.
+// a tool strip button whose tool tip is its help title and text, or its text where it has no help text.
 using System.Windows.Forms;
 
 namespace BasicLib.Forms.Help
@@ -29,9 +29,18 @@ namespace BasicLib.Forms.Help
 			}
 		}
 
+		protected override void OnTextChanged(System.EventArgs e)
+		{
+			base.OnTextChanged(e);
+			UpdateToolTip();
+		}
+
+		/// <summary>
+		/// Without a help text the tool tip is the button's text.
+		/// </summary>
 		private void UpdateToolTip()
 		{
-			ToolTipText = string.IsNullOrEmpty(helpTitle) ? helpText : helpTitle + "\n" + helpText;
+			ToolTipText = string.IsNullOrEmpty(helpText) ? Text : string.IsNullOrEmpty(helpTitle) ? helpText : helpTitle + "\n" + helpText;
 		}
 	}
 }

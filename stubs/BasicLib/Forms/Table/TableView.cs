@@ -17,6 +17,9 @@ namespace BasicLib.Forms.Table
 		private int[] visibleRows;
 		private int sortColumn = -1;
 		private bool sortDescending;
+		// A selection set before the grid is shown; the grid selects its first row instead when its
+		// window is made, so the selection is set again then.
+		private bool[] selectedBeforeShown;
 
 		public event EventHandler SelectionChanged;
 
@@ -46,6 +49,10 @@ namespace BasicLib.Forms.Table
 				UpdateRows();
 			};
 			grid.SelectionChanged += (s, e) => SelectionChanged?.Invoke(this, e);
+			grid.HandleCreated += (s, e) =>
+			{
+				if (selectedBeforeShown != null) grid.BeginInvoke((Action)(() => SetSetection(selectedBeforeShown)));
+			};
 			grid.MouseUp += (s, e) =>
 			{
 				if (e.Button == MouseButtons.Right && HasRemoveRowsMenuItems && tableModel is DataTable2)
@@ -156,9 +163,11 @@ namespace BasicLib.Forms.Table
 		/// </summary>
 		public void SetSetection(bool[] selected)
 		{
+			TakeUpRows();
 			grid.ClearSelection();
 			for (int i = 0; i < order.Length; i++)
 				if (order[i] < selected.Length && selected[order[i]]) grid.Rows[i].Selected = true;
+			selectedBeforeShown = grid.IsHandleCreated ? null : selected;
 		}
 
 		/// <summary>
@@ -166,6 +175,7 @@ namespace BasicLib.Forms.Table
 		/// </summary>
 		public void SetSelectedRowsAndMove(int[] rows)
 		{
+			TakeUpRows();
 			var wanted = new HashSet<int>(rows);
 			grid.ClearSelection();
 			int first = -1;
@@ -206,8 +216,16 @@ namespace BasicLib.Forms.Table
 		/// </summary>
 		protected override void OnInvalidated(InvalidateEventArgs e)
 		{
-			if (tableModel != null && order.Length != (visibleRows?.Length ?? tableModel.RowCount)) UpdateRows();
+			TakeUpRows();
 			base.OnInvalidated(e);
+		}
+
+		/// <summary>
+		/// Takes up rows added to or removed from the model since the table was set.
+		/// </summary>
+		private void TakeUpRows()
+		{
+			if (tableModel != null && order.Length != (visibleRows?.Length ?? tableModel.RowCount)) UpdateRows();
 		}
 
 		private void UpdateRows()
