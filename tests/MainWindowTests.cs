@@ -45,9 +45,10 @@ namespace Tests
 		/// <summary>
 		/// A run of 300 MS1 scans with four tryptic peptides of the protein P1 and 120 features that no
 		/// peptide of the database explains (its other 499 proteins are random), each with one
-		/// MS/MS scan (b and y ions, or random peaks) near its apex.
+		/// MS/MS scan (b and y ions, or random peaks) near its apex; without peptideMsms the peptides
+		/// have none.
 		/// </summary>
-		private static void WriteRun(string folder)
+		internal static void WriteRun(string folder, string name = "run0", bool peptideMsms = true)
 		{
 			Random rnd = new Random(7);
 			List<string> fasta = new List<string> { ">sp|P1|PROT1 Test protein", "MKWVTFLSLLFSSAYSRGVFRRDTHKSEIAHRFKDLGEEHFKGLVLIAFSQYLQKCPFDEHVKLVNELTEFAKTCVADESHGNCDKSLHTLFGDKYLYEIARRHPEYAVSVLLRLAK" };
@@ -89,14 +90,14 @@ namespace Tests
 						peaks.Add(Tuple.Create(MolUtil.ConvertToMz(f.Item1[0][k], f.Item2) * (1 + 1e-6 * (rnd.NextDouble() - 0.5)), elution * f.Item1[1][k] / max * (0.97 + 0.06 * rnd.NextDouble())));
 				}
 				lines.AddRange(peaks.OrderBy(p => p.Item1).Select(p => F(Math.Round(p.Item1, 5)) + " " + F(Math.Round(p.Item2))));
-				foreach (var f in feats.Where(f => f.Item3 - 2 == s))
+				foreach (var f in feats.Where(f => f.Item3 - 2 == s && (peptideMsms || feats.IndexOf(f) >= 4)))
 				{
 					lines.Add("S " + scan++ + " 2 " + F(rt + 0.001) + " " + F(Math.Round(MolUtil.ConvertToMz(f.Item1[0][0], f.Item2), 5)) + " " + f.Item2);
 					var fragments = f.Item5.Select(m => Tuple.Create(m, 1e5 * (0.2 + rnd.NextDouble()))).Concat(Enumerable.Range(0, 15).Select(k => Tuple.Create(100 + rnd.NextDouble() * 1000, 1e4 * (0.2 + rnd.NextDouble()))));
 					lines.AddRange(fragments.OrderBy(p => p.Item1).Select(p => F(Math.Round(p.Item1, 5)) + " " + F(Math.Round(p.Item2))));
 				}
 			}
-			File.WriteAllLines(Path.Combine(folder, "run0.mstxt"), lines);
+			File.WriteAllLines(Path.Combine(folder, name + ".mstxt"), lines);
 		}
 
 		[Fact]

@@ -408,6 +408,12 @@ namespace MaxQuant2.Matching
             return score;
         }
 
+	    internal byte Charge {
+		    get {
+			    return charge;
+		    }
+	    }
+
 	    internal ushort[] FixedMods {
 		    get {
 			    return fixedMods;

@@ -1,11 +1,11 @@
 using MaxQuant2.Basic;
-using System;
+using MaxQuant2.Matching;
 
 namespace MaxQuant2.Work
 {
     /// <summary>
-    /// Matching between runs: no code of the program does this work (it would write the matches that
-    /// ProteinAssembly reads from "matchesFilePos"), so the stage fails with a message.
+    /// Matching between runs: writes the matches that ProteinAssembly reads from "matchesFilePos", as
+    /// one task on one thread.
     /// </summary>
     internal class MatchBetweenRunsWorker : MaxQuantWorkDispatcher
     {
@@ -27,12 +27,12 @@ namespace MaxQuant2.Work
 
         internal override void Calculation(string[] args)
         {
-            throw new NotSupportedException("Matching between runs is not part of this program (parameter file " + args[0] + ").");
+            BetweenRunsMatching.Match(args[0], args[1]);
         }
 
         protected override object[] GetArguments(int taskIndex)
         {
-            return new object[] { epar.ParameterFile };
+            return new object[] { epar.ParameterFile, epar.CombinedFolder };
         }
     }
 }
