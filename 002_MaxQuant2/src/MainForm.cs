@@ -42,6 +42,8 @@ namespace MaxQuant2
 			fileMenu.DropDownItems.Add("Exit", null, (s, e) => Close());
 			ToolStripMenuItem toolsMenu = new ToolStripMenuItem("Tools");
 			model.GetConfigurableToolsMenuItems(toolsMenu, this, null);
+			// The tools read the model's raw files: they follow the table before any tool opens.
+			toolsMenu.DropDownOpening += (s, e) => TakeRawFiles();
 			toolsMenu.DropDownItems.Add("Viewer", null, (s, e) => OpenViewer());
 			menu.Items.Add(fileMenu);
 			menu.Items.Add(toolsMenu);
@@ -129,7 +131,11 @@ namespace MaxQuant2
 			model.WriteParameterFile(file);
 		}
 
-		private void TakeParameters()
+		/// <summary>
+		/// Takes the raw files of the window's table, their groups, experiments and fractions,
+		/// into the model. Returns the groups.
+		/// </summary>
+		private int[] TakeRawFiles()
 		{
 			parameterPanel.ReadTable(out string[] files, out int[] groups, out string[] experiments, out short[] fractions, this);
 			BasicParams p = model.BasicParams;
@@ -137,6 +143,12 @@ namespace MaxQuant2
 			p.ParamGroupIndices = groups;
 			p.Experiments = experiments;
 			p.Fractions = fractions;
+			return groups;
+		}
+
+		private void TakeParameters()
+		{
+			int[] groups = TakeRawFiles();
 			model.UpdateParameters(parameterPanel.Parameters);
 			BasicGroupParams[] groupParams = new BasicGroupParams[GroupCount(groups)];
 			for (int i = 0; i < groupParams.Length; i++)
