@@ -45,30 +45,40 @@ namespace Tests
 		/// <summary>
 		/// A run of 300 MS1 scans with four tryptic peptides of the protein P1 and 120 features that no
 		/// peptide of the database explains (its other 499 proteins are random), each with one
-		/// MS/MS scan (b and y ions, or random peaks) near its apex.
+		/// MS/MS scan (b and y ions, or random peaks) near its apex. Tryptic peptides given in
+		/// protein2 join them as the protein P2; msmsPeaks adds peaks to the MS/MS spectrum of a
+		/// peptide (null for the others); shift adds a copy of the first peptide's feature that
+		/// much heavier, with random fragments; allIon writes one MS/MS scan without precursor
+		/// after each MS1 scan, holding the fragments of all that elutes; tag is the formula of a
+		/// label on each peptide's N-terminus and lysines.
 		/// </summary>
-		private static void WriteRun(string folder)
+		internal static void WriteRun(string folder, string name = "run0", string[] protein2 = null,
+			Func<string, IEnumerable<Tuple<double, double>>> msmsPeaks = null, double shift = 0, bool allIon = false, string tag = null)
 		{
 			Random rnd = new Random(7);
 			List<string> fasta = new List<string> { ">sp|P1|PROT1 Test protein", "MKWVTFLSLLFSSAYSRGVFRRDTHKSEIAHRFKDLGEEHFKGLVLIAFSQYLQKCPFDEHVKLVNELTEFAKTCVADESHGNCDKSLHTLFGDKYLYEIARRHPEYAVSVLLRLAK" };
 			for (int i = 2; i <= 500; i++) fasta.Add(">sp|Q" + i + "|RND" + i + " Random protein\n" + new string(Enumerable.Range(0, 300).Select(k => "ACDEFGHIKLMNPQRSTVWY"[rnd.Next(20)]).ToArray()));
+			if (protein2 != null) fasta.Add(">sp|P2|PROT2 Second test protein\n" + string.Concat(protein2));
 			File.WriteAllLines(Path.Combine(folder, "db.fasta"), fasta);
 			var feats = new List<Tuple<double[][], int, int, double, double[]>>(); // isotope pattern, charge, apex scan, height, fragments
-			foreach (string seq in new[] { "LVNELTEFAK", "DLGEEHFK", "YLYEIAR", "HPEYAVSVLLR" })
+			string[] seqs = new[] { "LVNELTEFAK", "DLGEEHFK", "YLYEIAR", "HPEYAVSVLLR" }.Concat(protein2 ?? new string[0]).ToArray();
+			foreach (string seq in seqs)
 			{
 				Molecule m = new Molecule("H2O");
 				List<double> fragments = new List<double>();
-				double b = MolUtil.MassProton, y = MolUtil.MassWater + MolUtil.MassProton;
+				double t = tag == null ? 0 : MolUtil.CalcMonoMass(tag), b = MolUtil.MassProton + t, y = MolUtil.MassWater + MolUtil.MassProton;
 				for (int i = 0; i < seq.Length; i++)
 				{
-					m = Molecule.Sum(m, new Molecule(AminoAcid.FromLetter(seq[i]).Formula));
+					m = Molecule.Sum(m, new Molecule(AminoAcid.FromLetter(seq[i]).Formula + (tag != null && (i == 0 || seq[i] == 'K') ? tag : "")));
 					if (i == seq.Length - 1) break;
-					b += AminoAcid.AaMonoMasses[seq[i]];
-					y += AminoAcid.AaMonoMasses[seq[seq.Length - 1 - i]];
+					b += AminoAcid.AaMonoMasses[seq[i]] + (seq[i] == 'K' ? t : 0);
+					y += AminoAcid.AaMonoMasses[seq[seq.Length - 1 - i]] + (seq[seq.Length - 1 - i] == 'K' ? t : 0);
 					fragments.AddRange(i > 0 ? new[] { b, y } : new[] { y });
 				}
-				feats.Add(Tuple.Create(m.GetIsotopeDistribution(0.2), seq.Length > 10 ? 3 : 2, 40 + 50 * feats.Count, 2e7, fragments.ToArray()));
+				feats.Add(Tuple.Create(m.GetIsotopeDistribution(0.2), seq.Length > 10 ? 3 : 2, feats.Count < 4 ? 40 + 50 * feats.Count : 15 + 50 * (feats.Count - 4), 2e7, fragments.ToArray()));
 			}
+			if (shift != 0) feats.Add(Tuple.Create(new[] { feats[0].Item1[0].Select(x => x + shift).ToArray(), feats[0].Item1[1] }, feats[0].Item2, 265, 2e7,
+				Enumerable.Range(0, 150).Select(k => 100 + rnd.NextDouble() * 900).ToArray()));
 			for (int i = 0; i < 120; i++)
 			{
 				double mass = (int) (800 + rnd.NextDouble() * 1700) * 1.000495 + rnd.NextDouble() * 0.02;
@@ -89,14 +99,22 @@ namespace Tests
 						peaks.Add(Tuple.Create(MolUtil.ConvertToMz(f.Item1[0][k], f.Item2) * (1 + 1e-6 * (rnd.NextDouble() - 0.5)), elution * f.Item1[1][k] / max * (0.97 + 0.06 * rnd.NextDouble())));
 				}
 				lines.AddRange(peaks.OrderBy(p => p.Item1).Select(p => F(Math.Round(p.Item1, 5)) + " " + F(Math.Round(p.Item2))));
-				foreach (var f in feats.Where(f => f.Item3 - 2 == s))
+				if (allIon)
+				{
+					lines.Add("S " + scan++ + " 2 " + F(rt + 0.001));
+					var fragments = feats.SelectMany(f => f.Item5.Select(m => Tuple.Create(m, 5e-3 * f.Item4 * Math.Exp(-Math.Pow(s - f.Item3, 2) / 32)))).Where(p => p.Item2 > 5e3);
+					lines.AddRange(fragments.OrderBy(p => p.Item1).Select(p => F(Math.Round(p.Item1, 5)) + " " + F(Math.Round(p.Item2))));
+				}
+				foreach (var f in feats.Where(f => !allIon && f.Item3 - 2 == s))
 				{
 					lines.Add("S " + scan++ + " 2 " + F(rt + 0.001) + " " + F(Math.Round(MolUtil.ConvertToMz(f.Item1[0][0], f.Item2), 5)) + " " + f.Item2);
+					int pep = feats.IndexOf(f);
 					var fragments = f.Item5.Select(m => Tuple.Create(m, 1e5 * (0.2 + rnd.NextDouble()))).Concat(Enumerable.Range(0, 15).Select(k => Tuple.Create(100 + rnd.NextDouble() * 1000, 1e4 * (0.2 + rnd.NextDouble()))));
+					if (msmsPeaks != null) fragments = fragments.Concat(msmsPeaks(pep < seqs.Length ? seqs[pep] : null));
 					lines.AddRange(fragments.OrderBy(p => p.Item1).Select(p => F(Math.Round(p.Item1, 5)) + " " + F(Math.Round(p.Item2))));
 				}
 			}
-			File.WriteAllLines(Path.Combine(folder, "run0.mstxt"), lines);
+			File.WriteAllLines(Path.Combine(folder, name + ".mstxt"), lines);
 		}
 
 		[Fact]

@@ -2,9 +2,11 @@
 // had: a raw file in a plain text format of its own, one scan per block (see README):
 //   S <scan number> <MS level 1 or 2> <retention time, min> [<precursor m/z> <charge>]
 //   <m/z> <intensity>    (one line per peak)
+// An MS/MS scan without precursor m/z and charge is an all-ion fragmentation scan.
 // Blank lines and lines starting with '#' are skipped. All scans count as positive and FTMS;
 // MS1 spectra as FTMS signal, MS/MS spectra as centroids of HCD fragmentation. The file holds no
-// instrument method, tune data or status log.
+// instrument method, tune data, status log, ion injection time or isolation width: each scan counts
+// as filled for 1 ms, and each precursor as isolated in a window 2 m/z wide.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -64,11 +66,11 @@ namespace PluginRawText {
 							AddScan(scan, masses, intensities);
 						}
 						int level = int.Parse(w[2], CultureInfo.InvariantCulture);
-						if (level < 1 || level > 2 || w.Length != (level == 1 ? 4 : 6)) {
+						if (level < 1 || level > 2 || (w.Length != 4 && (level == 1 || w.Length != 6))) {
 							throw new FormatException();
 						}
-						scan = new Scan { level = level, rt = ToFloat(w[3]) };
-						if (level == 2) {
+						scan = new Scan { level = level, rt = ToFloat(w[3]), mz = double.NaN };
+						if (w.Length == 6) {
 							scan.mz = double.Parse(w[4], CultureInfo.InvariantCulture);
 							scan.charge = int.Parse(w[5], CultureInfo.InvariantCulture);
 						}
@@ -120,11 +122,15 @@ namespace PluginRawText {
 				signalType = scan.level == 1 ? SignalType.FTMS : SignalType.Centroid,
 				analyzer = MassAnalyzerEnum.FTMS
 			};
+			info.ionInjectionTime.Add(1);
 			info.min.Add(LowMass(scan));
 			info.max.Add(HighMass(scan));
 			if (scan.level == 2) {
-				info.ms2ParentMz.Add(scan.mz);
-				info.ms2MonoMz.Add(scan.mz);
+				if (!double.IsNaN(scan.mz)) {
+					info.ms2IsolationWidth = 2;
+					info.ms2ParentMz.Add(scan.mz);
+					info.ms2MonoMz.Add(scan.mz);
+				}
 				info.ms2FragType.Add(FragmentationTypeEnum.HCD);
 				info.energy.Add(float.NaN);
 			}
@@ -147,7 +153,7 @@ namespace PluginRawText {
 		public override Dictionary<string, string> GetTrailerExtraForScanNum(int scanNumber) {
 			Scan scan = scans[scanNumber];
 			Dictionary<string, string> trailer = new Dictionary<string, string>();
-			if (scan.level == 2) {
+			if (scan.level == 2 && !double.IsNaN(scan.mz)) {
 				trailer.Add(RawfileConstants.TRAILER_LBL_CHARGE, scan.charge.ToString());
 				trailer.Add(RawfileConstants.TRAILER_LBL_MONOMZ, scan.mz.ToString(CultureInfo.InvariantCulture));
 			}
@@ -156,8 +162,8 @@ namespace PluginRawText {
 
 		public override string GetFilterForScanNum(int scanNumber) {
 			Scan scan = scans[scanNumber];
-			return string.Format(CultureInfo.InvariantCulture, scan.level == 1 ? "FTMS + c Full ms [{1:F2}-{2:F2}]" :
-				"FTMS + c Full ms2 {0:F2}@hcd [{1:F2}-{2:F2}]", scan.mz, LowMass(scan), HighMass(scan));
+			return string.Format(CultureInfo.InvariantCulture, scan.level == 1 ? "FTMS + c Full ms [{1:F2}-{2:F2}]" : double.IsNaN(scan.mz) ?
+				"FTMS + c Full ms2 hcd [{1:F2}-{2:F2}]" : "FTMS + c Full ms2 {0:F2}@hcd [{1:F2}-{2:F2}]", scan.mz, LowMass(scan), HighMass(scan));
 		}
 
 		// The format holds no status log, tune data, instrument method or sequence row.

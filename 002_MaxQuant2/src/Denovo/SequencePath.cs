@@ -355,7 +355,7 @@ namespace MaxQuant2.Denovo
 			{
 				// One matching enzyme is enough, and the bonus is applied once whichever terminal
 				// side fits. GetCtermAa or GetNtermAa returns null when that terminal link is
-				// absent.
+				// absent; an absent link cleaves nothing.
 				if (CleavesCterm(enzyme, GetCtermAa(ds)) || CleavesNterm(enzyme, GetNtermAa(ds)))
 				{
 					proteaseScore = Math.Log10(1.05*probNorm);
@@ -366,6 +366,8 @@ namespace MaxQuant2.Denovo
 
 		private static bool CleavesCterm(Enzyme enzyme, IEnumerable<string> aas)
 		{
+			if (aas == null)
+				return false;
 			foreach (string aa in aas)
 			{
 				// a stretch of characters
@@ -377,6 +379,8 @@ namespace MaxQuant2.Denovo
 
 		private static bool CleavesNterm(Enzyme enzyme, IEnumerable<string> aas)
 		{
+			if (aas == null)
+				return false;
 			foreach (string aa in aas)
 			{
 				// a stretch of characters

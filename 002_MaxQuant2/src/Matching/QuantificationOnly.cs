@@ -102,8 +102,16 @@ namespace MaxQuant2.Matching
             var masses = new List<double>();
             // The extra partition slot takes up unused count, so compositions with fewer than
             // maxOcc residues are also produced; only the first aaMasses.Length entries are
-            // summed.
-            NumUtils.GetPartitions(maxOcc, letters.Length + 1, null, part =>
+            // summed. A composition already heavier than maxMass is not completed.
+            NumUtils.GetPartitions(maxOcc, letters.Length + 1, (part, n) =>
+            {
+                double m = MolUtil.MassWater;
+                for (int i = 0; i < n && i < aaMasses.Length; i++)
+                {
+                    m += part[i]*aaMasses[i];
+                }
+                return m > maxMass;
+            }, part =>
             {
                 double m = MolUtil.MassWater;
                 for (int i = 0; i < aaMasses.Length; i++)
@@ -225,6 +233,9 @@ namespace MaxQuant2.Matching
                 mass2[i] = massD2/charge2[i] + MolUtil.MassProton;
             }
             double[] mzGrid = Recalibration.GetVals(ArrayUtils.Concat(mass1, mass2), 40, 20);
+            // Without charge pairs there is nothing to fit: no mass-dependent correction.
+            if (mzGrid.Length < 2)
+                return new LinearInterpolator(0);
             var aInit = new double[mzGrid.Length - 1];
             double chisq;
             FitNonlin(mass1, mass2, charge1, charge2, mzGrid, ncp, aInit, null, null, out chisq);

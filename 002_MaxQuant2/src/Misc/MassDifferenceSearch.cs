@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using BasicLib.Util;
@@ -141,13 +143,14 @@ namespace MaxQuant2.Misc
 
             int bestHitMultipletIndex;
             ushort[] modis;
+            List<string> rows = new List<string> { "Raw file\tSequence\tModification\tCharge\tMass\tRetention time\tDependent mass\tDependent retention time" };
 
             // search Peptide per Multiplet
             for (int i = 0; i < pll.MultipletCount; i++)
             {
                 // Only the first returned hit is used; modis and bestHitMultipletIndex are
                 // overwritten and not read afterwards.
-                SearchEnginePeptide pep = rl.GetBestHitForMultiplet(i, out modis, out bestHitMultipletIndex)[0];
+                SearchEnginePeptide pep = rl.GetBestHitForMultiplet(i, out modis, out bestHitMultipletIndex)?[0];
 
                 // no Peptide found for Multiplet
                 if (pep == null) { continue; }
@@ -183,7 +186,7 @@ namespace MaxQuant2.Misc
                     List<Match> matches = new List<Match>();
                     for (int j = from; j <= to; j++)
                     {
-                        SearchEnginePeptide peptideOnTarget = rl.GetBestHitForMultiplet(order[j], out modis, out bestHitMultipletIndex)[0];
+                        SearchEnginePeptide peptideOnTarget = rl.GetBestHitForMultiplet(order[j], out modis, out bestHitMultipletIndex)?[0];
                         Multiplet multipletOnTarget = pll.GetMultiplet(order[j]);
                     
                         // if there's a Peptide on target Ms1 mass
@@ -234,8 +237,18 @@ namespace MaxQuant2.Misc
                             matches.Add(new Match(i, massDifferenceMultiplet, charge, order[j], multipletOnTarget, charge2, pep));
                         }
                     }
+                    foreach (Match m in matches)
+                    {
+                        rows.Add(string.Join("\t", Path.GetFileNameWithoutExtension(path), m.Peptide.Sequence, massDifferenceMod.Name, m.Charge,
+                            m.Multiplet.Mass.ToString(CultureInfo.InvariantCulture), m.Multiplet.RetentionTime.ToString(CultureInfo.InvariantCulture),
+                            m.TargetMultiplet.Mass.ToString(CultureInfo.InvariantCulture), m.TargetMultiplet.RetentionTime.ToString(CultureInfo.InvariantCulture)));
+                    }
                 }
             }
+            // The pairs found go to a table of this raw file beside the other result tables.
+            string txt = Path.Combine(mqpar.CombinedFolder, "txt");
+            Directory.CreateDirectory(txt);
+            File.WriteAllLines(Path.Combine(txt, "massDifferences_" + Path.GetFileNameWithoutExtension(path) + ".txt"), rows);
         }
         
         /// <summary>

@@ -5,6 +5,7 @@ using BasicLib.Util;
 using MaxQuant2.Basic;
 using MaxQuant2.Data;
 using MaxQuant2.Features;
+using MaxQuant2.Reporter;
 using MsLib.Analyzer;
 using MsLib.Data;
 using MsLib.Enums;
@@ -406,7 +407,7 @@ namespace MaxQuant2.Search
         /// <summary>
         /// Adds each top candidate that is rescored as a valid match to the identified peptide of
         /// its sequence, as a hit of the multiplet or isotope cluster its scan and precursor belong
-        /// to. Reporter ion intensities are not known here and stay unset.
+        /// to, with the reporter ion intensities of its scan where the run has them (basePath.repQuant).
         /// </summary>
         public void ProcessPeptides(MaxQuantParams mqpar, int fileIndex, Dictionary<string, int> proteinIdToGroupIndex,
             PeakListLayer peakList, RawFileLayer rf, MsmsData msmsData, IdentifiedPeptide[] identifiedPeptides,
@@ -421,6 +422,12 @@ namespace MaxQuant2.Search
             Enzyme[] enzymes = Tables.ToEnzymes(param.enzymes);
             EnzymeMode mode = param.enzymeMode;
             IPeakListLayer fullScan = new PeakListFullScan(peakList, rf);
+            ReporterQuantResult repQuant = null;
+            if (File.Exists(basePath + ".repQuant"))
+            {
+                repQuant = new ReporterQuantResult(basePath + ".repQuant");
+                repQuant.Read();
+            }
             for (int query = 0; query < peptides.Length; query++)
             {
                 SearchEnginePeptide[] isos = peptides[query];
@@ -501,7 +508,8 @@ namespace MaxQuant2.Search
                     }
                 }
                 identifiedPeptides[seqIndex].AddSearchEngineHit(msmsHit, mqpar, param, isos, fileIndex, type, multipletId, isotopeId,
-                    multiplet, isotopeCluster, retTime, mixtureB, fullScan, monoMz, reQuantResult, null, null, float.NaN, float.NaN);
+                    multiplet, isotopeCluster, retTime, mixtureB, fullScan, monoMz, reQuantResult, repQuant?.GetIntensitiesFromScanNumber(scanNumber),
+                    repQuant?.GetIntensitiesNotCorrectedFromScanNumber(scanNumber), fractionWindow, repQuant?.GetReporterFractionFromScanNumber(scanNumber) ?? float.NaN);
                 identifiedPeptides[seqIndex].UniqueProtein = isos[0].ProteinIndex.Length == 1;
                 identifiedPeptides[seqIndex].UniqueGroup = groupIndices.Count == 1;
             }

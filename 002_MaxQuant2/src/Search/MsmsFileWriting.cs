@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BasicLib.Util;
 using MaxQuant2.Basic;
 using MaxQuant2.Data;
@@ -107,7 +108,7 @@ namespace MaxQuant2.Search
         /// <summary>
         /// Joins the peak lists of the raw files of each parameter group into the combined folder's
         /// emptied "aplfiles" folder, one set of files per fragmentation type, mass analyzer and kind, each
-        /// with the parameter file of the first raw file that has one.
+        /// with the parameter file of the first raw file that has one, and the all-ion fragmentation ones.
         /// </summary>
         public static void WriteCombinedFiles(string parameterFile, string combinedFolder, bool firstSearch)
         {
@@ -150,6 +151,12 @@ namespace MaxQuant2.Search
                         }
                     }
                 }
+                // The all-ion fragmentation peak lists, written during feature detection, serve
+                // both searches.
+                var fullFiles = basePaths.Select(b => b + ".full.apl").Where(File.Exists).ToList();
+                if (fullFiles.Count > 0)
+                    WriteAplFiles(Path.Combine(folder, group.Key + ".full" + (firstSearch ? ".first" : "") + "_"), allAplFiles,
+                        fullFiles[0].Substring(0, fullFiles[0].Length - 4) + ".apar", fullFiles, maxAplSize);
             }
             // The searches pair each peak list with the parameter file of the same name.
             foreach (KeyValuePair<string, string> pair in allAplFiles)

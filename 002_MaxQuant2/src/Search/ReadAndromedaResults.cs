@@ -186,7 +186,7 @@ namespace MaxQuant2.Search {
       string suffix = basePath + ResParser.GetSuffix(type);
       // first file
       string f = suffix + "_" + 0;
-      Identifications fPrev = new Identifications(f);
+      Identifications fPrev = new Identifications(new SearchEngineQueryStandard[0], f, type); // empty where no part was written
       fPrev.Read();
       File.Delete(f);
 
@@ -210,7 +210,7 @@ namespace MaxQuant2.Search {
       string suffix = basePath + ResParser.GetSuffixAif(type);
       // first file
       string f = suffix + "_" + 0;
-      IdentificationsAif fPrev = new IdentificationsAif(f);
+      IdentificationsAif fPrev = new IdentificationsAif(new SearchEngineQueryAif[0], f, type); // empty where no part was written
       fPrev.Read();
       File.Delete(f);
 

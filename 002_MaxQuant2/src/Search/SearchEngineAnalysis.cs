@@ -250,6 +250,11 @@ namespace MaxQuant2.Search
                 {
                     block.Header = line.Substring(7);
                 }
+                else if (line.Contains("="))
+                {
+                    // Other keys, such as the amino acid counts of all-ion fragmentation peak lists,
+                    // don't change the search.
+                }
                 else
                 {
                     string[] fields = line.Split('\t');

@@ -14,6 +14,19 @@ namespace MsLib.Mol
 			DeltaMass = deltaMass;
 		}
 
+		/// <summary>
+		/// A modification whose one site and position its name doesn't tell: an isobaric label.
+		/// </summary>
+		public Modification(string name, ushort index, double deltaMass, ModificationPosition position, ModificationSite site)
+			: this(name, index, deltaMass)
+		{
+			this.position = position;
+			this.site = site;
+		}
+
+		private readonly ModificationPosition? position;
+		private readonly ModificationSite site;
+
 		public string Name { get; }
 		public ushort Index { get; }
 		public double DeltaMass { get; }
@@ -52,7 +65,7 @@ namespace MsLib.Mol
 		/// </summary>
 		public ModificationType ModificationType
 		{
-			get { return System.Text.RegularExpressions.Regex.IsMatch(Name, "^(Arg|Lys|Leu|Ile|DimethLys|DimethNter|ICAT|Ala|Pro)[0-9]") ? ModificationType.Label : ModificationType.Normal; }
+			get { return site != null ? ModificationType.IsobaricLabel : System.Text.RegularExpressions.Regex.IsMatch(Name, "^(Arg|Lys|Leu|Ile|DimethLys|DimethNter|ICAT|Ala|Pro)[0-9]") ? ModificationType.Label : ModificationType.Normal; }
 		}
 
 		/// <summary>
@@ -64,6 +77,7 @@ namespace MsLib.Mol
 		{
 			get
 			{
+				if (site != null) return site.Aa == '-' ? "" : site.Aa.ToString();
 				if (ModificationType == ModificationType.Label)
 				{
 					AminoAcid aa = System.Array.Find(AminoAcid.AminoAcids, x => Name.StartsWith(x.Abbreviation));
@@ -89,6 +103,7 @@ namespace MsLib.Mol
 		{
 			get
 			{
+				if (site != null) return new[] {site};
 				string letters = SiteLetters;
 				if (letters.Length == 0) return new[] {new ModificationSite('-')};
 				ModificationSite[] sites = new ModificationSite[letters.Length];
@@ -130,12 +145,12 @@ namespace MsLib.Mol
 
 		public bool IsNterminal
 		{
-			get { return Name.Contains("N-term"); }
+			get { return position.HasValue ? position == ModificationPosition.AnyNterm || position == ModificationPosition.ProteinNterm : Name.Contains("N-term"); }
 		}
 
 		public bool IsCterminal
 		{
-			get { return Name.Contains("C-term"); }
+			get { return position.HasValue ? position == ModificationPosition.AnyCterm || position == ModificationPosition.ProteinCterm : Name.Contains("C-term"); }
 		}
 
 		public bool IsInternal
@@ -147,6 +162,7 @@ namespace MsLib.Mol
 		{
 			get
 			{
+				if (position.HasValue) return position.Value;
 				bool protein = Name.Contains("Protein");
 				if (IsNterminal) return protein ? ModificationPosition.ProteinNterm : ModificationPosition.AnyNterm;
 				if (IsCterminal) return protein ? ModificationPosition.ProteinCterm : ModificationPosition.AnyCterm;

@@ -1,9 +1,9 @@
 // Stand-in for MsLib.Mol.ModificationType (maker's library, not available): whether a
-// modification is an ordinary one or a label used for quantification.
+// modification is an ordinary one, a label used for quantification or an isobaric label.
 namespace MsLib.Mol
 {
     public enum ModificationType
     {
-        Normal, Label
+        Normal, Label, IsobaricLabel
     }
 }

@@ -1,6 +1,9 @@
 // Stand-in for MsLib.Mol.Tables of the maker's library, which can't be had: the known modifications,
-// by index and by name. The list holds common modifications, with the mass change of their formulas.
+// by index and by name. The list holds common modifications, with the mass change of their formulas,
+// and the iTRAQ and TMT isobaric labels.
 using System.Collections.Generic;
+using MsLib.Annot;
+using MsLib.Enums;
 
 namespace MsLib.Mol
 {
@@ -17,7 +20,7 @@ namespace MsLib.Mol
 		public static string[] GetNonlabelModifications()
 		{
 			return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(ModificationList,
-				m => m.ModificationType != ModificationType.Label), m => m.Name));
+				m => m.ModificationType == ModificationType.Normal), m => m.Name));
 		}
 
 		/// <summary>The names of the labels (heavy amino acids), in the order of the list.</summary>
@@ -26,10 +29,18 @@ namespace MsLib.Mol
 			return System.Linq.Enumerable.ToArray(LabelModifications.Keys);
 		}
 
-		/// <summary>The isobaric labels (reporter-ion tags) by name; the list holds none.</summary>
+		/// <summary>The isobaric labels (reporter-ion tags) by name.</summary>
 		public static Dictionary<string, Modification> IsobaricLabelModifications
 		{
-			get { return new Dictionary<string, Modification>(); }
+			get
+			{
+				Dictionary<string, Modification> result = new Dictionary<string, Modification>();
+				foreach (Modification m in ModificationList)
+				{
+					if (m.ModificationType == ModificationType.IsobaricLabel) result.Add(m.Name, m);
+				}
+				return result;
+			}
 		}
 
 		/// <summary>The names of the known proteases.</summary>
@@ -96,15 +107,44 @@ namespace MsLib.Mol
 				new[] {"Arg6", "Cx6", "C6"}, new[] {"Arg10", "Cx6Nx4", "C6N4"}, new[] {"Lys4", "Hx4", "H4"},
 				new[] {"Lys6", "Cx6", "C6"}, new[] {"Lys8", "Cx6Nx2", "C6N2"}
 			};
-			ModificationList = new Modification[table.Length];
+			// The isobaric labels: the name, the formula of the tag, then each channel's nominal
+			// reporter mass and the formula of its reporter ion less a proton (Cx is 13C, Nx 15N).
+			// Each channel sits on the peptide's N-terminus and on lysine.
+			string[][] isobaric =
+			{
+				new[] {"iTRAQ4plex", "C4Cx3H12NNxO", "114", "C5CxH12N2", "115", "C5CxH12NNx", "116", "C4Cx2H12NNx", "117", "C3Cx3H12NNx"},
+				new[] {"iTRAQ8plex", "C7Cx7H24N3NxO3", "113", "C6H12N2", "114", "C5CxH12N2", "115", "C5CxH12NNx", "116", "C4Cx2H12NNx",
+					"117", "C3Cx3H12NNx", "118", "C3Cx3H12Nx2", "119", "C2Cx4H12Nx2", "121", "Cx6H12Nx2"},
+				new[] {"TMT2plex", "C11CxH20N2O2", "126", "C8H15N", "127", "C7CxH15N"},
+				new[] {"TMT6plex", "C8Cx4H20NNxO2", "126", "C8H15N", "127", "C8H15Nx", "128", "C6Cx2H15N", "129", "C6Cx2H15Nx",
+					"130", "C4Cx4H15N", "131", "C4Cx4H15Nx"}
+			};
+			List<Modification> list = new List<Modification>();
 			for (int i = 0; i < table.Length; i++)
 			{
 				double delta = MolUtil.CalcMonoMass(table[i][1]) - (table[i].Length > 2 ? MolUtil.CalcMonoMass(table[i][2]) : 0);
-				ModificationList[i] = new Modification(table[i][0], (ushort) i, delta)
+				list.Add(new Modification(table[i][0], (ushort) i, delta)
 				{
 					Composition = table[i][1] + (table[i].Length > 2 ? " - " + table[i][2] : "")
-				};
-				Modifications.Add(table[i][0], ModificationList[i]);
+				});
+			}
+			foreach (string[] label in isobaric)
+			{
+				foreach (string spec in new[] {"Nter", "Lys"})
+				{
+					for (int j = 2; j < label.Length; j += 2)
+					{
+						ModificationSite site = new ModificationSite(spec == "Lys" ? 'K' : '-');
+						site.diagnostic_collection = new[] {new NeutralLossLib(label[j + 1], spec == "Lys" ? "K" : "-")};
+						list.Add(new Modification(label[0] + "-" + spec + label[j], (ushort) list.Count, MolUtil.CalcMonoMass(label[1]),
+							spec == "Lys" ? ModificationPosition.Anywhere : ModificationPosition.AnyNterm, site) {Composition = label[1]});
+					}
+				}
+			}
+			ModificationList = list.ToArray();
+			foreach (Modification m in ModificationList)
+			{
+				Modifications.Add(m.Name, m);
 			}
 		}
 
