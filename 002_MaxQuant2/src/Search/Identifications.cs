@@ -423,7 +423,7 @@ namespace MaxQuant2.Search
             EnzymeMode mode = param.enzymeMode;
             IPeakListLayer fullScan = new PeakListFullScan(peakList, rf);
             ReporterQuantResult repQuant = null;
-            if (File.Exists(basePath + ".repQuant"))
+            if (param.lcmsRunType == LcmsRunType.ReporterIon && File.Exists(basePath + ".repQuant"))
             {
                 repQuant = new ReporterQuantResult(basePath + ".repQuant");
                 repQuant.Read();
