@@ -19,7 +19,7 @@ namespace Tests
 		{
 			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mbr" + Path.GetRandomFileName())).FullName;
 			MainWindowTests.WriteRun(folder);
-			MainWindowTests.WriteRun(folder, "run1", false);
+			MainWindowTests.WriteRun(folder, "run1", peptideMsms: false);
 			MaxQuantWorkflowModel model = new MaxQuantWorkflowModel();
 			BasicLib.Param.Parameters parameters = model.GetParameters();
 			parameters.GetBoolWithSubParams("Match between runs").Value = true;
