@@ -22,6 +22,7 @@ namespace Tests
 			using (MainForm writer = new MainForm())
 			{
 				writer.Show();
+				writer.SaveParameterFile(Path.Combine(folder, "fresh.xml"));
 				writer.ParameterPanel.AddRawFiles(files);
 				BasicLib.Param.Parameters group = writer.ParameterPanel.GroupSpecificPanel.GetParameters(0);
 				group.GetIntParam("Max. missed cleavages").Value = 3;
@@ -33,6 +34,8 @@ namespace Tests
 			using (MainForm form = new MainForm())
 			{
 				form.Show();
+				form.LoadParameterFile(Path.Combine(folder, "fresh.xml"));
+				Assert.Empty(form.ParameterPanel.GetFilenames());
 				form.LoadParameterFile(parFile);
 				Assert.Equal(files, form.ParameterPanel.GetFilenames());
 				Assert.True(form.ParameterPanel.Parameters.GetBoolParam("Re-quantify").Value);
@@ -43,95 +46,176 @@ namespace Tests
 		private static string F(double x) => x.ToString("R", CultureInfo.InvariantCulture);
 
 		/// <summary>
-		/// A run of 300 MS1 scans with four tryptic peptides of the protein P1 and 120 features that no
-		/// peptide of the database explains (its other 499 proteins are random), each with one
-		/// MS/MS scan (b and y ions, or random peaks) near its apex.
+		/// Runs of 300 MS1 scans (run0.mstxt, run1.mstxt, ...) with tryptic peptides of the first
+		/// nproteins proteins (four of P1, three of P2, two of P3, and in P2 and P3 one with missed
+		/// cleavages each, which come in the first and at the end of the last run), the first at scan
+		/// firstApex, and
+		/// 120 features that no peptide of the database explains (its other 499 proteins are random),
+		/// each with one MS/MS scan (b and y ions, or random peaks) near its apex. Where heavy is
+		/// above 0, each feature also comes labelled with Arg10 or Lys8 (on its C-terminal residue),
+		/// that many times as high.
 		/// </summary>
-		private static void WriteRun(string folder)
+		internal static void WriteRun(string folder, int nfiles = 1, int nproteins = 1, int firstApex = 40, double heavy = 0)
 		{
 			Random rnd = new Random(7);
-			List<string> fasta = new List<string> { ">sp|P1|PROT1 Test protein", "MKWVTFLSLLFSSAYSRGVFRRDTHKSEIAHRFKDLGEEHFKGLVLIAFSQYLQKCPFDEHVKLVNELTEFAKTCVADESHGNCDKSLHTLFGDKYLYEIARRHPEYAVSVLLRLAK" };
+			string[][] proteins = {
+				new[] { "MKWVTFLSLLFSSAYSRGVFRRDTHKSEIAHRFKDLGEEHFKGLVLIAFSQYLQKCPFDEHVKLVNELTEFAKTCVADESHGNCDKSLHTLFGDKYLYEIARRHPEYAVSVLLRLAK",
+					"LVNELTEFAK", "DLGEEHFK", "YLYEIAR", "HPEYAVSVLLR" },
+				new[] { "MSTAGEVLKAPLSDFTEGRWLPTEANVQRSAGDLIYEHKTPVAENLFGRDYK", "APLSDFTEGR", "WLPTEANVQR", "SAGDLIYEHK", "WLPTEANVQRSAGDLIYEHK" },
+				new[] { "MGHNPEQYLSAFGKVTDELWQPGIRESLFAGYNDMVTKQAPEGHLRKDFSGYAR", "VTDELWQPGIR", "QAPEGHLR", "QAPEGHLRKDFSGYAR" } };
+			List<string> fasta = new List<string>();
+			for (int i = 0; i < nproteins; i++) fasta.AddRange(new[] { ">sp|P" + (i + 1) + "|PROT" + (i + 1) + " Test protein", proteins[i][0] });
 			for (int i = 2; i <= 500; i++) fasta.Add(">sp|Q" + i + "|RND" + i + " Random protein\n" + new string(Enumerable.Range(0, 300).Select(k => "ACDEFGHIKLMNPQRSTVWY"[rnd.Next(20)]).ToArray()));
 			File.WriteAllLines(Path.Combine(folder, "db.fasta"), fasta);
 			var feats = new List<Tuple<double[][], int, int, double, double[]>>(); // isotope pattern, charge, apex scan, height, fragments
-			foreach (string seq in new[] { "LVNELTEFAK", "DLGEEHFK", "YLYEIAR", "HPEYAVSVLLR" })
+			string[] seqs = proteins.Take(nproteins).SelectMany(p => p.Skip(1)).ToArray();
+			// The two with missed cleavages come in one run each: the one with two sites side by side
+			// at the end of the last run.
+			var onlyIn = new Dictionary<object, int>();
+			for (int n = 0; n < seqs.Length; n++)
 			{
-				Molecule m = new Molecule("H2O");
-				List<double> fragments = new List<double>();
-				double b = MolUtil.MassProton, y = MolUtil.MassWater + MolUtil.MassProton;
-				for (int i = 0; i < seq.Length; i++)
+				// Light, then heavy: Lys8 and Arg10 shift the ions that hold them.
+				for (int state = 0; state < (heavy > 0 ? 2 : 1); state++)
 				{
-					m = Molecule.Sum(m, new Molecule(AminoAcid.FromLetter(seq[i]).Formula));
-					if (i == seq.Length - 1) break;
-					b += AminoAcid.AaMonoMasses[seq[i]];
-					y += AminoAcid.AaMonoMasses[seq[seq.Length - 1 - i]];
-					fragments.AddRange(i > 0 ? new[] { b, y } : new[] { y });
+					string seq = seqs[n];
+					Func<char, double> label = c => state == 0 ? 0 : c == 'K' ? 8.0141988 : c == 'R' ? 10.0082686 : 0;
+					Molecule m = new Molecule("H2O");
+					List<double> fragments = new List<double>();
+					double b = MolUtil.MassProton, y = MolUtil.MassWater + MolUtil.MassProton;
+					for (int i = 0; i < seq.Length; i++)
+					{
+						m = Molecule.Sum(m, new Molecule(AminoAcid.FromLetter(seq[i]).Formula));
+						if (i == seq.Length - 1) break;
+						b += AminoAcid.AaMonoMasses[seq[i]] + label(seq[i]);
+						y += AminoAcid.AaMonoMasses[seq[seq.Length - 1 - i]] + label(seq[seq.Length - 1 - i]);
+						fragments.AddRange(i > 0 ? new[] { b, y } : new[] { y });
+					}
+					double[][] pattern = m.GetIsotopeDistribution(0.2);
+					pattern[0] = pattern[0].Select(x => x + seq.Sum(label)).ToArray();
+					bool last = seq == "QAPEGHLRKDFSGYAR";
+					feats.Add(Tuple.Create(pattern, seq.Length > 10 ? 3 : 2, last ? 282 : firstApex + 200 / seqs.Length * n, 2e7 * (state == 0 ? 1 : heavy), fragments.ToArray()));
+					if (last || seq == "WLPTEANVQRSAGDLIYEHK") onlyIn.Add(feats[feats.Count - 1], last ? nfiles - 1 : 0);
 				}
-				feats.Add(Tuple.Create(m.GetIsotopeDistribution(0.2), seq.Length > 10 ? 3 : 2, 40 + 50 * feats.Count, 2e7, fragments.ToArray()));
 			}
+			// With labels, the unexplained features are tryptic peptides of the random proteins, so that
+			// their spectra find candidates of their label state.
+			string[] tryptic = fasta.Skip(2 * nproteins).SelectMany(e => System.Text.RegularExpressions.Regex.Matches(e.Split('\n')[1], "[^KR]*[KR]").Cast<System.Text.RegularExpressions.Match>())
+				.Select(m => m.Value).Where(p => p.Length >= 7 && p.Length <= 20 && !p.Contains("C")).ToArray();
 			for (int i = 0; i < 120; i++)
 			{
 				double mass = (int) (800 + rnd.NextDouble() * 1700) * 1.000495 + rnd.NextDouble() * 0.02;
+				string pep = heavy > 0 ? tryptic[rnd.Next(tryptic.Length)] : "";
+				if (heavy > 0) mass = pep.Sum(c => AminoAcid.AaMonoMasses[c]) + MolUtil.MassWater;
 				feats.Add(Tuple.Create(MolUtil.GetAverageIsotopePattern(mass, true), 2 + rnd.Next(2), 20 + rnd.Next(260), 1e6 + 5e6 * rnd.NextDouble(),
 					Enumerable.Range(0, 150).Select(k => 100 + rnd.NextDouble() * (mass - 100)).ToArray()));
+				var f = feats[feats.Count - 1];
+				if (heavy > 0) feats.Add(Tuple.Create(new[] { f.Item1[0].Select(x => x + (pep.EndsWith("K") ? 8.0141988 : 10.0082686)).ToArray(), f.Item1[1] }, f.Item2, f.Item3, f.Item4 * heavy, f.Item5));
 			}
-			List<string> lines = new List<string>();
-			int scan = 1;
-			for (int s = 0; s < 300; s++)
+			for (int file = 0; file < nfiles; file++)
 			{
-				double rt = 1 + s * 0.03;
-				lines.Add("S " + scan++ + " 1 " + F(rt));
-				var peaks = Enumerable.Range(0, 30).Select(k => Tuple.Create(350 + rnd.NextDouble() * 1200, 2e4 * (1 + rnd.NextDouble()))).ToList();
-				foreach (var f in feats)
+				List<string> lines = new List<string>();
+				int scan = 1;
+				for (int s = 0; s < 300; s++)
 				{
-					double elution = f.Item4 * Math.Exp(-Math.Pow(s - f.Item3, 2) / 32), max = f.Item1[1].Max();
-					for (int k = 0; k < f.Item1[0].Length && k < 5 && elution > 5e4; k++)
-						peaks.Add(Tuple.Create(MolUtil.ConvertToMz(f.Item1[0][k], f.Item2) * (1 + 1e-6 * (rnd.NextDouble() - 0.5)), elution * f.Item1[1][k] / max * (0.97 + 0.06 * rnd.NextDouble())));
+					double rt = 1 + s * 0.03;
+					lines.Add("S " + scan++ + " 1 " + F(rt));
+					var peaks = Enumerable.Range(0, 30).Select(k => Tuple.Create(350 + rnd.NextDouble() * 1200, 2e4 * (1 + rnd.NextDouble()))).ToList();
+					foreach (var f in feats.Where(f => !onlyIn.ContainsKey(f) || onlyIn[f] == file))
+					{
+						double elution = f.Item4 * Math.Exp(-Math.Pow(s - f.Item3, 2) / 32), max = f.Item1[1].Max();
+						for (int k = 0; k < f.Item1[0].Length && k < 5 && elution > 5e4; k++)
+							peaks.Add(Tuple.Create(MolUtil.ConvertToMz(f.Item1[0][k], f.Item2) * (1 + 1e-6 * (rnd.NextDouble() - 0.5)), elution * f.Item1[1][k] / max * (0.97 + 0.06 * rnd.NextDouble())));
+					}
+					lines.AddRange(peaks.OrderBy(p => p.Item1).Select(p => F(Math.Round(p.Item1, 5)) + " " + F(Math.Round(p.Item2))));
+					foreach (var f in feats.Where(f => Math.Max(f.Item3 - 2, 0) == s && (!onlyIn.ContainsKey(f) || onlyIn[f] == file)))
+					{
+						lines.Add("S " + scan++ + " 2 " + F(rt + 0.001) + " " + F(Math.Round(MolUtil.ConvertToMz(f.Item1[0][0], f.Item2), 5)) + " " + f.Item2);
+						var fragments = f.Item5.Select(m => Tuple.Create(m, 1e5 * (0.2 + rnd.NextDouble()))).Concat(Enumerable.Range(0, 15).Select(k => Tuple.Create(100 + rnd.NextDouble() * 1000, 1e4 * (0.2 + rnd.NextDouble()))));
+						lines.AddRange(fragments.OrderBy(p => p.Item1).Select(p => F(Math.Round(p.Item1, 5)) + " " + F(Math.Round(p.Item2))));
+					}
 				}
-				lines.AddRange(peaks.OrderBy(p => p.Item1).Select(p => F(Math.Round(p.Item1, 5)) + " " + F(Math.Round(p.Item2))));
-				foreach (var f in feats.Where(f => f.Item3 - 2 == s))
-				{
-					lines.Add("S " + scan++ + " 2 " + F(rt + 0.001) + " " + F(Math.Round(MolUtil.ConvertToMz(f.Item1[0][0], f.Item2), 5)) + " " + f.Item2);
-					var fragments = f.Item5.Select(m => Tuple.Create(m, 1e5 * (0.2 + rnd.NextDouble()))).Concat(Enumerable.Range(0, 15).Select(k => Tuple.Create(100 + rnd.NextDouble() * 1000, 1e4 * (0.2 + rnd.NextDouble()))));
-					lines.AddRange(fragments.OrderBy(p => p.Item1).Select(p => F(Math.Round(p.Item1, 5)) + " " + F(Math.Round(p.Item2))));
-				}
+				File.WriteAllLines(Path.Combine(folder, "run" + file + ".mstxt"), lines);
 			}
-			File.WriteAllLines(Path.Combine(folder, "run0.mstxt"), lines);
 		}
 
-		[Fact]
-		public void RunFromTheWindowIdentifiesThePeptides()
+		/// <summary>
+		/// Writes the parameter file of a run of the files in folder, in an experiment each, with the
+		/// group's labels.
+		/// </summary>
+		private static string WriteParameters(string folder, int nfiles, string[][] labels)
 		{
-			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mainwindowrun" + Path.GetRandomFileName())).FullName;
-			WriteRun(folder);
 			MaxQuantWorkflowModel model = new MaxQuantWorkflowModel();
 			model.UpdateParameters(model.GetParameters());
 			MaxQuantParams mqpar = (MaxQuantParams) model.BasicParams;
-			mqpar.FilePaths = new[] { Path.Combine(folder, "run0.mstxt") };
-			mqpar.Experiments = new[] { "" };
-			mqpar.Fractions = new short[] { 32767 };
-			mqpar.ParamGroupIndices = new[] { 0 };
+			mqpar.FilePaths = Enumerable.Range(0, nfiles).Select(i => Path.Combine(folder, "run" + i + ".mstxt")).ToArray();
+			mqpar.Experiments = Enumerable.Range(0, nfiles).Select(i => nfiles > 1 ? "e" + i : "").ToArray();
+			mqpar.Fractions = Enumerable.Repeat((short) 32767, nfiles).ToArray();
+			mqpar.ParamGroupIndices = new int[nfiles];
 			mqpar.fastaFiles = new[] { Path.Combine(folder, "db.fasta") };
-			mqpar.groups = new[] { new GroupParams { multiplicity = 1, labels = new[] { new string[0] }, maxLabeledAa = 3, maxNmods = 5, maxCharge = 7,
+			mqpar.groups = new[] { new GroupParams { multiplicity = (byte) labels.Length, labels = labels, maxLabeledAa = 3, maxNmods = 5, maxCharge = 7,
 				enzymes = new[] { "Trypsin/P" }, maxMissedCleavages = 2, variableModifications = new[] { "Oxidation (M)" }, firstSearchTol = 20,
 				mainSearchTol = 4.5, enzymesFirstSearch = new string[0], variableModificationsFirstSearch = new string[0], isobaricLabels = new string[0],
 				additionalVariableModifications = new string[0][], additionalVariableModificationProteins = new string[0][] } };
 			string parFile = Path.Combine(folder, "par.xml");
 			model.WriteParameterFile(parFile);
+			return parFile;
+		}
+
+		private static string[][] ReadTable(string folder, string name)
+		{
+			return File.ReadAllLines(Path.Combine(folder, "combined", "txt", name)).Select(l => l.Split('\t')).ToArray();
+		}
+
+		private static readonly string[] peptides = { "APLSDFTEGR", "DLGEEHFK", "HPEYAVSVLLR", "LVNELTEFAK", "QAPEGHLR", "SAGDLIYEHK", "VTDELWQPGIR", "WLPTEANVQR", "YLYEIAR" };
+
+		/// <summary>
+		/// Two files in two experiments on two threads, the first peptide starting in the first scan.
+		/// </summary>
+		[Fact]
+		public void RunFromTheWindowIdentifiesThePeptides()
+		{
+			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mainwindowrun" + Path.GetRandomFileName())).FullName;
+			WriteRun(folder, 2, 3, 5);
+			string parFile = WriteParameters(folder, 2, new[] { new string[0] });
 			using (MainForm form = new MainForm())
 			{
 				form.Show();
 				form.LoadParameterFile(parFile);
-				var stages = form.StartRun(1);
+				var stages = form.StartRun(2);
 				form.WaitForRun();
 				string proc = Path.Combine(folder, "combined", "proc");
 				DateTime[] ends = stages.Select(s => File.GetLastWriteTimeUtc(Path.Combine(proc, string.Join("_", (s.GetMessagePrefix().Trim() + " 0").Split(Path.GetInvalidFileNameChars())) + ".finished.txt"))).ToArray();
 				Assert.All(ends, end => Assert.True(end.Year > 2000));
 				Assert.Equal(ends.OrderBy(t => t), ends);
 			}
-			string[] peptides = File.ReadAllLines(Path.Combine(folder, "combined", "txt", "peptides.txt")).Skip(1).Select(l => l.Split('\t')[0]).ToArray();
-			Assert.Subset(new HashSet<string>(peptides), new HashSet<string> { "DLGEEHFK", "HPEYAVSVLLR", "LVNELTEFAK", "YLYEIAR" });
-			Assert.Contains(File.ReadAllLines(Path.Combine(folder, "combined", "txt", "proteinGroups.txt")), l => l.StartsWith("sp|P1|PROT1\t"));
+			Assert.Equal(peptides, ReadTable(folder, "peptides.txt").Skip(1).Select(l => l[0]).Where(peptides.Contains).OrderBy(p => p));
+			string[] proteins = ReadTable(folder, "proteinGroups.txt").Select(l => l[0]).ToArray();
+			Assert.All(new[] { "sp|P1|PROT1", "sp|P2|PROT2", "sp|P3|PROT3" }, p => Assert.Contains(p, proteins));
+		}
+
+		/// <summary>
+		/// A SILAC pair of each peptide, heavy (Arg10, Lys8) twice as high as light.
+		/// </summary>
+		[Fact]
+		public void SilacRunFromTheWindowGivesTheRatios()
+		{
+			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mainwindowsilac" + Path.GetRandomFileName())).FullName;
+			WriteRun(folder, 1, 3, 40, 2);
+			string parFile = WriteParameters(folder, 1, new[] { new string[0], new[] { "Arg10", "Lys8" } });
+			using (MainForm form = new MainForm())
+			{
+				form.Show();
+				form.LoadParameterFile(parFile);
+				form.StartRun(1);
+				form.WaitForRun();
+			}
+			string[][] table = ReadTable(folder, "proteinGroups.txt");
+			int ratio = Array.IndexOf(table[0], "Ratio H/L");
+			foreach (string protein in new[] { "sp|P1|PROT1", "sp|P2|PROT2", "sp|P3|PROT3" })
+			{
+				double r = double.Parse(table.Single(l => l[0] == protein)[ratio], CultureInfo.InvariantCulture);
+				Assert.InRange(r > 1 ? r : 1 / r, 1.8, 2.2);
+			}
 		}
 	}
 }

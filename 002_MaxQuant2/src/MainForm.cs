@@ -117,7 +117,7 @@ namespace MaxQuant2
 
 		private static int GroupCount(int[] groupIndices)
 		{
-			return groupIndices == null || groupIndices.Length == 0 ? 1 : groupIndices.Max() + 1;
+			return groupIndices == null || groupIndices.Length == 0 ? 0 : groupIndices.Max() + 1;
 		}
 
 		/// <summary>

@@ -15,13 +15,14 @@ namespace MaxQuant2.Data
     /// </summary>
     public abstract class DependentLayer
     {
-        internal static DependentLayerMs2 dependentMs2;
-        internal static DependentLayerPseudoMs3 dependentPseudoMs3;
+        [ThreadStatic] internal static DependentLayerMs2 dependentMs2;
+        [ThreadStatic] internal static DependentLayerPseudoMs3 dependentPseudoMs3;
         /// <summary>
-        /// Shared static state: InitLayers must run before GetLayerForScanNumber, or the foreach
-        /// there throws on the null array.
+        /// Static state of each thread, so that the tasks of two raw files can run side by side:
+        /// InitLayers must run on the thread before GetLayerForScanNumber, or the foreach there
+        /// throws on the null array.
         /// </summary>
-        internal static DependentLayer[] dependentLayers;
+        [ThreadStatic] internal static DependentLayer[] dependentLayers;
 
         public static void InitLayers(PeakListLayer peakList, RawFileLayer rawFile)
         {

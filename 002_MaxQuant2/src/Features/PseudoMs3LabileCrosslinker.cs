@@ -182,10 +182,12 @@ namespace MaxQuant2.Features
 
 				int minScanIndex;
 				float[] profile = LabelAssembly.CalcIsotopeClusterProfile(fullIsotope, out minScanIndex, data.PeakListFull, false);
-				// The profile's start index is in full-scan scans; it is remapped to the first
-				// pseudo-MS3 scan after that scan so both profiles share an index space.
+				// The profile's start index is in full-scan scans and points at the padding slot
+				// before the cluster's first scan; that first scan is remapped to the first
+				// pseudo-MS3 scan after it, the padding slot kept before it, so both profiles share
+				// an index space.
 				// BinarySearch returns a negative complement when no scan number matches exactly.
-				minScanIndex = Array.BinarySearch(data.RawFileAif.GetScanNumbers(), data.RawFileFull.GetScanNumbers()[minScanIndex] + 1);
+				minScanIndex = Array.BinarySearch(data.RawFileAif.GetScanNumbers(), data.RawFileFull.GetScanNumbers()[minScanIndex + 1] + 1) - 1;
 
 				double fullMass = data.MonoMassFull[fullIsotopeId];
 

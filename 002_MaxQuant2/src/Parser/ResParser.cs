@@ -1,3 +1,4 @@
+using BasicLib.Util;
 using MaxQuant2.Data;
 using MaxQuant2.Search;
 using MsLib.Data;
@@ -14,14 +15,15 @@ namespace MaxQuant2.Parser
     public const int nsplit = 1;
 
     /// <summary>
-    /// Splits resFiles into nsplit groups and parses only the group at index; with nsplit at 1 the
-    /// only valid index is 0, and the index is also appended to every output file name.
+    /// Splits resFiles into groups of nsplit files and parses only the group at index; with nsplit
+    /// at 1 each result file is a group of its own, and the index is also appended to every output
+    /// file name.
     /// </summary>
     public static void Parse(IList<string> rawFiles, IList<string> resFiles, int minPepLen, ProteinSet proteinSet, int index)
     {
-      // At most nsplit groups of equal size; only the group at index is read, so other groups
-      // must be handled by separate calls with their own index.
-      var resFilesSplit = ArrayUtil.Split(resFiles, (resFiles.Count + nsplit - 1) / nsplit);
+      // The split helper's grouping is not shown here; only the group at index is read, so other
+      // groups must be handled by separate calls with their own index.
+      var resFilesSplit = resFiles.Split<string>(nsplit);
       var resFile = resFilesSplit[index];
 
       ParseFiles(rawFiles, resFile, minPepLen, proteinSet, index);
@@ -29,7 +31,7 @@ namespace MaxQuant2.Parser
 
     public static void ParseSp(string[] rawFiles, string[] resFiles, int minPepLen, ProteinSet proteinSet, int index)
     {
-      var resFilesSplit = ArrayUtil.Split(resFiles, (resFiles.Length + nsplit - 1) / nsplit);
+      var resFilesSplit = resFiles.Split<string>(nsplit);
       var resFile = resFilesSplit[index];
 
       ParseFilesSp(rawFiles, resFile, minPepLen, proteinSet, index);
@@ -37,7 +39,7 @@ namespace MaxQuant2.Parser
 
     public static void ParseAif(IList<string> rawFiles, IList<string> resFiles, int minPepLen, ProteinSet proteinSet, int index)
     {
-      var resFilesSplit = ArrayUtil.Split(resFiles, (resFiles.Count + nsplit - 1) / nsplit);
+      var resFilesSplit = resFiles.Split<string>(nsplit);
       var resFile = resFilesSplit[index];
 
       ParseFilesAif(rawFiles, resFile, minPepLen, proteinSet, index);

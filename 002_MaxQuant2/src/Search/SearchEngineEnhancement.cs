@@ -1173,8 +1173,7 @@ namespace MaxQuant2.Search
             List<bool> isCorrect = new List<bool>();
             List<double> peps = new List<double>();
             List<Tuple<ModificationKey, short>> keys = new List<Tuple<ModificationKey, short>>();
-            // Passed by ref to GetNcleave, which sets it. The value from one call can remain when
-            // the next call starts.
+            // Passed by ref to GetNcleave, which sets it anew on each call.
             bool consecutiveCleave = false;
             foreach(int i in fileInds)
             {

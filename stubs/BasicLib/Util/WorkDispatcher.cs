@@ -19,6 +19,7 @@ namespace BasicLib.Util
 		protected readonly bool runOnCluster;
 		private volatile bool aborted;
 		private readonly List<Process> processes = new List<Process>();
+		private static readonly HashSet<string> runningMarkers = new HashSet<string>();
 
 		protected WorkDispatcher()
 		{
@@ -128,13 +129,31 @@ namespace BasicLib.Util
 		/// Runs one task. Where the info folder exists, the task leaves there the marker files of
 		/// Utils.StreamHandler (named after the stage and the task) that ProcessInfo reads: the
 		/// command line holds the stage's name and the task's comment, the job id is the process
-		/// of an external task and -1 for a task in this process.
+		/// of an external task and -1 for a task in this process. A task of a stage that runs
+		/// beside another one of the same name (one per raw file) gets a numbered name of its own.
 		/// </summary>
 		private void RunTask(int taskIndex)
 		{
 			DateTime start = DateTime.Now;
 			string title = GetMessagePrefix().Trim();
-			string outfile = string.Join("_", (title + " " + taskIndex).Split(Path.GetInvalidFileNameChars()));
+			string name = string.Join("_", (title + " " + taskIndex).Split(Path.GetInvalidFileNameChars()));
+			string outfile = name;
+			lock (runningMarkers)
+			{
+				for (int k = 2; !runningMarkers.Add(outfile); k++) outfile = name + " (" + k + ")";
+			}
+			try
+			{
+				RunTask(taskIndex, outfile, title, start);
+			}
+			finally
+			{
+				lock (runningMarkers) runningMarkers.Remove(outfile);
+			}
+		}
+
+		private void RunTask(int taskIndex, string outfile, string title, DateTime start)
+		{
 			string command = title + "\t" + GetComment(taskIndex);
 			bool log = !string.IsNullOrEmpty(infoFolder) && Directory.Exists(infoFolder);
 			int jobId = -1;

@@ -16,11 +16,12 @@ namespace MsLib.Data
         }
 
         /// <summary>
-        /// The number of cleavage sites inside the peptide (missed cleavages); consecutive becomes
-        /// true where two of them lie next to each other (such as in "KR").
+        /// The number of cleavage sites inside the peptide (missed cleavages); consecutive tells
+        /// whether two of them lie next to each other (such as in "KR").
         /// </summary>
         public static int GetNcleave(IList<Enzyme> enzymes, string sequence, ref bool consecutive)
         {
+            consecutive = false;
             int count = 0;
             int last = -2;
             for (int i = 1; i < sequence.Length; i++)

@@ -169,10 +169,22 @@ namespace MsLib.Data
             return set;
         }
 
+        private static readonly object building = new object();
+
         /// <summary>
-        /// The three sets of the search's settings.
+        /// The three sets of the search's settings. Searches that run side by side take their turns,
+        /// so that a set is built and saved once and read only when whole.
         /// </summary>
         public void GetData(out ProteinSet proteinSet, out PeptideSet peptideSet, out ModifiedPeptideSet modifiedPeptideSet,
+            SearchEngineParams sp, int nCores, string searchFolder, bool externalCalculations)
+        {
+            lock (building)
+            {
+                GetSets(out proteinSet, out peptideSet, out modifiedPeptideSet, sp, nCores, searchFolder, externalCalculations);
+            }
+        }
+
+        private void GetSets(out ProteinSet proteinSet, out PeptideSet peptideSet, out ModifiedPeptideSet modifiedPeptideSet,
             SearchEngineParams sp, int nCores, string searchFolder, bool externalCalculations)
         {
             DecoyStrategy decoy = ProteinSet.GetDecoyStrategy(sp.DecoyMode, sp.SpecialAas);
