@@ -20,6 +20,8 @@ namespace MaxQuant2
 		private readonly MaxQuantWorkflowModel model = new MaxQuantWorkflowModel();
 		private readonly MainParameterPanel parameterPanel = new MainParameterPanel { Dock = DockStyle.Fill };
 		private readonly PerformancePanel performancePanel = new PerformancePanel { Dock = DockStyle.Fill };
+		private readonly ExperimentPanel experimentPanel = new ExperimentPanel { Dock = DockStyle.Fill };
+		private readonly SocialMediaPanel socialMediaPanel = new SocialMediaPanel { Dock = DockStyle.Left };
 		private readonly NumericUpDown threadsUpDown = new NumericUpDown { Minimum = 1, Maximum = 256, Value = 1, Dock = DockStyle.Right };
 		private readonly Button startButton = new Button { Text = "Start", Dock = DockStyle.Right };
 		private readonly Button stopButton = new Button { Text = "Stop", Dock = DockStyle.Right, Enabled = false };
@@ -34,6 +36,7 @@ namespace MaxQuant2
 			Height = 800;
 			model.InitParameters();
 			parameterPanel.InitParameters(model);
+			parameterPanel.GroupSpecificPanel.GroupsChanged += groups => experimentPanel.SetGroups(groups);
 
 			MenuStrip menu = new MenuStrip();
 			ToolStripMenuItem fileMenu = new ToolStripMenuItem("File");
@@ -48,6 +51,7 @@ namespace MaxQuant2
 
 			TabControl tabs = new TabControl { Dock = DockStyle.Fill };
 			tabs.TabPages.Add(Page("Parameters", parameterPanel));
+			tabs.TabPages.Add(Page("QC settings", experimentPanel));
 			tabs.TabPages.Add(Page("Performance", performancePanel));
 			if (model.HasLibraryBrowser)
 			{
@@ -57,6 +61,7 @@ namespace MaxQuant2
 			}
 
 			Panel bottom = new Panel { Dock = DockStyle.Bottom, Height = 30 };
+			bottom.Controls.Add(socialMediaPanel);
 			bottom.Controls.Add(new Label { Text = "Threads", Dock = DockStyle.Right, Width = 55, TextAlign = System.Drawing.ContentAlignment.MiddleRight });
 			bottom.Controls.Add(threadsUpDown);
 			bottom.Controls.Add(startButton);
@@ -81,6 +86,11 @@ namespace MaxQuant2
 		public MainParameterPanel ParameterPanel
 		{
 			get { return parameterPanel; }
+		}
+
+		public ExperimentPanel ExperimentPanel
+		{
+			get { return experimentPanel; }
 		}
 
 		private static TabPage Page(string title, Control control)
@@ -113,6 +123,10 @@ namespace MaxQuant2
 			{
 				model.SetGroupParamsInGui(i, parameterPanel.GroupSpecificPanel.GetParameters(i));
 			}
+			foreach (ExperimentSetting setting in ((MaxQuantParams)p).qcSettings ?? new ExperimentSetting[0])
+			{
+				if (setting != null && setting.groupIndex < 10) experimentPanel.SetSettings(setting.groupIndex + 1, setting);
+			}
 		}
 
 		private static int GroupCount(int[] groupIndices)
@@ -144,6 +158,10 @@ namespace MaxQuant2
 				groupParams[i] = model.GetGroupParams(parameterPanel.GroupSpecificPanel.GetParameters(i));
 			}
 			model.SetGroupParams(groupParams);
+			// The QC settings of each raw file are those of its group; the panel holds groups 0 to 9.
+			((MaxQuantParams)p).qcSettings = groups.Select(g => g >= 10 ? null : new ExperimentSetting { groupIndex = g,
+				QcTemplate = experimentPanel.GetQcTemplate(g + 1), preparation = experimentPanel.GetPreparation(g + 1), labeling = experimentPanel.GetLabeling(g + 1),
+				columnlength = experimentPanel.GetColumnLength(g + 1), beadsize = experimentPanel.GetBeadsize(g + 1), startWith = experimentPanel.GetStartWith(g + 1) }).ToArray();
 		}
 
 		/// <summary>
@@ -166,6 +184,7 @@ namespace MaxQuant2
 			performancePanel.ProcFolder = model.BasicParams.ProcessFolder;
 			performancePanel.Start();
 			parameterPanel.Disable();
+			experimentPanel.Disable();
 			startButton.Enabled = false;
 			stopButton.Enabled = true;
 			runThread = new Thread(() => RunJobs(jobs)) { IsBackground = true };
@@ -204,6 +223,7 @@ namespace MaxQuant2
 			{
 				performancePanel.Stop();
 				parameterPanel.Enable();
+				experimentPanel.Enable();
 				startButton.Enabled = true;
 				stopButton.Enabled = false;
 			});

@@ -29,9 +29,7 @@ namespace MaxQuant2.Data {
             PeakList = new PeakList(BasePath);
             RawFilePath = path;
 
-            var index = path.LastIndexOf('\\');
-            // Only a backslash counts as a separator, so a path with forward slashes keeps its
-            // folders in the name.
+            var index = path.LastIndexOfAny(new[] { '\\', '/' });
             RawFileName = index == -1 ? path : path.Substring(index + 1);
 
             int idx;

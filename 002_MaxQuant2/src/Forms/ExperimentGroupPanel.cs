@@ -33,31 +33,37 @@ namespace MaxQuant2.Forms
         public QcTemplate QcTemplate
         {
             get { return (QcTemplate) qcTemplateBox.SelectedItem; }
+            set { qcTemplateBox.SelectedItem = value; }
         }
 
         public Labeling Labeling
         {
             get { return (Labeling) labelingBox.SelectedItem; }
+            set { labelingBox.SelectedItem = value; }
         }
 
         public Preparation Preparation
         {
             get { return (Preparation) preparationBox.SelectedItem; }
+            set { preparationBox.SelectedItem = value; }
         }
 
         public StartWith StartWith
         {
             get { return (StartWith) startWithBox.SelectedItem; }
+            set { startWithBox.SelectedItem = value; }
         }
 
         public double BeadSize
         {
             get { return (double) beadSizeUpDown.Value; }
+            set { beadSizeUpDown.Value = (decimal) value; }
         }
 
         public double ColumnLength
         {
             get { return (double) columnLengthUpDown.Value; }
+            set { columnLengthUpDown.Value = (decimal) value; }
         }
 
         public void Enable()

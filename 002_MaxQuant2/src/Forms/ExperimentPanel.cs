@@ -112,6 +112,19 @@ namespace MaxQuant2.Forms {
 			return experimentGroupPanels[gr - 1].Preparation;
 		}
 
+		/// <summary>
+		/// Shows the settings in the panel of group gr, 1-based like the getters.
+		/// </summary>
+		public void SetSettings(int gr, Basic.ExperimentSetting setting) {
+			ExperimentGroupPanel panel = experimentGroupPanels[gr - 1];
+			panel.QcTemplate = setting.QcTemplate;
+			panel.Preparation = setting.preparation;
+			panel.Labeling = setting.labeling;
+			panel.ColumnLength = setting.columnlength;
+			panel.BeadSize = setting.beadsize;
+			panel.StartWith = setting.startWith;
+		}
+
 		protected override void Dispose(bool disposing) {
 			if (disposing) {
 				if (components != null) {

@@ -16,6 +16,11 @@ namespace MaxQuant2.Forms
         private readonly Dictionary<int, Parameters> groupParameters = new Dictionary<int, Parameters>();
         private IWorkflowModel model;
 
+        /// <summary>
+        /// Raised by SetGroups with the groups shown, in ascending order.
+        /// </summary>
+        public event System.Action<int[]> GroupsChanged;
+
         public GroupSpecificPanel()
         {
             Controls.Add(tabControl);
@@ -43,6 +48,7 @@ namespace MaxQuant2.Forms
                 page.Controls.Add(panel);
                 tabControl.TabPages.Add(page);
             }
+            GroupsChanged?.Invoke(new List<int>(sorted).ToArray());
         }
 
         /// <summary>

@@ -16,16 +16,14 @@ namespace MaxQuant2.QcModel
     public class PrintPages
     {
         private readonly string filename;
-        private readonly PageSettings pagesettings;
         private readonly PaperSize papersize;
 
         public PrintPages(string filename)
         {
             this.filename = filename;
-            // The size is in hundredths of an inch, 11.69 by 8.27, an A4 sheet; landscape
-            // orientation is set along with it.
-            pagesettings = new PageSettings {Landscape = true, PaperSize = new PaperSize("Customized", 1169, 827)};
-            papersize = pagesettings.PaperSize;
+            // The size is in hundredths of an inch, 11.69 by 8.27, an A4 sheet in landscape. No
+            // printer is asked: the pages go to a PDF file.
+            papersize = new PaperSize("Customized", 1169, 827);
         }
 
         public void Print(Dataset dataset)

@@ -44,7 +44,7 @@ namespace MaxQuant2.QcModel {
 
         [XmlIgnore]
         public string RawFilename {
-            get { return Path.GetFileName(Summary.RawFilePath); }
+            get { return Path.GetFileNameWithoutExtension(Summary.RawFilePath); }
         }
 
         public string Combined { get; set; }

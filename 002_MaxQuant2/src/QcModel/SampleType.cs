@@ -42,21 +42,21 @@ namespace MaxQuant2.QcModel
         /// stored files read back.
         /// </summary>
         [XmlAttribute("Labeling")]
-        protected int quantification { get => (int)quant; set => quant = (Labeling)value; }
+        public int quantification { get => (int)quant; set => quant = (Labeling)value; }
 
         /// <summary>
         /// As with Labeling, stored files keep the integer value of QcTemplate, so member values
         /// must not shift.
         /// </summary>
         [XmlAttribute("Sample")]
-        protected int sample { get => (int)sampleclass; set => sampleclass = (QcTemplate)value; }
+        public int sample { get => (int)sampleclass; set => sampleclass = (QcTemplate)value; }
 
         /// <summary>
         /// Preparation is stored by integer value too, and reading casts any integer back without
         /// checking it is a defined member.
         /// </summary>
         [XmlAttribute("Preparation")]
-        protected int preparation { get => (int)prep; set => prep = (Preparation)value; }
+        public int preparation { get => (int)prep; set => prep = (Preparation)value; }
 
         /// <summary>
         /// The attribute name is spelled this way in stored files; changing it would stop existing

@@ -14,7 +14,7 @@ namespace MaxQuant2.QcModel.Pages
             var chromatography = new ChromatographyGridView();
             chromatography.BindingSource.DataSource = dataset.Chromatrography;
             AddControl(chromatography, (Height - 60) / 3);
-            var scanEvents = new DataGridView {DataSource = dataset.ScanEvents, ReadOnly = true, RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells};
+            var scanEvents = new DataGridView {DataSource = dataset.ScanEvents, ReadOnly = true, AllowUserToAddRows = false, RowHeadersVisible = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells};
             AddControl(scanEvents, (Height - 60) * 2 / 3);
         }
     }

@@ -155,7 +155,6 @@ namespace MaxQuant2.QcModel.Pages
             dataGrid.AllowUserToDeleteRows = false;
             dataGrid.AutoGenerateColumns = false;
             dataGrid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
-            dataGrid.AutoResizeRowHeadersWidth(DataGridViewRowHeadersWidthSizeMode.AutoSizeToAllHeaders);
             // This empty-headed first column carries the row names added in the loop below.
             dataGrid.Columns.Add(new DataGridViewColumn {HeaderText = ""});
 
@@ -202,6 +201,8 @@ namespace MaxQuant2.QcModel.Pages
                 }
                 dataGrid.Rows.Add(row);
             }
+            // Sized once the rows are there: Mono refuses the width of a grid without rows.
+            dataGrid.AutoResizeRowHeadersWidth(DataGridViewRowHeadersWidthSizeMode.AutoSizeToAllHeaders);
             dataGrid.ClearSelection();
             return dataGrid;
         }
