@@ -16,7 +16,7 @@ namespace Tests
 		public void LoadingParameterFileFillsTheWindow()
 		{
 			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mainwindow" + Path.GetRandomFileName())).FullName;
-			string[] files = { Path.Combine(folder, "a.mstxt"), Path.Combine(folder, "b.mstxt") };
+			string[] files = { Path.Combine(folder, "a.raw"), Path.Combine(folder, "b.raw") };
 			foreach (string file in files) File.WriteAllLines(file, new[] { "S 1 1 0.5", "400.2 1000", "S 2 2 0.6 400.2 2", "120.1 50" });
 			string parFile = Path.Combine(folder, "par.xml");
 			using (MainForm writer = new MainForm())
@@ -47,7 +47,7 @@ namespace Tests
 		/// peptide of the database explains (its other 499 proteins are random), each with one
 		/// MS/MS scan (b and y ions, or random peaks) near its apex.
 		/// </summary>
-		private static void WriteRun(string folder)
+		internal static void WriteRun(string folder)
 		{
 			Random rnd = new Random(7);
 			List<string> fasta = new List<string> { ">sp|P1|PROT1 Test protein", "MKWVTFLSLLFSSAYSRGVFRRDTHKSEIAHRFKDLGEEHFKGLVLIAFSQYLQKCPFDEHVKLVNELTEFAKTCVADESHGNCDKSLHTLFGDKYLYEIARRHPEYAVSVLLRLAK" };
@@ -96,7 +96,7 @@ namespace Tests
 					lines.AddRange(fragments.OrderBy(p => p.Item1).Select(p => F(Math.Round(p.Item1, 5)) + " " + F(Math.Round(p.Item2))));
 				}
 			}
-			File.WriteAllLines(Path.Combine(folder, "run0.mstxt"), lines);
+			File.WriteAllLines(Path.Combine(folder, "run0.raw"), lines);
 		}
 
 		[Fact]
@@ -107,7 +107,7 @@ namespace Tests
 			MaxQuantWorkflowModel model = new MaxQuantWorkflowModel();
 			model.UpdateParameters(model.GetParameters());
 			MaxQuantParams mqpar = (MaxQuantParams) model.BasicParams;
-			mqpar.FilePaths = new[] { Path.Combine(folder, "run0.mstxt") };
+			mqpar.FilePaths = new[] { Path.Combine(folder, "run0.raw") };
 			mqpar.Experiments = new[] { "" };
 			mqpar.Fractions = new short[] { 32767 };
 			mqpar.ParamGroupIndices = new[] { 0 };

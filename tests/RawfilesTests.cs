@@ -13,7 +13,7 @@ namespace Tests
 		[Fact]
 		public void TextRawFileGivesScansAndSpectraThroughPlugin()
 		{
-			string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".mstxt");
+			string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".raw");
 			File.WriteAllLines(path, new[] {
 				"# two MS1 scans around one MS/MS scan", "S 1 1 0.5", "500.3 300", "400.2 1000",
 				"S 2 2 0.6 400.2 2", "120.1 50", "230.2 80", "", "S 3 1 1.0", "400.2 2000" });

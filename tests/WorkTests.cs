@@ -39,7 +39,7 @@ namespace Tests
 			string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
 			Directory.CreateDirectory(folder);
 			MaxQuantParams mqpar = new MaxQuantParams();
-			mqpar.FilePaths = rawFiles.Select((lines, i) => Path.Combine(folder, "run" + i + ".mstxt")).ToArray();
+			mqpar.FilePaths = rawFiles.Select((lines, i) => Path.Combine(folder, "run" + i + ".raw")).ToArray();
 			for (int i = 0; i < rawFiles.Length; i++) File.WriteAllLines(mqpar.FilePaths[i], rawFiles[i]);
 			mqpar.Experiments = mqpar.FilePaths.Select(f => "").ToArray();
 			mqpar.Fractions = mqpar.FilePaths.Select(f => (short) 32767).ToArray();

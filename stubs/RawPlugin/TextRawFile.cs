@@ -37,7 +37,7 @@ namespace PluginRawText {
 		}
 
 		public override string Suffix {
-			get { return ".mstxt"; }
+			get { return ".raw"; }
 		}
 
 		public override int FirstScanNumber {
