@@ -11,7 +11,7 @@ namespace MaxQuant2.Forms
     /// </summary>
     public class ExperimentGroupPanel : UserControl
     {
-        private readonly TableLayoutPanel table = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, AutoScroll = true };
+        private readonly TableLayoutPanel table = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2 };
         private readonly ComboBox qcTemplateBox = EnumBox(typeof(QcTemplate));
         private readonly ComboBox labelingBox = EnumBox(typeof(Labeling));
         private readonly ComboBox preparationBox = EnumBox(typeof(Preparation));
