@@ -75,7 +75,7 @@ namespace Tests
 				try
 				{
 					Assert.StartsWith("Listening", server.StandardOutput.ReadLine());
-					string raw = Path.Combine(Path.GetDirectoryName(store), "a.mstxt");
+					string raw = Path.Combine(Path.GetDirectoryName(store), "a.raw");
 					File.WriteAllLines(raw, new[] { "S 1 1 0.5", "400.2 1000" });
 					using (MainForm form = new MainForm())
 					{

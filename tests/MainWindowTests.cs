@@ -16,7 +16,7 @@ namespace Tests
 		public void LoadingParameterFileFillsTheWindow()
 		{
 			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mainwindow" + Path.GetRandomFileName())).FullName;
-			string[] files = { Path.Combine(folder, "a.mstxt"), Path.Combine(folder, "b.mstxt") };
+			string[] files = { Path.Combine(folder, "a.raw"), Path.Combine(folder, "b.raw") };
 			foreach (string file in files) File.WriteAllLines(file, new[] { "S 1 1 0.5", "400.2 1000", "S 2 2 0.6 400.2 2", "120.1 50" });
 			string parFile = Path.Combine(folder, "par.xml");
 			using (MainForm writer = new MainForm())
@@ -46,7 +46,7 @@ namespace Tests
 		private static string F(double x) => x.ToString("R", CultureInfo.InvariantCulture);
 
 		/// <summary>
-		/// Runs of 300 MS1 scans (name.mstxt, or run0.mstxt, run1.mstxt, ... where nfiles is above 1)
+		/// Runs of 300 MS1 scans (name.raw, or run0.raw, run1.raw, ... where nfiles is above 1)
 		/// with tryptic peptides of the first nproteins proteins (four of P1, three of P2, two of P3,
 		/// and in P2 and P3 one with missed cleavages each, which come in the first and at the end of
 		/// the last run), the first at scan firstApex, and 120 features that no peptide of the
@@ -157,7 +157,7 @@ namespace Tests
 						lines.AddRange(fragments.OrderBy(p => p.Item1).Select(p => F(Math.Round(p.Item1, 5)) + " " + F(Math.Round(p.Item2))));
 					}
 				}
-				File.WriteAllLines(Path.Combine(folder, (nfiles > 1 ? "run" + file : name) + ".mstxt"), lines);
+				File.WriteAllLines(Path.Combine(folder, (nfiles > 1 ? "run" + file : name) + ".raw"), lines);
 			}
 		}
 
@@ -170,7 +170,7 @@ namespace Tests
 			MaxQuantWorkflowModel model = new MaxQuantWorkflowModel();
 			model.UpdateParameters(model.GetParameters());
 			MaxQuantParams mqpar = (MaxQuantParams) model.BasicParams;
-			mqpar.FilePaths = Enumerable.Range(0, nfiles).Select(i => Path.Combine(folder, "run" + i + ".mstxt")).ToArray();
+			mqpar.FilePaths = Enumerable.Range(0, nfiles).Select(i => Path.Combine(folder, "run" + i + ".raw")).ToArray();
 			mqpar.Experiments = Enumerable.Range(0, nfiles).Select(i => nfiles > 1 ? "e" + i : "").ToArray();
 			mqpar.Fractions = Enumerable.Repeat((short) 32767, nfiles).ToArray();
 			mqpar.ParamGroupIndices = new int[nfiles];

@@ -26,7 +26,7 @@ namespace Tests
 			model.UpdateParameters(parameters);
 			MaxQuantParams mqpar = (MaxQuantParams) model.BasicParams;
 			mqpar.matchBetweenRunsFdr = true;
-			mqpar.FilePaths = new[] { Path.Combine(folder, "run0.mstxt"), Path.Combine(folder, "run1.mstxt") };
+			mqpar.FilePaths = new[] { Path.Combine(folder, "run0.raw"), Path.Combine(folder, "run1.raw") };
 			mqpar.Experiments = new[] { "A", "B" };
 			mqpar.Fractions = new short[] { 32767, 32767 };
 			mqpar.ParamGroupIndices = new[] { 0, 0 };

@@ -29,7 +29,7 @@ namespace Tests
 			MaxQuantWorkflowModel model = new MaxQuantWorkflowModel();
 			model.UpdateParameters(model.GetParameters());
 			MaxQuantParams mqpar = (MaxQuantParams) model.BasicParams;
-			mqpar.FilePaths = names.Select(n => Path.Combine(folder, n + ".mstxt")).ToArray();
+			mqpar.FilePaths = names.Select(n => Path.Combine(folder, n + ".raw")).ToArray();
 			mqpar.Experiments = names;
 			mqpar.Fractions = names.Select(n => (short) 32767).ToArray();
 			mqpar.ParamGroupIndices = names.Select((n, i) => i).ToArray();

@@ -43,7 +43,7 @@ namespace Tests
 		/// </summary>
 		private static string WriteRun(string folder)
 		{
-			string path = Path.Combine(folder, "run.mstxt");
+			string path = Path.Combine(folder, "run.raw");
 			File.WriteAllLines(path, new[] {
 				"S 1 1 0.5", "400.2 1000", "500.3 300", "S 2 2 0.52 500.3 2", "120.1 50", "500.3 90", "S 3 2 0.54 600.4 2", "130.1 60", "600.4 70",
 				"S 4 1 0.6", "400.2 2000", "S 5 2 0.62 500.3 2", "140.1 40", "S 6 2 0.64 600.4 2", "150.1 30" });
@@ -145,7 +145,7 @@ namespace Tests
 				closer.Stop();
 				form.Close();
 			}
-			Assert.Equal(new[] { "run.log", "run.mrf", "run.mstxt" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(x => x));
+			Assert.Equal(new[] { "run.log", "run.mrf", "run.raw" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(x => x));
 			RawFileLayer layer = RawFileUtil.CreateRawFile(run).GetPosLayer();
 			using (BinaryReader reader = new BinaryReader(File.OpenRead(Path.Combine(folder, "run.mrf"))))
 			{

@@ -39,7 +39,7 @@ namespace PluginRawText {
 		}
 
 		public override string Suffix {
-			get { return ".mstxt"; }
+			get { return ".raw"; }
 		}
 
 		public override int FirstScanNumber {
