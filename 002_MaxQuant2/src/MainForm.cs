@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using BasicLib.Util;
 using MaxQuant2.Basic;
 using MaxQuant2.Forms;
+using Utils.WinCluster;
 using ViewerImpl.Forms;
 
 namespace MaxQuant2
@@ -24,8 +25,11 @@ namespace MaxQuant2
 		private readonly Button startButton = new Button { Text = "Start", Dock = DockStyle.Right };
 		private readonly Button stopButton = new Button { Text = "Stop", Dock = DockStyle.Right, Enabled = false };
 		private readonly ToolStripStatusLabel statusLabel = new ToolStripStatusLabel();
+		private readonly CheckBox clusterCheckBox = new CheckBox { Text = "Run on cluster", Name = "runOnCluster", Dock = DockStyle.Right, Width = 110 };
+		private readonly ClusterParams clusterParams = new ClusterParams();
 		private Thread runThread;
 		private WorkDispatcher running;
+		private JobHandler jobHandler;
 
 		public MainForm()
 		{
@@ -41,7 +45,7 @@ namespace MaxQuant2
 			fileMenu.DropDownItems.Add("Save parameters...", null, (s, e) => AskFile(new SaveFileDialog(), SaveParameterFile));
 			fileMenu.DropDownItems.Add("Exit", null, (s, e) => Close());
 			ToolStripMenuItem toolsMenu = new ToolStripMenuItem("Tools");
-			model.GetConfigurableToolsMenuItems(toolsMenu, this, null);
+			model.GetConfigurableToolsMenuItems(toolsMenu, this, clusterParams);
 			toolsMenu.DropDownItems.Add("Viewer", null, (s, e) => OpenViewer());
 			menu.Items.Add(fileMenu);
 			menu.Items.Add(toolsMenu);
@@ -49,6 +53,7 @@ namespace MaxQuant2
 			TabControl tabs = new TabControl { Dock = DockStyle.Fill };
 			tabs.TabPages.Add(Page("Parameters", parameterPanel));
 			tabs.TabPages.Add(Page("Performance", performancePanel));
+			tabs.TabPages.Add(Page("Cluster", ClusterPanel()));
 			if (model.HasLibraryBrowser)
 			{
 				Control browser = model.GetLibraryBrowser();
@@ -61,6 +66,7 @@ namespace MaxQuant2
 			bottom.Controls.Add(threadsUpDown);
 			bottom.Controls.Add(startButton);
 			bottom.Controls.Add(stopButton);
+			bottom.Controls.Add(clusterCheckBox);
 			startButton.Click += (s, e) => StartRun((int)threadsUpDown.Value);
 			stopButton.Click += (s, e) => StopRun();
 			StatusStrip status = new StatusStrip();
@@ -88,6 +94,26 @@ namespace MaxQuant2
 			TabPage page = new TabPage(title);
 			page.Controls.Add(control);
 			return page;
+		}
+
+		/// <summary>
+		/// The cluster settings that a run on the cluster and the tools use: the scheduler's head
+		/// node, the user name and the password.
+		/// </summary>
+		private Control ClusterPanel()
+		{
+			TableLayoutPanel panel = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2 };
+			string[] names = { "Head node", "User name", "Password" };
+			Action<string>[] setters = { v => clusterParams.Cluster = v, v => clusterParams.Username = v, v => clusterParams.Password = v };
+			for (int i = 0; i < names.Length; i++)
+			{
+				Action<string> set = setters[i];
+				TextBox box = new TextBox { Name = names[i], Width = 250, UseSystemPasswordChar = i == 2 };
+				box.TextChanged += (s, e) => set(box.Text);
+				panel.Controls.Add(new Label { Text = names[i], AutoSize = true, Anchor = AnchorStyles.Left }, 0, i);
+				panel.Controls.Add(box, 1, i);
+			}
+			return panel;
 		}
 
 		private static void AskFile(FileDialog dialog, Action<string> action)
@@ -148,7 +174,8 @@ namespace MaxQuant2
 
 		/// <summary>
 		/// Writes the parameter file beside the raw files and runs the stages of GetAllJobs one
-		/// after another on a thread of its own, each on the given number of threads. Returns the
+		/// after another on a thread of its own, each on the given number of threads, or, with
+		/// "Run on cluster" chosen, submits them in their order as one cluster job. Returns the
 		/// stages.
 		/// </summary>
 		public IList<WorkDispatcher> StartRun(int threads)
@@ -162,6 +189,7 @@ namespace MaxQuant2
 			}
 			Directory.CreateDirectory(model.BasicParams.ProcessFolder);
 			model.WriteParameterFile(file);
+			model.RunOnCluster = performancePanel.runOnCluster = clusterCheckBox.Checked;
 			List<WorkDispatcher> jobs = model.GetAllJobs(threads, file);
 			performancePanel.ProcFolder = model.BasicParams.ProcessFolder;
 			performancePanel.Start();
@@ -186,7 +214,12 @@ namespace MaxQuant2
 			string message = "Done";
 			try
 			{
-				for (int i = 0; i < jobs.Count; i++)
+				if (model.RunOnCluster)
+				{
+					jobHandler = new JobHandler(clusterParams, model.BasicParams.ProcessFolder) { StringArg = Report };
+					jobHandler.Start("Run " + Path.GetFileName(model.BasicParams.BaseFolder), jobs);
+				}
+				for (int i = 0; i < jobs.Count && !model.RunOnCluster; i++)
 				{
 					running = jobs[i];
 					Report((i + 1) + "/" + jobs.Count + ": " + jobs[i].GetMessagePrefix());
@@ -199,6 +232,7 @@ namespace MaxQuant2
 				Logger.Warn("MainForm", e);
 			}
 			running = null;
+			jobHandler = null;
 			Report(message);
 			BeginInvokeIfAlive(() =>
 			{
@@ -211,6 +245,7 @@ namespace MaxQuant2
 
 		private void StopRun()
 		{
+			jobHandler?.Abort();
 			runThread?.Abort();
 			running?.Abort();
 			performancePanel.KillProcesses();

@@ -1,7 +1,8 @@
 // Stand-in for the HPC cluster scheduler's client library (Microsoft.Hpc.Scheduler), which can't
 // be had here: a scheduler that commands other machines is not rebuilt. This plain stand-in takes
 // a job's tasks and runs their command lines one after another as processes on this machine,
-// reporting task and job states as the scheduler does, so that the code that submits jobs runs.
+// reporting task and job states as the scheduler does, so that the code that submits jobs runs; a
+// task's output goes to its standard output and error files.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -88,6 +89,8 @@ namespace Microsoft.Hpc.Scheduler
 		string Name { get; set; }
 		string CommandLine { get; set; }
 		string WorkDirectory { get; set; }
+		string StdOutFilePath { get; set; }
+		string StdErrFilePath { get; set; }
 		IStringCollection DependsOn { get; set; }
 		TaskId TaskId { get; }
 		TaskType Type { get; }
@@ -186,6 +189,8 @@ namespace Microsoft.Hpc.Scheduler
 		public string Name { get; set; }
 		public string CommandLine { get; set; }
 		public string WorkDirectory { get; set; }
+		public string StdOutFilePath { get; set; }
+		public string StdErrFilePath { get; set; }
 		public IStringCollection DependsOn { get; set; }
 		public TaskId TaskId { get; set; }
 		public TaskType Type { get { return TaskType.Basic; } }
@@ -271,9 +276,12 @@ namespace Microsoft.Hpc.Scheduler
 				try
 				{
 					string[] parts = SplitCommand(t.CommandLine);
-					ProcessStartInfo info = new ProcessStartInfo(parts[0], parts[1]) { UseShellExecute = false, WorkingDirectory = t.WorkDirectory ?? "" };
+					ProcessStartInfo info = new ProcessStartInfo(parts[0].Replace('\\', System.IO.Path.DirectorySeparatorChar), parts[1]) { UseShellExecute = false, WorkingDirectory = t.WorkDirectory ?? "",
+						RedirectStandardOutput = t.StdOutFilePath != null, RedirectStandardError = t.StdErrFilePath != null };
 					current = Process.Start(info);
+					Thread[] copies = { Copy(info.RedirectStandardOutput ? current.StandardOutput : null, t.StdOutFilePath), Copy(info.RedirectStandardError ? current.StandardError : null, t.StdErrFilePath) };
 					current.WaitForExit();
+					foreach (Thread copy in copies) copy?.Join();
 					exit = current.ExitCode;
 				}
 				catch (Exception e)
@@ -283,10 +291,33 @@ namespace Microsoft.Hpc.Scheduler
 				}
 				t.EndTime = DateTime.Now;
 				TaskState state = canceled ? TaskState.Canceled : exit == 0 ? TaskState.Finished : TaskState.Failed;
+				if (state == TaskState.Failed && ErrorMessage == "") ErrorMessage = ": task " + t.Name + " ended with " + exit;
 				failed |= state == TaskState.Failed;
 				OnTaskState?.Invoke(this, new TaskStateEventArg { TaskId = t.TaskId, NewState = state });
 			}
 			SetState(canceled ? JobState.Canceled : failed ? JobState.Failed : JobState.Finished);
+		}
+
+		/// <summary>
+		/// Writes what the task's process writes on the stream to the file, on a thread of its own.
+		/// </summary>
+		private static Thread Copy(System.IO.StreamReader stream, string file)
+		{
+			if (stream == null) return null;
+			Thread copy = new Thread(() =>
+			{
+				using (System.IO.StreamWriter writer = new System.IO.StreamWriter(new System.IO.FileStream(file, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite)))
+				{
+					string line;
+					while ((line = stream.ReadLine()) != null)
+					{
+						writer.WriteLine(line);
+						writer.Flush();
+					}
+				}
+			}) { IsBackground = true };
+			copy.Start();
+			return copy;
 		}
 
 		private void SetState(JobState state)

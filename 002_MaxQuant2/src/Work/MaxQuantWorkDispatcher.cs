@@ -10,7 +10,8 @@ namespace MaxQuant2.Work
     /// <summary>
     /// Base of the analysis run's stages. A task's arguments come from GetArguments and reach
     /// Calculation as text, either in this process or, when calculations run externally, in a
-    /// process of this program started with the stage's Id followed by the arguments (see Run).
+    /// process of this program started with the stage's Id followed by the arguments (see Run and
+    /// StageProcess).
     /// </summary>
     public abstract class MaxQuantWorkDispatcher : WorkDispatcher
     {
@@ -51,7 +52,7 @@ namespace MaxQuant2.Work
 
         protected override string GetCommandFilename()
         {
-            return "\"" + Assembly.GetEntryAssembly().Location + "\"";
+            return "\"" + typeof(MaxQuantWorkDispatcher).Assembly.Location + "\"";
         }
 
         protected override string GetCommandArguments(int taskIndex)

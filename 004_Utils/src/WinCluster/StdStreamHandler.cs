@@ -161,7 +161,7 @@ namespace Utils.WinCluster
 		{
 			try
 			{
-				var fileName = "\"" + FileUtils.executablePath + "\\StreamHandler.exe\"";
+				var fileName = System.IO.Path.Combine(FileUtils.executablePath, "StreamHandler.exe");
 				var args = "\"" + path + "\"";
 
 				var info = new System.Diagnostics.ProcessStartInfo(fileName, args) { WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden };

@@ -125,18 +125,36 @@ namespace BasicLib.Util
 		}
 
 		/// <summary>
+		/// The name of task taskIndex's marker and output files: the stage's name and the index.
+		/// </summary>
+		private string OutFile(int taskIndex)
+		{
+			return string.Join("_", (GetMessagePrefix().Trim() + " " + taskIndex).Split(Path.GetInvalidFileNameChars()));
+		}
+
+		/// <summary>
+		/// The six arguments that a task's process (Utils.ExternalProcess) logs its marker files
+		/// with, ahead of the stage's own: out file, info folder, job id, machine, command (the
+		/// stage's name and the task's comment) and where it runs.
+		/// </summary>
+		private string LogArguments(int taskIndex, int jobId, WorkType workType)
+		{
+			string[] args = { OutFile(taskIndex), infoFolder ?? "", jobId.ToString(), Environment.MachineName, GetMessagePrefix().Trim() + "\t" + GetComment(taskIndex), workType.ToString() };
+			return "\"" + string.Join("\" \"", args) + "\" ";
+		}
+
+		/// <summary>
 		/// Runs one task. Where the info folder exists, the task leaves there the marker files of
 		/// Utils.StreamHandler (named after the stage and the task) that ProcessInfo reads: the
-		/// command line holds the stage's name and the task's comment, the job id is the process
-		/// of an external task and -1 for a task in this process.
+		/// command line holds the stage's name and the task's comment, the job id is -1 for a task
+		/// in this process. An external task's process writes its own (Utils.ExternalProcess).
 		/// </summary>
 		private void RunTask(int taskIndex)
 		{
 			DateTime start = DateTime.Now;
-			string title = GetMessagePrefix().Trim();
-			string outfile = string.Join("_", (title + " " + taskIndex).Split(Path.GetInvalidFileNameChars()));
-			string command = title + "\t" + GetComment(taskIndex);
-			bool log = !string.IsNullOrEmpty(infoFolder) && Directory.Exists(infoFolder);
+			string outfile = OutFile(taskIndex);
+			string command = GetMessagePrefix().Trim() + "\t" + GetComment(taskIndex);
+			bool log = !string.IsNullOrEmpty(infoFolder) && Directory.Exists(infoFolder) && !ExternalCalculation();
 			int jobId = -1;
 			try
 			{
@@ -147,11 +165,9 @@ namespace BasicLib.Util
 				}
 				else
 				{
-					ProcessStartInfo info = new ProcessStartInfo(GetCommandFilename().Trim('"'), GetCommandArguments(taskIndex)) { UseShellExecute = false, CreateNoWindow = true };
+					ProcessStartInfo info = new ProcessStartInfo(GetCommandFilename().Trim('"').Replace('\\', Path.DirectorySeparatorChar), LogArguments(taskIndex, jobId, WorkType.External) + GetCommandArguments(taskIndex)) { UseShellExecute = false, CreateNoWindow = true };
 					using (Process p = Process.Start(info))
 					{
-						jobId = p.Id;
-						if (log) StreamHandler.StartLog(outfile, infoFolder, jobId, Environment.MachineName, command, WorkType.local, start);
 						lock (processes) processes.Add(p);
 						p.WaitForExit();
 						lock (processes) processes.Remove(p);
@@ -172,14 +188,21 @@ namespace BasicLib.Util
 
 		/// <summary>
 		/// The cluster task that does task taskIndex of this stage; the first task of a stage is
-		/// named by the stage's message prefix.
+		/// named by the stage's message prefix. Its process logs its marker files with the task's
+		/// number in the job as job id, and its output goes to out file .out and .err in the info
+		/// folder, where StreamHandler.exe relays it.
 		/// </summary>
 		public ISchedulerTask GetTask(int taskId, ISchedulerJob job, int taskIndex, string workDirectory)
 		{
 			ISchedulerTask task = job.CreateTask();
 			task.Name = taskIndex == 0 ? GetMessagePrefix().Trim() : GetMessagePrefix().Trim() + " " + taskIndex;
-			task.CommandLine = GetCommandFilename() + " " + GetCommandArguments(taskIndex);
+			task.CommandLine = GetCommandFilename() + " " + LogArguments(taskIndex, taskId, WorkType.Cluster) + GetCommandArguments(taskIndex);
 			task.WorkDirectory = workDirectory;
+			if (!string.IsNullOrEmpty(infoFolder))
+			{
+				task.StdOutFilePath = Path.Combine(infoFolder, OutFile(taskIndex) + ".out");
+				task.StdErrFilePath = Path.Combine(infoFolder, OutFile(taskIndex) + ".err");
+			}
 			return task;
 		}
 	}
