@@ -102,7 +102,7 @@ namespace MaxQuant2
 		/// </summary>
 		private Control ClusterPanel()
 		{
-			TableLayoutPanel panel = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2 };
+			TableLayoutPanel panel = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2 };
 			string[] names = { "Head node", "User name", "Password" };
 			Action<string>[] setters = { v => clusterParams.Cluster = v, v => clusterParams.Username = v, v => clusterParams.Password = v };
 			for (int i = 0; i < names.Length; i++)

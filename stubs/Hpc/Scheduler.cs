@@ -291,7 +291,7 @@ namespace Microsoft.Hpc.Scheduler
 				}
 				t.EndTime = DateTime.Now;
 				TaskState state = canceled ? TaskState.Canceled : exit == 0 ? TaskState.Finished : TaskState.Failed;
-				if (state == TaskState.Failed && ErrorMessage == "") ErrorMessage = ": task " + t.Name + " ended with " + exit;
+				if (state == TaskState.Failed && ErrorMessage == "") ErrorMessage = " (task " + t.Name + " ended with " + exit + ")";
 				failed |= state == TaskState.Failed;
 				OnTaskState?.Invoke(this, new TaskStateEventArg { TaskId = t.TaskId, NewState = state });
 			}

@@ -86,7 +86,8 @@ namespace MaxQuant2.Forms
         }
 
         /// <summary>
-        /// Does nothing when no poll thread was started.
+        /// Does nothing when no poll thread was started; else a last poll shows how the tasks
+        /// ended.
         /// </summary>
         public void Stop()
         {
@@ -94,6 +95,7 @@ namespace MaxQuant2.Forms
             {
                 updateThread.Abort();
                 updateThread = null;
+                UpdateStep();
             }
         }
 
@@ -175,8 +177,9 @@ namespace MaxQuant2.Forms
             try
             {
                 // The repaint has to run on the UI thread. Invoke throws once the control's handle
-                // is gone, and that is ignored.
-                Action action = () => Invalidate(true);
+                // is gone, and that is ignored. Mono's Invalidate(true) reaches only the direct
+                // children, so the table inside panel1 is invalidated itself.
+                Action action = () => { Invalidate(true); processTableView.Invalidate(); };
                 Invoke(action);
             }
             catch (Exception) {}

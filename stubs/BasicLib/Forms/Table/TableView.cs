@@ -202,11 +202,12 @@ namespace BasicLib.Forms.Table
 		public void EnableContent() => grid.Enabled = true;
 
 		/// <summary>
-		/// A repaint also takes up rows added to or removed from the model.
+		/// A repaint also takes up rows added to or removed from the model, and changed values.
 		/// </summary>
 		protected override void OnInvalidated(InvalidateEventArgs e)
 		{
 			if (tableModel != null && order.Length != (visibleRows?.Length ?? tableModel.RowCount)) UpdateRows();
+			else grid.Invalidate();
 			base.OnInvalidated(e);
 		}
 
