@@ -126,25 +126,43 @@ namespace BasicLib.Util
 		}
 
 		/// <summary>
+		/// The name of task taskIndex's marker and output files: the stage's name and the index.
+		/// </summary>
+		private string OutFile(int taskIndex)
+		{
+			return string.Join("_", (GetMessagePrefix().Trim() + " " + taskIndex).Split(Path.GetInvalidFileNameChars()));
+		}
+
+		/// <summary>
+		/// The six arguments that a task's process (Utils.ExternalProcess) logs its marker files
+		/// with, ahead of the stage's own: out file, info folder, job id, machine, command (the
+		/// stage's name and the task's comment) and where it runs.
+		/// </summary>
+		private string LogArguments(string outfile, int taskIndex, int jobId, WorkType workType)
+		{
+			string[] args = { outfile, infoFolder ?? "", jobId.ToString(), Environment.MachineName, GetMessagePrefix().Trim() + "\t" + GetComment(taskIndex), workType.ToString() };
+			return "\"" + string.Join("\" \"", args) + "\" ";
+		}
+
+		/// <summary>
 		/// Runs one task. Where the info folder exists, the task leaves there the marker files of
 		/// Utils.StreamHandler (named after the stage and the task) that ProcessInfo reads: the
-		/// command line holds the stage's name and the task's comment, the job id is the process
-		/// of an external task and -1 for a task in this process. A task of a stage that runs
-		/// beside another one of the same name (one per raw file) gets a numbered name of its own.
+		/// command line holds the stage's name and the task's comment, the job id is -1 for a task
+		/// in this process; an external task's process writes its own (Utils.ExternalProcess). A
+		/// task of a stage that runs beside another one of the same name (one per raw file) gets a
+		/// numbered name of its own.
 		/// </summary>
 		private void RunTask(int taskIndex)
 		{
 			DateTime start = DateTime.Now;
-			string title = GetMessagePrefix().Trim();
-			string name = string.Join("_", (title + " " + taskIndex).Split(Path.GetInvalidFileNameChars()));
-			string outfile = name;
+			string outfile = OutFile(taskIndex), name = outfile;
 			lock (runningMarkers)
 			{
 				for (int k = 2; !runningMarkers.Add(outfile); k++) outfile = name + " (" + k + ")";
 			}
 			try
 			{
-				RunTask(taskIndex, outfile, title, start);
+				RunTask(taskIndex, outfile, start);
 			}
 			finally
 			{
@@ -152,10 +170,10 @@ namespace BasicLib.Util
 			}
 		}
 
-		private void RunTask(int taskIndex, string outfile, string title, DateTime start)
+		private void RunTask(int taskIndex, string outfile, DateTime start)
 		{
-			string command = title + "\t" + GetComment(taskIndex);
-			bool log = !string.IsNullOrEmpty(infoFolder) && Directory.Exists(infoFolder);
+			string command = GetMessagePrefix().Trim() + "\t" + GetComment(taskIndex);
+			bool log = !string.IsNullOrEmpty(infoFolder) && Directory.Exists(infoFolder) && !ExternalCalculation();
 			int jobId = -1;
 			try
 			{
@@ -166,11 +184,9 @@ namespace BasicLib.Util
 				}
 				else
 				{
-					ProcessStartInfo info = new ProcessStartInfo(GetCommandFilename().Trim('"'), GetCommandArguments(taskIndex)) { UseShellExecute = false, CreateNoWindow = true };
+					ProcessStartInfo info = new ProcessStartInfo(GetCommandFilename().Trim('"').Replace('\\', Path.DirectorySeparatorChar), LogArguments(outfile, taskIndex, jobId, WorkType.External) + GetCommandArguments(taskIndex)) { UseShellExecute = false, CreateNoWindow = true };
 					using (Process p = Process.Start(info))
 					{
-						jobId = p.Id;
-						if (log) StreamHandler.StartLog(outfile, infoFolder, jobId, Environment.MachineName, command, WorkType.local, start);
 						lock (processes) processes.Add(p);
 						p.WaitForExit();
 						lock (processes) processes.Remove(p);
@@ -191,14 +207,21 @@ namespace BasicLib.Util
 
 		/// <summary>
 		/// The cluster task that does task taskIndex of this stage; the first task of a stage is
-		/// named by the stage's message prefix.
+		/// named by the stage's message prefix. Its process logs its marker files with the task's
+		/// number in the job as job id, and its output goes to out file .out and .err in the info
+		/// folder, where StreamHandler.exe relays it.
 		/// </summary>
 		public ISchedulerTask GetTask(int taskId, ISchedulerJob job, int taskIndex, string workDirectory)
 		{
 			ISchedulerTask task = job.CreateTask();
 			task.Name = taskIndex == 0 ? GetMessagePrefix().Trim() : GetMessagePrefix().Trim() + " " + taskIndex;
-			task.CommandLine = GetCommandFilename() + " " + GetCommandArguments(taskIndex);
+			task.CommandLine = GetCommandFilename() + " " + LogArguments(OutFile(taskIndex), taskIndex, taskId, WorkType.Cluster) + GetCommandArguments(taskIndex);
 			task.WorkDirectory = workDirectory;
+			if (!string.IsNullOrEmpty(infoFolder))
+			{
+				task.StdOutFilePath = Path.Combine(infoFolder, OutFile(taskIndex) + ".out");
+				task.StdErrFilePath = Path.Combine(infoFolder, OutFile(taskIndex) + ".err");
+			}
 			return task;
 		}
 	}
