@@ -7,6 +7,8 @@ using MaxQuant2.Forms.Ms2;
 using MsLib.Annot;
 using MsLib.Data;
 using MsLib.Enums;
+using MsLib.Fragment;
+using ViewerImpl.SpectrumView;
 using Xunit;
 
 namespace Tests
@@ -74,6 +76,19 @@ namespace Tests
 			Assert.Equal(typeof(ExpertAnnotationProvider.ExpertAnnotationProvider), AnnotationProvider.GetProviderTypes()["expert"]);
 			PeptideHit hit = new PeptideHit("", 2);
 			Assert.Null(new ExpertAnnotationProvider.ExpertAnnotationProvider().ProvideAnnotation(hit, observed, "FTMS", null, null));
+		}
+
+		[Fact]
+		public void ShippedRulesAddTheSpectrumsBAndYIonsAsExpertAnnotations()
+		{
+			Spectra spectra = new Spectra { MassAnalyzer = MsLib.Analyzer.MassAnalyzer.ftms, FragmentationType = FragmentationType.hcd };
+			spectra.Spectrum.Add(new AbstractSpectrum(observed, observed.Select(m => 1000f).ToArray(), SpectrumType.Filtered, PeakType.Filtered) { Visible = true });
+			PeptideHit hit = new PeptideHit("GASK", 2) { FixMods = new PeptideModificationState(4), VarMods = new PeptideModificationState(4) };
+			spectra.Hits.Add(hit);
+			List<Spectra> shown = new List<Spectra> { spectra };
+			AnnotationFactory.UpdateAnnotations(shown, GraphFactory.SetupGraph(shown), AnnotationStyle.Expert);
+			Assert.All(spectra.AllAnnotations, a => Assert.IsType<ExpertAnnotation>(a));
+			Assert.Equal(expected, Names(spectra.AllAnnotations.Select(a => a.PeakAnnotation)));
 		}
 	}
 }

@@ -47,7 +47,7 @@ namespace Tests
 		/// peptide of the database explains (its other 499 proteins are random), each with one
 		/// MS/MS scan (b and y ions, or random peaks) near its apex.
 		/// </summary>
-		private static void WriteRun(string folder)
+		internal static void WriteRun(string folder)
 		{
 			Random rnd = new Random(7);
 			List<string> fasta = new List<string> { ">sp|P1|PROT1 Test protein", "MKWVTFLSLLFSSAYSRGVFRRDTHKSEIAHRFKDLGEEHFKGLVLIAFSQYLQKCPFDEHVKLVNELTEFAKTCVADESHGNCDKSLHTLFGDKYLYEIARRHPEYAVSVLLRLAK" };

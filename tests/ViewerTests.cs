@@ -1,12 +1,21 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using BasicLib.Forms.Table;
 using BasicLib.Graphic;
+using MaxQuant2;
+using MaxQuant2.Basic;
 using MaxQuant2.Forms.Ms2;
+using MaxQuant2.Table;
 using MsLib.Annot;
 using MsLib.Data;
 using MsLib.Enums;
+using ViewerImpl.Forms;
 using ViewerImpl.Msms;
 using ViewerImpl.SpectrumView;
 using Xunit;
@@ -92,6 +101,77 @@ namespace Tests
 			{
 				Exception e = Assert.ThrowsAny<Exception>(() => panel.DoPaint(new CGraphics(g)));
 				Assert.Equal("Could not find SpectrumPlot", e.Message);
+			}
+		}
+
+		private static IEnumerable<T> Find<T>(Control control) where T : Control
+		{
+			return control.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : new T[0]).Concat(Find<T>(c)));
+		}
+
+		private static void PumpUntil(Func<bool> done)
+		{
+			for (DateTime end = DateTime.Now.AddSeconds(60); !done() && DateTime.Now < end; Thread.Sleep(20)) Application.DoEvents();
+			Assert.True(done());
+		}
+
+		[Fact]
+		public void ViewerOpensFromTheWindowOnAFinishedRunWithAnnotatedSpectrumAndTables()
+		{
+			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "viewer" + Path.GetRandomFileName())).FullName;
+			MainWindowTests.WriteRun(folder);
+			MaxQuantWorkflowModel model = new MaxQuantWorkflowModel();
+			model.UpdateParameters(model.GetParameters());
+			MaxQuantParams mqpar = (MaxQuantParams) model.BasicParams;
+			mqpar.FilePaths = new[] { Path.Combine(folder, "run0.mstxt") };
+			mqpar.Experiments = new[] { "" };
+			mqpar.Fractions = new short[] { 32767 };
+			mqpar.ParamGroupIndices = new[] { 0 };
+			mqpar.fastaFiles = new[] { Path.Combine(folder, "db.fasta") };
+			mqpar.groups = new[] { new GroupParams { multiplicity = 1, labels = new[] { new string[0] }, maxLabeledAa = 3, maxNmods = 5, maxCharge = 7,
+				enzymes = new[] { "Trypsin/P" }, maxMissedCleavages = 2, variableModifications = new[] { "Oxidation (M)" }, firstSearchTol = 20,
+				mainSearchTol = 4.5, enzymesFirstSearch = new string[0], variableModificationsFirstSearch = new string[0], isobaricLabels = new string[0],
+				additionalVariableModifications = new string[0][], additionalVariableModificationProteins = new string[0][] } };
+			string parFile = Path.Combine(folder, "par.xml");
+			model.WriteParameterFile(parFile);
+			using (MainForm form = new MainForm())
+			{
+				form.Show();
+				form.LoadParameterFile(parFile);
+				form.StartRun(1);
+				form.WaitForRun();
+				ViewerMainPanel viewer = form.OpenViewer();
+				Control window = viewer.FindForm();
+				PumpUntil(() => viewer.RawFileLayer != null && viewer.MaxQuantParams != null);
+				Assert.Equal(1, viewer.RawFileCount);
+				// The evidence and peptide tables of the right side hold the run's results.
+				TableView[] views = Find<TableView>(window).ToArray();
+				ITableModel peptides = views.Select(v => v.TableModel).OfType<PeptideTable>().Single();
+				Assert.Contains("DLGEEHFK", Enumerable.Range(0, peptides.RowCount).Select(i => peptides.GetEntry(i, "Sequence")));
+				Assert.True(views.Select(v => v.TableModel).OfType<EvidenceTable>().Single().RowCount >= 4);
+				// The MS/MS scan of DLGEEHFK is chosen in the map as with the select tool.
+				string[] header = File.ReadLines(Path.Combine(folder, "combined", "txt", "msms.txt")).First().Split('\t');
+				string[] row = File.ReadLines(Path.Combine(folder, "combined", "txt", "msms.txt")).Select(l => l.Split('\t'))
+					.First(f => f[Array.IndexOf(header, "Sequence")] == "DLGEEHFK");
+				double mz = double.Parse(row[Array.IndexOf(header, "m/z")], CultureInfo.InvariantCulture);
+				float rt = float.Parse(row[Array.IndexOf(header, "Retention time")], CultureInfo.InvariantCulture);
+				((TabControl) viewer.Ms2TabPage.Parent).SelectedTab = (TabPage) viewer.Ms2TabPage;
+				viewer.SelectMs2InRectangle(mz - 0.1, mz + 0.1, rt - 0.02f, rt + 0.02f, false, false);
+				Ms2SpectrumPanel panel = Find<Ms2SpectrumPlot>(viewer.Ms2TabPage).Single().SpectrumPanel;
+				PumpUntil(() => panel.Spectra != null && panel.Spectra.Count == 1 && panel.Graph.PeakList.Any(p => p.Annotations.Count > 0));
+				Assert.Equal("DLGEEHFK", panel.Spectra[0].Hits.Single().Sequence);
+				string[] ions = panel.Graph.PeakList.Where(p => p.Annotations.Count > 0).Select(p => p.AnnotationWithHighestPriority().PeakAnnotation.ToString()).ToArray();
+				Assert.Contains("b2", ions);
+				Assert.Contains("y3", ions);
+				// Expert annotations from the shipped rules join the shown spectrum.
+				ToolStripMenuItem expert = Find<ToolStrip>(viewer.Ms2TabPage).SelectMany(t => t.Items.OfType<ToolStripDropDownItem>())
+					.SelectMany(d => d.DropDownItems.OfType<ToolStripMenuItem>()).Single(m => m.Text == "Expert annotations");
+				expert.PerformClick();
+				PumpUntil(() => panel.Spectra != null && panel.Spectra[0].AllAnnotations.OfType<ExpertAnnotation>().Any());
+				string[] expertIons = panel.Spectra[0].AllAnnotations.OfType<ExpertAnnotation>().Select(a => a.PeakAnnotation.ToString()).ToArray();
+				Assert.Contains("b2", expertIons);
+				Assert.Contains("y3", expertIons);
+				window.Dispose();
 			}
 		}
 	}

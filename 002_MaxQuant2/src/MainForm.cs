@@ -227,11 +227,25 @@ namespace MaxQuant2
 			if (IsHandleCreated && !IsDisposed) BeginInvoke(action);
 		}
 
-		private void OpenViewer()
+		/// <summary>
+		/// Opens the viewer on the raw files of the raw-file table: its panel on the left, and the
+		/// result tables on the right and the MS/MS viewer in its tab, both made by the viewer model.
+		/// </summary>
+		public ViewerMainPanel OpenViewer()
 		{
-			Form form = new Form { Text = "Viewer", Width = 1000, Height = 700 };
-			form.Controls.Add(new ViewerMainPanel { Dock = DockStyle.Fill });
+			Form form = new Form { Text = "Viewer", Width = 1400, Height = 800 };
+			SplitContainer split = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 850 };
+			ViewerMainPanel viewer = new ViewerMainPanel { Dock = DockStyle.Fill };
+			split.Panel1.Controls.Add(viewer);
+			IViewerModel viewerModel = new ShotgunViewerModel();
+			viewer.ViewerRightSide = viewerModel.CreateRightSide(split.Panel2);
+			viewer.ViewerRightSide.ViewerMainPanel = viewer;
+			viewer.Ms2SpectrumViewer = viewerModel.CreateMs2Viewer(viewer.Ms2TabPage);
+			viewer.Ms2SpectrumViewer.ViewerMainPanel = viewer;
+			form.Controls.Add(split);
 			form.Show(this);
+			viewer.LoadRawFiles(parameterPanel.GetFilenames());
+			return viewer;
 		}
 	}
 }

@@ -719,7 +719,7 @@ namespace MaxQuant2.Basic {
                 int[] order = BasicLib.Util.ArrayUtils.Order(ms2Spec.masses);
                 for (int i = 0; i < ms2Spec.Count; i++)
                     if (order[i] != i)
-                        throw new Exception(string.Format("Masses not in correct order: {0} != [{1}]", i, BasicLib.Util.StringUtils.Concat(", ", BasicLib.Util.ArrayUtils.SubArray(order, i == 0 ? 0 : i - 1, i == 0 ? 2 : 3))));
+                        throw new Exception(string.Format("Masses not in correct order: {0} != [{1}]", i, BasicLib.Util.StringUtils.Concat(", ", BasicLib.Util.ArrayUtils.SubArray(order, i == 0 ? 0 : i - 1, i == 0 ? 2 : i + 2))));
                 ms2Number++;
             }
         }

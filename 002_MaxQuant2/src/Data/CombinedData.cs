@@ -1947,7 +1947,7 @@ public class CombinedData
 
     public string GetMqParamsFile()
     {
-        return Path.Combine(Path.GetDirectoryName(Folder), "mqpar.xml");
+        return Path.Combine(Path.GetDirectoryName(Folder), "mqparams.xml");
     }
     // ReSharper disable once UnusedMethodReturnValue.Global
     public int[] GetProteinGroupIds(IEnumerable<string> proteinIds)

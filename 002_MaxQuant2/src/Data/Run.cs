@@ -107,7 +107,7 @@ namespace MaxQuant2.Data {
                 throw new Exception("Path of RawFile is null.");
             }
 
-            return RawFilePath.Substring(0, RawFilePath.LastIndexOf("\\")) + "\\combined";
+            return Path.Combine(Path.GetDirectoryName(RawFilePath), "combined");
         }
 
 

@@ -22,6 +22,7 @@ namespace ViewerImpl.Forms
         private readonly Button startButton = new Button { Text = "Start" };
         private readonly Button stopButton = new Button { Text = "Stop", Enabled = false };
         private readonly Label statusLabel = new Label { AutoSize = true };
+        private const int ScanPause = 100;
         private Thread thread;
         private volatile bool stop;
 
@@ -97,6 +98,8 @@ namespace ViewerImpl.Forms
                     viewerMainPanel.RealtimeRepaint(time, peaks, coloring, candidates, sequenced);
                     statusLabel.Text = status;
                 }));
+                // A pause after each scan lets the replay be followed on the map.
+                Thread.Sleep(ScanPause);
             }
             if (!IsDisposed)
             {

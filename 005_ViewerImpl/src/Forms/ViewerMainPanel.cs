@@ -82,6 +82,7 @@ namespace ViewerImpl.Forms
             fileListForm.RawFilesDataGridView.SelectionChanged += RawFileSelectionChanged;
             fileListForm.RawFilesDataGridView.ColumnHeaderHeight = 22;
             fileListForm.RawFilesDataGridView.MultiSelect = false;
+            fileListForm.LoadButton.Click += LoadRawFilesButtonClick;
             ms1SpectrumViewer.OnZoomChanged += UpdateZoomFromMs1;
             chromatogramViewer.OnZoomChanged += UpdateZoomFromChromatogram;
             // A colour change only rebuilds the image; the cached data values stay valid.
@@ -543,7 +544,7 @@ namespace ViewerImpl.Forms
             if (runs.Count > 0)
             {
                 var path1 = runs[0].RawFilePath;
-                var combinedFolder = path1.Substring(0, path1.LastIndexOf("\\")) + "\\combined";
+                var combinedFolder = Path.Combine(Path.GetDirectoryName(path1), "combined");
                 CombinedData cdata = new CombinedData(combinedFolder);
                 var mqpar1 = cdata.GetMqParams();
                 Invoke(new Action(() => MaxQuantParams = mqpar1));
@@ -1428,6 +1429,15 @@ namespace ViewerImpl.Forms
         private void FilesButtonClick(object sender, EventArgs e)
         {
             fileListForm.Visible = true;
+        }
+
+        private void LoadRawFilesButtonClick(object sender, EventArgs e)
+        {
+            OpenFileDialog dlg = new OpenFileDialog { Multiselect = true, Filter = RawFileUtil.GetFileDialogFilter() };
+            if (dlg.ShowDialog() == DialogResult.OK)
+            {
+                LoadRawFiles(dlg.FileNames);
+            }
         }
 
         /// <summary>

@@ -221,6 +221,9 @@ namespace ViewerImpl.Msms
             // The plot flag is set as well as both axis views reset, so top and bottom show the
             // full range.
             spectrumPlot.FullZoom = true;
+            // The plot and both axes first take the whole m/z range of the spectrum.
+            spectrumPanel.Graph.SetMassRange(double.NaN, double.NaN);
+            spectrumPlot.UpdateRange(spectrumPanel.XMin, spectrumPanel.XMax);
             spectrumPlot.BottomAxis.GetView().FullZoom();
             spectrumPlot.TopAxis.GetView().FullZoom();
             spectrumPanel.Invalidate();
@@ -281,6 +284,8 @@ namespace ViewerImpl.Msms
                 spectrumPanel.AnnotationStyle = simpleMenuItem.Checked ? AnnotationStyle.AllSimple : AnnotationStyle.AllInvisible;
             spectrumPlot.InvalidateData();
             spectrumPlot.Invalidate(true);
+            // Under Mono, Invalidate(true) reaches only the plot's direct children, not the panel.
+            spectrumPanel.Invalidate();
         }
 
         private void SequenceButtonClick(object sender, EventArgs e)

@@ -344,7 +344,7 @@ namespace ViewerImpl.Sequence
         /// </summary>
         public int[] CalcProteinGroupStarts()
         {
-            ProteinGroupStarts = new int[GroupIndices.Length];
+            ProteinGroupStarts = new int[GroupIndices?.Length ?? 0];
             // Starting at 1 leaves entry 0 as 0; the last group's height is never needed here.
             for (int i = 1; i < ProteinGroupStarts.Length; i++)
             {

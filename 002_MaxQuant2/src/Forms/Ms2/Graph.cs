@@ -45,14 +45,13 @@ namespace MaxQuant2.Forms.Ms2
                     {
                         // Assumes peaks are sorted by m/z (see Sort); the first peak past xMax
                         // ends the window.
-                        tempmax = i - 1;
+                        tempmax = i;
                         break;
                     }
 
                 }
 
-                // Whether the second argument is an end index or a count is set by SubArray, so
-                // the window may differ by one at the top.
+                // The window runs from tmpmin up to, but not including, tempmax.
                 temp = peakList.SubArray(tmpmin, tempmax).ToList();
 
                 return temp;
