@@ -284,8 +284,6 @@ namespace ViewerImpl.Msms
                 spectrumPanel.AnnotationStyle = simpleMenuItem.Checked ? AnnotationStyle.AllSimple : AnnotationStyle.AllInvisible;
             spectrumPlot.InvalidateData();
             spectrumPlot.Invalidate(true);
-            // Under Mono, Invalidate(true) reaches only the plot's direct children, not the panel.
-            spectrumPanel.Invalidate();
         }
 
         private void SequenceButtonClick(object sender, EventArgs e)

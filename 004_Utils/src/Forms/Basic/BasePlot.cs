@@ -118,6 +118,25 @@ namespace Utils.Forms.Basic
         }
 
         /// <summary>
+        /// Mono's Invalidate(true) reaches only a control's direct children, and the axes and the
+        /// drawing control lie deeper in the plot, so they are invalidated with it.
+        /// </summary>
+        protected override void OnInvalidated(InvalidateEventArgs e)
+        {
+            base.OnInvalidated(e);
+            InvalidateAll(topbottomContainer);
+        }
+
+        private static void InvalidateAll(Control control)
+        {
+            foreach (Control child in control.Controls)
+            {
+                child.Invalidate();
+                InvalidateAll(child);
+            }
+        }
+
+        /// <summary>
         /// On screen the axes and panels paint themselves; only an export paints them through
         /// DoPaint.
         /// </summary>
