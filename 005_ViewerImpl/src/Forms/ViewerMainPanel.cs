@@ -558,6 +558,9 @@ namespace ViewerImpl.Forms
             }
 
             Invoke(new Action(() => Invalidate(true)));
+            // The first scan of the shown file is the selected one now; under Mono, Invalidate(true)
+            // does not reach the spectrum below the panel's direct children.
+            Invoke(new Action(Ms1SelectionChanged));
         }
 
         private void RepaintRawFileTable()
