@@ -82,6 +82,7 @@ namespace ViewerImpl.Forms
             fileListForm.RawFilesDataGridView.SelectionChanged += RawFileSelectionChanged;
             fileListForm.RawFilesDataGridView.ColumnHeaderHeight = 22;
             fileListForm.RawFilesDataGridView.MultiSelect = false;
+            fileListForm.LoadButton.Click += LoadRawFilesButtonClick;
             ms1SpectrumViewer.OnZoomChanged += UpdateZoomFromMs1;
             chromatogramViewer.OnZoomChanged += UpdateZoomFromChromatogram;
             // A colour change only rebuilds the image; the cached data values stay valid.
@@ -543,7 +544,7 @@ namespace ViewerImpl.Forms
             if (runs.Count > 0)
             {
                 var path1 = runs[0].RawFilePath;
-                var combinedFolder = path1.Substring(0, path1.LastIndexOf("\\")) + "\\combined";
+                var combinedFolder = Path.Combine(Path.GetDirectoryName(path1), "combined");
                 CombinedData cdata = new CombinedData(combinedFolder);
                 var mqpar1 = cdata.GetMqParams();
                 Invoke(new Action(() => MaxQuantParams = mqpar1));
@@ -557,6 +558,9 @@ namespace ViewerImpl.Forms
             }
 
             Invoke(new Action(() => Invalidate(true)));
+            // The first scan of the shown file is the selected one now; under Mono, Invalidate(true)
+            // does not reach the spectrum below the panel's direct children.
+            Invoke(new Action(Ms1SelectionChanged));
         }
 
         private void RepaintRawFileTable()
@@ -1428,6 +1432,15 @@ namespace ViewerImpl.Forms
         private void FilesButtonClick(object sender, EventArgs e)
         {
             fileListForm.Visible = true;
+        }
+
+        private void LoadRawFilesButtonClick(object sender, EventArgs e)
+        {
+            OpenFileDialog dlg = new OpenFileDialog { Multiselect = true, Filter = RawFileUtil.GetFileDialogFilter() };
+            if (dlg.ShowDialog() == DialogResult.OK)
+            {
+                LoadRawFiles(dlg.FileNames);
+            }
         }
 
         /// <summary>

@@ -221,6 +221,9 @@ namespace ViewerImpl.Msms
             // The plot flag is set as well as both axis views reset, so top and bottom show the
             // full range.
             spectrumPlot.FullZoom = true;
+            // The plot and both axes first take the whole m/z range of the spectrum.
+            spectrumPanel.Graph.SetMassRange(double.NaN, double.NaN);
+            spectrumPlot.UpdateRange(spectrumPanel.XMin, spectrumPanel.XMax);
             spectrumPlot.BottomAxis.GetView().FullZoom();
             spectrumPlot.TopAxis.GetView().FullZoom();
             spectrumPanel.Invalidate();
