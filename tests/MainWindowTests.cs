@@ -165,7 +165,7 @@ namespace Tests
 		/// Writes the parameter file of a run of the files in folder, in an experiment each, with the
 		/// group's labels.
 		/// </summary>
-		private static string WriteParameters(string folder, int nfiles, string[][] labels)
+		internal static string WriteParameters(string folder, int nfiles, string[][] labels)
 		{
 			MaxQuantWorkflowModel model = new MaxQuantWorkflowModel();
 			model.UpdateParameters(model.GetParameters());

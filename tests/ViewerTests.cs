@@ -120,20 +120,7 @@ namespace Tests
 		{
 			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "viewer" + Path.GetRandomFileName())).FullName;
 			MainWindowTests.WriteRun(folder);
-			MaxQuantWorkflowModel model = new MaxQuantWorkflowModel();
-			model.UpdateParameters(model.GetParameters());
-			MaxQuantParams mqpar = (MaxQuantParams) model.BasicParams;
-			mqpar.FilePaths = new[] { Path.Combine(folder, "run0.raw") };
-			mqpar.Experiments = new[] { "" };
-			mqpar.Fractions = new short[] { 32767 };
-			mqpar.ParamGroupIndices = new[] { 0 };
-			mqpar.fastaFiles = new[] { Path.Combine(folder, "db.fasta") };
-			mqpar.groups = new[] { new GroupParams { multiplicity = 1, labels = new[] { new string[0] }, maxLabeledAa = 3, maxNmods = 5, maxCharge = 7,
-				enzymes = new[] { "Trypsin/P" }, maxMissedCleavages = 2, variableModifications = new[] { "Oxidation (M)" }, firstSearchTol = 20,
-				mainSearchTol = 4.5, enzymesFirstSearch = new string[0], variableModificationsFirstSearch = new string[0], isobaricLabels = new string[0],
-				additionalVariableModifications = new string[0][], additionalVariableModificationProteins = new string[0][] } };
-			string parFile = Path.Combine(folder, "par.xml");
-			model.WriteParameterFile(parFile);
+			string parFile = MainWindowTests.WriteParameters(folder, 1, new[] { new string[0] });
 			using (MainForm form = new MainForm())
 			{
 				form.Show();

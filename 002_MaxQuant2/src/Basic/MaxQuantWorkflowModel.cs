@@ -965,13 +965,15 @@ namespace MaxQuant2.Basic
             }
             if (BuildType.versionType != VersionType.Valvabex)
             {
+                // The forms run on the cluster where they get cluster settings: where a head node is set.
+                ClusterParams Cluster() => string.IsNullOrEmpty(clusterParams?.Cluster) ? null : clusterParams;
                 menu.DropDownItems.Add(CreateFormMenuItem(ref this.rawFileConversionForm, "Convert raw files", new CreateForm(() =>
                 {
-                    return new Forms.TransformRawFilesForm(true) { MaxQuantParams = BasicParams, ClusterParams = clusterParams };
+                    return new Forms.TransformRawFilesForm(true) { MaxQuantParams = BasicParams, ClusterParams = Cluster() };
                 }), null));
                 menu.DropDownItems.Add(CreateFormMenuItem(ref this.rawFileTestForm, "Test raw files", new CreateForm(() =>
                 {
-                    return new Forms.TransformRawFilesForm(false) { MaxQuantParams = BasicParams, ClusterParams = clusterParams };
+                    return new Forms.TransformRawFilesForm(false) { MaxQuantParams = BasicParams, ClusterParams = Cluster() };
                 }), null));
             }
             // The base folder is read once while the menu is built. If reading it throws, the form
