@@ -116,6 +116,40 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ShowTracesAfterSwitchingToAShorterFileKeepsTheSelectedScanInThatFile()
+		{
+			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "viewer" + Path.GetRandomFileName())).FullName;
+			string[] files = new[] { 100, 20 }.Select(n =>
+			{
+				string file = Path.Combine(folder, "scans" + n + ".raw");
+				File.WriteAllLines(file, Enumerable.Range(0, n).SelectMany(s => new[] { "S " + (s + 1) + " 1 " + (1 + s * 0.03).ToString(CultureInfo.InvariantCulture), "500.25 100000" }));
+				return file;
+			}).ToArray();
+			List<Exception> errors = new List<Exception>();
+			ThreadExceptionEventHandler onError = (s, e) => errors.Add(e.Exception);
+			Application.ThreadException += onError;
+			using (MainForm form = new MainForm())
+			{
+				form.Show();
+				ViewerMainPanel viewer = form.OpenViewer();
+				viewer.LoadRawFiles(files);
+				PumpUntil(() => viewer.RawFileCount == 2 && viewer.RawFileLayer != null && viewer.RawFileLayer.Ms1Count == 100);
+				viewer.SelectMs1(99);
+				ToolStripItem[] buttons = Find<ToolStrip>(viewer).SelectMany(t => t.Items.Cast<ToolStripItem>()).ToArray();
+				buttons.Single(b => b.Text == "Show traces").PerformClick();
+				buttons.Single(b => b.Text == "Files").PerformClick();
+				TableView fileList = Application.OpenForms.Cast<Form>().SelectMany(Find<TableView>).Single(t => t.TableModel != null && t.TableModel.RowCount == 2);
+				fileList.SetSetectedViewIndex(1);
+				PumpUntil(() => viewer.RawFileLayer.Ms1Count == 20);
+				for (DateTime end = DateTime.Now.AddSeconds(2); DateTime.Now < end; Thread.Sleep(20)) Application.DoEvents();
+				Application.ThreadException -= onError;
+				Assert.Empty(errors);
+				Assert.Equal(19, viewer.selectedMs1Index);
+				viewer.FindForm().Dispose();
+			}
+		}
+
+		[Fact]
 		public void ViewerOpensFromTheWindowOnAFinishedRunWithAnnotatedSpectrumAndTables()
 		{
 			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "viewer" + Path.GetRandomFileName())).FullName;

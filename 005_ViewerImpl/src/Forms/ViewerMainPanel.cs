@@ -1151,6 +1151,7 @@ namespace ViewerImpl.Forms
                 String name = (String)tableModel.GetEntry(index, "Name");
                 Invoke(new Action(() => toolStripLabel1.Text = name));
                 selectedFileIndex = index;
+                Invoke(new Action(() => SelectMs1(Math.Min(selectedMs1Index, RawFileLayer.Ms1Count - 1))));
                 if (heatMap.MouseMode == ZoomablePlaneMouseMode.None)
                 {
                     heatMap.MouseMode = ZoomablePlaneMouseMode.Zoom;
