@@ -92,6 +92,24 @@ namespace Tests
 			}
 			Assert.NotEqual(Cell("Raw file", "run0.raw", "Peptide Sequences Identified"), Cell("Raw file", "run1.raw", "Peptide Sequences Identified"));
 			Assert.Equal("25", Cell("rawfile", "0-1", "Column length [cm]"));
+			// Each bar chart is an image; the six whose figures are above zero in this run show
+			// their bars in the first colour, pure blue.
+			PdfReader pdf = new PdfReader(Path.Combine(folder, "combined", "qc.pdf"));
+			int charts = 0;
+			for (int i = 2; i <= pdf.NumberOfPages; i++)
+			{
+				PdfDictionary xobjects = pdf.GetPageN(i).GetAsDict(PdfName.Resources).GetAsDict(PdfName.Xobject);
+				foreach (PdfName name in xobjects?.Keys ?? new PdfName[0])
+				{
+					PrStream image = (PrStream) PdfReader.GetPdfObject(xobjects.Get(name));
+					// The grey images are the colour images' transparency masks.
+					if (PdfName.Devicegray.Equals(image.Get(PdfName.Colorspace))) continue;
+					byte[] rgb = PdfReader.GetStreamBytes(image);
+					if (Enumerable.Range(0, rgb.Length / 3).Any(k => rgb[3 * k] == 0 && rgb[3 * k + 1] == 0 && rgb[3 * k + 2] == 255)) charts++;
+				}
+			}
+			pdf.Close();
+			Assert.Equal(6, charts);
 		}
 	}
 }

@@ -70,7 +70,10 @@ namespace BasicLib.Graphic
 			if (label != null)
 			{
 				using (Brush brush = new SolidBrush(label.ForeColor))
+				using (Brush back = new SolidBrush(label.BackColor))
 				{
+					// An opaque background is filled first, as the label shows it on screen.
+					if (label.BackColor.A == 255) g.FillRectangle(back, x, y, label.Width, label.Height);
 					g.DrawString(label.Text, label.Font, brush, x, y);
 				}
 				return true;

@@ -107,10 +107,7 @@ namespace Utils.Forms.Bar {
         }
 
         public override void DoPaint(IGraphics g) {
-            // The offset adds the parent's location to this control's, so drawing lines up only
-            // when the parent is the form being drawn.
-            ExportGraphics.DoPaint(g, tableLayoutPanel1, Parent.Location.X + Location.X,
-                Parent.Location.Y + Location.Y);
+            ExportGraphics.DoPaint(g, tableLayoutPanel1);
         }
 
         #endregion
