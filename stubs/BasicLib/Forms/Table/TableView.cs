@@ -216,17 +216,19 @@ namespace BasicLib.Forms.Table
 		/// </summary>
 		protected override void OnInvalidated(InvalidateEventArgs e)
 		{
-			if (tableModel != null && order.Length != (visibleRows?.Length ?? tableModel.RowCount)) UpdateRows();
-			else grid.Invalidate();
+			if (!TakeUpRows()) grid.Invalidate();
 			base.OnInvalidated(e);
 		}
 
 		/// <summary>
-		/// Takes up rows added to or removed from the model since the table was set.
+		/// Takes up rows added to or removed from the model since the table was set; false where
+		/// there were none.
 		/// </summary>
-		private void TakeUpRows()
+		private bool TakeUpRows()
 		{
-			if (tableModel != null && order.Length != (visibleRows?.Length ?? tableModel.RowCount)) UpdateRows();
+			if (tableModel == null || order.Length == (visibleRows?.Length ?? tableModel.RowCount)) return false;
+			UpdateRows();
+			return true;
 		}
 
 		private void UpdateRows()
