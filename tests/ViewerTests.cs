@@ -116,7 +116,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void ShowTracesAfterSwitchingToAShorterFileKeepsTheSelectedScanInThatFile()
+		public void ShowTracesAfterSwitchingToAShorterFileOrToAPolarityWithoutScansKeepsTheSelectedScansInside()
 		{
 			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "viewer" + Path.GetRandomFileName())).FullName;
 			string[] files = new[] { 100, 20 }.Select(n =>
@@ -142,9 +142,24 @@ namespace Tests
 				fileList.SetSetectedViewIndex(1);
 				PumpUntil(() => viewer.RawFileLayer.Ms1Count == 20);
 				for (DateTime end = DateTime.Now.AddSeconds(2); DateTime.Now < end; Thread.Sleep(20)) Application.DoEvents();
+				Assert.Equal(19, viewer.selectedMs1Index);
+				// The negative layer of these files holds no scans: no MS1 scan is selected there, and
+				// back in positive mode the traces show at the first scan.
+				ToolStripItem[] ionModes = buttons.OfType<ToolStripDropDownItem>().Single(b => b.Text == "Ion mode").DropDownItems.Cast<ToolStripItem>().ToArray();
+				ionModes.Single(m => m.Text == "negative").PerformClick();
+				for (DateTime end = DateTime.Now.AddSeconds(1); DateTime.Now < end; Thread.Sleep(20)) Application.DoEvents();
+				ionModes.Single(m => m.Text == "positive").PerformClick();
+				for (DateTime end = DateTime.Now.AddSeconds(2); DateTime.Now < end; Thread.Sleep(20)) Application.DoEvents();
 				Application.ThreadException -= onError;
 				Assert.Empty(errors);
-				Assert.Equal(19, viewer.selectedMs1Index);
+				Assert.Equal(0, viewer.selectedMs1Index);
+				PumpUntil(() => !viewer.HeatMap.ValuesNeedRecalc());
+				BasicLib.Forms.Base.BasicControl map = viewer.HeatMap.Host;
+				using (Bitmap bmp = new Bitmap(map.Width, map.Height))
+				{
+					using (Graphics g = Graphics.FromImage(bmp)) map.DoPaint(new CGraphics(g));
+					Assert.Contains(Enumerable.Range(0, bmp.Height), y => Enumerable.Range(0, bmp.Width).All(x => bmp.GetPixel(x, y).ToArgb() == Color.Red.ToArgb()));
+				}
 				viewer.FindForm().Dispose();
 			}
 		}

@@ -1453,6 +1453,7 @@ namespace ViewerImpl.Forms
             var resources = new System.ComponentModel.ComponentResourceManager(typeof(ViewerMainPanel));
             polarityDropDownButton.Image = (Image)(resources.GetObject("negativeToolStripMenuItem.Image"));
             Positive = false;
+            KeepSelectionsInLayer();
             heatMap.InvalidateData(true);
             heatMap.InvalidateImage();
             heatMap.Invalidate();
@@ -1463,6 +1464,7 @@ namespace ViewerImpl.Forms
             var resources = new System.ComponentModel.ComponentResourceManager(typeof(ViewerMainPanel));
             polarityDropDownButton.Image = (Image)(resources.GetObject("positiveToolStripMenuItem.Image"));
             Positive = true;
+            KeepSelectionsInLayer();
             heatMap.InvalidateData(true);
             heatMap.InvalidateImage();
             heatMap.Invalidate();
@@ -1470,6 +1472,20 @@ namespace ViewerImpl.Forms
 
 
 
+
+        /// <summary>
+        /// The layer of the other polarity may hold fewer scans, or none: the selected MS1 scan is
+        /// kept inside it (the first one where none was selected).
+        /// </summary>
+        private void KeepSelectionsInLayer()
+        {
+            RawFileLayer rfl = RawFileLayer;
+            if (rfl == null)
+            {
+                return;
+            }
+            SelectMs1(Math.Min(Math.Max(selectedMs1Index, 0), rfl.Ms1Count - 1));
+        }
 
         /// <summary>
         /// Maps a typed scan number to the nearest MS1 scan at or below it. Numbers below the first
