@@ -122,7 +122,8 @@ namespace Tests
 			string[] files = new[] { 100, 20 }.Select(n =>
 			{
 				string file = Path.Combine(folder, "scans" + n + ".raw");
-				File.WriteAllLines(file, Enumerable.Range(0, n).SelectMany(s => new[] { "S " + (s + 1) + " 1 " + (1 + s * 0.03).ToString(CultureInfo.InvariantCulture), "500.25 100000" }));
+				File.WriteAllLines(file, Enumerable.Range(0, n).SelectMany(s => new[] { "S " + (2 * s + 1) + " 1 " + (1 + s * 0.03).ToString(CultureInfo.InvariantCulture), "500.25 100000",
+					"S " + (2 * s + 2) + " 2 " + (1.01 + s * 0.03).ToString(CultureInfo.InvariantCulture) + " 500.25 2", "200.1 5000" }));
 				return file;
 			}).ToArray();
 			List<Exception> errors = new List<Exception>();
@@ -143,16 +144,25 @@ namespace Tests
 				PumpUntil(() => viewer.RawFileLayer.Ms1Count == 20);
 				for (DateTime end = DateTime.Now.AddSeconds(2); DateTime.Now < end; Thread.Sleep(20)) Application.DoEvents();
 				Assert.Equal(19, viewer.selectedMs1Index);
-				// The negative layer of these files holds no scans: no MS1 scan is selected there, and
-				// back in positive mode the traces show at the first scan.
+				// The negative layer of these files holds no scans: traces and the MS/MS viewer's steps
+				// select nothing there, and back in positive mode the traces show at the first scan.
+				((TabControl) viewer.Ms2TabPage.Parent).SelectedTab = (TabPage) viewer.Ms2TabPage;
 				ToolStripItem[] ionModes = buttons.OfType<ToolStripDropDownItem>().Single(b => b.Text == "Ion mode").DropDownItems.Cast<ToolStripItem>().ToArray();
 				ionModes.Single(m => m.Text == "negative").PerformClick();
+				Assert.Equal(-1, viewer.GetSelectedMs2Index(out byte precursor));
+				ToolStripItem[] steps = Find<ToolStrip>(viewer.Ms2TabPage).SelectMany(t => t.Items.Cast<ToolStripItem>()).ToArray();
+				foreach (string step in new[] { "First", "Previous", "Next", "Last" })
+				{
+					steps.Single(b => b.Text == step).PerformClick();
+					Assert.Equal(-1, viewer.GetSelectedMs2Index(out precursor));
+				}
 				for (DateTime end = DateTime.Now.AddSeconds(1); DateTime.Now < end; Thread.Sleep(20)) Application.DoEvents();
 				ionModes.Single(m => m.Text == "positive").PerformClick();
 				for (DateTime end = DateTime.Now.AddSeconds(2); DateTime.Now < end; Thread.Sleep(20)) Application.DoEvents();
 				Application.ThreadException -= onError;
 				Assert.Empty(errors);
 				Assert.Equal(0, viewer.selectedMs1Index);
+				Assert.Equal(0, viewer.GetSelectedMs2Index(out precursor));
 				PumpUntil(() => !viewer.HeatMap.ValuesNeedRecalc());
 				BasicLib.Forms.Base.BasicControl map = viewer.HeatMap.Host;
 				using (Bitmap bmp = new Bitmap(map.Width, map.Height))

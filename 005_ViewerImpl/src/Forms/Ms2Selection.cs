@@ -23,11 +23,12 @@ namespace ViewerImpl.Forms {
         private int singleSelectMs2Index;
         private byte singleSelectMs2Precursor;
 
-        public void SelectFirstScan() {
+        public void SelectFirstScan(RawFileLayer rfl) {
             multiSelect = false;
             ms2Selection = null;
 
-            singleSelectMs2Index = 0;
+            // A layer without MS/MS scans has no first one: nothing is selected then.
+            singleSelectMs2Index = Math.Min(0, rfl.Ms2Count - 1);
             singleSelectMs2Precursor = 0;
         }
 
@@ -41,7 +42,7 @@ namespace ViewerImpl.Forms {
 
         public void SelectNextScan(RawFileLayer rfl) {
             if (!Any()) {
-                SelectFirstScan();
+                SelectFirstScan(rfl);
             } else {
                 // Steps from the first selected pair in scan order, so a multi-selection collapses
                 // to a single neighbour of its lowest entry.
@@ -65,7 +66,7 @@ namespace ViewerImpl.Forms {
 
         public void SelectPreviousScan(RawFileLayer rfl) {
             if (!Any()) {
-                SelectFirstScan();
+                SelectFirstScan(rfl);
             } else {
                 Tuple<int, byte> selection = GetSelection()[0];
                 int ms2Index = selection.Item1;

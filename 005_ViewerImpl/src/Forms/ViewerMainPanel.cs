@@ -1475,7 +1475,8 @@ namespace ViewerImpl.Forms
 
         /// <summary>
         /// The layer of the other polarity may hold fewer scans, or none: the selected MS1 scan is
-        /// kept inside it (the first one where none was selected).
+        /// kept inside it (the first one where none was selected), and the MS/MS selection moves to
+        /// its first MS/MS scan.
         /// </summary>
         private void KeepSelectionsInLayer()
         {
@@ -1485,6 +1486,7 @@ namespace ViewerImpl.Forms
                 return;
             }
             SelectMs1(Math.Min(Math.Max(selectedMs1Index, 0), rfl.Ms1Count - 1));
+            GoToFirstMs2Scan();
         }
 
         /// <summary>
@@ -1587,7 +1589,7 @@ namespace ViewerImpl.Forms
 
         public void GoToFirstMs2Scan()
         {
-            Ms2Selection.SelectFirstScan();
+            Ms2Selection.SelectFirstScan(RawFileLayer);
             Ms2SelectionChanged();
         }
 
