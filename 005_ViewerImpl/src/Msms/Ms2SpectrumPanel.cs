@@ -453,12 +453,6 @@ namespace ViewerImpl.Msms
                 // annotation flag, so the next Graph read rebuilds from the new data.
                 Spectra = SpectrumPlot.ProvideMs2Data();
             }
-            // Null when no MS/MS scan is selected: there is nothing to annotate or fit, and
-            // DrawLayout draws nothing.
-            if (Spectra == null)
-            {
-                return;
-            }
 
             if (RunAnnotationFactory)
             {

@@ -1,6 +1,7 @@
 // Stand-in for BasicLib.Graphic.BaseDrawControl of the maker's library, which can't be had: a
 // double-buffered control that paints its background and content through IGraphics, so that it
 // draws alike on screen and into an exported image.
+using System.Windows.Forms;
 using BasicLib.Forms.Base;
 
 namespace BasicLib.Graphic
@@ -10,6 +11,13 @@ namespace BasicLib.Graphic
 		public BaseDrawControl()
 		{
 			ResizeRedraw = true;
+		}
+
+		protected override void OnPaint(PaintEventArgs e)
+		{
+			// Each drawing control draws its content through DoPaint from its own OnPaint, inside
+			// the error handling it chooses; drawn here as well, it would be drawn twice, the first
+			// time unguarded.
 		}
 	}
 }
