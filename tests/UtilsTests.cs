@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using Utils.Num.Classification;
 using Utils.Util;
 using Xunit;
@@ -41,6 +43,22 @@ namespace Tests
 			ConverterUtils.ReadLastScannumbers(TempFile("<start>", "1\tfull", "<end>"), out ms1, out ms2, out started, out finished);
 			Assert.True(finished);
 			Assert.Equal(-1, ms1);
+		}
+
+		/// <summary>
+		/// The bootstrap of a feature's mass error draws from one generator that the tasks of a
+		/// run on several threads share: drawn from two threads at once, it goes on drawing.
+		/// </summary>
+		[Fact]
+		public void BootstrapIndicesStayRandomWhenDrawnOnTwoThreads()
+		{
+			Thread[] threads = Enumerable.Range(0, 2).Select(t => new Thread(() =>
+			{
+				for (int i = 0; i < 20000; i++) ArrayUtil.GetBootstrapIndices(150);
+			})).ToArray();
+			foreach (Thread thread in threads) thread.Start();
+			foreach (Thread thread in threads) thread.Join();
+			Assert.True(ArrayUtil.GetBootstrapIndices(150).Distinct().Count() > 50);
 		}
 
 		[Fact]

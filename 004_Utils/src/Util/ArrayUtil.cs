@@ -72,7 +72,8 @@ namespace Utils.Util {
         /// <summary>
         /// For n below 99, returns one of the precomputed arrays, moving through the 999 slots in
         /// turn. The same array is handed out again later, so callers must not write into it. For
-        /// larger n, a fresh array is drawn.
+        /// larger n, a fresh array is drawn; threads take turns with the shared generator, which
+        /// would otherwise be spoilt and draw only zeros from then on.
         /// </summary>
         public static int[] GetBootstrapIndices(int n) {
             if (n < maxBootstrapVectorLen) {
@@ -80,8 +81,10 @@ namespace Utils.Util {
                 return bootstrapBuffer[count, n];
             } else {
                 int[] res = new int[n];
-                for (int i = 0; i < n; i++) {
-                    res[i] = random.Next(n);
+                lock (random) {
+                    for (int i = 0; i < n; i++) {
+                        res[i] = random.Next(n);
+                    }
                 }
                 return res;
             }
