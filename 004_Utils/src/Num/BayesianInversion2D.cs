@@ -86,13 +86,16 @@ namespace Utils.Num
 			return points.Length == 0 ? 0 : sum / points.Length;
 		}
 
-		/// <summary>The posterior error probability at (x, y); 1 where neither class has density.</summary>
+		/// <summary>
+		/// The posterior error probability at (x, y); 1 where it is not defined (IsValid), as for a
+		/// search without a model (DependentSearch), or where neither class has density.
+		/// </summary>
 		public double GetValue(double x, double y)
 		{
 			double n = truePoints.Length + falsePoints.Length;
 			double f = Density(falsePoints, x, y) * falsePoints.Length / n;
 			double t = Density(truePoints, x, y) * truePoints.Length / n;
-			return f + t <= 0 ? 1 : f / (f + t);
+			return !IsValid() || f + t <= 0 ? 1 : f / (f + t);
 		}
 	}
 }
