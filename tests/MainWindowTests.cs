@@ -51,8 +51,8 @@ namespace Tests
 		/// and in P2 and P3 one with missed cleavages each, which come in the first and at the end of
 		/// the last run), the first at scan firstApex, and 120 features that no peptide of the
 		/// database explains (its other 499 proteins are random), each with one MS/MS scan (b and y
-		/// ions, or random peaks) near its apex. Where heavy is above 0, each feature also comes
-		/// labelled with Arg10 or Lys8 (on its C-terminal residue), that many times as high.
+		/// ions, or random peaks) near its apex. Where heavy is above 0, each peptide also comes
+		/// labelled with Arg10 and Lys8, that many times as high; the other features stay unpaired.
 		/// Tryptic peptides given in protein2 join them as the protein P2; msmsPeaks adds peaks to the
 		/// MS/MS spectrum of a peptide (null for the others); shift adds a copy of the first peptide's
 		/// feature that much heavier, with random fragments; allIon writes one MS/MS scan without
@@ -111,19 +111,11 @@ namespace Tests
 			int npeptides = feats.Count;
 			if (shift != 0) feats.Add(Tuple.Create(new[] { feats[0].Item1[0].Select(x => x + shift).ToArray(), feats[0].Item1[1] }, feats[0].Item2, 265, 2e7,
 				Enumerable.Range(0, 150).Select(k => 100 + rnd.NextDouble() * 900).ToArray()));
-			// With labels, the unexplained features are tryptic peptides of the random proteins, so that
-			// their spectra find candidates of their label state.
-			string[] tryptic = fasta.Skip(2 * nproteins).SelectMany(e => System.Text.RegularExpressions.Regex.Matches(e.Split('\n')[1], "[^KR]*[KR]").Cast<System.Text.RegularExpressions.Match>())
-				.Select(m => m.Value).Where(p => p.Length >= 7 && p.Length <= 20 && !p.Contains("C")).ToArray();
 			for (int i = 0; i < 120; i++)
 			{
 				double mass = (int) (800 + rnd.NextDouble() * 1700) * 1.000495 + rnd.NextDouble() * 0.02;
-				string pep = heavy > 0 ? tryptic[rnd.Next(tryptic.Length)] : "";
-				if (heavy > 0) mass = pep.Sum(c => AminoAcid.AaMonoMasses[c]) + MolUtil.MassWater;
 				feats.Add(Tuple.Create(MolUtil.GetAverageIsotopePattern(mass, true), 2 + rnd.Next(2), 20 + rnd.Next(260), 1e6 + 5e6 * rnd.NextDouble(),
 					Enumerable.Range(0, 150).Select(k => 100 + rnd.NextDouble() * (mass - 100)).ToArray()));
-				var f = feats[feats.Count - 1];
-				if (heavy > 0) feats.Add(Tuple.Create(new[] { f.Item1[0].Select(x => x + (pep.EndsWith("K") ? 8.0141988 : 10.0082686)).ToArray(), f.Item1[1] }, f.Item2, f.Item3, f.Item4 * heavy, f.Item5));
 			}
 			for (int file = 0; file < nfiles; file++)
 			{
@@ -217,7 +209,8 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// A SILAC pair of each peptide, heavy (Arg10, Lys8) twice as high as light.
+		/// A SILAC pair of each peptide, heavy (Arg10, Lys8) twice as high as light, among unpaired
+		/// features: no MS/MS of a pair finds a decoy.
 		/// </summary>
 		[Fact]
 		public void SilacRunFromTheWindowGivesTheRatios()
