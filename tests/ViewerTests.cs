@@ -133,6 +133,8 @@ namespace Tests
 			{
 				form.Show();
 				ViewerMainPanel viewer = form.OpenViewer();
+				ToolStripItem[] steps = Find<ToolStrip>(viewer.Ms2TabPage).SelectMany(t => t.Items.Cast<ToolStripItem>()).ToArray();
+				steps.Single(b => b.Text == "First").PerformClick();
 				viewer.LoadRawFiles(files);
 				PumpUntil(() => viewer.RawFileCount == 2 && viewer.RawFileLayer != null && viewer.RawFileLayer.Ms1Count == 100);
 				viewer.SelectMs1(99);
@@ -150,7 +152,6 @@ namespace Tests
 				ToolStripItem[] ionModes = buttons.OfType<ToolStripDropDownItem>().Single(b => b.Text == "Ion mode").DropDownItems.Cast<ToolStripItem>().ToArray();
 				ionModes.Single(m => m.Text == "negative").PerformClick();
 				Assert.Equal(-1, viewer.GetSelectedMs2Index(out byte precursor));
-				ToolStripItem[] steps = Find<ToolStrip>(viewer.Ms2TabPage).SelectMany(t => t.Items.Cast<ToolStripItem>()).ToArray();
 				foreach (string step in new[] { "First", "Previous", "Next", "Last" })
 				{
 					steps.Single(b => b.Text == step).PerformClick();

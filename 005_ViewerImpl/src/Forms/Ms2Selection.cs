@@ -27,8 +27,9 @@ namespace ViewerImpl.Forms {
             multiSelect = false;
             ms2Selection = null;
 
-            // A layer without MS/MS scans has no first one: nothing is selected then.
-            singleSelectMs2Index = Math.Min(0, rfl.Ms2Count - 1);
+            // A layer without MS/MS scans has no first one: nothing is selected then. With no raw
+            // file loaded there is no layer, and the first scan is selected as before.
+            singleSelectMs2Index = rfl == null ? 0 : Math.Min(0, rfl.Ms2Count - 1);
             singleSelectMs2Precursor = 0;
         }
 
