@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using MaxQuant2;
 using MaxQuant2.Basic;
 using MsLib.Mol;
@@ -40,6 +41,13 @@ namespace Tests
 				Assert.Equal(files, form.ParameterPanel.GetFilenames());
 				Assert.True(form.ParameterPanel.Parameters.GetBoolParam("Re-quantify").Value);
 				Assert.Equal(3, form.ParameterPanel.GroupSpecificPanel.GetParameters(0).GetIntParam("Max. missed cleavages").Value);
+				// Closing the window during a run stops the run and the Performance tab's poll.
+				form.StartRun(1);
+				form.Close();
+				form.WaitForRun();
+				Assert.Empty(Directory.GetFiles(Path.Combine(folder, "combined", "proc"), "*.finished.txt"));
+				object panel = typeof(MainForm).GetField("performancePanel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+				Assert.Null(panel.GetType().GetField("updateThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(panel));
 			}
 		}
 

@@ -76,6 +76,13 @@ namespace MaxQuant2
 			bottom.Controls.Add(clusterCheckBox);
 			startButton.Click += (s, e) => StartRun((int)threadsUpDown.Value);
 			stopButton.Click += (s, e) => StopRun();
+			// Closing the window during a run stops it as Stop does, and the Performance tab's poll,
+			// whose thread would else keep the program running.
+			FormClosed += (s, e) =>
+			{
+				if (runThread != null && runThread.IsAlive) StopRun();
+				performancePanel.Stop();
+			};
 			StatusStrip status = new StatusStrip();
 			status.Items.Add(statusLabel);
 
