@@ -134,7 +134,7 @@ namespace ExpertAnnotationProvider
         {
             RuleSet ruleSet = File.Exists(filename) ? Load(filename) : new RuleSet();
 
-            var dialog = new RuleSetDialog(typeof (ProtocolInterpreter), null, ruleSet);
+            var dialog = new RuleSetDialog(typeof (WorkingMemory), null, ruleSet);
 
             DialogResult result = dialog.ShowDialog();
             if (result == DialogResult.OK)
