@@ -587,10 +587,10 @@ namespace ExpertAnnotationProvider
                     fixmod.CTermModification = hit.FixMods.CTermModification;
 
                     // Copies the C-terminal modifications from the end of the peptide backwards,
-                    // aligned at the last residue. Both loop bounds stop before index 0, so the
-                    // first slot of the fragment is never copied.
+                    // aligned at the last residue, down to and including the first slot of the
+                    // fragment.
                     var k = varmod.Length - 1;
-                    for (int i = hit.VarMods.Length - 1; i > 0 && k > 0; i--, k--)
+                    for (int i = hit.VarMods.Length - 1; i >= 0 && k >= 0; i--, k--)
                     {
                         varmod.Modifications[k] = hit.VarMods.Modifications[i];
                         fixmod.Modifications[k] = hit.FixMods.Modifications[i];
@@ -616,12 +616,11 @@ namespace ExpertAnnotationProvider
                         if(j >= v.Modifications.Length) { j = 0; }
                         v.Modifications[k] = varmod.Modifications[j];
                     }
-                    // A set N-terminal modification is written onto position i. That position
-                    // holds the residue that ended up at index i after the rotation, not the first
-                    // residue of the rotated sequence.
+                    // A set N-terminal modification is written onto the position that holds the
+                    // original first residue after the rotation.
                     if (varmod.NTermModification != ushort.MaxValue)
                     {
-                        v.Modifications[i] = varmod.NTermModification;
+                        v.Modifications[(temp.Length - i) % temp.Length] = varmod.NTermModification;
                     }
                     varModsList.Add(v);
                 }
@@ -639,7 +638,7 @@ namespace ExpertAnnotationProvider
                     }
                     if (fixmod.NTermModification != ushort.MaxValue)
                     {
-                        f.Modifications[i] = fixmod.NTermModification;
+                        f.Modifications[(temp.Length - i) % temp.Length] = fixmod.NTermModification;
                     }
                     fixModsList.Add(f);
                 }
@@ -721,7 +720,7 @@ namespace ExpertAnnotationProvider
 
         /// <summary>
         /// Only losses applied more than once are checked. A loss is rejected when its source
-        /// residue occurs in the peptide more often than the loss count.
+        /// residue occurs in the peptide less often than the loss count.
         /// </summary>
         public bool CheckNeutralLoss(PeakAnnotation a)
         {
@@ -735,7 +734,7 @@ namespace ExpertAnnotationProvider
                         char aa;
                         if(char.TryParse(neutralLoss.By, out aa))
                         {
-                            if (StringUtils.OccurenceCount(PeptideSequence, aa) > neutralLoss.Count)
+                            if (StringUtils.OccurenceCount(PeptideSequence, aa) < neutralLoss.Count)
                             {
                                 return false;
                             } 
