@@ -72,7 +72,7 @@ namespace MaxQuant2.Aif
             // of 0.01 searches 999.99 to 1000.01.
             DatabaseModifiedPeptide[] peps = modifiedPeptideSet.GetPeptidesInRange(Mass - MassTol, Mass + MassTol);
             AifSpectrum spectrum = GetSpectrum(aa, ap, singlet);
-            GetBestN(peps, peptideSet, modifiedPeptideSet, proteinSet, sp, spectrum.Masses, spectrum.Corrs, spectrum.Weights, spectrum.MultipletInds,
+            GetBestN(peps, peptideSet, modifiedPeptideSet, proteinSet, sp, spectrum.Masses, spectrum.Intensities, spectrum.Weights, spectrum.MultipletInds,
                 spectrum.Aacounts, spectrum.IsCharge1, spectrum.Corrs, charge: Charge, out float[] scores, out string[] sequences, out PeptideModificationState[] mods, out bool[] isReverse, n: 2,
                 lMods, hasDependentMods, dependentMods, vmods, fmods, ntermMod, ctermMod, lmodShifts, aa, Aacounts, peptideCache, massListCache, maxMods: 2, Mass, out int[] bestInd, enzymes, enzymeMode, hasAddVmods, allVmods, hasAllDependentMods,
                 allDependentMods, useCorrection: true, correction: AndromedaScore.Correction, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod);
@@ -196,9 +196,10 @@ namespace MaxQuant2.Aif
             {
                 int to = -1;
                 for (int i = 0; i < inds.Length; i++) if (scores[inds[i]] == -1) { to = i; break; }
-                // The index of the first -1 can be zero, which leaves an empty result, and the
-                // caller must then treat the precursor as having no match.
+                // The index of the first -1 can be zero, which leaves an empty result in both inds
+                // and bestInd, and the caller must then treat the precursor as having no match.
                 Array.Resize(ref inds, to);
+                Array.Resize(ref bestInd, to);
             }
             // After this point every output array follows the trimmed order, so entry 0 is always
             // the best valid candidate.
