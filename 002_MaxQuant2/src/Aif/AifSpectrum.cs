@@ -291,17 +291,17 @@ namespace MaxQuant2.Aif
             int topX = topx;
 
             // Near the spectrum edges the window extends past the data, so the allowed count
-            // shrinks by the overhang times topx. For example, an overhang of 0.5 with topx 4
-            // lowers the limit by 2. The limit can reach zero or go negative, which drops every
-            // peak there.
+            // shrinks by the overhang, as a fraction of the window, times topx. For example, an
+            // overhang of half the window with topx 4 lowers the limit by 2. The limit can reach
+            // zero or go negative, which drops every peak there.
             if(mass - halfwindow < minmass)
             {
-               topX -= (int)Math.Round((minmass - (mass - halfwindow)) * topx);
+               topX -= (int)Math.Round((minmass - (mass - halfwindow)) / window * topx);
             }
 
             if(mass + halfwindow > maxmass)
             {
-               topX -= (int)Math.Round(((mass + halfwindow) - maxmass) * topx);
+               topX -= (int)Math.Round(((mass + halfwindow) - maxmass) / window * topx);
             }
 
 
