@@ -185,7 +185,7 @@ namespace MaxQuant2.Aif
             // Dictionary keys are the multiplet indices 0..Count-1 and are used as indices into
             // 'taken'. The round count is fixed before any entries are removed.
             bool[] taken = new bool[ms1Sils.Count];
-            for (int z = 0; z < ms1Sils.Count; z++)
+            for (int z = 0; z < taken.Length; z++)
             {
                 int bestInd = GetBestInd2(ms1Sils, taken, useDeltaScore);
                 taken[bestInd] = true;
