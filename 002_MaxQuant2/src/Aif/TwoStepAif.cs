@@ -310,7 +310,7 @@ namespace MaxQuant2.Aif
             int nrev = 0; // Counter for reverse matches.
             // Each iteration consumes one spectrum, so the loop runs at most once per starting
             // entry; GetBestInd2 skips those already accepted.
-            for (int j = 0; j < ms1Sils.Count; j++)
+            for (int j = 0; j < accepted.Length; j++)
             {
                 // Match one AIF spectrum.
                 int ind = IterativeAif.GetBestInd2(ms1Sils, accepted, useDeltaScore);
@@ -446,7 +446,7 @@ namespace MaxQuant2.Aif
             bool[] accepted = new bool[ms1Sils.Count];
             // Same greedy best-first order as CollectInfo, but with no reverse-rate stop;
             // acceptance relies on the thresholds instead.
-            for (int j = 0; j < ms1Sils.Count; j++)
+            for (int j = 0; j < accepted.Length; j++)
             {
                 int ind = IterativeAif.GetBestInd2(ms1Sils, accepted, useDeltaScore);
                 accepted[ind] = true;
