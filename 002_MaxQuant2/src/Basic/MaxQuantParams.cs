@@ -553,9 +553,9 @@ namespace MaxQuant2.Basic
                 // An lfqInd at or above LfqGroupCount ends up here.
                 throw new Exception("Never get here.");
             }
-            // Without separateLfq, the one LFQ group covers every file, for example 3 files give
-            // 0, 1, 2.
-            return HasLfq ? ArrayUtils.ConsecutiveInts(FilePaths.Length) : new int[0];
+            // Without separateLfq, the one LFQ group covers every file whose parameter group has
+            // LFQ, in file order.
+            return Enumerable.Range(0, FilePaths.Length).Where(i => GetGroupParamsForFile(i).lfqMode != LfqMode.None).ToArray();
         }
 
         private int[] GetFileIndsForParamGroup(int groupIndex)
