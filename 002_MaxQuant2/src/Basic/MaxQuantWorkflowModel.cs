@@ -876,6 +876,8 @@ namespace MaxQuant2.Basic
             parameters.GetBoolParam("Multi modification search").Value = mqpar.multiModificationSearch;
             parameters.GetBoolParam("Cross linker search").Value = mqpar.crossLinkerSearch;
             SetCrossLinkers(mqpar.crossLinker, parameters);
+            parameters.GetBoolParam("Labile cross linker search").Value = mqpar.labileCrossLinkerSearch;
+            parameters.GetSingleChoiceParam("Labile cross linker").SelectedValue = mqpar.labileCrossLinker;
             SetMsmsCentroidingMode(mqpar.msmsCentroidMode, parameters);
             parameters.GetBoolParam("Rescore MSX").Value = mqpar.rescoreMsx;
             // The values are assigned to parameter objects first and pushed to the controls in one
