@@ -248,7 +248,7 @@ namespace MaxQuant2.Data
                 // Every item in a time bin adds 1/18, so the time curves hold weighted counts
                 // rather than raw counts.
                 peakHistT[curRtBin] += 1.0 / 18.0;
-                peakHistM[curMzBin]++;
+                peakHistM[curMzBin] += 0.05;
                 if (isNoIso)
                 {
                     peakNoIsoHistT[curRtBin] += 1.0 / 18.0;
@@ -282,7 +282,7 @@ namespace MaxQuant2.Data
                 isoLengthT[curRtBin] += len;
 
                 isoHistT[curRtBin] += 1.0 / 18.0;
-                isoHistM[curMzBin]++;
+                isoHistM[curMzBin] += 0.05;
                 if (isNoSil)
                 {
                     isoNoSilHistT[curRtBin] += 1.0 / 18.0;
