@@ -74,9 +74,9 @@ namespace MaxQuant2.Data
         public int[] GetPeaksInRectangleSim(double xMin, double xMax, double yMin, double yMax, bool recalTimes, RawFileLayer rfl)
         {
             // Lazy loading as in the AIF query. The loop below reads the SIM columns.
-            if (MinTimesAif == null) ReadMinTimesAif();
-            if (MaxTimesAif == null) ReadMaxTimesAif();
-            if (CenterMzAif == null) ReadCenterMzAif();
+            if (MinTimesSim == null) ReadMinTimesSim();
+            if (MaxTimesSim == null) ReadMaxTimesSim();
+            if (CenterMzSim == null) ReadCenterMzSim();
 
             List<int> result = new List<int>();
             for (int i = 0; i < PeakCountSim; i++)
