@@ -811,8 +811,8 @@ namespace MaxQuant2.Data
 
         /// <summary>
         /// Rewrites every peak with corrected masses into a temporary file and then replaces the
-        /// data file with it. Peaks are read from the reader's current position, which is the start
-        /// only when a new reader is opened here.
+        /// data file with it. Peaks are always read from the start of the data file, whether the
+        /// reader is opened here or already open.
         /// </summary>
         internal void CorrectMasses(double[] scanDependentCali, IRawFileLayer rawFile)
         {
@@ -820,6 +820,8 @@ namespace MaxQuant2.Data
             var writer = FileUtils.GetBinaryWriter(tmpName);
             if (dataReader == null)
                 InitReader();
+            else
+                dataReader.BaseStream.Seek(0, SeekOrigin.Begin);
             for (var i = 0; i < PeakCount; i++)
             {
                 var pk = new Peak(dataReader);
