@@ -100,19 +100,18 @@ namespace MaxQuant2.Data
             peakList.IonCountSims = new double[PeakCountSim];
             peakList.IonCountFullScans = new double[PeakCount];
 
-            // The loop bounds read this instance's arrays while the writes go to peakList. The
-            // bounds match only when peakList is this same object.
-            for (int i = 0; i < IonCountSims.Length; i++)
+            // The loop bounds read peakList's arrays, the same arrays the writes go to.
+            for (int i = 0; i < peakList.IonCountSims.Length; i++)
             {
                 peakList.IonCountSims[i] = double.NaN;
             }
 
-            for (int i = 0; i < IonCountFullScans.Length; i++)
+            for (int i = 0; i < peakList.IonCountFullScans.Length; i++)
             {
                 peakList.IonCountFullScans[i] = double.NaN;
             }
-            // WriteIonCountData is called on this instance, not on peakList.
-            WriteIonCountData();
+            // WriteIonCountData is called on peakList, whose arrays were just filled.
+            peakList.WriteIonCountData();
         }
 
         /// <summary>
