@@ -265,7 +265,7 @@ namespace MaxQuant2.Data
             // file names from.
             this.msms3D = new PeakListLayerLcmsRunType(this, LcmsRunType.Msms3D, basePath, tmp, "msms3d");
             this.pseudoMs3Full = new PeakListLayerLcmsRunType(this, LcmsRunType.PseudoMs3Full, basePath, tmp, "pseudoms3full");
-            this.pseudoMs3Fragmentation = new PeakListLayerLcmsRunType(this, LcmsRunType.PseudoMs3Fragmentation, basePath, tmp, "pseudoms3full");
+            this.pseudoMs3Fragmentation = new PeakListLayerLcmsRunType(this, LcmsRunType.PseudoMs3Fragmentation, basePath, tmp, "pseudoms3fragmentation");
         }
 
 
