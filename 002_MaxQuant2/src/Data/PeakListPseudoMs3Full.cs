@@ -323,6 +323,10 @@ namespace MaxQuant2.Data
         public int GetScanNumberFromRt(float t)
         {
             int index = rfl.PseudoMs3Full.GetIndexFromRt(t);
+            if (index == -1)
+            {
+                return -1;
+            }
             return rfl.PseudoMs3Full.ScanNumbers[index];
         }
 
