@@ -104,8 +104,11 @@ namespace MaxQuant2.Data
             }
 
             // Orders by all-peptide count, then reverses the order so the protein with the most
-            // peptides comes first. IncludeProtein and CalcDecoy depend on this order.
-            var order = ArrayUtils.Order(PeptideCountsAll);
+            // peptides comes first. Equal counts are taken last index first, so that after the
+            // reversal they keep the longer-first order. IncludeProtein and CalcDecoy depend on
+            // this order.
+            var order = Enumerable.Range(0, PeptideCountsAll.Length).OrderBy(i => PeptideCountsAll[i])
+                .ThenByDescending(i => i).ToArray();
             ArrayUtils.Revert(order);
             ProteinIds = ArrayUtils.SubArray(ProteinIds, order);
             // PeptideCountsAll is reordered together with the ids. The razor and unique counts are
