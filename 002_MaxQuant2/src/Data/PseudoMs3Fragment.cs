@@ -64,6 +64,7 @@ namespace MaxQuant2.Data
             MassErrorPpm = double.NaN;
             Score = double.NaN;
             LocalisationScore = double.NaN;
+            PosteriorErrorProbability = double.NaN;
             Sequence = "";
             ModifiedSequence = "";
             Modifications = "";
