@@ -131,10 +131,9 @@ namespace MaxQuant2.Data
         }
 
         /// <summary>
-        /// This returns the SIM injection times under the MS1 name, so its length follows SimCount,
-        /// not Ms1Count.
+        /// This returns the MS1 injection times, so its length follows Ms1Count.
         /// </summary>
-        public float[] Ms1IonInjectionTimes => rawFile.SimIonInjectionTimes;
+        public float[] Ms1IonInjectionTimes => rawFile.Ms1IonInjectionTimes;
 
         public int GetScanNumberFromMs1Index(int i)
         {
