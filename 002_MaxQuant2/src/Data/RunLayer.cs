@@ -136,13 +136,13 @@ namespace MaxQuant2.Data
                 int floorIndexEnd = rfl.GetMs1FloorIndexFromRt(Convert.ToSingle(rt + rtStep));
                 // No MS1 scan starts inside this cell. The cell then belongs to the scan that was
                 // already acquiring at its start, which is the floor index.
-                if (ceilIndex >= floorIndexEnd)
+                if (ceilIndex > floorIndexEnd)
                 {
                     selection[i] = floorIndex == selectedMs1Index;
                     continue;
                 }
-                // Several scans fall in the cell. It is marked if the selected index lies anywhere
-                // in the inclusive range from ceilIndex to floorIndexEnd.
+                // One or more scans start in the cell. It is marked if the selected index lies
+                // anywhere in the inclusive range from ceilIndex to floorIndexEnd.
                 bool belongs = false;
                 for (int j = ceilIndex; j <= floorIndexEnd; ++j)
                     belongs |= (j == selectedMs1Index);
