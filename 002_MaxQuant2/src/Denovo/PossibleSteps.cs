@@ -139,16 +139,20 @@ namespace MaxQuant2.Denovo
 		private void CalcPossibleFirstSteps(SpecInfo si, DenovoScore ds)
 		{
 			firstOneSteps = GetPossibleFirstOneSteps(si, ds, out firstOneStepScores, out firstOneStepTargets, out firstOneStepIsy);
-			// firstOneSteps must be computed first and stay in ascending order for the binary
+			// firstOneSteps must be computed first; a sorted copy is passed for the binary
 			// search.
-			firstTwoSteps = GetPossibleFirstTwoSteps(si, ds, firstOneSteps, out firstTwoStepScores, out firstTwoStepTargets, out firstTwoStepIsy);
+			int[] sortedFirstOneSteps = (int[])firstOneSteps.Clone();
+			Array.Sort(sortedFirstOneSteps);
+			firstTwoSteps = GetPossibleFirstTwoSteps(si, ds, sortedFirstOneSteps, out firstTwoStepScores, out firstTwoStepTargets, out firstTwoStepIsy);
 		}
 
 		// discriminate the nterminal from the cterminal case
 		private void CalcPossibleLastSteps(SpecInfo si, DenovoScore ds)
 		{
 			lastOneSteps = GetPossibleLastOneSteps(si, ds, out lastOneStepScores, out lastOneStepTargets, out lastOneStepIsy);
-			lastTwoSteps = GetPossibleLastTwoSteps(si, ds, lastOneSteps, out lastTwoStepScores, out lastTwoStepTargets, out lastTwoStepIsy);
+			int[] sortedLastOneSteps = (int[])lastOneSteps.Clone();
+			Array.Sort(sortedLastOneSteps);
+			lastTwoSteps = GetPossibleLastTwoSteps(si, ds, sortedLastOneSteps, out lastTwoStepScores, out lastTwoStepTargets, out lastTwoStepIsy);
 		}
 
 		/// <summary>
