@@ -95,7 +95,7 @@ namespace MaxQuant2.Denovo
 		internal void CalcInterferingPeaks()
 		{
 			interferingPeak = new bool[fragmentMasses.Length];
-			if (resolution == 0)
+			if (resolution == 0 || fragmentMasses.Length < 2)
 				return;
 			// Index 0 is passed as the left neighbour, so the first peak is only compared against
 			// its right neighbour when its mass is at least dm.
