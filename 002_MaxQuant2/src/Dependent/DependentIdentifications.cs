@@ -968,12 +968,15 @@ namespace MaxQuant2.Dependent
                             string str = "." + protSequence.Substring(i, idx - i + pepSequence.Length);
                             if (i-1 >= 0)
                                 str = protSequence[i - 1] + str;
-                            // Dictionary.Add throws if this scan number already holds an
-                            // elongation, so each scan may get only one.
-                            elongations.Add(modScanNumber[ind], str);
-                            // The value is the number of residues added, so it is positive for
-                            // elongations. In the example above it is 3 - 1 = 2.
-                            deltaLength.Add(modScanNumber[ind], idx - i);
+                            // A scan that already holds an elongation keeps it, so each scan gets
+                            // only one.
+                            if (!elongations.ContainsKey(modScanNumber[ind]))
+                            {
+                                elongations.Add(modScanNumber[ind], str);
+                                // The value is the number of residues added, so it is positive for
+                                // elongations. In the example above it is 3 - 1 = 2.
+                                deltaLength.Add(modScanNumber[ind], idx - i);
+                            }
                             return true;
                         }
                         // The added mass only grows, so once it passes deltaMass by more than 0.1
@@ -1001,10 +1004,13 @@ namespace MaxQuant2.Dependent
                             string str = protSequence.Substring(idx, i - idx + 1) + ".";
                             if (i + 1 < protSequence.Length)
                                 str += protSequence[i + 1];
-                            elongations.Add(modScanNumber[ind], str);
-                            // For example, a peptide of length 3 at index 0 that is extended
-                            // through i = 4 gives 4 - 0 - 3 + 1 = 2 added residues.
-                            deltaLength.Add(modScanNumber[ind], i - idx - pepSequence.Length + 1);
+                            if (!elongations.ContainsKey(modScanNumber[ind]))
+                            {
+                                elongations.Add(modScanNumber[ind], str);
+                                // For example, a peptide of length 3 at index 0 that is extended
+                                // through i = 4 gives 4 - 0 - 3 + 1 = 2 added residues.
+                                deltaLength.Add(modScanNumber[ind], i - idx - pepSequence.Length + 1);
+                            }
                             return true;
                         }
                         if (mass > deltaMass + 0.1)
