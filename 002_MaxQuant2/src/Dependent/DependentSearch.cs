@@ -418,15 +418,17 @@ namespace MaxQuant2.Dependent {
             bestPosition = -1;
             bestDeltaMass = double.NaN;
             Tolerance tolerance = ftd.Tolerance;
+            int fixedWhich = which;
             for (int j = 0; j < massLists.Count; j++) {
                 if (charges[j] != charge) continue;
                 double deltaMass = double.NaN;
                 double currentScore = -1;
                 double[] profile = null;
                 int currentPosition = -1;
-                if (which >= 0) {
+                int currentWhich = fixedWhich;
+                if (fixedWhich >= 0) {
                     deltaMass = mass - masses[j][0];
-                    currentScore = CalcScore(massLists[j][which], peakAnnotations[j], specMasses, specIntensities, deltaMass, sequences[j].Length, ref tolerance, out profile, out currentPosition, ftd.Topx, topxWindow, mass);
+                    currentScore = CalcScore(massLists[j][fixedWhich], peakAnnotations[j], specMasses, specIntensities, deltaMass, sequences[j].Length, ref tolerance, out profile, out currentPosition, ftd.Topx, topxWindow, mass);
                 } else {
                     for (int i = 0; i < massLists[j].Length; i++) {
                         double[] pro;
@@ -438,7 +440,7 @@ namespace MaxQuant2.Dependent {
                             profile = pro;
                             currentPosition = bestPos;
                             deltaMass = delta;
-                            which = i;
+                            currentWhich = i;
                         }
                     }
                 }
@@ -448,6 +450,7 @@ namespace MaxQuant2.Dependent {
                     bestProfile = profile;
                     bestPosition = currentPosition;
                     bestDeltaMass = deltaMass;
+                    which = currentWhich;
                 }
             }
             if (bestProfile != null) bestProfile = TransformProfile(bestProfile);
