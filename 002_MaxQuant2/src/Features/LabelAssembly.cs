@@ -2838,7 +2838,7 @@ namespace MaxQuant2.Features
                     logRatiosList.Add(Math.Log(c.GetRatio(2, 0)));
                     logIntensitiesList.Add(Math.Log(peakList.GetMultipletIntensity(i)));
                     int[] counts = c.AaCounts;
-                    aaCountsList.Add(counts);
+                    aaCountsList.Add(overlaps ? new int[counts.Length] : counts);
                     indList.Add(i);
                 }
 
@@ -2872,7 +2872,7 @@ namespace MaxQuant2.Features
                     logRatiosList.Add(Math.Log(c.GetRatio(2, 1)));
                     logIntensitiesList.Add(Math.Log(peakList.GetMultipletIntensity(i)));
                     int[] counts = c.AaCounts;
-                    aaCountsList.Add(counts);
+                    aaCountsList.Add(overlaps ? new int[counts.Length] : counts);
                     indList.Add(i);
                 }
 
