@@ -341,7 +341,7 @@ namespace MaxQuant2.Features
                     // Converts the point offset into an MS1 index; the range check below guards
                     // the Ms1Rt lookup.
                     int indexForApexOffset =
-                        ms1Ind + (closestInClusterInd - apexInd);
+                        ms1Ind - (closestInClusterInd - apexInd);
 
                     if ((indexForApexOffset >= rawFile.Ms1Rt.Length) || (indexForApexOffset < 0))
                     {
