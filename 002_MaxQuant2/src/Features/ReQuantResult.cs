@@ -140,6 +140,10 @@ namespace MaxQuant2.Features {
         public void     Add(Dictionary<int, float[][]> ratioInfoIn, Dictionary<int, float[]> intensityInfoIn) {
             if (ratioInfo == null)
                 Read();
+            if (ratioInfo == null)
+                ratioInfo = new Dictionary<int, float[][]>();
+            if (intensityInfo == null)
+                intensityInfo = new Dictionary<int, float[]>();
             foreach (KeyValuePair<int, float[][]> pair in ratioInfoIn) {
                 if (!ratioInfo.ContainsKey(pair.Key))
                     ratioInfo.Add(pair.Key, pair.Value);
