@@ -69,7 +69,7 @@ namespace MaxQuant2.Forms
                 {
                 }
 
-                int length = max - min + 1;
+                int length = Math.Max(0, max - min + 1);
                 numOfElements[i] = new int[length];
 
                 for (int j = 0; j < length; j++)
@@ -103,13 +103,14 @@ namespace MaxQuant2.Forms
                         var eNum = new int[elements.Count];
                         eNum[i] = numOfElements[i][s];
                         int count = 0;
-                        for (int k = i + 1; k < numOfElements.Length && count < numOfElementsUnder.Length; k++)
+                        for (int k = i + 1; k < numOfElements.Length && count < numOfElementsUnder[j].Length; k++)
                         {
                             eNum[k] = numOfElementsUnder[j][count];
                             count++;
                         }
 
                         double theo = CalcTheoreticalMass(eNum, elements.ToArray());
+                        var tailNum = (int[]) eNum.Clone();
                         // The charge protons go onto the "H" count only after theo is computed.
                         // They change the reported formula and the RDB but not the mass. Without
                         // an "H" element the counts stay unchanged.
@@ -165,7 +166,7 @@ namespace MaxQuant2.Forms
                         // combined.
                         if (i > 0)
                         {
-                            numOfElementsUnderNew.Add(ArrayUtils.SubArray(eNum, i, numOfElements.Length));
+                            numOfElementsUnderNew.Add(ArrayUtils.SubArray(tailNum, i, numOfElements.Length));
                         }
                     }
                 }
