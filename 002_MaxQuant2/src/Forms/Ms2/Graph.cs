@@ -22,8 +22,7 @@ namespace MaxQuant2.Forms.Ms2
         {
             get
             {
-                // The windowed list is cached; SetMassRange clears it, but AddPeak and the setter
-                // do not, so changes after a read stay hidden until then.
+                // The windowed list is cached; SetMassRange and every change to the peaks clear it.
                 if (temp != null && temp.Count > 0)
                 {
                     return temp;
@@ -57,7 +56,7 @@ namespace MaxQuant2.Forms.Ms2
                 return temp;
             }
 
-            set { peakList = value; }
+            set { peakList = value; temp = null; }
         }
 
         /// <summary>
@@ -99,6 +98,7 @@ namespace MaxQuant2.Forms.Ms2
             {
                 peakList.Add(new Ms2Peak(mass, intensity, spectrumId, scannumber));
                 keys.Add(key);
+                temp = null;
             }
         }
 
@@ -139,6 +139,7 @@ namespace MaxQuant2.Forms.Ms2
         {
             peakList.Clear();
             keys.Clear();
+            temp = null;
         }
 
         /// <summary>
@@ -151,6 +152,7 @@ namespace MaxQuant2.Forms.Ms2
 
             keys = keys.SubArray(index).ToList();
             peakList = peakList.SubArray(index).ToList();
+            temp = null;
 
             for (int i = 0; i < peakList.Count; i++)
             {
