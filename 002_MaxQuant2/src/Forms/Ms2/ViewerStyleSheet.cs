@@ -102,7 +102,7 @@ namespace MaxQuant2.Forms.Ms2
 		/// 0.01 = 0.5 picks the middle of the strip. A zero tolerance gives infinity or NaN.
 		/// </summary>
 		private Color GetColor(string type, bool expert, IList<PairC<int, int>> references, double deviation) {
-			if (brushStyle.Equals(BrushStyle.Solid)) {
+			if (brushStyle.Equals(BrushStyle.Solid) || references.Count == 0) {
 				return GetColor(type, expert, references);
 			} else if (references.Count > 1) {
 				return GetHighLightColor();
