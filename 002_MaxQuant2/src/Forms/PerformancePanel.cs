@@ -150,6 +150,9 @@ namespace MaxQuant2.Forms
 
                 Dictionary<string, ProcessInfo> processInfos = ReadProcessInfo();
 
+                // The table is changed on the UI thread, where the view paints and sorts it.
+                Action rebuild = () =>
+                {
                 processTable.Clear();
                 string[] identifiers = processTable.GetStringValuesInColumn(0);
 
@@ -170,6 +173,8 @@ namespace MaxQuant2.Forms
                     UpdateRow(row, pinfo);
                     processTable.AddRow(row);
                 }
+                };
+                Invoke(rebuild);
             }
             catch (Exception)
             { return; }
