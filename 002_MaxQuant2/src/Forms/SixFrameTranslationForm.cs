@@ -85,8 +85,14 @@ namespace MaxQuant2.Forms
 
             // The constructor does the whole job: it parses the input, writes the output and
             // closes the file. The call blocks until the file is written.
-            new SixFrameTranslator(inFile, outFile, code, minLen, frameIndex);
-            Enable();
+            try
+            {
+                new SixFrameTranslator(inFile, outFile, code, minLen, frameIndex);
+            }
+            finally
+            {
+                Enable();
+            }
         }
 
         /// <summary>
@@ -384,7 +390,8 @@ namespace MaxQuant2.Forms
                 StringBuilder b = null;
                 // The condition i < Length - 2 keeps the whole codon in range. For length 10 and
                 // frame 1, codons start at 1, 4 and 7, and the last one covers bases 7 to 9.
-                for (var i = frame; i < sequence.Length - 2; i += 3)
+                int i;
+                for (i = frame; i < sequence.Length - 2; i += 3)
                 {
                     string codon = sequence.GetCodonAt(i);
                     // A codon with an unknown base becomes 'X' without consulting the genetic
@@ -415,6 +422,7 @@ namespace MaxQuant2.Forms
                         inOrf = true;
                     }
                 }
+                if (inOrf) Process(b.ToString(), header, true, i);
             }
             for (var frame = 0; frame < 3; frame++)
             {
@@ -424,7 +432,8 @@ namespace MaxQuant2.Forms
                 StringBuilder b = null;
                 // Walks down from the last base. The condition i > 1 keeps i - 2 nonnegative. For
                 // length 10 and frame 0, i takes the values 9, 6 and 3.
-                for (var i = sequence.Length - 1 - frame; i > 1; i -= 3)
+                int i;
+                for (i = sequence.Length - 1 - frame; i > 1; i -= 3)
                 {
                     string codon = sequence.GetComplementCodonAt(i);
                     char aa = codon.Contains("X") ? 'X' : code.GetAa(codon);
@@ -448,6 +457,7 @@ namespace MaxQuant2.Forms
                         inOrf = true;
                     }
                 }
+                if (inOrf) Process(b.ToString(), header, false, i);
             }
         }
 
