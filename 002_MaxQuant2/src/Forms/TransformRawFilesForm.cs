@@ -224,6 +224,9 @@ namespace MaxQuant2.Forms
 
                 string tmpFilename = ConverterUtils.GetTmpFilename(filename, transform);
                 if (File.Exists(tmpFilename)) File.Delete(tmpFilename);
+
+                string errorFilename = ConverterUtils.GetErrorFilename(filename);
+                if (File.Exists(errorFilename)) File.Delete(errorFilename);
             }
             if (transform)
             {
@@ -251,6 +254,7 @@ namespace MaxQuant2.Forms
                     IList<WorkDispatcher> list = GetFileTestTasks(fileNames);
                     foreach (WorkDispatcher work in list)
                     {
+                        this.dispatcher = work;
                         work.Start();
                     }
                 }
@@ -441,16 +445,31 @@ namespace MaxQuant2.Forms
         /// </summary>
         private void BackgroundWorkerDoWork(object sender, DoWorkEventArgs e)
         {
-            // This touches controls from a worker thread; the start handler has already disabled
-            // them on the UI thread.
-            Disable();
+            // The controls are disabled on the UI thread through Invoke; the start handler has
+            // already disabled them there.
+            Invoke(new Action(Disable));
             Thread t1 = new Thread(new ThreadStart(UpdateTable));
             t1.Start();
-            Thread t2 = new Thread(new ThreadStart(DoWork));
+            Exception error = null;
+            Thread t2 = new Thread(() =>
+            {
+                try
+                {
+                    DoWork();
+                }
+                catch (Exception ex)
+                {
+                    error = ex;
+                }
+            });
             t2.Start();
             while (t2.IsAlive)
             {
                 Thread.Sleep(1000);
+            }
+            if (error != null)
+            {
+                throw new Exception(error.Message, error);
             }
         }
 
@@ -492,7 +511,7 @@ namespace MaxQuant2.Forms
         /// Runs the test tasks on the cluster. If that throws, then for each file with a temp file
         /// whose last line is not the start marker, the first tab-separated field of that line is
         /// appended to the exclude file. The test then runs again on only the files that had a temp
-        /// file. If none did, the retry gets an empty list.
+        /// file. If no scan was newly excluded, the exception is passed on.
         /// </summary>
         private void TestFiles(IList<string> files)
         {
@@ -506,6 +525,7 @@ namespace MaxQuant2.Forms
             catch (Exception)
             {
                 List<string> newFiles = new List<string>();
+                bool excluded = false;
                 foreach (string filename in files)
                 {
                     string tmpFilename = ConverterUtils.GetTmpFilename(filename, false);
@@ -516,6 +536,8 @@ namespace MaxQuant2.Forms
                         if (!tmpLines.Last().StartsWith("<start>"))
                         {
                             string lastMs2Index = tmpLines.Last().Split(new string[] { "\t" }, StringSplitOptions.None)[0];
+                            // A scan excluded before means the last run got no further.
+                            excluded |= !File.Exists(excludeFilename) || !File.ReadAllLines(excludeFilename).Contains(lastMs2Index);
                             StreamWriter writer = new StreamWriter(excludeFilename, true);
                             writer.WriteLine(lastMs2Index);
                             writer.Close();
@@ -523,6 +545,7 @@ namespace MaxQuant2.Forms
                         newFiles.Add(filename);
                     }
                 }
+                if (!excluded) throw;
                 TestFiles(newFiles);
             }
         }
@@ -659,6 +682,7 @@ namespace MaxQuant2.Forms
                 // status takes priority over all others.
                 logWriter.Close();
                 string errorFilename = ConverterUtils.GetErrorFilename(file);
+                if (File.Exists(errorFilename)) File.Delete(errorFilename);
                 File.Move(logFilename, errorFilename);
                 File.AppendAllText(errorFilename, e.ToString());
                 Logger.Error("TransformRawFilesForm", e);
