@@ -43,7 +43,7 @@ namespace MaxQuant2.Forms
 
         /// <summary>
         /// Maps a Uniprot accession to its Pfam entries. Entries are separated by ';' and fields by
-        /// ','. Nothing clears it, so each new run adds onto what earlier runs stored.
+        /// ','. It is cleared at the start of each run, so earlier runs leave nothing behind.
         /// </summary>
         private readonly Dictionary<string, string> pfamPositionMap = new Dictionary<string, string>();
 
@@ -329,6 +329,7 @@ namespace MaxQuant2.Forms
                 return;
             }
             string pfamFile = pfamTextBox.Text;
+            pfamPositionMap.Clear();
             new PfamParser(pfamFile, HandlePfam);
             string outFolder = outputFolderTextBox.Text;
             CreateWriters(outFolder);
