@@ -271,7 +271,7 @@ namespace MaxQuant2.Lfq
                 {
                     double[] features = trainingSet[i][j].Item1;
                     double pred = trainingSet[i][j].Item2;
-                    for (int k = 0; k < features.Length; k++)
+                    for (int k = 0; k < coeffs.Length; k++)
                     {
                         pred += features[k] * coeffs[k];
                     }
