@@ -277,9 +277,6 @@ namespace MaxQuant2.Lfq
                         var mean = Math.Sqrt(intensities[pg, 0][i]) * Math.Sqrt(intensities[pg, 1][i]);
                         intensities[pg, 1][i] = mean * Math.Sqrt(ratio);
                         intensities[pg, 0][i] = mean / Math.Sqrt(ratio);
-                        // This break leaves the experiment loop, so later experiments of this
-                        // protein group are not filled.
-                        break;
                     }
                 }
             }
