@@ -1164,19 +1164,19 @@ namespace MaxQuant2.Lfq
                 for (int j = 0; j < nexp; j++)
                 {
                     MultipletEvidence[] mevCorrExps = ArrayUtils.Concat(mevs.SubArray(exInds[j]));
-                    int[] indMod = new int[mevCorrExps.Length];
-                    for (int k = 0; k < indMod.Length; k++)
+                    var indMod = new List<int>();
+                    for (int k = 0; k < mevCorrExps.Length; k++)
                     {
                         double intensity = hybrid ? mevCorrExps[k].GetIntensity(0) : mevCorrExps[k].GetIntensitySum();
                         int fileInd = GetSubsetIndex(fileInds, mevCorrExps[k].RawFileIndex);
                         // Non-positive intensities and files outside this LFQ group are skipped.
                         if (intensity <= 0 || fileInd < 0)
                             continue;
-                        indMod[k] = listInt.Count;
+                        indMod.Add(listInt.Count);
                         listInt.Add(intensity);
                         listInd.Add(fileInd);
                     }
-                    indices[i, j] = indMod;
+                    indices[i, j] = indMod.ToArray();
                 }
             }
             BasicLib.Util.Logger.Debug(MethodBase.GetCurrentMethod().ReflectedType.Name, "GetIndexPairs");
