@@ -615,8 +615,8 @@ namespace MaxQuant2.Matching
             }
             // The mean rate over matched features is scaled to all opportunities to give the
             // expected false matches. The FDR is then capped at 1.
-            double invPlus = ArrayUtils.Sum(lniMults) / lniMults.Count * nMatches;
-            double fdrFinal = Math.Min(1, invPlus / nMatching);
+            double invPlus = lniMults.Count == 0 ? 0 : ArrayUtils.Sum(lniMults) / lniMults.Count * nMatches;
+            double fdrFinal = nMatching == 0 ? 0 : Math.Min(1, invPlus / nMatching);
             string filename2 = combinedFolder + "\\mbrfdr_" + fileIndex;
             StreamWriter sw2 = new StreamWriter(filename2);
             sw2.WriteLine(fdrFinal + "\t" + invPlus + "\t" + nMatching + "\t" + nMatches);
@@ -670,7 +670,7 @@ namespace MaxQuant2.Matching
             }
             // The overall FDR is a ratio of the summed values, not a mean of the per-run FDRs. For
             // example, 10/100 and 90/100 give 100/200 = 0.5.
-            double totalFdrFinal = Math.Min(1, totalInvPlus / totalNMatching);
+            double totalFdrFinal = totalNMatching == 0 ? 0 : Math.Min(1, totalInvPlus / totalNMatching);
             sw2.WriteLine(totalFdrFinal + "\t" + totalInvPlus + "\t" + totalNMatching + "\t" + totalNMatches);
             sw2.Close();
         }
