@@ -186,9 +186,9 @@ namespace MaxQuant2.Matching
                     double err1 = pme1[e1] * pme1[e1];
                     double err2 = pme2[e2] * pme2[e2];
                     cmass[j] = (pm1[e1] * err2 + pm2[e2] * err1) / (err1 + err2);
-                    // Stores the product of the two squared errors over their sum. For variances 1
-                    // and 4 that is 0.8.
-                    cmassErr[j] = (float)(err1 * err2 / (err1 + err2));
+                    // Stores the square root of the product of the two squared errors over their
+                    // sum. For variances 1 and 4 that is sqrt(0.8) ≈ 0.894.
+                    cmassErr[j] = (float)Math.Sqrt(err1 * err2 / (err1 + err2));
                     // Moves the left time onto the right scale before averaging, so both halves
                     // are on one scale.
                     ctime[j] = (Apply(tlCurve, deltaCurve, ptime1[e1]) + ptime2[e2]) * 0.5f;
