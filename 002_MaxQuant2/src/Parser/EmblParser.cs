@@ -1,4 +1,5 @@
 using MsLib.Genome;
+using System;
 using System.Collections.Generic;
 using System.IO;
 
@@ -98,7 +99,6 @@ namespace MaxQuant2.Parser
           lines.Clear();
           // The finished entry keeps its own DnaSequence, and a new one is made for the next
           // record.
-          sequence.Dispose();
           sequence = new DnaSequence();
 
           parseSequence = false;
@@ -120,11 +120,11 @@ namespace MaxQuant2.Parser
         }
 
         // Sequence lines keep at most 65 characters after the code column, with spaces removed.
-        // Substring(5) and Substring(0, 65) throw on shorter lines.
+        // Substring(5) throws on lines shorter than five characters.
         if (parseSequence)
         {
           content = line.Substring(5).Trim();
-          content = content.Substring(0, 65); 
+          content = content.Substring(0, Math.Min(65, content.Length)); 
           content = content.Replace(" ", "");
           sequence.Append(content);
         }
