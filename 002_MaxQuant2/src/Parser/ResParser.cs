@@ -209,7 +209,7 @@ namespace MaxQuant2.Parser
         query.RawFile = null;
 
         // Queries whose raw file is not registered for their type are dropped instead of throwing.
-        if (queries[query.QueryType].ContainsKey(rawFile))
+        if (queries.ContainsKey(query.QueryType) && queries[query.QueryType].ContainsKey(rawFile))
         {
           queries[query.QueryType][rawFile].Add(query);
         }
