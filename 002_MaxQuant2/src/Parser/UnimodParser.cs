@@ -34,6 +34,7 @@ namespace MaxQuant2.Parser {
 				if (nodeType != XmlNodeType.EndElement) {
 					if (nodeType == XmlNodeType.Element) {
 						string name = xmlTextReader.Name;
+						bool isEmptyElement = xmlTextReader.IsEmptyElement;
 						Dictionary<string, string> dictionary = new Dictionary<string, string>();
 						if (xmlTextReader.HasAttributes) {
 							for (int i = 0; i < xmlTextReader.AttributeCount; i++) {
@@ -42,6 +43,9 @@ namespace MaxQuant2.Parser {
 							}
 						}
 						this.StartElement(name, dictionary);
+						if (isEmptyElement) {
+							this.EndElement(name, handle);
+						}
 					}
 				} else {
 					this.EndElement(xmlTextReader.Name, handle);
