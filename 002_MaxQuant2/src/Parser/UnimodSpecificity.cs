@@ -62,8 +62,8 @@ namespace MaxQuant2.Parser {
                 default:
                     throw new System.Exception("Unknown classification: " + classification);
             }
-            // Expects "true" or "false" in any letter case; anything else throws FormatException.
-            this.hidden = bool.Parse(hidden);
+            // Expects "true" or "false" in any letter case, or "1" or "0"; anything else throws FormatException.
+            this.hidden = hidden == "1" || (hidden != "0" && bool.Parse(hidden));
             switch (position)
             {
                 case "Anywhere":
