@@ -158,13 +158,13 @@ namespace MaxQuant2.ProteinTasks
             double[] a1, a2;
             double chiSq1 = FitLinear(x, y, sigmas, 0.5 / 10000, out a1);
             double chiSq2 = FitPlateau(x, y, sigmas, minIntens, maxIntens, 0.5 / 10000, a1, out a2);
-            // Each chi-square is divided by its residual degrees of freedom. With four or fewer
+            // Each chi-square is divided by its residual degrees of freedom. With three or fewer
             // points a divisor is zero or negative, which distorts the comparison between the two
             // fits.
-            chiSq1 /= x.Length - 3;
-            chiSq2 /= x.Length - 4;
+            chiSq1 /= x.Length - 2;
+            chiSq2 /= x.Length - 3;
 
-            if (double.IsNaN(chiSq2) || chiSq1 <= chiSq2)
+            if ((double.IsNaN(chiSq2) && !double.IsNaN(chiSq1)) || chiSq1 <= chiSq2)
             {
                 ratioEstimation = RatioEstimation.Linear;
                 // A linear fit is read off at the maximum intensity.
@@ -179,8 +179,7 @@ namespace MaxQuant2.ProteinTasks
                     return a2[0] * a2[2] + a2[1];
                 }
             }
-            // Reached only when chiSq1 is NaN and chiSq2 is not, because NaN comparisons are
-            // false.
+            // Reached only when both chi-squares are NaN, so neither fit gives a usable ratio.
             return double.NaN;
         }
 
