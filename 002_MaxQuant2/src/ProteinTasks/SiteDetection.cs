@@ -252,7 +252,7 @@ namespace MaxQuant2.ProteinTasks
                             if (bs != null)
                             {
                                 double score = bs.Score;
-                                double delta = bds.Score;
+                                double delta = bds.DeltaScore;
                                 // Probability and score difference are read at the site's position
                                 // within this peptide.
                                 double prob = bs.GetPositionalProbability(modIndex, positions[i]);
