@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Xml;
 using System.Xml.Serialization;
 using BasicLib.Util;
@@ -45,16 +46,16 @@ namespace MaxQuant2.QcModel.Chromatography {
 
         [XmlElement("InjectionVolume")]
         public string InjectionVolume {
-            // NaN is shown and compared as an empty string; the setter uses double.Parse with the
-            // current culture, so "" or a value written in another culture throws.
-            get { return double.IsNaN(injectionVolumn) ? "" : injectionVolumn.ToString(); }
-            set { injectionVolumn = double.Parse(value); }
+            // NaN is shown and compared as an empty string, which reads back as NaN. Numbers are
+            // written and read with '.' as the decimal separator whatever the machine culture.
+            get { return double.IsNaN(injectionVolumn) ? "" : injectionVolumn.ToString(CultureInfo.InvariantCulture); }
+            set { injectionVolumn = string.IsNullOrEmpty(value) ? double.NaN : double.Parse(value, CultureInfo.InvariantCulture); }
         }
 
         [XmlElement("RunTime")]
         public string RunTime {
-            get { return double.IsNaN(runTime) ? "" : runTime.ToString(); }
-            set { runTime = double.Parse(value); }
+            get { return double.IsNaN(runTime) ? "" : runTime.ToString(CultureInfo.InvariantCulture); }
+            set { runTime = string.IsNullOrEmpty(value) ? double.NaN : double.Parse(value, CultureInfo.InvariantCulture); }
         }
 
         [XmlAttribute("ColumnLength")]
