@@ -166,11 +166,12 @@ namespace MaxQuant2.QcModel
                         foreach (Chromatography.Chromatography chromo in result)
                         {
                             // Equal chromatography setups are merged into one entry that lists
-                            // every run index using them. Reading this twice can add an index a
-                            // second time to a merged entry.
+                            // every run index using them. Each index is listed at most once, even
+                            // when this is read again.
                             if (chromatography.Equals(chromo))
                             {
-                                chromo.Indizies.Add(var.RawFileIndex);
+                                if (!chromo.Indizies.Contains(var.RawFileIndex))
+                                    chromo.Indizies.Add(var.RawFileIndex);
                                 found = true;
                                 break;
                             }
