@@ -254,7 +254,7 @@ namespace MaxQuant2.QcModel.Method
             {
                 difference.Add("ScanTypeNumber");
             }
-            if (!ScanType.Equals(element2.ScanType))
+            if (!Equals(ScanType, element2.ScanType))
             {
                 difference.Add("ScanType");
             }
