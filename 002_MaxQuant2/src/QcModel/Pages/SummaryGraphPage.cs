@@ -163,10 +163,12 @@ namespace MaxQuant2.QcModel.Pages
             for (int j = 0; j < matrix.columns.Count; j++)
             {
                 dataGrid.Columns.Add(new DataGridViewColumn {HeaderText = matrix.columns[j]});
-                // Values[j] is indexed by column here but by row in the fill loop, so this scan
-                // assumes the matrix is as tall as it is wide.
-                min = Math.Min(min, matrix.Values[j].Cells.Min(x => x.Value));
-                max = Math.Max(max, matrix.Values[j].Cells.Max(x => x.Value));
+            }
+            // Values is indexed by row, as in the fill loop below.
+            for (int i = 0; i < matrix.rows.Count; i++)
+            {
+                min = Math.Min(min, matrix.Values[i].Cells.Min(x => x.Value));
+                max = Math.Max(max, matrix.Values[i].Cells.Max(x => x.Value));
             }
             double range = max - min;
 
