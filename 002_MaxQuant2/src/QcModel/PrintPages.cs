@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Printing;
-using System.Linq;
 using System.Windows.Forms;
 using MaxQuant2.QcModel.Pages;
 using Utils;
@@ -95,16 +94,8 @@ namespace MaxQuant2.QcModel
                 if (dataset.Runs.Count > 30)
                     maxGraphs = 2;
 
-                int pages = 0;
-                while(pages*maxGraphs < toShow.Count)
-                {
-                    pages++;
-                }
-                // Each graph flagged in multipleRun gets a page of its own, so one extra page per
-                // flag is reserved on top of the plain count.
-                pages += multipleRun.Count(x => x);
                 index = 0;
-                for (int i = 0; i < pages; i++)
+                while (index < toShow.Count)
                 {
                     var sortPage = new SummaryGraphPage { Size = new Size(papersize.Width, papersize.Height) };
                     var plots = new List<Control>();
