@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Xml.Serialization;
 
 namespace MaxQuant2.QcModel
@@ -53,17 +54,17 @@ namespace MaxQuant2.QcModel
             while((line = reader.ReadLine()) != null)
             {
                 string[] parts = line.Split('\t');
-                // Parsing uses the current culture; a missing header name gives index -1 and an
+                // Parsing uses the invariant culture; a missing header name gives index -1 and an
                 // exception, as does any non-numeric field.
-                retent.Add(double.Parse(parts[Array.IndexOf(header, "Retention time")]));
-                pressureA.Add(float.Parse(parts[Array.IndexOf(header, "PumpA pressure [bar]")]));
-                desiredA.Add(float.Parse(parts[Array.IndexOf(header, "PumpA desired flow-rate [nl/min]")]));
-                realA.Add(float.Parse(parts[Array.IndexOf(header, "PumpA real flow-rate [nl/min]")]));
-                pressureB.Add(float.Parse(parts[Array.IndexOf(header, "PumpB pressure [bar]")]));
-                desiredB.Add(float.Parse(parts[Array.IndexOf(header, "PumpB desired flow-rate [nl/min]")]));
-                realB.Add(float.Parse(parts[Array.IndexOf(header, "PumpB real flow-rate [nl/min]")]));
-                gradbuffB.Add(double.Parse(parts[Array.IndexOf(header, "Gradient buffer B [%]")]));
-                gradflowrate.Add(double.Parse(parts[Array.IndexOf(header, "Gradient flow rate [nl/min]")]));
+                retent.Add(double.Parse(parts[Array.IndexOf(header, "Retention time")], CultureInfo.InvariantCulture));
+                pressureA.Add(float.Parse(parts[Array.IndexOf(header, "PumpA pressure [bar]")], CultureInfo.InvariantCulture));
+                desiredA.Add(float.Parse(parts[Array.IndexOf(header, "PumpA desired flow-rate [nl/min]")], CultureInfo.InvariantCulture));
+                realA.Add(float.Parse(parts[Array.IndexOf(header, "PumpA real flow-rate [nl/min]")], CultureInfo.InvariantCulture));
+                pressureB.Add(float.Parse(parts[Array.IndexOf(header, "PumpB pressure [bar]")], CultureInfo.InvariantCulture));
+                desiredB.Add(float.Parse(parts[Array.IndexOf(header, "PumpB desired flow-rate [nl/min]")], CultureInfo.InvariantCulture));
+                realB.Add(float.Parse(parts[Array.IndexOf(header, "PumpB real flow-rate [nl/min]")], CultureInfo.InvariantCulture));
+                gradbuffB.Add(double.Parse(parts[Array.IndexOf(header, "Gradient buffer B [%]")], CultureInfo.InvariantCulture));
+                gradflowrate.Add(double.Parse(parts[Array.IndexOf(header, "Gradient flow rate [nl/min]")], CultureInfo.InvariantCulture));
             }
             Retentiontime = retent.ToArray();
             PressurePumpA = pressureA.ToArray();
