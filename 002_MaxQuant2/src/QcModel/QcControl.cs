@@ -207,7 +207,7 @@ namespace MaxQuant2.QcModel
                     // parameter.
                     CheckInstrumentSetting(run, tunedata, kv.Key, statusLabels[kv.Value]);
                 }
-                run.Chromatography.InjectionVolume = rawfile.GetSeqRowInjectionVolume().ToString();
+                run.Chromatography.InjectionVolume = rawfile.GetSeqRowInjectionVolume().ToString(CultureInfo.InvariantCulture);
             }
 
             int index = rawfile.FirstScanNumber;
@@ -692,7 +692,10 @@ namespace MaxQuant2.QcModel
             {
                 string[] header;
                 var all = TableUtil.ReadFile(filename, out header);
-                sum.MaxQuant.Version = all.Where(a => a[0].Equals("Version")).Select(a => Convert.ToString(a[1])).First();
+                if (sum.MaxQuant != null)
+                {
+                    sum.MaxQuant.Version = all.Where(a => a[0].Equals("Version")).Select(a => Convert.ToString(a[1])).First();
+                }
             }
             else
             {
@@ -738,7 +741,8 @@ namespace MaxQuant2.QcModel
 
         /// <summary>
         /// Copies file into tempFolder. When the target is locked, it retries with ".1", ".2" and
-        /// so on appended, until a copy succeeds, and returns the path actually written.
+        /// so on appended while a locked target exists, and returns the path actually written,
+        /// or the original path when no copy could be made.
         /// </summary>
         private static string CopyToTemp(string file, string tempFolder, int n)
         {
@@ -753,6 +757,10 @@ namespace MaxQuant2.QcModel
             }
             catch (IOException)
             {
+                if (!File.Exists(filename))
+                {
+                    return file;
+                }
                 n++;
                 filename = CopyToTemp(file, tempFolder, n);
             }
@@ -767,8 +775,7 @@ namespace MaxQuant2.QcModel
             {
                 foreach (var spec in run.ModificationSpecifics)
                 {
-                    // Each site that has diagnostic peaks adds an entry keyed by the modification.
-                    // A Dictionary throws on a second key that is already present.
+                    // Each site that has diagnostic peaks adds its masses under the modification key.
                     var mod = MsLib.Mol.Tables.Modifications[spec.Title];
                     ids.Add(mod.Index);
                     foreach (var site in mod.Sites)
@@ -783,7 +790,17 @@ namespace MaxQuant2.QcModel
                                 diag.Add(((double) site.diagnostic_collection[i].Mass + MolUtil.MassProton));
                             }
 
-                            ret.Add(spec, diag);
+                            if (ret.ContainsKey(spec))
+                            {
+                                foreach (var d in diag)
+                                {
+                                    ret[spec].Add(d);
+                                }
+                            }
+                            else
+                            {
+                                ret.Add(spec, diag);
+                            }
                         }
                     }
                 }
@@ -886,7 +903,7 @@ namespace MaxQuant2.QcModel
             }
 
             var outfile = folder + "_time.txt";
-            var sw = new StreamWriter(new FileStream(outfile, FileMode.OpenOrCreate));
+            var sw = new StreamWriter(new FileStream(outfile, FileMode.Create));
             sw.WriteLine(StringUtils.Concat("\t", TimeEntry.GetHeader()));
             foreach (var time in timeList)
             {
@@ -909,7 +926,7 @@ namespace MaxQuant2.QcModel
             {
                 if (sw == null)
                 {
-                    sw = new StreamWriter(new FileStream(outfile, FileMode.OpenOrCreate));
+                    sw = new StreamWriter(new FileStream(outfile, FileMode.Create));
                     sw.WriteLine(StringUtils.Concat("\t", Ms1Entry.GetHeader()));
                 }
                 sw.WriteLine(ms);
@@ -929,7 +946,7 @@ namespace MaxQuant2.QcModel
             {
                 if (sw == null)
                 {
-                    sw = new StreamWriter(new FileStream(outfile, FileMode.OpenOrCreate));
+                    sw = new StreamWriter(new FileStream(outfile, FileMode.Create));
                     sw.WriteLine(StringUtils.Concat("\t", Ms2Entry.GetHeader()));
                 }
                 sw.WriteLine(ms);
@@ -946,7 +963,7 @@ namespace MaxQuant2.QcModel
             {
                 if (sw == null)
                 {
-                    sw = new StreamWriter(new FileStream(outfile2, FileMode.OpenOrCreate));
+                    sw = new StreamWriter(new FileStream(outfile2, FileMode.Create));
                     sw.WriteLine(StringUtils.Concat("\t", StatusEntry.GetHeader()));
                 }
                 sw.WriteLine(s);
