@@ -275,6 +275,9 @@ namespace MaxQuant2.QcModel.Summary {
             ScatterPlotData data = null;
             GetScatterPlotData(ref data, xproperty, yproperty, groupBy, fileextension, selected);
             if (data != null) {
+                if (scatterplot == null) {
+                    scatterplot = new ScatterPlot();
+                }
                 scatterplot.XLabel = data.Xproperty;
                 // A y label is set only for a single y property. With several, the series are
                 // distinguished by their group values instead.
