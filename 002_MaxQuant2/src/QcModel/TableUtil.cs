@@ -15,31 +15,33 @@ namespace MaxQuant2.QcModel
         {
             if(!File.Exists(filename))
                 throw new Exception("File does not exist " + filename);
-            var reader = new StreamReader(new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read));
-            var first = reader.ReadLine();
+            using (var reader = new StreamReader(new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read)))
+            {
+                var first = reader.ReadLine();
 
-            if(first == null) 
-                throw new Exception("File does not exist " + filename);
-            var header = first.Split(new[] { "\t" }, StringSplitOptions.None);
-            var result = new List<double>[columnnames.Length];
-            var indices = new int[columnnames.Length];
-            for (int j = 0; j < columnnames.Length; j++)
-            {
-                // If a column name occurs more than once in the header, the first match is used.
-                var index = ArrayUtils.IndexOf(header, columnnames[j]);
-                if(index == -1)
-                    throw new Exception("Could not find column with name: " + columnnames[j]);
-                indices[j] = index;
-                result[j] = new List<double>();
+                if(first == null) 
+                    throw new Exception("File does not exist " + filename);
+                var header = first.Split(new[] { "\t" }, StringSplitOptions.None);
+                var result = new List<double>[columnnames.Length];
+                var indices = new int[columnnames.Length];
+                for (int j = 0; j < columnnames.Length; j++)
+                {
+                    // If a column name occurs more than once in the header, the first match is used.
+                    var index = ArrayUtils.IndexOf(header, columnnames[j]);
+                    if(index == -1)
+                        throw new Exception("Could not find column with name: " + columnnames[j]);
+                    indices[j] = index;
+                    result[j] = new List<double>();
+                }
+                string s;
+                while((s = reader.ReadLine()) != null)
+                {
+                    var line = s.Split(new[] { "\t" }, StringSplitOptions.None);
+                    for (int i = 0; i < indices.Length; i++)
+                        result[i].Add(double.Parse(line[indices[i]]));
+                }
+                return result;
             }
-            string s;
-            while((s = reader.ReadLine()) != null)
-            {
-                var line = s.Split(new[] { "\t" }, StringSplitOptions.None);
-                for (int i = 0; i < indices.Length; i++)
-                    result[i].Add(double.Parse(line[indices[i]]));
-            }
-            return result;
 
         }
 
@@ -124,13 +126,20 @@ namespace MaxQuant2.QcModel
             }
             else
             {
-                var reader = new StreamReader(new FileStream(filename, FileMode.Open));
+                var reader = new StreamReader(new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
                 xvalues = new List<double>();
                 yvalues = new List<double>(); 
                 string line = reader.ReadLine();
                 string[] header = line.Split(new[] { '\t' });
                 int yindex = Array.IndexOf(header, ycolumn);
                 int xindex = Array.IndexOf(header, xcolumn);
+                if (xindex == -1 || yindex == -1)
+                {
+                    xvalues = null;
+                    yvalues = null;
+                    reader.Close();
+                    return;
+                }
                 int zindex = -1;
                 if (!string.IsNullOrEmpty(zcolumn))
                 {
@@ -177,10 +186,15 @@ namespace MaxQuant2.QcModel
             var result = new List<double>();
             if (!File.Exists(filename))
                 return result;
-            var reader = new StreamReader(new FileStream(filename, FileMode.Open));
+            var reader = new StreamReader(new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
             string line = reader.ReadLine();
             string[] header = line.Split(new[] { '\t' });
             int yindex = Array.IndexOf(header, ycolumn);
+            if (yindex == -1)
+            {
+                reader.Close();
+                return result;
+            }
 
             while ((line = reader.ReadLine()) != null)
             {
