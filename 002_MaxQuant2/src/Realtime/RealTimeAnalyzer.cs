@@ -403,7 +403,7 @@ namespace MaxQuant2.Realtime
             }
             var ind = ArrayUtils.Order(intensities);
             practical = ArrayUtils.SubArray(practical, ind);
-            if (practical.Length > topx)
+            if (topx >= 0 && practical.Length > topx)
             {
                 practical = ArrayUtils.SubArray(practical, topx); // keep only n peaks of highest intensity
             }
@@ -1073,9 +1073,9 @@ namespace MaxQuant2.Realtime
                     if (used[i]) continue;
                     double m1 = currentCl.CenterMass(i);
                     int j = prevCl.GetClosestIndex(m1);
-                    double m2 = prevCl.CenterMass(j);
                     if (j != -1)
                     {
+                        double m2 = prevCl.CenterMass(j);
                         if (MassMatch(m1, m2, massMatchPpm))
                         {
                             if (!map.ContainsKey(j))
