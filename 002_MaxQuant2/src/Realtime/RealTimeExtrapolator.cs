@@ -247,6 +247,7 @@ namespace MaxQuant2.Realtime
                 {
                     // will reset the method
                     StartNew();
+                    matches.RemoveAt(matches.Count - 1);
                     AddPoint(queryTime, templateTime);
                     return;
                 }
@@ -260,6 +261,7 @@ namespace MaxQuant2.Realtime
             if (diff > (currentBinIndex + 1))
             {
                 StartNew();
+                matches.RemoveAt(matches.Count - 1);
                 AddPoint(queryTime, templateTime);
                 return;
             }
