@@ -71,9 +71,9 @@ namespace MaxQuant2.Realtime
                 // Lines with only 14 fields are still read, and their uid is set to -1.
                 if (s.Length > 14) _uid.Add(int.Parse(s[14]));
                 else _uid.Add(-1);
+                sequenceCount.Add(0);
             }
-            // sequenceCount is not stored in the file, so after loading it stays empty while the
-            // other lists are filled.
+            // sequenceCount is not stored in the file, so after loading every entry starts at 0.
             line = reader.ReadLine();
             count = int.Parse(line.Trim());
             for (int i = 0; i < count; i++)
