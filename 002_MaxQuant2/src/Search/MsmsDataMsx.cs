@@ -102,9 +102,9 @@ namespace MaxQuant2.Search
             {
                 spectrumReader = BasicLib.Util.FileUtils.GetBinaryReader(binaryName);
             }
-            // This reads the precursor value as a position within the matches and throws if it is
-            // not below the number of matches, even when the search below would find the entry.
-            int index = indices[precursor];
+            // This reads the precursor value as a position within the matches when it is below the
+            // number of matches; otherwise only the search below can pick the entry.
+            int index = precursor < indices.Length ? indices[precursor] : -1;
             // Finds the entry whose stored precursor byte equals the requested one; if there is
             // none, the positional pick above is kept.
             int index2 = ArrayUtils.IndexOf(ArrayUtils.SubArray(this.precursors, indices),
@@ -112,6 +112,10 @@ namespace MaxQuant2.Search
             if (index2 >= 0)
             {
                 index = indices[index2];
+            }
+            if (index < 0)
+            {
+                return;
             }
 
             // The reader is kept open across calls, so each lookup seeks to the absolute offset
