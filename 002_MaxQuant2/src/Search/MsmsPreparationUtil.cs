@@ -77,13 +77,13 @@ namespace MaxQuant2.Search
                 // The cache holds only the window filled from some earlier position. When the
                 // current scan is missing, the whole cache is dropped and refilled from here, so
                 // memory stays bounded by one window.
-                if (!specCache.ContainsKey(tup.Ind))
+                if (!specCache.ContainsKey(CacheKey(tup)))
                 {
                     specCache.Clear();
                     FillCache(i, order, rawFile, readCentroids, specCache);
 
                 }
-                Spectrum spectrum = specCache[tup.Ind];
+                Spectrum spectrum = specCache[CacheKey(tup)];
                 var analyzer = MassAnalyzer.FromEnum(tup.dependentLayer.GetMassAnalyzer(tup.Ind));
                 var fragType = FragmentationType.FromEnum(tup.dependentLayer.GetFragmentationType(tup.Ind)[tup.Precursor]);
                 var fragTypeIndex = fragType.Index;
@@ -179,14 +179,19 @@ namespace MaxQuant2.Search
             Array.Sort(copy);
             foreach (var tup in copy)
             {
-                if (specCache.ContainsKey(tup.Ind))
+                if (specCache.ContainsKey(CacheKey(tup)))
                 {
                     continue;
                 }
                 var spec = tup.dependentLayer.GetSpectrum(tup.Ind, readCentroids);
                 spec.SortMasses();
-                specCache.Add(tup.Ind, spec);
+                specCache.Add(CacheKey(tup), spec);
             }
+        }
+
+        private static int CacheKey(DependentSortKeyMass tup)
+        {
+            return tup.Ind * 2 + (tup.dependentLayer is DependentLayerPseudoMs3 ? 1 : 0);
         }
 
         private static void FlushBuffers(StreamWriter[,] silacWriters, IList<StreamWriter> isoWriter, IList<StreamWriter> peakWriter, IList<StreamWriter> polyWriter,
