@@ -367,7 +367,7 @@ namespace MaxQuant2.Search
 				else
 				{
 					var label = int.Parse(regex2.Match(regex1.Match(aplName).Groups[3].Value).Groups[1].Value);
-					WriteSearchEngineParams(aplName, labels[label], msh, fragtype, settings);
+					WriteSearchEngineParams(aplName, labels[label], (SearchEngineParams)msh.Clone(), fragtype, settings);
 				}
 			}
 		}
