@@ -45,7 +45,7 @@ namespace MaxQuant2.Search
             }
             // Capping the worker count at the number of scans leaves no idle worker. With no scans
             // at all it becomes zero and the dispatch loop exits on its first pass.
-            ncores = Math.Min(ncores, scannumbers.Count);
+            int ncores = Math.Min(this.ncores, scannumbers.Count);
             string basePath = run.PeakListLayer.basePath;
             StreamWriter rescoreFile = new StreamWriter(run.BasePath + "_rescore.txt");
             rescoreFile.WriteLine(StringUtils.Concat("\t", new List<object> {"Scan number", "Precursor", "Precursor count", 
@@ -222,13 +222,13 @@ namespace MaxQuant2.Search
             switch (type)
             {
                 case QueryType.Silac:
-                    run.MultiIdentifications.Write();
+                    if (run.MultiIdentifications.IdentificationIndex != null) run.MultiIdentifications.Write();
                     break;
                 case QueryType.Isotope:
-                    run.IsotopeIdentifications.Write();
+                    if (run.IsotopeIdentifications.IdentificationIndex != null) run.IsotopeIdentifications.Write();
                     break;
                 case QueryType.Unspecified:
-                    run.PeakIdentifications.Write();
+                    if (run.PeakIdentifications.IdentificationIndex != null) run.PeakIdentifications.Write();
                     break;
 
                 default:
