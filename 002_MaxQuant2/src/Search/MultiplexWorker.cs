@@ -145,13 +145,14 @@ namespace MaxQuant2.Search
             }
 
             FragmentSpectrumSettings settings = mqpar.GetFragmentSpectrumSettings(massAnalyzer);
-            if (topx == 0)
+            if (!topxByAnalyzer.TryGetValue(massAnalyzer, out topx))
             {
                 topx = settings.Topx;
+                topxByAnalyzer[massAnalyzer] = topx;
             }
             // Topx is scaled by the precursor count because the shared spectrum has to hold peaks
             // for all co-fragmented peptides; topx keeps the per-precursor value from the first
-            // call so repeated calls do not keep multiplying it.
+            // call for each mass analyzer so repeated calls do not keep multiplying it.
             settings.Topx = count * topx;
 
             //Do wee have to recalibrate?
@@ -284,6 +285,9 @@ namespace MaxQuant2.Search
                 if (peptides[j] != null)
                 {
                     peptides[j].Sort();
+                    string[] parts = first.Split('|');
+                    parts[j] = peptides[j].FindIndex(x => ReferenceEquals(x, topscore)).ToString();
+                    first = string.Join("|", parts);
                 }
 
                 //Write to disk
@@ -551,12 +555,11 @@ namespace MaxQuant2.Search
             }
         }
 
-        private readonly static Dictionary<PeptideHit, List<double>> expertCache = new Dictionary<PeptideHit, List<double>>();
-        private readonly static Dictionary<PeptideHit, List<double>> regularCache = new Dictionary<PeptideHit, List<double>>();
+        private readonly static Dictionary<string, Dictionary<PeptideHit, List<double>>> typedCaches = new Dictionary<string, Dictionary<PeptideHit, List<double>>>();
         /// <summary>
-        /// Fragment masses depend only on peptide, charge and modifications, so they are cached
-        /// statically across workers; the spectrum and settings of later calls do not change a
-        /// cached entry.
+        /// Fragment masses depend on peptide, charge, modifications, mass analyzer and fragmentation
+        /// type, so they are cached statically per analyzer and fragmentation type across workers;
+        /// the spectrum and settings of later calls do not change a cached entry.
         /// </summary>
         private List<double> GetAnnotationMasses(SearchEnginePeptide top, Spectrum spectrum, string massAnalyzer, FragmentationType fragmentation, FragmentSpectrumSettings settings, bool expert)
         {
@@ -565,7 +568,16 @@ namespace MaxQuant2.Search
                 VarMods = top.Modifications.GetTrueModifications(),
                 FixMods = PeptideModificationState.FillFixedModifications(top.Sequence, fmods)
             };
-            var cache = expert ? expertCache : regularCache;
+            string cacheKey = (expert ? "expert|" : "regular|") + massAnalyzer + "|" + fragmentation.Name;
+            Dictionary<PeptideHit, List<double>> cache;
+            lock (typedCaches)
+            {
+                if (!typedCaches.TryGetValue(cacheKey, out cache))
+                {
+                    cache = new Dictionary<PeptideHit, List<double>>();
+                    typedCaches.Add(cacheKey, cache);
+                }
+            }
             // The cache is locked only around lookup and insert; two threads may compute the same
             // entry, and the second insert is skipped.
             lock (cache)
@@ -619,6 +631,7 @@ namespace MaxQuant2.Search
         private AnnotationProvider regularProvider;
         private AnnotationProvider expertProvider;
         private int topx;
+        private readonly Dictionary<MassAnalyzerEnum, int> topxByAnalyzer = new Dictionary<MassAnalyzerEnum, int>();
         private SpecBuffer specbuffer;
         private int tv;
         private StreamWriter tw;
