@@ -1652,9 +1652,9 @@ namespace MaxQuant2.Search
                 lt.Add(new Tuple<double, ICollection<int>, QueryType>(CalcPepNormal(mqpar, nonRecalFiles, QueryType.Normal, proteinSet, ip, nthreads, ndata, cov), nonRecalFiles, QueryType.Normal));
                 lt.Add(new Tuple<double, ICollection<int>, QueryType>(CalcPepNormal(mqpar, nonRecalFiles, QueryType.Nmods, proteinSet, ip, nthreads, ndata, cov), nonRecalFiles, QueryType.Nmods));
             }
-            ICollection<int> globalFiles = ArrayUtils.ConsecutiveInts(mqpar.FilePaths.Length);
-            // Stage1 is always fitted over every file in the run, not just this group's, so lt is
-            // never empty here.
+            ICollection<int> globalFiles = recalFiles.Concat(nonRecalFiles).ToArray();
+            // Stage1 is always fitted over all of this group's files, whatever their recalibration
+            // state, so lt is never empty here.
             lt.Add(new Tuple<double, ICollection<int>, QueryType>(CalcPepNormal(mqpar, globalFiles, QueryType.Stage1, proteinSet, ip, nthreads, ndata, cov), globalFiles, QueryType.Stage1));
 
             //global fdr threshold
@@ -1675,8 +1675,8 @@ namespace MaxQuant2.Search
                 lt.AddRange(CountPepDataNormal(mqpar, recalFiles, QueryType.Normal, proteinSet, ip, cc));
                 lt.AddRange(CountPepDataNormal(mqpar, recalFiles, QueryType.Nmods, proteinSet, ip, cc));
             }
-            // Stage1 counts always cover every file in the run.
-            ICollection<int> globalFiles = ArrayUtils.ConsecutiveInts(mqpar.FilePaths.Length);
+            // Stage1 counts cover all of this group's files, as its fit does.
+            ICollection<int> globalFiles = recalFiles.Concat(nonRecalFiles).ToArray();
             lt.AddRange(CountPepDataNormal(mqpar, globalFiles, QueryType.Stage1, proteinSet, ip, cc));
             if(nonRecalFiles.Count > 0)
             {
