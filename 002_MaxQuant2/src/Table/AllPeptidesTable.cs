@@ -545,6 +545,7 @@ namespace MaxQuant2.Table
             RunLayer run, DependentIdentifications dpi, CombinedData cdata, bool isRecal, IList<AminoAcid> allAas,
             ReQuantResult reQuantResult, bool reQuantify, ProteinSet proteinSet, MaxQuantParams mqpar)
         {
+            bool useNormRatios = mqpar.useNormRatiosForOccupancy;
             bool hasGene = cdata.HasGeneNames, hasProt = cdata.HasProteinNames;
 
             Multiplet multi = peakList.GetMultiplet(i);
@@ -779,9 +780,11 @@ namespace MaxQuant2.Table
                             break;
                         case 2:
                             dpi.GetProteinRatio(cdata, out float protR, out float protNormR, 1, 0, dpidx, proteinSet, mqpar);
-                            // This path passes normalized ratios for the mod peptide, the base
-                            // peptide and the protein regardless of the occupancy setting.
-                            SiteTable.CalcOccupancyDoublets(normRatios2[0], normRatios1[0], protNormR, out double occ1, out double occ2);
+                            // The mqpar switch chooses between raw and normalized ratios for the
+                            // mod peptide, the base peptide and the protein, all three the same
+                            // way.
+                            SiteTable.CalcOccupancyDoublets(useNormRatios ? normRatios2[0] : ratios2[0], useNormRatios ? normRatios1[0] : ratios1[0],
+                                useNormRatios ? protNormR : protR, out double occ1, out double occ2);
                             // Summed over both labels. For example, (3e6 + 1e6) / (1e6 + 1e6)
                             // gives 2.
                             row["DP Ratio mod/base"] = (ints2[0] + ints2[1]) / (ints1[0] + ints1[1]);
@@ -801,9 +804,12 @@ namespace MaxQuant2.Table
                             dpi.GetProteinRatio(cdata, out fRatio[0], out fNormRatio[0], 1, 0, dpidx, proteinSet, mqpar);
                             dpi.GetProteinRatio(cdata, out fRatio[1], out fNormRatio[1], 2, 0, dpidx, proteinSet, mqpar);
                             dpi.GetProteinRatio(cdata, out fRatio[2], out fNormRatio[2], 2, 1, dpidx, proteinSet, mqpar);
-                            SiteTable.CalcOccupancyDoublets(normRatios2[0], normRatios1[0], fNormRatio[0], out double occ11, out double occ21);
-                            SiteTable.CalcOccupancyDoublets(normRatios2[1], normRatios1[1], fNormRatio[1], out double occ12, out double occ22);
-                            SiteTable.CalcOccupancyDoublets(normRatios2[2], normRatios1[2], fNormRatio[2], out double occ13, out double occ23);
+                            SiteTable.CalcOccupancyDoublets(useNormRatios ? normRatios2[0] : ratios2[0], useNormRatios ? normRatios1[0] : ratios1[0],
+                                useNormRatios ? fNormRatio[0] : fRatio[0], out double occ11, out double occ21);
+                            SiteTable.CalcOccupancyDoublets(useNormRatios ? normRatios2[1] : ratios2[1], useNormRatios ? normRatios1[1] : ratios1[1],
+                                useNormRatios ? fNormRatio[1] : fRatio[1], out double occ12, out double occ22);
+                            SiteTable.CalcOccupancyDoublets(useNormRatios ? normRatios2[2] : ratios2[2], useNormRatios ? normRatios1[2] : ratios1[2],
+                                useNormRatios ? fNormRatio[2] : fRatio[2], out double occ13, out double occ23);
                             row["DP Ratio mod/base"] = (ints2[0] + ints2[1] + ints2[2]) / (ints1[0] + ints1[1] + ints1[2]);
                             row["DP Base Ratio M/L"] = ratios1[0];
                             row["DP Base Ratio M/L Normalized"] = normRatios1[0];
