@@ -218,7 +218,7 @@ namespace MaxQuant2.Table
             table.AddColumn("Mod. peptide IDs", 45, ColumnType.String, new ColumnDescription(";", ""));
             table.AddColumn("Evidence IDs", 45, ColumnType.String);
             table.AddColumn("MS/MS IDs", 45, ColumnType.String);
-            table.AddColumn("Best MS/MS", 45, ColumnType.Integer, new ColumnDescription("The identifier of the best (in terms of quality) MS/MS scans identifying the peptides of this protein, referenced against the msms table."));
+            table.AddColumn("Best MS/MS", 45, ColumnType.String, new ColumnDescription("The identifier of the best (in terms of quality) MS/MS scans identifying the peptides of this protein, referenced against the msms table."));
 
             // Two separate loops place all site ID columns before all site position columns. Index
             // k in Fill matches this modification order.
