@@ -145,8 +145,8 @@ namespace MaxQuant2.Table
                 table.AddColumn(string.Format(COL_LENGTH, c), 120, ColumnType.Int);
                 table.AddColumn(string.Format(COL_NUMBER_MODIFICATIONS, c), 120, ColumnType.Int);
                 table.AddColumn(string.Format(COL_LINK_MODIFICATIONS, c), 120, ColumnType.String);
-                table.AddColumn(string.Format(COL_LINKPOS_PEPTIDE, c), 120, ColumnType.Int);
-                table.AddColumn(string.Format(COL_LINKPOS_PROTEIN, c), 120, ColumnType.Int);
+                table.AddColumn(string.Format(COL_LINKPOS_PEPTIDE, c), 120, ColumnType.String);
+                table.AddColumn(string.Format(COL_LINKPOS_PROTEIN, c), 120, ColumnType.String);
                 table.AddColumn(string.Format(COL_PROTEINGROUPIDS, c), 120, ColumnType.String);
                 table.AddColumn(string.Format(COL_UNIPROT, c), 120, ColumnType.String);
                 table.AddColumn(string.Format(COL_GENENAMES, c), 120, ColumnType.String);
@@ -157,7 +157,7 @@ namespace MaxQuant2.Table
                 table.AddColumn(string.Format(COL_LOCALISATION_SCORE, c), 120, ColumnType.Double);
                 table.AddColumn(string.Format(COL_REVERSE, c), 120, ColumnType.Boolean);
                 table.AddColumn(string.Format(COL_CONTAMINANT, c), 120, ColumnType.Boolean);
-                table.AddColumn(string.Format(COL_MSMS_SCANNUMBERS, c), 120, ColumnType.Boolean);
+                table.AddColumn(string.Format(COL_MSMS_SCANNUMBERS, c), 120, ColumnType.String);
             }
         }
 
@@ -243,9 +243,8 @@ namespace MaxQuant2.Table
                     {
                         DataRow2 row = table.NewRow();
 
-                        // This passes the hit's position j as the link index, while crosslinked
-                        // rows pass hit.LinkIndex.
-                        FillPrecursor(mqParams.FilePaths[i], row, j, isotopeFull, isotopeAif, mzFull, massFull, fragment.Reverse, fragment.Contaminant);
+                        // This passes hit.LinkIndex as the link index, as crosslinked rows do.
+                        FillPrecursor(mqParams.FilePaths[i], row, hit.LinkIndex, isotopeFull, isotopeAif, mzFull, massFull, fragment.Reverse, fragment.Contaminant);
                         row[COL_AB_LINKTYPE] = PseudoMs3LabileCrosslinker.LinkerType.Mono;
                         row[COL_AB_MODIFICATIONTYPE] = "None";
 
@@ -328,7 +327,7 @@ namespace MaxQuant2.Table
             row[string.Format(COL_LOCALISATION_SCORE, peptide)] = fragment.LocalisationScore;
             row[string.Format(COL_REVERSE, peptide)] = fragment.Reverse;
             row[string.Format(COL_CONTAMINANT, peptide)] = fragment.Contaminant;
-            // The joined scan numbers are a string, but this column was created as Boolean.
+            // The joined scan numbers are a string, and this column was created as String.
             row[string.Format(COL_MSMS_SCANNUMBERS, peptide)] = StringUtils.Concat(";", fragment.MsmsScanNumbers);
         }
     }
