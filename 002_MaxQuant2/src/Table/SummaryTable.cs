@@ -374,9 +374,9 @@ namespace MaxQuant2.Table
                 {
                     case 2:
                         int multiplets = peaklist.MultipletCount;
-                        // The array is indexed by charge. Its length must not exceed
-                        // TotalMaxCharge+1 for the accumulation loop, and it must reach index
-                        // TotalMaxCharge for the row loop below.
+                        // The array is indexed by charge up to this group's max charge. Its length
+                        // must not exceed TotalMaxCharge+1 for the accumulation loop; the row loop
+                        // below writes 0 for the charges past its end.
                         int[] multipletsByCharge = peaklist.GetMultipletCountByCharge(groupParams.maxCharge);
                         for (int j = 0; j < multipletsByCharge.Length; j++)
                             MultipletsMulticharge[j] += multipletsByCharge[j];
@@ -389,7 +389,7 @@ namespace MaxQuant2.Table
                         TripletsIdentified += tripletsIdentified;
                         row["Multiplets"] = multiplets;
                         for (int charge = 1; charge <= combinedData.TotalMaxCharge; charge++)
-                            row["Multiplets z=" + charge] = multipletsByCharge[charge];
+                            row["Multiplets z=" + charge] = charge < multipletsByCharge.Length ? multipletsByCharge[charge] : 0;
                         row["Multiplets Sequenced"] = tripletsSequenced;
                         row["Multiplets Sequenced [%]"] = NumUtil.RoundDecimals(100.0 * tripletsSequenced / multiplets, 2);
                         row["Multiplets Repeatedly Sequenced"] = tripletsRepeatedlySequenced;
@@ -411,7 +411,7 @@ namespace MaxQuant2.Table
                         TripletsIdentified += multipletsIdentified;
                         row["Multiplets"] = multipletCount;
                         for (int charge = 1; charge <= combinedData.TotalMaxCharge; charge++)
-                            row["Multiplets z=" + charge] = multipletCountsByCharge[charge];
+                            row["Multiplets z=" + charge] = charge < multipletCountsByCharge.Length ? multipletCountsByCharge[charge] : 0;
                         row["Multiplets Sequenced"] = multipletsSequenced;
                         row["Multiplets Sequenced [%]"] = NumUtil.RoundDecimals(100.0 * multipletsSequenced / multipletCount, 2);
                         row["Multiplets Repeatedly Sequenced"] = multipletsRepeatedlySequenced;
