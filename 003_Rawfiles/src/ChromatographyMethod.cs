@@ -43,14 +43,14 @@ namespace Rawfiles {
 				// Substring throw.
 				s = this.method.Substring(pos, this.method.IndexOf('\n', pos) - pos);
 				// An empty line ends the gradient block. The first collected line is a column
-				// header, so row j comes from gradients[j + 1], giving Count - 1 rows.
+				// header, so row j comes from gradients[j + 1], giving Count - 1 rows (or none).
 				if (s == "") {
 					// If no gradient block is found, or no empty line ends it, the gradient arrays
 					// stay null.
-					gradientTime = new double[gradients.Count - 1];
-					gradientDuration = new double[gradients.Count - 1];
-					gradientFlow = new double[gradients.Count - 1];
-					gradientMixtureB = new double[gradients.Count - 1];
+					gradientTime = new double[Math.Max(0, gradients.Count - 1)];
+					gradientDuration = new double[Math.Max(0, gradients.Count - 1)];
+					gradientFlow = new double[Math.Max(0, gradients.Count - 1)];
+					gradientMixtureB = new double[Math.Max(0, gradients.Count - 1)];
 					for (int j = 0; j < gradients.Count - 1; j++) {
 						// Each row needs at least four space-separated tokens, and the first two
 						// must contain ':'. Otherwise indexing or Substring throws. Failed number
