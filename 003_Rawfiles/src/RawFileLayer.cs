@@ -507,21 +507,20 @@ namespace Rawfiles {
             // Each scan owns the interval between the midpoints to its neighbours. Scans at 10,
             // 12, 14 give index 1 the span 11 to 13.
             float start = index <= 0 ? StartTimeMs1 : 0.5f * (Ms1Rt[index] + Ms1Rt[index - 1]);
-            // Index 0 also takes EndTimeMs1 as its end because of the index > 0 condition, so the
-            // first span reaches to the end of the run.
-            float end = index < (Ms1Count - 1) && index > 0 ? 0.5f * (Ms1Rt[index] + Ms1Rt[index + 1]) : EndTimeMs1;
+            // The last scan takes EndTimeMs1 as its end.
+            float end = index < (Ms1Count - 1) && index >= 0 ? 0.5f * (Ms1Rt[index] + Ms1Rt[index + 1]) : EndTimeMs1;
             return new float[] { start, end };
         }
 
         public float[] GetMs2TimeSpan(int index) {
             float start = index <= 0 ? StartTimeMs2 : 0.5f * (Ms2Rt[index] + Ms2Rt[index - 1]);
-            float end = index < (Ms2Count - 1) && index > 0 ? 0.5f * (Ms2Rt[index] + Ms2Rt[index + 1]) : EndTimeMs2;
+            float end = index < (Ms2Count - 1) && index >= 0 ? 0.5f * (Ms2Rt[index] + Ms2Rt[index + 1]) : EndTimeMs2;
             return new float[] { start, end };
         }
 
         public float[] GetSimTimeSpan(int index) {
             float start = index <= 0 ? StartTimeSim : 0.5f * (SimRt[index] + SimRt[index - 1]);
-            float end = index < (SimCount - 1) && index > 0 ? 0.5f * (SimRt[index] + SimRt[index + 1]) : EndTimeSim;
+            float end = index < (SimCount - 1) && index >= 0 ? 0.5f * (SimRt[index] + SimRt[index + 1]) : EndTimeSim;
             return new float[] { start, end };
         }
 
@@ -1325,8 +1324,7 @@ namespace Rawfiles {
                 // are sub-sorted by time. SimRt is then no longer globally sorted across regions,
                 // which the binary-search time lookups rely on.
                 int[] newOrder = ArrayUtils.Order(simRegions);// sort simregion index wise with subsorting rt wise
-                // Every per-scan SIM array must be permuted with the same order to stay aligned;
-                // SimAgcFill is not part of this list.
+                // Every per-scan SIM array must be permuted with the same order to stay aligned.
                 simRegions = ArrayUtils.SubArray(simRegions, newOrder);
                 SimRt = ArrayUtils.SubArray(SimRt, newOrder);
                 SimMixtureB = ArrayUtils.SubArray(SimMixtureB, newOrder);
@@ -1341,6 +1339,7 @@ namespace Rawfiles {
                 SimMzMax = ArrayUtils.SubArray(SimMzMax, newOrder);
                 SimMz = ArrayUtils.SubArray(SimMz, newOrder);
                 SimCharge = ArrayUtils.SubArray(SimCharge, newOrder);
+                SimAgcFill = ArrayUtils.SubArray(SimAgcFill, newOrder);
             }
         }
 
