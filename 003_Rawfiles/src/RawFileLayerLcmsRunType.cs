@@ -473,12 +473,12 @@ namespace Rawfiles
 
         /// <summary>
         /// Boundaries are midpoints to neighbouring scans, with the padded run start and end at the
-        /// edges. Index 0 also takes EndTime as its upper bound because of the index &gt; 0 test.
+        /// edges. The last index takes EndTime as its upper bound.
         /// </summary>
         public float[] GetTimeSpan(int index)
         {
             float num = ((index > 0) ? (0.5f * (this.Rt[index] + this.Rt[index - 1])) : this.StartTime);
-            float num2 = ((index < (this.Count - 1)) && (index > 0)) ? (0.5f * (this.Rt[index] + this.Rt[index + 1])) : this.EndTime;
+            float num2 = ((index < (this.Count - 1)) && (index >= 0)) ? (0.5f * (this.Rt[index] + this.Rt[index + 1])) : this.EndTime;
             return new float[] { num, num2 };
         }
 
