@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using BasicLib.Util;
 
@@ -158,12 +159,12 @@ namespace Rawfiles
             if (regex.IsMatch(method))
             {
                 // If parsing fails, TryParse sets msRunTime to 0 rather than keeping NaN.
-                double.TryParse(regex.Match(method).Groups[1].Value.Trim(), out msRunTime);
+                double.TryParse(regex.Match(method).Groups[1].Value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out msRunTime);
             }
             regex = new Regex("Start delay[\\s]*([0-9\\.]+)[\\smin]*");
             if (regex.IsMatch(method))
             {
-                double.TryParse(regex.Match(method).Groups[1].Value.Trim(), out startDelay);
+                double.TryParse(regex.Match(method).Groups[1].Value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out startDelay);
             }
             regex = new Regex("Tune file[\\s]*(.*)");
             if (regex.IsMatch(method))
@@ -180,7 +181,7 @@ namespace Rawfiles
             var regex1 = new Regex(msRunTimePattern);
             if (regex1.IsMatch(method))
             {
-                double.TryParse(regex1.Match(method).Groups[1].Value.Trim(), out msRunTime);
+                double.TryParse(regex1.Match(method).Groups[1].Value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out msRunTime);
             }
             else
             {
