@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace Rawfiles
@@ -13,8 +14,8 @@ namespace Rawfiles
             get
             {
                 // The minimum signal is derived from the AGC target and the underfill ratio. For
-                // example, a target of 100000 with a ratio of 1 gives 100000.
-                return Target*UnderfillRatio;
+                // example, a target of 100000 with a ratio of 1 (percent) gives 1000.
+                return Target*UnderfillRatio/100.0;
             }
         }
 
@@ -160,7 +161,7 @@ namespace Rawfiles
                 {
                     regex = new Regex(@"([\d\.]+) m/z");
                     double value;
-                    if (double.TryParse(regex.Match(line).Groups[1].Value, out value))
+                    if (double.TryParse(regex.Match(line).Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                     {
                         // The isolation width is rounded to one decimal place, so 1.45 becomes 1.4
                         // under banker's rounding.
@@ -198,7 +199,7 @@ namespace Rawfiles
                     // for "1 %", not 0.01.
                     regex = new Regex(@"([\d\.]+) %");
                     float value;
-                    if (float.TryParse(regex.Match(line).Groups[1].Value, out value))
+                    if (float.TryParse(regex.Match(line).Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                     {
                         seQEx.UnderfillRatio = value;
                     }
