@@ -167,11 +167,11 @@ namespace Rawfiles {
 
         public override double IsolationWidth
         {
-            get { return Isolation_high < Isolation_low ? Isolation_high : double.NaN; }
+            get { return Isolation_high > Isolation_low ? Isolation_high - Isolation_low : double.NaN; }
         }
         public override string ScanType
         {
-            get { return Master_id != 0 ? "MS" : "MS/MS"; }
+            get { return Master_id != 0 ? "MS/MS" : "MS"; }
         }
 
         /// <summary>
