@@ -215,15 +215,15 @@ namespace Utils.Forms.Bar {
         private void PositionLegend() {
             switch (LegendPositioning) {
                 case LegendPositioning.Top:
-                    // Cells are (column, row); the table has three columns, so column 3 used for
-                    // Right lies past the last declared column.
+                    // Cells are (column, row); the table has three columns, so Right uses the last
+                    // column, column 2.
                     tableLayoutPanel1.Controls.Add(legend, 1, 1);
                     break;
                 case LegendPositioning.Bottom:
                     tableLayoutPanel1.Controls.Add(legend, 1, 5);
                     break;
                 case LegendPositioning.Right:
-                    tableLayoutPanel1.Controls.Add(legend, 3, 3);
+                    tableLayoutPanel1.Controls.Add(legend, 2, 2);
                     break;
             }
         }
