@@ -132,10 +132,10 @@ namespace Utils.Forms.Basic
                 return;
             }
 
-            // These starting values are 0 when the title is visible and the title's size when it
-            // is hidden, so the title does not count towards the first size estimate.
-            int width = titleLabel.Visible ? 0 : titleLabel.Width;
-            int height = titleLabel.Visible ? 0 : titleLabel.Height;
+            // These starting values are the title's size when the title is visible and 0 when it
+            // is hidden, so a visible title counts towards the first size estimate.
+            int width = titleLabel.Visible ? titleLabel.Width : 0;
+            int height = titleLabel.Visible ? titleLabel.Height : 0;
 
             // Right stacks entries vertically: width is the widest entry and height the sum of
             // heights. Otherwise entries share a row, so widths add and height is the tallest.
