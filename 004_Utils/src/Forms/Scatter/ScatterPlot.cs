@@ -178,7 +178,7 @@ namespace Utils.Forms.Scatter {
 			plotdata.Clear();
 			for(int i=0; i<data.XValues.Count&&i<data.YValues.Count; i++) {
 				DataPoint dp=(groupIndices==null? new DataPoint(data.XValues[i], data.YValues[i], 0):
-					new DataPoint(data.XValues[i], data.YValues[i], groupIndices[i], groupSymbols[groupIndices[i]]));
+					new DataPoint(data.XValues[i], data.YValues[i], groupIndices[i], groupSymbols[groups.IndexOf(data.ZValues[i])]));
 				// Only when the second axis is shown are the second group's points mapped through
 				// zoomYAxis; otherwise every point uses yAxis.
 				if(zoomYAxis.Visible&&data.ZValues!=null) {
