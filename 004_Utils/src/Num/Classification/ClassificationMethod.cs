@@ -38,6 +38,10 @@ namespace Utils.Num.Classification
                     return "At least one group has no training example.";
                 }
             }
+            if (uniqueValues.Length < ngroups)
+            {
+                return "At least one group has no training example.";
+            }
             return null;
         }
 
