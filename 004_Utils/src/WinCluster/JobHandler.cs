@@ -396,6 +396,7 @@ namespace Utils.WinCluster
 				if (res.Equals(System.Windows.Forms.DialogResult.Yes))
 				{
 					scheduler.CancelJob(this.job.Id, "User canceled job.");
+					this.jobcanceled = true;
 					jobFinishEvt.Set();
 				}
 			}
