@@ -104,11 +104,11 @@ namespace Utils.WinCluster
 				var reader = new StreamReader(stream);
 
 				var start = this.positions[index];
-				// The position is taken before reading, so text appended while reading is picked
-				// up by the next poll.
-				this.positions[index] = stream.Length;
+				// The position is taken after reading, so the next poll starts where this read
+				// ended.
 				reader.BaseStream.Seek(start, SeekOrigin.Begin);
 				var text = reader.ReadToEnd();
+				this.positions[index] = stream.Position;
 				stream.Dispose();
 
 				if (!string.IsNullOrEmpty(text))
@@ -120,8 +120,8 @@ namespace Utils.WinCluster
 			}
 			catch (System.IO.FileNotFoundException)
 			{
-				// Retries without limit while the file is missing.
-				ReadFile(filename);
+				// The file is gone; there is nothing left to read.
+				return;
 			}
 		}
 
