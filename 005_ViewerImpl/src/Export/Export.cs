@@ -183,6 +183,7 @@ namespace ViewerImpl.Export
                     numErrors++;
                     string error = FileUtils.GetFileName(rawFileName, false) + "\t" + scanIndices[i].Item1 + "\t" + ms2ScanNumber + "\n" +
                                     e.Message + "\n" + e.StackTrace + "\n\n";
+                    Directory.CreateDirectory(Path.GetDirectoryName(errorLogFile));
                     File.AppendAllText(errorLogFile, error);
                 }
             }
@@ -297,6 +298,7 @@ namespace ViewerImpl.Export
             {
                 
                 Console.WriteLine(e.Message);
+                if (dispose) throw;
             }
         }
         
