@@ -304,18 +304,18 @@ namespace ViewerImpl.Forms
         public double GetTotalMinX()
         {
             if (bottomAxis != null)
-                return bottomAxis.GetView().ZoomMin;
+                return bottomAxis.GetView().TotalMin;
             if (topAxis != null)
-                return topAxis.GetView().ZoomMin;
+                return topAxis.GetView().TotalMin;
             return Double.NaN;
         }
 
         public double GetTotalMaxX()
         {
             if (bottomAxis != null)
-                return bottomAxis.GetView().ZoomMax;
+                return bottomAxis.GetView().TotalMax;
             if (topAxis != null)
-                return topAxis.GetView().ZoomMax;
+                return topAxis.GetView().TotalMax;
             return Double.NaN;
         }
 
