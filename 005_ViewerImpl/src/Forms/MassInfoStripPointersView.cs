@@ -230,7 +230,7 @@ namespace ViewerImpl.Forms {
                         }
                         mouseDragIndex = -1;
                         Invalidate();
-                        ViewerMainPanel.MassTracesChanged();
+                        FireColorChanged();
                     }
                 } else {
                     // Any non-main button removes the hovered marker from both parallel lists at
@@ -243,7 +243,7 @@ namespace ViewerImpl.Forms {
                         mouseOverIndex = -1;
                         mouseDragIndex = -1;
                         Invalidate();
-                        ViewerMainPanel.MassTracesChanged();
+                        FireColorChanged();
                     }
                 }
             } else {
