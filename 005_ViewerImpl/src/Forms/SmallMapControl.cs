@@ -410,8 +410,9 @@ namespace ViewerImpl.Forms {
         /// symbol is drawn per parent m/z of the scan.
         /// </summary>
         protected void PaintMsms(IList<System.Tuple<int, byte>> ind, UnsafeBitmap bitmap, bool identified, bool selected, bool recalTimes) {
-            RawFileLayer rawFile = this.ViewerMainPanel.RawFileLayer;
-            PeakListLayer peakList = this.ViewerMainPanel.PeakListLayer;
+            RunLayer runLayer = this.ViewerMainPanel.GetRunLayer(runIndex);
+            RawFileLayer rawFile = runLayer.RawFileLayer;
+            PeakListLayer peakList = runLayer.PeakListLayer;
             int[] xs = null, ys = null;
             foreach (System.Tuple<int, byte> p in ind) {
                 MsLib.Fragment.FragmentationType type = MsLib.Fragment.FragmentationType.FromEnum(rawFile.GetMs2FragmentationType(p.Item1)[p.Item2]);
