@@ -1015,9 +1015,9 @@ namespace ViewerImpl.Forms
 					}
 					Double mass = MolUtil.ConvertToMass(isoMz, charge);
 					// Each entry is packed as seven comma-separated fields and split again below.
-					// Fields must not contain commas, and the number formats depend on the current
-					// culture in both directions.
-					string mzListEntry = String.Format("{0},{1},{2},{3},{4},{5},{6}", scanNumber, iPrecursor, precursorInfoType, isoMz,
+					// Fields must not contain commas, and numbers are written and read with the
+					// invariant culture.
+					string mzListEntry = String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0},{1},{2},{3},{4},{5},{6}", scanNumber, iPrecursor, precursorInfoType, isoMz,
 						charge, type, iRun);
 					if (!allMzList.ContainsKey(mass))
 					{
@@ -1038,12 +1038,13 @@ namespace ViewerImpl.Forms
 					int scanNumber = Convert.ToInt32(split[0]);
 					byte iPrecursor = Convert.ToByte(split[1]);
 					string precursorInfoType = (split[2]);
-					double isoMz = Convert.ToDouble(split[3]);
+					double isoMz = Convert.ToDouble(split[3], System.Globalization.CultureInfo.InvariantCulture);
 					int charge = Convert.ToInt32(split[4]);
 					FragmentationTypeEnum type = (FragmentationTypeEnum)Enum.Parse(typeof(FragmentationTypeEnum), split[5],
 						true);
 					string rawFile = fileNames[Convert.ToInt32(split[6])];
-					Spectrum peakList = ViewerMainPanel.GetMsmsPeakList(null, scanNumber, iPrecursor);
+					RunLayer layer = new MaxQuant2.Data.Run(ViewerMainPanel.GetRawfilePath(rawFile)).GetPosLayer();
+					Spectrum peakList = ViewerMainPanel.GetMsmsPeakList(layer, scanNumber, iPrecursor);
 					string title = string.Format("RawFile: {0} Index: {1} Precursor: {2} {3}", System.IO.Path.GetFileNameWithoutExtension(rawFile), scanNumber,
 						iPrecursor, precursorInfoType);
 					AplParser.WriteBlock(writer, isoMz, type, charge, title, peakList);
@@ -1051,6 +1052,7 @@ namespace ViewerImpl.Forms
 					// garbage collection is forced after each mass group to keep memory use down
 					// during large exports.
 					peakList.Dispose();
+					layer.Dispose();
 					count++;
 				}
 				writer.Flush();
