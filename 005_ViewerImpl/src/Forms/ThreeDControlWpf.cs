@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
@@ -784,8 +785,12 @@ namespace ViewerImpl.Forms
             };
         }
 
+        [DllImport("gdi32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         /// <summary>
-        /// The HBITMAP created by GetHbitmap is never released here. If the conversion fails, null
+        /// The HBITMAP created by GetHbitmap is released after the conversion. If the conversion fails, null
         /// is returned and the brush has no image.
         /// </summary>
         public static BitmapSource ToBitmapSource(Bitmap source)
@@ -804,6 +809,10 @@ namespace ViewerImpl.Forms
             catch (Win32Exception)
             {
                 bitSrc = null;
+            }
+            finally
+            {
+                DeleteObject(hBitmap);
             }
 
             return bitSrc;
