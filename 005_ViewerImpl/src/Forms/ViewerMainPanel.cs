@@ -394,8 +394,7 @@ namespace ViewerImpl.Forms
 
         /// <summary>
         /// Applies the scan selection for the first file name that matches a loaded run, then
-        /// stops. The selection uses RawFileLayer, the layer of the file currently shown, not of
-        /// the matched run.
+        /// stops. The selection uses the layer of the matched run.
         /// </summary>
         internal void SelectMs2(Dictionary<string, List<Tuple<int, byte>>> toSelect)
         {
@@ -404,15 +403,17 @@ namespace ViewerImpl.Forms
             foreach (string filename in toSelect.Keys)
             {
                 Run run = GetRun(filename);
-                // The first key is remembered whether or not it is loaded. The file switch at the
-                // end targets that key, even when the selection came from a later one.
-                if (string.IsNullOrEmpty(firstMatch))
+                // Only a loaded key is remembered, so the file switch at the end targets the run
+                // whose selection was applied.
+                if (string.IsNullOrEmpty(firstMatch) && run != null)
                 {
                     firstMatch = filename;
                 }
                 if (run != null)
                 {
-                    bool changed = Ms2Selection.Select(toSelect[filename], false, false, RawFileLayer);
+                    var runLayer = run.GetLayer(Positive);
+                    bool changed = Ms2Selection.Select(toSelect[filename], false, false,
+                        runLayer == null ? null : runLayer.RawFileLayer);
                     if (changed)
                     {
                         Ms2SelectionChanged();
@@ -468,6 +469,8 @@ namespace ViewerImpl.Forms
         private Thread loadThread;
         private MaxQuantParams mqpar;
         private DataTable2 rawFileTable;
+        private bool rawFileTableHasSlice;
+        private bool rawFileTableHasExperiment;
         private RealtimeSimulationForm simulationForm;
 
         /// <summary>
@@ -483,10 +486,12 @@ namespace ViewerImpl.Forms
             if (mqpar.HasFractions)
             {
                 rawFileTable.AddColumn("Slice", 50, ColumnType.Int, "", Visibility.Default);
+                rawFileTableHasSlice = true;
             }
             if (mqpar.HasExperiments)
             {
                 rawFileTable.AddColumn("Experiment", 80, ColumnType.String, "", Visibility.Default);
+                rawFileTableHasExperiment = true;
             }
         }
 
@@ -497,9 +502,14 @@ namespace ViewerImpl.Forms
         private void WorkOnLoadQueue()
         {
             List<String> existingFiles = new List<string>();
-            while (loadQueue.Count > 0)
+            while (true)
             {
-                String rawFile = loadQueue.Dequeue();
+                String rawFile;
+                lock (loadQueue)
+                {
+                    if (loadQueue.Count == 0) break;
+                    rawFile = loadQueue.Dequeue();
+                }
                 // The path check makes a second request for the same file a no-op plus a notice.
                 // This is also why Dispose removes the paths of loaded runs.
                 if (!allRawFilePaths.Contains(rawFile)) // keine Raw-Files doppelt laden
@@ -554,13 +564,25 @@ namespace ViewerImpl.Forms
             // current through RawFileSelectionChanged.
             if (rawFileTable.RowCount > 0)
             {
-                fileListForm.RawFilesDataGridView.SetSetectedViewIndex(0);
+                Invoke(new Action(() => fileListForm.RawFilesDataGridView.SetSetectedViewIndex(0)));
             }
 
             Invoke(new Action(() => Invalidate(true)));
             // The first scan of the shown file is the selected one now; under Mono, Invalidate(true)
             // does not reach the spectrum below the panel's direct children.
             Invoke(new Action(Ms1SelectionChanged));
+            lock (loadQueue)
+            {
+                if (loadQueue.Count > 0)
+                {
+                    loadThread = new Thread(WorkOnLoadQueue);
+                    loadThread.Start();
+                }
+                else
+                {
+                    loadThread = null;
+                }
+            }
         }
 
         private void RepaintRawFileTable()
@@ -886,15 +908,18 @@ namespace ViewerImpl.Forms
 
         /// <summary>
         /// A single worker drains the queue. A new thread starts only when none is running. A file
-        /// queued just as the worker finishes its loop can stay queued until the next call.
+        /// queued just as the worker finishes its loop is picked up by a follow-up worker.
         /// </summary>
         private void LoadRawFile(String file)
         {
-            loadQueue.Enqueue(file);
-            if (loadThread == null || !loadThread.IsAlive)
+            lock (loadQueue)
             {
-                loadThread = new Thread(WorkOnLoadQueue);
-                loadThread.Start();
+                loadQueue.Enqueue(file);
+                if (loadThread == null || !loadThread.IsAlive)
+                {
+                    loadThread = new Thread(WorkOnLoadQueue);
+                    loadThread.Start();
+                }
             }
         }
 
@@ -943,7 +968,7 @@ namespace ViewerImpl.Forms
                 row["Name"] = run.RawFileName;
                 if (MaxQuantParams != null)
                 {
-                    if (MaxQuantParams.HasFractions)
+                    if (MaxQuantParams.HasFractions && rawFileTableHasSlice)
                     {
                         // A slice of int.MaxValue means no fraction is set, and the cell is left
                         // empty.
@@ -955,7 +980,7 @@ namespace ViewerImpl.Forms
                         }
                     }
                     int findex = MaxQuantParams.GetRawFileIndex(run.RawFileName);
-                    if (MaxQuantParams.HasExperiments)
+                    if (MaxQuantParams.HasExperiments && rawFileTableHasExperiment)
                     {
                         String expName = MaxQuantParams.Experiments[findex];
                         if (expName != null)
