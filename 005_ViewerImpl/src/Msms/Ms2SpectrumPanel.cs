@@ -378,7 +378,7 @@ namespace ViewerImpl.Msms
 
         public override void DoPaintBackground(IGraphics g)
         {
-            g.FillRectangle(new SolidBrush(BackColor), Location.X, Location.Y, Width, Height);
+            g.FillRectangle(new SolidBrush(BackColor), 0, 0, Width, Height);
             if (SpectrumPlot != null && VerticalGrid != GridType.none)
             {
                 var pen = new Pen(VerticalGridColor, VerticalGridWidth);
@@ -672,6 +672,11 @@ namespace ViewerImpl.Msms
             {
                 if (e.Button == MouseButtons.Right)
                 {
+                    if (MouseMode == MouseMode.ZoomMode)
+                    {
+                        selectedGraphicObject = GetPeakAtPosition(e.Location);
+                    }
+
                     if (MouseMode == MouseMode.ZoomMode && selectedGraphicObject != null)
                     {
                         item2.Enabled = true;
@@ -727,9 +732,7 @@ namespace ViewerImpl.Msms
         {
             base.OnMouseDown(e);
             selectedGraphicObject = null;
-            // Bounds is in parent coordinates while e.Location is client-relative, so this test
-            // depends on the control's Location.
-            if (!Bounds.Contains(e.Location))
+            if (!ClientRectangle.Contains(e.Location))
             {
                 return;
             }
