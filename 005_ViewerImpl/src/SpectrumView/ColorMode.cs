@@ -89,6 +89,7 @@ namespace ViewerImpl.SpectrumView {
 
             var bitmap = new Bitmap(size.Width, size.Height);
             box.DrawToBitmap(bitmap, new Rectangle(0, 0, size.Width, size.Height));
+            box.Dispose();
             return bitmap;
         }
 
