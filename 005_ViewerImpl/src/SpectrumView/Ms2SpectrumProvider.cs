@@ -377,8 +377,8 @@ namespace ViewerImpl.SpectrumView
         {
 
             // The peak files sit next to the computed base path with the extensions .aplbin and
-            // .aplind. If they cannot be opened, the failure is only logged and the spectra field
-            // keeps whatever it held before.
+            // .aplind. If they cannot be opened, the failure is logged and no spectra is
+            // returned.
             string basePath = MsUtil.CalcBasePathPos(rawFilePath);
             MsmsData msmsData = null;
             try
@@ -389,6 +389,7 @@ namespace ViewerImpl.SpectrumView
             catch (Exception)
             {
                 Logger.Debug("MsMsSpectrumProvider", "Can not find MsmsData " + basePath + ".aplbin " + basePath + ".aplind");
+                Spectra = null;
             }
             finally
             {
@@ -437,13 +438,19 @@ namespace ViewerImpl.SpectrumView
             string combinedFolder = Path.Combine(Path.GetDirectoryName(rawFilePath), "combined");
             // The cached CombinedData is reused while the folder stays the same and reloaded when
             // it changes, see LoadCombinedData.
+            if (combinedPath != combinedFolder && proteinset != null)
+            {
+                proteinset.Dispose();
+                proteinset = null;
+            }
             LoadCombinedData(combinedFolder, ref combinedPath, ref cdata);
             MaxQuantParams mqParams = cdata.GetMqParams();
 
             var spectra = new Spectra
             {
                 ScanNumber = scanNumber,
-                PrecursorIndex = precursor
+                PrecursorIndex = precursor,
+                RawFilePath = rawFilePath
             };
             string msg, filepath;
             try
