@@ -660,10 +660,9 @@ namespace ViewerImpl.SpectrumView
                 }
                 else if (h > (sequence.Length + 2) * this.Font.Height)
                 {
-                    while (h > (sequence.Length + 2) * this.Font.Height)
+                    while (h >= (sequence.Length + 2) * new Font(this.Font.FontFamily, size + 0.1f).Height)
                     {
                         size += 0.1f;
-                        this.Font = new Font(this.Font.FontFamily, size);
                     }
                 }
 
