@@ -574,6 +574,7 @@ namespace ViewerImpl.SpectrumView {
 
 		private void CheckHighlighting(int i) {
 			if (highlight != null) {
+				sequence![i].Pen.Color = MultiplePeptide || MultipleGraph ? ViewerStyleSheet.GetPredefinedColor(Source) : Color.Black;
 				// An N-terminal fragment with index k covers slots 0 to k, including the
 				// N-terminal marker; a C-terminal fragment covers the last k+1 slots.
 				if (highlight.PeakAnnotation.IsNTerminal && highlight.PeakAnnotation.Index + 1 > i) {
