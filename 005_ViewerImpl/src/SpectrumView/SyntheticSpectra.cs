@@ -127,8 +127,11 @@ namespace ViewerImpl.SpectrumView
                 }
             }
             MsLib.Fragment.FragmentSpectrumSettings fsets = FragmentSpectrumSettings;
-            // mqpar is dereferenced here without a null check, although the loop above allows it
-            // to be null.
+            // Without parameters or fragment settings, the merged spectrum is returned unprocessed.
+            if (mqpar == null || fsets == null)
+            {
+                return resultSpectrum;
+            }
             int experimentindex = ArrayUtils.IndexOf(mqpar.Experiments, run.RawFileName);
             var gpar = mqpar.GetGroupParamsForFile(experimentindex);
             // Half of the configured tolerance is passed on, so 20 ppm becomes 10 ppm. The highest
