@@ -226,8 +226,9 @@ namespace ViewerImpl.SpectrumView
             }
             heatMap.GetView2().Run = run;
             heatMap.GetView2().Ms2Selection = new Ms2Selection();
-            // posLayer is dereferenced here without the null check made for pll above.
-            heatMap.GetView2().Ms2Selection.Select(new List<Tuple<int, byte>> { pair }, false, false, posLayer.RawFileLayer);
+            // posLayer is checked for null here, as it is for pll above.
+            if (posLayer != null)
+                heatMap.GetView2().Ms2Selection.Select(new List<Tuple<int, byte>> { pair }, false, false, posLayer.RawFileLayer);
             heatMap.GetView2().PaintBackground = false;
             // Values are computed synchronously, so the image is complete before it is captured.
             heatMap.GetView2().ForceRecalcValuesWithoutThread(heatMap.Width, heatMap.Height);
