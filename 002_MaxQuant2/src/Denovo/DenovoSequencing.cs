@@ -124,7 +124,12 @@ namespace MaxQuant2.Denovo
 
         static SequencePath GetBestPath(SpecInfo si, DenovoScore ds, Enzyme[] enzymes, EnzymeMode enzymeMode, double probNorm)
         {
-
+            // A spectrum without peaks, as one can be once the first path's nodes are removed,
+            // has no path.
+            if (si.fragmentMasses.Length == 0)
+            {
+                return null;
+            }
             return GetBestPath(si, new PossibleSteps(si, ds), ds, enzymes, enzymeMode, probNorm);
         }
 
