@@ -96,7 +96,7 @@ namespace ViewerImpl.SpectrumView
             // --- paint background ---
 
             g.FillRectangle(new SolidBrush(BackColor),
-                Location.X, Location.Y, Width, Height);
+                0, 0, Width, Height);
         }
         /// <summary>
         /// Rebuilds all entries and MinimumSize on every resize.
