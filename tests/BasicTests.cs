@@ -52,6 +52,18 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ParameterPanelKeepsTheLabileCrossLinkerSearch()
+		{
+			var model = new MaxQuantWorkflowModel();
+			BasicLib.Param.Parameters parameters = model.GetParameters();
+			model.UpdateParameters(parameters);
+			((MaxQuantParams)model.BasicParams).labileCrossLinkerSearch = true;
+			model.SetParametersInGui(parameters);
+			model.UpdateParameters(parameters);
+			Assert.True(((MaxQuantParams)model.BasicParams).labileCrossLinkerSearch);
+		}
+
+		[Fact]
 		public void CentroidOfAProfilePeakIsItsTop()
 		{
 			// A Gaussian profile around m/z 500.25 sampled every 0.01; the top of the parabola

@@ -49,6 +49,17 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ALossIsTakenNoMoreOftenThanItsResidueOccurs()
+		{
+			WorkingMemory memory = Memory();
+			memory.GetSeries(IonType.Y, false);
+			LossPeakAnnotation once = memory.GetNewLossPeakAnnotation(memory.Series.Single(x => x.ToString() == "y3"), "H2O", "S");
+			Assert.NotNull(once);
+			// GASK holds one S, so water is lost from S once at most.
+			Assert.Null(memory.GetNewLossPeakAnnotation(once, "H2O", "S"));
+		}
+
+		[Fact]
 		public void SavedRulesRunOverWorkingMemory()
 		{
 			RuleSet rules = new RuleSet();

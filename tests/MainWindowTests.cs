@@ -241,5 +241,30 @@ namespace Tests
 				Assert.InRange(r > 1 ? r : 1 / r, 1.8, 2.2);
 			}
 		}
+
+		/// <summary>
+		/// The second file's parameter group allows charges up to 4, the first group's up to 7.
+		/// </summary>
+		[Fact]
+		public void SilacRunWithALowerMaxChargeInTheSecondGroupWritesTheSummary()
+		{
+			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mainwindowsilac" + Path.GetRandomFileName())).FullName;
+			WriteRun(folder, nfiles: 2, heavy: 2);
+			string parFile = WriteParameters(folder, 2, new[] { new string[0], new[] { "Arg10", "Lys8" } });
+			MaxQuantParams mqpar = MaxQuantParams.Read(parFile);
+			GroupParams second = MaxQuantParams.Read(parFile).groups[0];
+			second.maxCharge = 4;
+			mqpar.groups = new[] { mqpar.groups[0], second };
+			mqpar.ParamGroupIndices = new[] { 0, 1 };
+			mqpar.Write(parFile);
+			using (MainForm form = new MainForm())
+			{
+				form.Show();
+				form.LoadParameterFile(parFile);
+				form.StartRun(1);
+				form.WaitForRun();
+			}
+			Assert.Single(ReadTable(folder, "summary.txt"), l => l[0] == "run1");
+		}
 	}
 }

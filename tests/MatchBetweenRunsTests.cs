@@ -58,6 +58,11 @@ namespace Tests
 			Assert.Contains(evidence, r => r[0] == "LVNELTEFAK" && r[experiment] == "B" && r[type] == "MULTI-MATCH");
 			// The run where the peptide is identified gets no match of it.
 			Assert.DoesNotContain(evidence, r => r[experiment] == "A" && r[type] == "MULTI-MATCH");
+			// Without matches that run has no false ones either, and the total FDR stays a number.
+			string[][] summary = read("summary.txt");
+			int fdr = Array.IndexOf(summary[0], "MBRFDR");
+			Assert.Equal("0", summary.First(r => r[0] == "run0")[fdr]);
+			Assert.NotEqual("NaN", summary.First(r => r[0] == "Total")[fdr]);
 		}
 	}
 }

@@ -89,6 +89,17 @@ namespace Tests
 		}
 
 		[Fact]
+		public void AllIonTopXKeepsTheMostIntensePeaksAtTheSpectrumEnds()
+		{
+			double[] masses = Enumerable.Range(0, 10).Select(i => 200.0 + 20 * i).ToArray();
+			float[] intensities = masses.Select(m => m == 200 || m == 380 ? 1000f : 10f).ToArray();
+			int n = masses.Length;
+			var top = new MaxQuant2.Aif.AifSpectrum(masses, intensities, new int[n], new int[n], new string[n], new float[n], new bool[n], new int[n]).TopX(4, 100);
+			Assert.Contains(200.0, top.Masses);
+			Assert.Contains(380.0, top.Masses);
+		}
+
+		[Fact]
 		public void ReporterIonRunQuantifiesTheReporterPeaks()
 		{
 			// 6plex TMT: the peptides of P1 carry reporter peaks rising 1:2:...:6, those of P2 falling 6:5:...:1.

@@ -65,6 +65,8 @@ namespace Tests
 				form.ExperimentPanel.SetSettings(1, new ExperimentSetting { QcTemplate = QcTemplate.phospho, columnlength = 25 });
 				form.SaveParameterFile(parFile);
 			}
+			// A longer table left beside the raw file by an earlier run.
+			File.WriteAllLines(Path.Combine(folder, "run0_time.txt"), Enumerable.Repeat("stale", 10000));
 			using (MainForm form = new MainForm())
 			{
 				form.Show();
@@ -74,6 +76,7 @@ namespace Tests
 				form.StartRun(1);
 				form.WaitForRun();
 			}
+			Assert.DoesNotContain("stale", File.ReadAllText(Path.Combine(folder, "run0_time.txt")));
 			string[] summary = File.ReadAllLines(Path.Combine(folder, "combined", "txt", "summary.txt"));
 			string[] header = summary[0].Split('\t');
 			List<List<string>> pages = ReadPdfText(Path.Combine(folder, "combined", "qc.pdf"));

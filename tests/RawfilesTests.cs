@@ -22,6 +22,7 @@ namespace Tests
 			Assert.Equal(new[] { 1, 3 }, layer.Ms1ScanNumbers);
 			Assert.Equal(new[] { 2 }, layer.Ms2ScanNumbers);
 			Assert.Equal(new[] { 0.5f, 1.0f }, layer.Ms1Rt);
+			Assert.Equal(0.75f, layer.GetMs1TimeSpan(0)[1]);
 			Assert.Equal(1300f, layer.Ms1Tic[0]);
 			Assert.Equal(new[] { 400.2, 500.3 }, layer.GetMs1Spectrum(0).masses);
 			Assert.Equal(new[] { 1000f, 300f }, layer.GetMs1Spectrum(0).intensities);

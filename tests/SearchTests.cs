@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.Serialization;
 using MaxQuant2.Basic;
 using MaxQuant2.Denovo;
@@ -109,6 +110,23 @@ namespace Tests
 		}
 
 		[Fact]
+		public void EachLabelledMultiplexPeakListGetsOnlyItsOwnLabels()
+		{
+			string folder = Path.Combine(Path.GetTempPath(), "msxtest" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			var sp = new SearchEngineParams(new[] {"Trypsin/P"}, EnzymeMode.Specific, 2, new string[0], new string[0], new string[0],
+				MsLib.Decoy.DecoyMode.Revert, false, false, "KR", 20, 0, false, new string[0][], new string[0][], 100, 5000, 5, false, 8, 25);
+			string[] apls = {Path.Combine(folder, "run1.HCD.FTMS.msxpep.sil1.apl"), Path.Combine(folder, "run1.HCD.FTMS.msxpep.sil2.apl")};
+			var labels = new[] {new string[0], new[] {"Arg6", "Lys4"}, new[] {"Arg10", "Lys8"}};
+			var settings = new Dictionary<string, FragmentSpectrumSettings> {{"FTMS", new FragmentSpectrumSettings("FTMS", 12, 20, true, false, false, false, false, false)}};
+			typeof(MultiplexPeptide).GetMethod("WriteSearchEngineParams", BindingFlags.NonPublic | BindingFlags.Static, null,
+				new[] {typeof(SearchEngineParams), typeof(IEnumerable<string>), typeof(string[][]), typeof(Dictionary<string, FragmentSpectrumSettings>)}, null)
+				.Invoke(null, new object[] {sp, apls, labels, settings});
+			Assert.Contains("fixedModifications=Arg10;Lys8", File.ReadAllLines(Path.Combine(folder, "run1.HCD.FTMS.msxpep.sil2.apar")));
+			Directory.Delete(folder, true);
+		}
+
+		[Fact]
 		public void RegularProviderAnnotatesTheObservedLadders()
 		{
 			double[] masses;
@@ -158,6 +176,25 @@ namespace Tests
 			int next = Array.IndexOf(steps.oneStepTargets[b1], b2);
 			Assert.True(next >= 0);
 			Assert.Contains("E", ds[0].aalett[steps.oneSteps[b1][next]]);
+		}
+
+		[Fact]
+		public void DenovoFindsTheFirstStepOfASpectrumWithOnePeak()
+		{
+			var si = (SpecInfo) FormatterServices.GetUninitializedObject(typeof(SpecInfo));
+			si.charge = 2;
+			si.hasPrecursorMass = true;
+			si.peptideMass = "PEPTIDEK".Sum(c => residue[c]) + water;
+			si.resolution = 30000;
+			si.fragmentMasses = new[] { BIons("PEPTIDEK")[0] };
+			si.fragmentIntensities = new[] { 40f };
+			si.ftd1 = new FragmentSpectrumSettings("FTMS", 12, 20, true, false, false, false, false, false);
+			si.CalcIntensityScores(100.0, 100.0);
+			si.CalcInterferingPeaks();
+			var groupParams = new GroupParams {multiplicity = 1, labels = new[] {new string[0]}, variableModifications = new string[0]};
+			var steps = new PossibleSteps(si, new DenovoScores(groupParams, false, 100.0, 0.035, new MaxQuantParams {fixedModifications = new string[0]})[0]);
+			// The lone peak is b1, the P from the N-terminus.
+			Assert.Equal(new[] { 0 }, steps.firstOneStepTargets);
 		}
 
 		[Fact]

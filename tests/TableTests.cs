@@ -62,6 +62,14 @@ namespace Tests
 		}
 
 		[Fact]
+		public void LfqTakesOnlyTheFilesOfGroupsWithLfq()
+		{
+			var mqpar = new MaxQuant2.Basic.MaxQuantParams { separateLfq = false, FilePaths = new[] { "a.raw", "b.raw", "c.raw" }, ParamGroupIndices = new[] { 0, 1, 0 },
+				groups = new[] { new MaxQuant2.Basic.GroupParams { lfqMode = LfqMode.Lfq }, new MaxQuant2.Basic.GroupParams() } };
+			Assert.Equal(new[] { 0, 2 }, mqpar.GetLfqFileInds(0));
+		}
+
+		[Fact]
 		public void ProteinsWithContainedPeptidesAreGrouped()
 		{
 			var proteinToPeptide = new Dictionary<string, HashSet<string>>
@@ -89,6 +97,20 @@ namespace Tests
 			Assert.Equal("first", proteins.Get("P1").Description.Split(' ')[1]);
 			var groups = new[] { new TmpProteinGroup(new[] { "P1", "P2" }, new[] { "AK" }), new TmpProteinGroup(new[] { "P2" }, new[] { "BK" }) };
 			Assert.Throws<ArgumentException>(() => ProteinProcessing.GetAnnotations(proteins, groups));
+		}
+
+		[Fact]
+		public void OfProteinsWithEqualPeptideCountsTheLongerLeadsTheGroup()
+		{
+			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tabletests_lead" + Path.GetRandomFileName())).FullName;
+			string fasta = Path.Combine(folder, "p.fasta");
+			File.WriteAllText(fasta, ">P1 short\nLVNELTEFAKDLGEEHFK\n>P2 long\nMGGGGGGGRLVNELTEFAKDLGEEHFKGGGGGGGR\n");
+			var proteins = new ProteinSet(folder, new[] { fasta }, new[] { ">([^ ]*)" }, null, null, null, false, false);
+			string[] peptides = { "DLGEEHFK", "LVNELTEFAK" };
+			var mqpar = new MaxQuant2.Basic.MaxQuantParams { decoyMode = "revert", groups = new[] { new MaxQuant2.Basic.GroupParams { enzymes = new[] { "Trypsin/P" }, maxMissedCleavages = 2 } } };
+			var group = new MaxQuant2.Data.ProteinGroup(new TmpProteinGroup(new[] { "P1", "P2" }, peptides), peptides, mqpar,
+				new Dictionary<string, ProteinAnnotation>(), 0, proteins);
+			Assert.Equal(new[] { "P2", "P1" }, group.ProteinIds);
 		}
 
 		[Fact]

@@ -118,10 +118,31 @@ namespace Tests
 		}
 
 		[Fact]
+		public void SixFrameTranslationKeepsTheStretchesThatRunToTheEnds()
+		{
+			string folder = NewFolder();
+			string input = Path.Combine(folder, "dna.fasta"), output = Path.Combine(folder, "dna.out.fasta");
+			// Forward and reverse frame 0 hold no stop, so their stretches reach the ends of the sequence.
+			File.WriteAllLines(input, new[] { ">chr1 test", "ATGAAATTTGGG" });
+			using (MainForm main = new MainForm())
+			{
+				main.Show();
+				SixFrameTranslationForm form = OpenTool<SixFrameTranslationForm>(main, "Six-frame translation...");
+				form.Controls.Find("inputFileTextBox", true)[0].Text = input;
+				form.Controls.Find("outputFileTextBox", true)[0].Text = output;
+				((NumericUpDown)form.Controls.Find("minLengthNumericUpDown", true)[0]).Value = 4;
+				AllControls(form).OfType<Button>().Single(b => b.Text == "Start").PerformClick();
+			}
+			Assert.Equal(new[] { "MKFG", "PKFH" }, File.ReadAllLines(output).Where(l => !l.StartsWith(">")));
+		}
+
+		[Fact]
 		public void ConvertRawFilesWritesSpectraThatReadBack()
 		{
 			string folder = NewFolder();
 			string run = WriteRun(folder);
+			// The error file of an earlier failed conversion goes when the file converts.
+			File.WriteAllText(Path.Combine(folder, "run.error"), "");
 			using (MainForm main = new MainForm())
 			{
 				main.Show();

@@ -176,6 +176,61 @@ namespace Tests
 		}
 
 		[Fact]
+		public void FilesLoadedAfterTheParametersArrivedAreLoadedToo()
+		{
+			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "viewer" + Path.GetRandomFileName())).FullName;
+			string[] files = { Path.Combine(folder, "run0.raw"), Path.Combine(folder, "run1.raw") };
+			foreach (string file in files) File.WriteAllLines(file, new[] { "S 1 1 0.5", "400.2 1000", "S 2 2 0.6 400.2 2", "120.1 50" });
+			File.Move(MainWindowTests.WriteParameters(folder, 2, new[] { new string[0] }), Path.Combine(folder, "mqparams.xml"));
+			using (MainForm form = new MainForm())
+			{
+				form.Show();
+				ViewerMainPanel viewer = form.OpenViewer();
+				viewer.LoadRawFiles(new[] { files[0] });
+				PumpUntil(() => viewer.MaxQuantParams != null);
+				// Each batch reads the parameters anew when it is done.
+				MaxQuantParams first = viewer.MaxQuantParams;
+				viewer.LoadRawFiles(new[] { files[1] });
+				PumpUntil(() => viewer.MaxQuantParams != first);
+				Assert.Equal(files[1], viewer.GetRun(1).RawFilePath);
+				viewer.FindForm().Dispose();
+			}
+		}
+
+		[Fact]
+		public void EachSmallMapDrawsTheScansOfItsOwnRun()
+		{
+			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "viewer" + Path.GetRandomFileName())).FullName;
+			string[] files = new[] { 20, 100 }.Select(n =>
+			{
+				string file = Path.Combine(folder, "scans" + n + ".raw");
+				File.WriteAllLines(file, Enumerable.Range(0, n).SelectMany(s => new[] { "S " + (2 * s + 1) + " 1 " + (1 + s * 0.03).ToString(CultureInfo.InvariantCulture), "400.2 1000", "600.3 100000",
+					"S " + (2 * s + 2) + " 2 " + (1.01 + s * 0.03).ToString(CultureInfo.InvariantCulture) + " 500.25 2", "200.1 5000" }));
+				return file;
+			}).ToArray();
+			using (MainForm form = new MainForm())
+			{
+				form.Show();
+				ViewerMainPanel viewer = form.OpenViewer();
+				viewer.LoadRawFiles(files);
+				// The shown file's name is set once the batch is loaded.
+				PumpUntil(() => Find<ToolStrip>(viewer).SelectMany(t => t.Items.OfType<ToolStripLabel>()).Any(l => l.Text == Path.GetFileNameWithoutExtension(files[0])));
+				// The first, shorter run is shown; the map of the second draws its own 100 MS/MS scans.
+				Find<ToolStrip>(viewer).SelectMany(t => t.Items.Cast<ToolStripItem>()).Single(b => b.Text == "Only selected MS/MS").PerformClick();
+				viewer.HeatMap.DefineWindow(450, 550, 0.5, 4.5);
+				SmallMapControl map = new SmallMapControl { ViewerMainPanel = viewer, RunIndex = 1, Size = new Size(200, 200) };
+				using (Bitmap bmp = new Bitmap(200, 200))
+				using (Graphics g = Graphics.FromImage(bmp))
+				{
+					map.DoPaint(new CGraphics(g));
+					PumpUntil(() => !map.ValuesNeedRecalc());
+					map.DoPaint(new CGraphics(g));
+				}
+				viewer.FindForm().Dispose();
+			}
+		}
+
+		[Fact]
 		public void ViewerOpensFromTheWindowOnAFinishedRunWithAnnotatedSpectrumAndTables()
 		{
 			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "viewer" + Path.GetRandomFileName())).FullName;
