@@ -254,9 +254,9 @@ namespace MaxQuant2.Data
         /// </summary>
         public void ProcessDependentSim(BasicParams mqpar, RawFileLayer rfl, BasicGroupParams param, int maxTolerance, string basePath1)
         {
-            var scln = new RawFileSim(rfl);
-            int ms2Count = scln.Ms2Count;
-            int simCount = scln.SimCount;
+            var rawFileSim = new RawFileSim(rfl);
+            int ms2Count = rawFileSim.Ms2Count;
+            int simCount = rawFileSim.SimCount;
             // With no selected-ion scans, empty arrays are still written so later reads find files
             // rather than missing data.
             if (simCount == 0)
@@ -277,7 +277,7 @@ namespace MaxQuant2.Data
 
             for (int j = 0; j < ms2Count; j++)
             {
-                int scanNr = scln.GetScanNumberFromMs2Index(j);
+                int scanNr = rawFileSim.GetScanNumberFromMs2Index(j);
                 // Precursor 0 selects the fragmentation-scan link; scans whose precursor has no
                 // isotope cluster are skipped.
                 int isoIndex = peakList.GetIsotopeIndexForMsmsScanNumber(scanNr, precursor: 0);
@@ -298,13 +298,13 @@ namespace MaxQuant2.Data
 
             // Every cluster's peak indices point into the selected-ion peak list, and charges stay
             // aligned with clusters by position.
-            DeIsotoping.RegisterIsotopeClusters(scln, 1, (byte) param.maxCharge, this,
+            DeIsotoping.RegisterIsotopeClusters(rawFileSim, 1, (byte) param.maxCharge, this,
                 allIsotopeClusters, allIsotopeClusterCharges.ToArray(), peakList.tmpTimesSim);
             peakList.WriteIsotopeClusterIndicesSim();
 
             // Label pairing runs after registration because it reads the clusters just stored on
             // this layer.
-            LabelAssembly.FindLabelPartners(mqpar, param, maxTolerance, scln, this, true, basePath1 + ".peakssim_t2");
+            LabelAssembly.FindLabelPartners(mqpar, param, maxTolerance, rawFileSim, this, true, basePath1 + ".peakssim_t2");
 
             peakList.WriteIsotopeClustersSim();
             peakList.WriteMultipletsSim();
@@ -383,18 +383,18 @@ namespace MaxQuant2.Data
         /// </summary>
         public void ProcessSimRegions(BasicParams mqpar, RawFileLayer rfl, BasicGroupParams param, int maxTolerance, string basePath1)
         {
-            var scln = new RawFileSim(rfl);
+            var rawFileSim = new RawFileSim(rfl);
             var mss = param.msInstrument;
 
             var regions = new Dictionary<int, Region>();
-            for (int i = 0; i < scln.Count; i++)
+            for (int i = 0; i < rawFileSim.Count; i++)
             {
-                var regionIndex = scln.GetRegionIndex(i);
+                var regionIndex = rawFileSim.GetRegionIndex(i);
                 if (!regions.ContainsKey(regionIndex))
                     regions.Add(regionIndex, new Region { RegionId = regionIndex });
                 regions[regionIndex].ScanIndices.Add(i);
-                regions[regionIndex].MinMz = Math.Min(regions[regionIndex].MinMz, scln.GetMinMz(i));
-                regions[regionIndex].MaxMz = Math.Max(regions[regionIndex].MaxMz, scln.GetMaxMz(i));
+                regions[regionIndex].MinMz = Math.Min(regions[regionIndex].MinMz, rawFileSim.GetMinMz(i));
+                regions[regionIndex].MaxMz = Math.Max(regions[regionIndex].MaxMz, rawFileSim.GetMaxMz(i));
             }
             var allIsotopeClusters = new List<int[]>();
             var allIsotopeClusterCharges = new List<byte>();
@@ -433,7 +433,7 @@ namespace MaxQuant2.Data
 
                 // The first scan of a region gives the charge for the whole region; -1 means
                 // unknown and searches 1..maxCharge.
-                int charge = scln.GetPrecursorCharge(regions[regionIndex].ScanIndices[0]);
+                int charge = rawFileSim.GetPrecursorCharge(regions[regionIndex].ScanIndices[0]);
                 byte minCharge = (byte)((charge == -1) ? 1 : charge);
                 byte maxCharge = (byte)((charge == -1) ? param.maxCharge : charge);
                 byte[] charges;
@@ -456,7 +456,7 @@ namespace MaxQuant2.Data
 
             // Registration happens once over all regions so cluster indices are assigned across
             // the whole run.
-            DeIsotoping.RegisterIsotopeClusters(scln, 1, (byte)param.maxCharge, this,
+            DeIsotoping.RegisterIsotopeClusters(rawFileSim, 1, (byte)param.maxCharge, this,
                 allIsotopeClusters, allIsotopeClusterCharges.ToArray(), peakList.tmpTimesSim);
             peakList.WriteIsotopeClusterIndicesSim();
 
@@ -464,7 +464,7 @@ namespace MaxQuant2.Data
             foreach (var ic in peakList.IsotopeClustersSim)
             {
                 var peak1 = peakList.GetPeakSim(ic.Members[0]);
-                int reg = scln.GetRegionIndex(peak1.ScanIndex[0]);
+                int reg = rawFileSim.GetRegionIndex(peak1.ScanIndex[0]);
                 if (reg != 18) continue;
                 foreach (int id in ic.Members)
                 {
@@ -475,7 +475,7 @@ namespace MaxQuant2.Data
             }
             Debug.WriteLine("=============================================");
 
-            LabelAssembly.FindLabelPartners(mqpar, param, maxTolerance, scln, this, true, basePath1 + ".peakssim_t2");
+            LabelAssembly.FindLabelPartners(mqpar, param, maxTolerance, rawFileSim, this, true, basePath1 + ".peakssim_t2");
 
             peakList.WriteIsotopeClustersSim();
             peakList.WriteMultipletsSim();

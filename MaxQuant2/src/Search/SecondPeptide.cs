@@ -105,10 +105,10 @@ namespace MaxQuant2.Search
             }
             ProteinSet proteinSet = mqpar.GetProteinSet();
             Dictionary<string, FragmentSpectrumSettings> msmsParams = mqpar.msmsParams;
-            RawFileLayer ppr = pl.RawFileLayer;
-            PeakListLayer ppp = pl.PeakListLayer;
+            RawFileLayer rawFile = pl.RawFileLayer;
+            PeakListLayer peakList = pl.PeakListLayer;
             MsmsData msmsData = pl.MsmsData;
-            double maxMassDeviation = ppr.GetMaxMs2IsolationWidth();
+            double maxMassDeviation = rawFile.GetMaxMs2IsolationWidth();
             Dictionary<string, StreamWriter[]> msmsWriters = new Dictionary<string, StreamWriter[]>();
             string baseName = pl.BasePath;
             FragmentationType[] allFtypes = FragmentationType.AllTypes;
@@ -143,14 +143,14 @@ namespace MaxQuant2.Search
             var silMasses = new List<double>();
             // Each unidentified multiplet adds one precursor mass for every label state, its base
             // mass plus that state's offset; identified multiplets are skipped.
-            for (int k = 0; k < ppp.MultipletCount; k++)
+            for (int k = 0; k < peakList.MultipletCount; k++)
             {
                 int[] msmsInds;
                 if (pl.IsMultipletIdentified(k, out msmsInds, proteinSet))
                 {
                     continue;
                 }
-                Multiplet sil = ppp.GetMultiplet(k);
+                Multiplet sil = peakList.GetMultiplet(k);
                 double[] massDiffs = sil.MassDiffs;
                 for (int j = 0; j < massDiffs.Length; j++)
                 {
@@ -167,11 +167,11 @@ namespace MaxQuant2.Search
             int[] silInds2 = ArrayUtils.SubArray(silInds, order);
             for (int k = 0; k < sils2.Length; k++)
             {
-                int[] msmsInds = ppp.GetMsmsIdsForMultiplet(sils2[k]);
-                Multiplet sil = ppp.GetMultiplet(sils2[k]);
+                int[] msmsInds = peakList.GetMsmsIdsForMultiplet(sils2[k]);
+                Multiplet sil = peakList.GetMultiplet(sils2[k]);
                 int[] clusterIndices = sil.IsotopeClusterIndices;
                 double[] massDiffs = sil.MassDiffs;
-                IsotopeCluster isotopeCluster = ppp.GetIsotopeCluster(clusterIndices[silInds2[k]]);
+                IsotopeCluster isotopeCluster = peakList.GetIsotopeCluster(clusterIndices[silInds2[k]]);
                 double preMass = sil.Mass + massDiffs[silInds2[k]];
                 int preCharge = isotopeCluster.Charge;
                 // Converts the neutral mass to m/z at the cluster charge, for example 2000 Da at
@@ -182,7 +182,7 @@ namespace MaxQuant2.Search
                 double massHigherPrecision = mz + maxMassDeviation / 2.0;
                 float minRetentionTime = isotopeCluster.RetentionTimeMin,
                     maxRetentionTime = isotopeCluster.RetentionTimeMax;
-                List<Tuple<int, byte>> msmsInds2 = ppr.GetMs2InRectangle(
+                List<Tuple<int, byte>> msmsInds2 = rawFile.GetMs2InRectangle(
                     massLowerPrecision,
                     massHigherPrecision,
                     minRetentionTime,
@@ -195,12 +195,12 @@ namespace MaxQuant2.Search
                 {
                     // Scans with more than one precursor are left out so that a spectrum is never
                     // assigned to an ambiguous precursor.
-                    if (ppr.GetPrecursorCount(ms2.Item1) > 1)
+                    if (rawFile.GetPrecursorCount(ms2.Item1) > 1)
                     {
                         continue;
                     }
-                    int ind = ppr.Ms2ScanNumbers[ms2.Item1];
-                    FragmentationTypeEnum fType = ppr.GetMs2FragmentationType(ms2.Item1)[ms2.Item2];
+                    int ind = rawFile.Ms2ScanNumbers[ms2.Item1];
+                    FragmentationTypeEnum fType = rawFile.GetMs2FragmentationType(ms2.Item1)[ms2.Item2];
                     string diagnoseStr = "RawFile: " + pl.RawFileName + " Index: " + ind +
                         " Silind: " + sils2[k];
                     string ma, fr;
@@ -415,22 +415,22 @@ namespace MaxQuant2.Search
                 foreach (string name in names)
                 {
                     Run run = new Run(name);
-                    RunLayer lkpl = run.GetPosLayer();
+                    RunLayer runLayer = run.GetPosLayer();
                     // The parameters are copied from the first run that has a label-state-0
                     // parameter file, on the assumption that all runs share the same settings.
-                    if (File.Exists(lkpl.BasePath + "." + fragName + "." + maName + ".secpep.sil0.apar"))
+                    if (File.Exists(runLayer.BasePath + "." + fragName + "." + maName + ".secpep.sil0.apar"))
                     {
                         aplFiles = new string[dim0];
                         for (int i = 0; i < dim0; i++)
                         {
                             string s = ".apar";
                             aplFiles[i] = baseName + "." + fragName + "." + maName + ".secpep.sil" + i + s;
-                            File.Copy(lkpl.BasePath + "." + fragName + "." + maName + ".secpep.sil" + i + s, aplFiles[i]);
+                            File.Copy(runLayer.BasePath + "." + fragName + "." + maName + ".secpep.sil" + i + s, aplFiles[i]);
                         }
-                        lkpl.Dispose();
+                        runLayer.Dispose();
                         break;
                     }
-                    lkpl.Dispose();
+                    runLayer.Dispose();
                 }
             }
         }
