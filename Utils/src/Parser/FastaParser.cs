@@ -1,9 +1,41 @@
-using System;
+using System.IO;
+using System.Text;
 
 namespace Utils.Parser
 {
 	/// <summary>
-	/// Called once for each FASTA record, with its header and sequence.
+	/// Reads a FASTA file and hands each record to the handler: the header line without its '>'
+	/// and the sequence lines joined, without white space.
 	/// </summary>
-	public delegate void HandleFastaEntry(String header, String sequence);
+	public class FastaParser
+	{
+		private readonly string filename;
+		private readonly HandleFastaEntry handler;
+
+		public FastaParser(string filename, HandleFastaEntry handler)
+		{
+			this.filename = filename;
+			this.handler = handler;
+		}
+
+		public void Parse()
+		{
+			string header = null;
+			StringBuilder sequence = new StringBuilder();
+			foreach (string line in File.ReadLines(filename))
+			{
+				if (line.StartsWith(">"))
+				{
+					if (header != null) handler(header, sequence.ToString());
+					header = line.Substring(1).Trim();
+					sequence.Clear();
+				}
+				else if (header != null)
+				{
+					sequence.Append(line.Trim());
+				}
+			}
+			if (header != null) handler(header, sequence.ToString());
+		}
+	}
 }

@@ -1,0 +1,7 @@
+namespace Utils.Parser
+{
+	/// <summary>
+	/// Called for each parsed UniProt entry.
+	/// </summary>
+	public delegate void HandleUniprotEntry(UniprotEntry entry);
+}
