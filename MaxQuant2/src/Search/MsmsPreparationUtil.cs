@@ -574,7 +574,7 @@ namespace MaxQuant2.Search
                 // In a first search the precursor tolerance is replaced and combinations are
                 // capped at 100.
                 sep.PeptideMassTol = firstSearchTol;
-                sep.MaxCombinations = 100;
+                sep.MaxCombinations = MaxQuantConstants.firstSearchMaxCombinations;
             }
             // The parameter file takes the peak list file name with its last four characters
             // replaced, for example "x.apl" becomes "x.apar".
