@@ -239,11 +239,11 @@ namespace MaxQuant2.Lfq
 			var all = cdata.AllEnzymes;
 			foreach (var enzymeSet in all) {
 				int nmiss;
-				// The last argument, 30, is passed to CountPeptides alongside the minimum peptide
+				// The last argument, ibaqMaxPepLen, is passed to CountPeptides alongside the minimum peptide
 				// length.
 				if (sequence != null)
 					nmiss = DigestionUtil.CountPeptides(sequence, Tables.ToEnzymes(enzymeSet.Array),
-					   Modification.FromStrings(mqpar.fixedModifications), mqpar.minPepLen, 30);
+					   Modification.FromStrings(mqpar.fixedModifications), mqpar.minPepLen, MaxQuantConstants.ibaqMaxPepLen);
 				else
 					nmiss = 0;
 				set.Add(enzymeSet, nmiss);
