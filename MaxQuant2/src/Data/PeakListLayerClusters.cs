@@ -119,7 +119,7 @@ namespace MaxQuant2.Data
             // The SIM pass uses a fixed tolerance of 2 where the other passes use the instrument's
             // IsotopePpmTol.
             if (MaxQuantConstants.SimNone || rawFile.SimCount == 0)
-                DeIsotoping.FindIsotopeClusters(1, (byte)param1.maxCharge, th.IsotopeTimeCorrelation, 1.2, new PeakListSim(this, rawFile), dataPathSim, ref dataReaderSim, new RawFileSim(rawFile), tmpFilePosArraySim, tmpTimesSim, 2, minTime, maxTime, th.TheorIsotopeCorrelation);
+                DeIsotoping.FindIsotopeClusters(1, (byte)param1.maxCharge, th.IsotopeTimeCorrelation, 1.2, new PeakListSim(this, rawFile), dataPathSim, ref dataReaderSim, new RawFileSim(rawFile), tmpFilePosArraySim, tmpTimesSim, MaxQuantConstants.simPpm, minTime, maxTime, th.TheorIsotopeCorrelation);
             // The AIF pass runs only for all-ion-fragmentation runs. For other run types the AIF
             // cluster data is never produced here.
             if (lcmsRunType == LcmsRunType.AllIonFragmentation)
