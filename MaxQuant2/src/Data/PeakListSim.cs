@@ -363,7 +363,7 @@ namespace MaxQuant2.Data
 
             byte[] charges;
             var newIsoClusters = si.FindIsotopeClusters(minCharge, maxCharge,
-                param.msInstrument.IsotopeTimeCorrelation, 1.2, out charges,
+                param.msInstrument.IsotopeTimeCorrelation, MaxQuantConstants.isotopeValleyFactor, out charges,
                 mzsSim, resolutionsSim, intensitiesSim);
 
             foreach (int[] newIsoc in newIsoClusters)
@@ -438,7 +438,7 @@ namespace MaxQuant2.Data
                 byte maxCharge = (byte)((charge == -1) ? param.maxCharge : charge);
                 byte[] charges;
                 var newIsoClusters = si.FindIsotopeClusters(minCharge, maxCharge,
-                    mss.IsotopeTimeCorrelation, 1.2, out charges,
+                    mss.IsotopeTimeCorrelation, MaxQuantConstants.isotopeValleyFactor, out charges,
                     mzs, resolutions, intensities);
 
                 // Maps sorted-subset positions back to selected-ion peak indices before clusters
