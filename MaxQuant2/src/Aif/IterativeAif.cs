@@ -273,7 +273,7 @@ namespace MaxQuant2.Aif
             double tolerance = Double.MaxValue;
             // The tolerance is 7.5 ppm of the precursor mass; for example, a 2000 Da precursor
             // gets 0.015 Da. The Min against Double.MaxValue leaves this value unchanged.
-            tolerance = Math.Min(tolerance, 7.5 * (0.000001 * ms1SilM));
+            tolerance = Math.Min(tolerance, MaxQuantConstants.matchPpm * (0.000001 * ms1SilM));
             int ms1SilCharge = pl.GetMultipletCharge(ms1SilInd);
             Multiplet ms1Sil = pl.GetMultiplet(ms1SilInd);
             int[] ms1SilAaCounts = ms1Sil.AaCounts;

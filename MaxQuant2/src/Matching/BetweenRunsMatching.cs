@@ -165,8 +165,8 @@ namespace MaxQuant2.Matching
         {
             List<int> candidates = new List<int>();
             List<double> scores = new List<double>();
-            int low = ArrayUtils.CeilIndex(masses, mass - 7.5 * mass * 1e-6);
-            int high = ArrayUtils.FloorIndex(masses, mass + 7.5 * mass * 1e-6);
+            int low = ArrayUtils.CeilIndex(masses, mass - MaxQuantConstants.matchPpm * mass * 1e-6);
+            int high = ArrayUtils.FloorIndex(masses, mass + MaxQuantConstants.matchPpm * mass * 1e-6);
             if (low == -1 || high == -1)
                 return candidates;
             for (int k = low; k <= high; k++)

@@ -99,8 +99,8 @@ namespace MaxQuant2.Matching
                 // The candidate window is ±7.5 ppm of the query mass, so 1000 Da gives ±0.0075 Da.
                 // CeilIndex and FloorIndex need m_masses sorted ascending, which PrecalcData
                 // ensures.
-                int i_min = ArrayUtils.CeilIndex(m_masses, qm - 7.5 * qm * 1e-6);
-                int i_max = ArrayUtils.FloorIndex(m_masses, qm + 7.5 * qm * 1e-6);
+                int i_min = ArrayUtils.CeilIndex(m_masses, qm - MaxQuantConstants.matchPpm * qm * 1e-6);
+                int i_max = ArrayUtils.FloorIndex(m_masses, qm + MaxQuantConstants.matchPpm * qm * 1e-6);
                 List<int> indexList = new List<int>();
                 if (i_min != -1 && i_max != -1)
                     for (int j = i_min; j <= i_max; j++)
