@@ -121,8 +121,8 @@ namespace MsLib.Mol
 
 		private static readonly Dictionary<string, double> elementMasses = new Dictionary<string, double>
 		{
-			{"H", MassH}, {"C", 12.0}, {"N", 14.0030740048}, {"O", MassO}, {"S", 31.97207100},
-			{"P", 30.97376163}, {"Se", 79.9165213},
+			{"H", MassH}, {"C", MassC}, {"N", MassN}, {"O", MassO}, {"S", MassS},
+			{"P", MassP}, {"Se", 79.9165213},
 			{"Hx", 2.0141017778}, {"Cx", 13.0033548378}, {"Nx", 15.0001088982}, {"Ox", 17.9991610}
 		};
 
