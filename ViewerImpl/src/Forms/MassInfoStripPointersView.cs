@@ -108,7 +108,7 @@ namespace ViewerImpl.Forms {
                 int lineX = ModelToView(ViewerMainPanel.MassTraces[i], width, height);
                 // The hovered marker leaves room for its arrow head, which is triangleHeight deep,
                 // so the outline stops short of the tip.
-                int left = (i == mouseOverIndex && (Arrow == Arrows.LEFT || Arrow == Arrows.BOTH)) ? 8 : 0;
+                int left = (i == mouseOverIndex && (Arrow == Arrows.LEFT || Arrow == Arrows.BOTH)) ? triangleHeight : 0;
                 int right; 
                 if (!Horizontal) {
                     right = (i == mouseOverIndex && (Arrow == Arrows.RIGHT || Arrow == Arrows.BOTH)) ? width - 1 - triangleHeight : width - 1;
