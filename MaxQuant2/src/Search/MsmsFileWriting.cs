@@ -23,7 +23,7 @@ namespace MaxQuant2.Search
         /// <summary>
         /// Combined peak lists are split into files of at most this many bytes.
         /// </summary>
-        private const long maxAplSize = 52428800L;
+        internal const long maxAplSize = 52428800L;
 
         /// <summary>
         /// The raw files of each parameter group, by the group's name ("group" and its index).

@@ -364,7 +364,7 @@ namespace MaxQuant2.Search
                 {
                     // Combined peak lists are split into chunks of at most 52428800 bytes, that is
                     // 50 MiB.
-                    WriteCombinedFiles(names, baseName, dim0, 52428800L,
+                    WriteCombinedFiles(names, baseName, dim0, MsmsFileWriting.maxAplSize,
                         fType.Name, massAnalyzer.Name, allAplFiles);
                 }
             }
