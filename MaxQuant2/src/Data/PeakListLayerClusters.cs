@@ -113,17 +113,17 @@ namespace MaxQuant2.Data
             var th = param1.msInstrument;
             // Each pass gets its own peak list, raw-file view, data path, reader and temporary
             // position/time buffers. A pass must never receive another list's buffers.
-            DeIsotoping.FindIsotopeClusters(1, (byte)param1.maxCharge, th.IsotopeTimeCorrelation, MaxQuantConstants.isotopeValleyFactor, new PeakListMsms3D(this, rawFile), msms3D.dataPath, ref msms3D.dataReader, new RawFileMsms3D(rawFile), tmpFilePosArrayMsms3D, tmpTimesMsms3D, th.IsotopePpmTol, minTime, maxTime, th.TheorIsotopeCorrelation);
-            DeIsotoping.FindIsotopeClusters(1, (byte)param1.maxCharge, th.IsotopeTimeCorrelation, MaxQuantConstants.isotopeValleyFactor, new PeakListPseudoMs3Full(this, rawFile), pseudoMs3Full.dataPath, ref pseudoMs3Full.dataReader, new RawFilePseudoMs3Full(rawFile), tmpFilePosArrayPseudoMs3Full, tmpTimesPseudoMs3Full, th.IsotopePpmTol, minTime, maxTime, th.TheorIsotopeCorrelation);
-            DeIsotoping.FindIsotopeClusters(1, (byte)param1.maxCharge, th.IsotopeTimeCorrelation, MaxQuantConstants.isotopeValleyFactor, new PeakListFullScan(this, rawFile), dataPath, ref dataReader, new RawFileFullScan(rawFile), tmpFilePosArray, tmpTimes, th.IsotopePpmTol, minTime, maxTime, th.TheorIsotopeCorrelation);
+            DeIsotoping.FindIsotopeClusters(MaxQuantConstants.minCharge, (byte)param1.maxCharge, th.IsotopeTimeCorrelation, MaxQuantConstants.isotopeValleyFactor, new PeakListMsms3D(this, rawFile), msms3D.dataPath, ref msms3D.dataReader, new RawFileMsms3D(rawFile), tmpFilePosArrayMsms3D, tmpTimesMsms3D, th.IsotopePpmTol, minTime, maxTime, th.TheorIsotopeCorrelation);
+            DeIsotoping.FindIsotopeClusters(MaxQuantConstants.minCharge, (byte)param1.maxCharge, th.IsotopeTimeCorrelation, MaxQuantConstants.isotopeValleyFactor, new PeakListPseudoMs3Full(this, rawFile), pseudoMs3Full.dataPath, ref pseudoMs3Full.dataReader, new RawFilePseudoMs3Full(rawFile), tmpFilePosArrayPseudoMs3Full, tmpTimesPseudoMs3Full, th.IsotopePpmTol, minTime, maxTime, th.TheorIsotopeCorrelation);
+            DeIsotoping.FindIsotopeClusters(MaxQuantConstants.minCharge, (byte)param1.maxCharge, th.IsotopeTimeCorrelation, MaxQuantConstants.isotopeValleyFactor, new PeakListFullScan(this, rawFile), dataPath, ref dataReader, new RawFileFullScan(rawFile), tmpFilePosArray, tmpTimes, th.IsotopePpmTol, minTime, maxTime, th.TheorIsotopeCorrelation);
             // The SIM pass uses a fixed tolerance of 2 where the other passes use the instrument's
             // IsotopePpmTol.
             if (MaxQuantConstants.SimNone || rawFile.SimCount == 0)
-                DeIsotoping.FindIsotopeClusters(1, (byte)param1.maxCharge, th.IsotopeTimeCorrelation, MaxQuantConstants.isotopeValleyFactor, new PeakListSim(this, rawFile), dataPathSim, ref dataReaderSim, new RawFileSim(rawFile), tmpFilePosArraySim, tmpTimesSim, MaxQuantConstants.simPpm, minTime, maxTime, th.TheorIsotopeCorrelation);
+                DeIsotoping.FindIsotopeClusters(MaxQuantConstants.minCharge, (byte)param1.maxCharge, th.IsotopeTimeCorrelation, MaxQuantConstants.isotopeValleyFactor, new PeakListSim(this, rawFile), dataPathSim, ref dataReaderSim, new RawFileSim(rawFile), tmpFilePosArraySim, tmpTimesSim, MaxQuantConstants.simPpm, minTime, maxTime, th.TheorIsotopeCorrelation);
             // The AIF pass runs only for all-ion-fragmentation runs. For other run types the AIF
             // cluster data is never produced here.
             if (lcmsRunType == LcmsRunType.AllIonFragmentation)
-                DeIsotoping.FindIsotopeClusters(1, (byte)param1.maxCharge, th.IsotopeTimeCorrelation, MaxQuantConstants.isotopeValleyFactor, new PeakListAif(this, rawFile), dataPathAif, ref dataReaderAif, new RawFileAif(rawFile), tmpFilePosArrayAif, tmpTimesAif, th.IsotopePpmTol, minTime, maxTime, th.TheorIsotopeCorrelation);
+                DeIsotoping.FindIsotopeClusters(MaxQuantConstants.minCharge, (byte)param1.maxCharge, th.IsotopeTimeCorrelation, MaxQuantConstants.isotopeValleyFactor, new PeakListAif(this, rawFile), dataPathAif, ref dataReaderAif, new RawFileAif(rawFile), tmpFilePosArrayAif, tmpTimesAif, th.IsotopePpmTol, minTime, maxTime, th.TheorIsotopeCorrelation);
         }
 
         /// <summary>

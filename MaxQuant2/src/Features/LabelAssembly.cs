@@ -2438,19 +2438,19 @@ namespace MaxQuant2.Features
                 case 2:
                     // Time and isotope correlation thresholds are fixed at 0.55 for every
                     // multiplicity.
-                    peakList.Multiplets = FindDoublets(1, param.maxCharge, param.labels[0], param.labels[1], param.maxLabeledAa,
+                    peakList.Multiplets = FindDoublets(MaxQuantConstants.minCharge, param.maxCharge, param.labels[0], param.labels[1], param.maxLabeledAa,
                         MaxQuantConstants.multipletTimeCorrelation, MaxQuantConstants.multipletIsotopeCorrelation, maxTolerance, peakList,
                         peakList.IsotopeClusters, peakList.CenterMz, peakList.IsoClusterIdsByCharge, peakList.MinTimes,
                         peakList.MaxTimes, peakList.Intensities, param.GetAllAas(), tolerance, mqpar.rtShift, rawFile);
                     break;
                 case 3:
-                    peakList.Multiplets = FindTriplets(1, param.maxCharge, param.labels, param.maxLabeledAa,
+                    peakList.Multiplets = FindTriplets(MaxQuantConstants.minCharge, param.maxCharge, param.labels, param.maxLabeledAa,
                         MaxQuantConstants.multipletTimeCorrelation, MaxQuantConstants.multipletIsotopeCorrelation, maxTolerance, peakList,
                         peakList.IsotopeClusters, peakList.CenterMz, peakList.IsoClusterIdsByCharge, peakList.MinTimes,
                         peakList.MaxTimes, peakList.Intensities, param.GetAllAas(), tolerance, mqpar.rtShift, rawFile);
                     break;
                 default:
-                    peakList.Multiplets = FindNplets(1, param.maxCharge, param.labels, param.maxLabeledAa,
+                    peakList.Multiplets = FindNplets(MaxQuantConstants.minCharge, param.maxCharge, param.labels, param.maxLabeledAa,
                         MaxQuantConstants.multipletTimeCorrelation, MaxQuantConstants.multipletIsotopeCorrelation, maxTolerance, peakList,
                         peakList.IsotopeClusters, peakList.CenterMz, peakList.IsoClusterIdsByCharge, peakList.MinTimes,
                         peakList.MaxTimes, peakList.Intensities, param.GetAllAas(), tolerance, mqpar.rtShift, rawFile);
