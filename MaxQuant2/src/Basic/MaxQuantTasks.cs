@@ -252,7 +252,7 @@ namespace MaxQuant2.Basic {
             Thread.Sleep(100 * (fileIndex % 10));
 
             MaxQuantParams mqpar = MaxQuantParams.Read(mqparFile);
-            RunLayer rf = (RunLayer) new Run(mqpar.FilePaths[fileIndex]).GetPosLayer();
+            RunLayer rf = new Run(mqpar.FilePaths[fileIndex]).GetPosLayer();
             PeakListLayer peakListLayer = rf.PeakListLayer;
             GroupParams gps = mqpar.GetGroupParamsForFile(fileIndex);
             // Mass filtering uses recalibrated masses only when filtering is on and the peak list
@@ -285,7 +285,7 @@ namespace MaxQuant2.Basic {
             Logger.Debug(MethodBase.GetCurrentMethod().ReflectedType.Name, "Filter Identifications for AIF");
 
             MaxQuantParams mqpar = MaxQuantParams.Read(mqparFile);
-            RunLayer rf = (RunLayer) new Run(mqpar.FilePaths[fileIndex]).GetPosLayer();
+            RunLayer rf = new Run(mqpar.FilePaths[fileIndex]).GetPosLayer();
             GroupParams gps = mqpar.GetGroupParamsForFile(fileIndex);
             // Only all-ion-fragmentation files are filtered. Other files are opened and disposed
             // with no changes.
@@ -316,7 +316,7 @@ namespace MaxQuant2.Basic {
 
         public static void FilterIdentificationsSp(string mqparFile, int fileIndex) {
             MaxQuantParams mqpar = MaxQuantParams.Read(mqparFile);
-            RunLayer rf = (RunLayer) new Run(mqpar.FilePaths[fileIndex]).GetPosLayer();
+            RunLayer rf = new Run(mqpar.FilePaths[fileIndex]).GetPosLayer();
             GroupParams gps = mqpar.GetGroupParamsForFile(fileIndex);
             // Only standard MS/MS runs are filtered here.
             if (gps.lcmsRunType == LcmsRunType.Standard) {
@@ -333,7 +333,7 @@ namespace MaxQuant2.Basic {
         }
 
         private static void RemoveOldFiles(string rawFile) {
-            RunLayer rf = (RunLayer) new Run(rawFile).GetPosLayer();
+            RunLayer rf = new Run(rawFile).GetPosLayer();
 
             FileUtils.DeleteFile(rf.BasePath + ".dep_sil");
             FileUtils.DeleteFile(rf.BasePath + ".dep_iso");
@@ -545,7 +545,7 @@ namespace MaxQuant2.Basic {
         }
 
         public static void TestFile1(string rawFilePath, bool extensive) {
-            RawFileLayer rf = (RawFileLayer) RawFileUtil.CreateRawFile(rawFilePath, RawFileParams.Read(Path.Combine(Path.GetDirectoryName(rawFilePath), "rfpar.xml"))).GetPosLayer();
+            RawFileLayer rf = RawFileUtil.CreateRawFile(rawFilePath, RawFileParams.Read(Path.Combine(Path.GetDirectoryName(rawFilePath), "rfpar.xml"))).GetPosLayer();
             // A raw file with no MS1 or MS2 spectra is rejected. The message box is shown only in
             // non-cluster builds, but the exception is always thrown.
             if (rf.Ms1Count + rf.Ms2Count == 0) {

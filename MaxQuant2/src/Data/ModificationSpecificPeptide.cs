@@ -727,7 +727,7 @@ namespace MaxQuant2.Data
 				multipletMsmsEvidence2.AddMsmsHit(msmsHit);
 				// Reporter values are taken only when the reporter fraction and base peak fraction
 				// both reach the configured minimums.
-				if (repQuant != null && repFrac >= mqpar.reporterFraction && msmsHit.BasePeakFraction >= (double)mqpar.reporterBasePeakRatio)
+				if (repQuant != null && repFrac >= mqpar.reporterFraction && msmsHit.BasePeakFraction >= mqpar.reporterBasePeakRatio)
 				{
 					if (multipletMsmsEvidence2.ReporterIntensities == null)
 					{
@@ -772,7 +772,7 @@ namespace MaxQuant2.Data
 					isotopeMsmsEvidence2 = isotopeMsmsEvidence[num2];
 				}
 				isotopeMsmsEvidence2.AddMsmsHit(msmsHit);
-				if (repQuant != null && repFrac >= mqpar.reporterFraction && msmsHit.BasePeakFraction >= (double)mqpar.reporterBasePeakRatio)
+				if (repQuant != null && repFrac >= mqpar.reporterFraction && msmsHit.BasePeakFraction >= mqpar.reporterBasePeakRatio)
 				{
 					if (isotopeMsmsEvidence2.ReporterIntensities == null)
 					{
@@ -801,7 +801,7 @@ namespace MaxQuant2.Data
 				int charge = (int)Math.Round(p[0].Mass / (mz - MolUtil.MassProton));
 				float num6 = peakList.GetCalibratedRtFromRt(retentionTime);
 				PeakMsmsEvidence peakMsmsEvidence = new PeakMsmsEvidence(fileIndex, charge, retentionTime, mixtureB, num6);
-				if (repQuant != null && repFrac >= mqpar.reporterFraction && msmsHit.BasePeakFraction >= (double)mqpar.reporterBasePeakRatio)
+				if (repQuant != null && repFrac >= mqpar.reporterFraction && msmsHit.BasePeakFraction >= mqpar.reporterBasePeakRatio)
 				{
 					peakMsmsEvidence.ReporterIntensities = Mult(repQuant, msmsHit.BasePeakFraction, false);
 					peakMsmsEvidence.ReporterIntensitiesNoCorrection = repQuantNc;

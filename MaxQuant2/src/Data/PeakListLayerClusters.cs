@@ -336,7 +336,7 @@ namespace MaxQuant2.Data
             scanDependentCalibration = new double[ncount];
             for (int i = 0; i < ncount; i++)
             {
-                scanDependentCalibration[i] = (double)br.ReadDouble();
+                scanDependentCalibration[i] = br.ReadDouble();
             }
             br.Close();
         }

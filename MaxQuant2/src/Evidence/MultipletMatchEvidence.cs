@@ -54,7 +54,7 @@ namespace MaxQuant2.Evidence
                 ushort[] keys = new ushort[length];
                 for (int index = 0; index < keys.Length; index++)
                 {
-                    keys[index] = (ushort) reader.ReadUInt16();
+                    keys[index] = reader.ReadUInt16();
                 }
 
                 // All keys are stored first, then each key's array in the same order, so the
@@ -65,7 +65,7 @@ namespace MaxQuant2.Evidence
                     float[] values = new float[length];
                     for (int index2 = 0; index2 < values.Length; index2++)
                     {
-                        values[index2] = (float) reader.ReadSingle();
+                        values[index2] = reader.ReadSingle();
                     }
                     modProbabilities.Add(key, values);
                 }

@@ -326,7 +326,7 @@ namespace MaxQuant2.Features
                     int apexInd = ArrayUtils.MaxInd(peak.OrigIntensityProfile);
                     peakList.PrecursorFullScanNumber[msmsIndex] = scanNumber;
                     peakList.PrecursorIntensities[msmsIndex][precursorIndex] =
-                        (float)peak.GetOriginalIntensity(closestInClusterInd);
+                        peak.GetOriginalIntensity(closestInClusterInd);
 
                     // Equals 1 at the apex and is below 1 elsewhere. Example: 5e5 at a 2e6 apex
                     // gives 0.25.

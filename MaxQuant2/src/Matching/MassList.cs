@@ -138,8 +138,8 @@ namespace MaxQuant2.Matching
             // A negative fraction means "no fraction"; short.MaxValue marks that state, and Add
             // replaces it with the first real fraction. MatchesSliceClose never accepts a slice of
             // short.MaxValue.
-            this.fractionMin = fractionMin >= 0 ? fractionMin : (short)short.MaxValue;
-            this.fractionMax = fractionMax >= 0 ? fractionMax : (short)short.MaxValue;
+            this.fractionMin = fractionMin >= 0 ? fractionMin : short.MaxValue;
+            this.fractionMax = fractionMax >= 0 ? fractionMax : short.MaxValue;
             this.charge = charge;
 		}
 		

@@ -664,7 +664,7 @@ namespace ViewerImpl.Export
                 if (surfacePlot != null && run != null && combined.GetEvidenceAt(pepHit.MsmsHit.EvidenceId) != null)
                 {
                     ProvideSurfacePlot(spectrumPlot, spectra, run, pepHit, combined.GetMqParamsFile(), new Size(widths[2], maxHeight));
-                    surfacePlot.Image = spectrumPlot.SurfaceImage as Image;
+                    surfacePlot.Image = spectrumPlot.SurfaceImage;
                 }
                 hsplit.RowStyles.Add(new RowStyle(SizeType.Absolute, maxHeight));
                 // The exported control is the spectrum plot stacked on the detail row, so its

@@ -233,7 +233,7 @@ namespace ViewerImpl.Forms
             // scanned for the maximum.
             for (int i = 0; i < data[1].Length; i++)
             {
-                val = (double)data[1][i];
+                val = data[1][i];
                 if (Logarithmic)
                 {
                     a = val > 0 ? Math.Log(val) : Double.NaN;

@@ -520,8 +520,8 @@ namespace ViewerImpl.Forms {
           int size = identified ? fragType.SymbolSizeIdentified : fragType.SymbolSizeUnidentified;
           Color col = identified ? fragType.SymbolColorIdentified : fragType.SymbolColorUnidentified;
           var span = rawFile.GetMs1TimeSpan(ms1Ind);
-          var ma = (float)span[0];
-          var mi = (float)span[1];
+          var ma = span[0];
+          var mi = span[1];
           if (calibratedRt) {
             ma = peakList.GetCalibratedRtFromRt(ma);
             mi = peakList.GetCalibratedRtFromRt(mi);

@@ -136,22 +136,22 @@ namespace ViewerImpl.Forms {
                             // half of triangleBase2 (integer division, 5/2 = 2, so lineX-1 and
                             // lineX+1), then the base corners at plus and minus 5, then the tip.
                             Point[] arrowPoints = new Point[] {
-                                new Point(width - 1 - triangleHeight, lineX - (Int32)triangleBase2 / 2 + 1),
+                                new Point(width - 1 - triangleHeight, lineX - triangleBase2 / 2 + 1),
                                 new Point(width - 1 - triangleHeight, lineX - triangleBase2),
                                 new Point(width - 1, lineX),
                                 new Point(width - 1 - triangleHeight, lineX + triangleBase2),
-                                new Point(width - 1 - triangleHeight, lineX + (Int32)triangleBase2 / 2 - 1),
+                                new Point(width - 1 - triangleHeight, lineX + triangleBase2 / 2 - 1),
                             };
                             g.FillClosedCurve(lineBrush, arrowPoints);
                             g.DrawCurve(pen, arrowPoints);
                         }
                         if (Arrow == Arrows.LEFT || Arrow == Arrows.BOTH) {
                             Point[] arrowPoints = new Point[] {
-                                new Point(triangleHeight, lineX - (Int32)triangleBase2 / 2 + 1),
+                                new Point(triangleHeight, lineX - triangleBase2 / 2 + 1),
                                 new Point(triangleHeight, lineX - triangleBase2),
                                 new Point(0, lineX),
                                 new Point(triangleHeight, lineX + triangleBase2),
-                                new Point(triangleHeight, lineX + (Int32)triangleBase2 / 2 - 1),
+                                new Point(triangleHeight, lineX + triangleBase2 / 2 - 1),
                             };
                             g.FillClosedCurve(lineBrush, arrowPoints);
                             g.DrawCurve(pen, arrowPoints);
@@ -160,11 +160,11 @@ namespace ViewerImpl.Forms {
                         // In the horizontal layout only the head at the top edge is drawn,
                         // whatever Arrow holds.
                         Point[] arrowPoints = new Point[] {
-                                new Point(lineX - (Int32)triangleBase2 / 2 + 1, triangleHeight),
+                                new Point(lineX - triangleBase2 / 2 + 1, triangleHeight),
                                 new Point(lineX - triangleBase2, triangleHeight),
                                 new Point(lineX, 0),
                                 new Point(lineX + triangleBase2, triangleHeight),
-                                new Point(lineX + (Int32)triangleBase2 / 2 - 1, triangleHeight),
+                                new Point(lineX + triangleBase2 / 2 - 1, triangleHeight),
                             };
                         g.FillClosedCurve(lineBrush, arrowPoints);
                         g.DrawCurve(pen, arrowPoints);

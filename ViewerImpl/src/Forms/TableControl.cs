@@ -905,7 +905,7 @@ namespace ViewerImpl.Forms
 					{
 						continue;
 					}
-					list.Add((int)temp);
+					list.Add(temp);
 					continue;
 				}
 				{
