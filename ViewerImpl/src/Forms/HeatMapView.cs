@@ -513,8 +513,7 @@ namespace ViewerImpl.Forms {
         }
         int k = ModelToViewY(time, height);
         double[] mz = rawFile.GetMs2ParentMz(ii.Item1);
-        foreach (double _mz in mz) {
-          double dmz = (double)_mz;
+        foreach (double dmz in mz) {
           int j = ModelToViewX(dmz, width);
           BasicLib.Symbol.SymbolType sym = identified ? fragType.SymbolTypeIdentified : fragType.SymbolTypeUnidentified;
           int size = identified ? fragType.SymbolSizeIdentified : fragType.SymbolSizeUnidentified;
