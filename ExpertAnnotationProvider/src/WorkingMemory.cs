@@ -697,8 +697,7 @@ namespace ExpertAnnotationProvider
         public PeakAnnotation CreateImmoniumAnnotation(string immoniumIon)
         {
             var ion = ImmoniumIon.FindImmoniumIon(immoniumIon);
-            var newPa = new ImmoniumPeakAnnotation(ion, 1);
-            return newPa;
+            return new ImmoniumPeakAnnotation(ion, 1);
         }
 
         public PeakAnnotation CreateSidechainAnnotation(string formula)
@@ -714,8 +713,7 @@ namespace ExpertAnnotationProvider
             }
             // An unknown side-chain formula is treated as an error, not as a missing annotation.
             if(sc == null) { throw new Exception("Could not find Side Chain "+formula); }
-            var newPa = new SideChainPeakAnnotation(sc, 1);
-            return newPa;
+            return new SideChainPeakAnnotation(sc, 1);
         }
 
         /// <summary>

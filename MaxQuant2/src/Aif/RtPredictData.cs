@@ -37,8 +37,7 @@ namespace MaxQuant2.Aif
                 int ind = map[aa][modInd];
                 testData[ind]++;
             }
-            double rtPredict = qcc.Test(testData);
-            return rtPredict;
+            return qcc.Test(testData);
         }
 
         public bool IsValid(string sequence, PeptideModificationState mods, double rt)

@@ -685,8 +685,7 @@ namespace MaxQuant2.Basic
             {
                 set.Add(mod);
             }
-            var ret = set.ToArray();
-            return ret;
+            return set.ToArray();
         }
 
         public GroupParams GetGroupParamsForFile(int fileIndex)

@@ -899,8 +899,7 @@ namespace MaxQuant2.Basic
                         // shown.
                         if (loginForm.Ok)
                         {
-                            var uploadForm = new MaxQbUploadForm(loginForm.Url + "/services/experiment", loginForm.Username, loginForm.Password, BasicParams.BaseFolder);
-                            return uploadForm;
+                            return new MaxQbUploadForm(loginForm.Url + "/services/experiment", loginForm.Username, loginForm.Password, BasicParams.BaseFolder);
                         }
                         return null;
                     }), null));

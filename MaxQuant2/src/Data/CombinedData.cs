@@ -1958,8 +1958,7 @@ public class CombinedData
         {
             pgis.Add(protId2Pg[proteinId]);
         }
-        var result = BasicLib.Util.ArrayUtils.ToArray(pgis);
-        return result;
+        return BasicLib.Util.ArrayUtils.ToArray(pgis);
     }
     private void CreateProtId2Pg()
     {

@@ -571,8 +571,7 @@ namespace MaxQuant2.Data
                     l.AddRange(e.MsmsHitIds);
                 }
                 l.Sort();
-                int[] ids = l.ToArray();
-                return ids;
+                return l.ToArray();
             }
         }
 

@@ -298,8 +298,7 @@ namespace MaxQuant2.Data
 				}
 				// With no evidence at all, num2 stays 0 and this divides 0 by 0, so the result is
 				// NaN rather than an exception.
-				float result = num / (float)num2;
-				return result;
+				return num / (float)num2;
 			}
 		}
 
@@ -359,8 +358,7 @@ namespace MaxQuant2.Data
 				}
 				// Same rule as RetentionTime: empty evidence gives 0/0, which is NaN in float
 				// arithmetic.
-				float result = num / (float)num2;
-				return result;
+				return num / (float)num2;
 			}
 		}
 

@@ -626,8 +626,7 @@ namespace MaxQuant2.Data
             npoints = p.Count;
             firstScanInd = p.FirstScanIndex;
             lastScanInd = p.LastScanIndex;
-            double ret = p.CalcAverageMz(mzCalibrationPar);
-            return ret;
+            return p.CalcAverageMz(mzCalibrationPar);
         }
 
         public double GetMzSim(int peakIndex, CubicSpline[] mzCalibrationPar, out int npoints)

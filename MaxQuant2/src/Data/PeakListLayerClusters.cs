@@ -905,8 +905,7 @@ namespace MaxQuant2.Data
             var algNum = new int[2];
             // Slot order of the masses, profiles, scan indices and difference distributions must
             // match: index 0 is this cluster, index 1 is the partner.
-            var maxRatioFeatures = RatioCalculation.Vectorize(masses1, intensityCurves1, scanIndices1, charge, new[] { diffDistr1, diffDistr2 }, algNum);
-            return maxRatioFeatures;
+            return RatioCalculation.Vectorize(masses1, intensityCurves1, scanIndices1, charge, new[] { diffDistr1, diffDistr2 }, algNum);
         }
 
         /// <summary>
@@ -936,8 +935,7 @@ namespace MaxQuant2.Data
             intensityCurves1[1] = intens2;
             scanIndices1[1] = scanIndices2;
             var algNum = new int[2];
-            var maxRatioFeatures = RatioCalculation.Vectorize(masses1, intensityCurves1, scanIndices1, charge, new[] { diffDistr1, diffDistr2 }, algNum);
-            return maxRatioFeatures;
+            return RatioCalculation.Vectorize(masses1, intensityCurves1, scanIndices1, charge, new[] { diffDistr1, diffDistr2 }, algNum);
         }
     }
 }

@@ -484,8 +484,7 @@ namespace MaxQuant2.Data
             npoints = p.Count;
             firstScanInd = p.FirstScanIndex;
             lastScanInd = p.LastScanIndex;
-            var mz = p.CalcAverageMz(mzCalibrationPar);
-            return mz;
+            return p.CalcAverageMz(mzCalibrationPar);
         }
 
         internal void ReadIsotopeClusterIndices()

@@ -454,8 +454,7 @@ namespace MaxQuant2.Data
                     if (ProteinAnnotations[i] == null) continue;
                     if (!IncludeProtein(i)) continue;
                     if (!ProteinAnnotations[i].HasProteinNames) continue;
-                    var n = ProteinAnnotations[i].ProteinName;
-                    return n;
+                    return ProteinAnnotations[i].ProteinName;
                 }
                 return "";
             }
@@ -470,8 +469,7 @@ namespace MaxQuant2.Data
                     if (ProteinAnnotations[i] == null) continue;
                     if (!IncludeProtein(i)) continue;
                     if (!ProteinAnnotations[i].HasGeneNames) continue;
-                    var n = ProteinAnnotations[i].GeneName;
-                    return n;
+                    return ProteinAnnotations[i].GeneName;
                 }
                 return "";
             }
@@ -1315,8 +1313,7 @@ namespace MaxQuant2.Data
 
         public bool IsRazorPep(int ind)
         {
-            var rp = RazorPeptide[ind];
-            return rp;
+            return RazorPeptide[ind];
         }
 
         /// <summary>

@@ -471,8 +471,7 @@ namespace MaxQuant2.Dependent
         /// <returns></returns>
         public bool GetDecoy(int ind)
         {
-            var d = decoy[ind];
-            return d;
+            return decoy[ind];
         }
 
         /// <summary>
@@ -582,8 +581,7 @@ namespace MaxQuant2.Dependent
             var dict = new HashSet<string>();
             foreach (var annot in protIds.Select(protId => proteinSet.Get(protId)).Where(p => p != null).Select(p => new ProteinAnnotation(p.Accession, p.Description)))
                 dict.Add(annot.ProteinName);
-            var protNames = dict.ToArray();
-            return protNames;
+            return dict.ToArray();
         }
 
         /// <summary>
@@ -600,8 +598,7 @@ namespace MaxQuant2.Dependent
             var dict = new HashSet<string>();
             foreach (var annot in protIds.Select(protId => proteinSet.Get(protId)).Where(p => p != null).Select(p => new ProteinAnnotation(p.Accession, p.Description)))
                 dict.Add(annot.GeneName);
-            var geneNames = dict.ToArray();
-            return geneNames;
+            return dict.ToArray();
         }
 
         /// <summary>

@@ -1045,8 +1045,7 @@ namespace MaxQuant2.Features
                 }
             }
 
-            LabelPair[] retval = labelPairs.ToArray();
-            return retval;
+            return labelPairs.ToArray();
         }
 
         /// <summary>
@@ -1782,8 +1781,7 @@ namespace MaxQuant2.Features
         private static LabelCluster JoinClusters(LabelCluster labelCluster, LabelCluster labelCluster1,
             LabelPair lp, int j, int k, int nlabels)
         {
-            var retval = new LabelCluster(labelCluster, labelCluster1, lp, j, k, nlabels);
-            return retval;
+            return new LabelCluster(labelCluster, labelCluster1, lp, j, k, nlabels);
         }
 
         private static IEnumerable<Tuple<int, int>> GetClusterIndexCombinations(IEnumerable<int> clusterIds1,

@@ -1424,8 +1424,7 @@ namespace MaxQuant2.Lfq
                     }
                 }
             }
-            var res = indicesList.ToArray();
-            return res;
+            return indicesList.ToArray();
         }
 
         /// <summary>

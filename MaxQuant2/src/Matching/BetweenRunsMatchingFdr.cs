@@ -465,8 +465,7 @@ namespace MaxQuant2.Matching
             else
             {
                 int lowerIndex = ArrayUtils.FloorIndex(xvals, x);
-                double result = Interpolate(xvals[lowerIndex], xvals[lowerIndex + 1], yvals[lowerIndex], yvals[lowerIndex + 1], x);
-                return result;
+                return Interpolate(xvals[lowerIndex], xvals[lowerIndex + 1], yvals[lowerIndex], yvals[lowerIndex + 1], x);
             }
         }
 

@@ -80,8 +80,7 @@ namespace MaxQuant2.Matching
         private static double[] GetMeasuredMasses(double maxMass, PeakListLayer peakList, double[] dmT,
             CubicSpline mzSpline)
         {
-            var result = new double[0];
-            return result;
+            return new double[0];
         }
 
         /// <summary>

@@ -367,16 +367,14 @@ namespace MaxQuant2.Misc
                 ind4++;
             }
             double m2 = Interpol(x[ind4 - 1], y[ind4 - 1] / v2, x[ind4], y[ind4] / v2);
-            var fwhm = (float)(m2 - m1);
-            return fwhm;
+            return (float)(m2 - m1);
         }
 
         private static double Interpol(double m1, double i1, double m2, double i2)
         {
             // Linear interpolation of the x where normalized intensity is 0.5. Example: 0.2 at x=0
             // and 0.8 at x=1 give 1 - 0.3/0.6 = 0.5.
-            double m3 = m2 - (i2 - 0.5) / (i2 - i1) * (m2 - m1);
-            return m3;
+            return m2 - (i2 - 0.5) / (i2 - i1) * (m2 - m1);
         }
 
         //find center of a combined peak above background

@@ -165,8 +165,7 @@ namespace MaxQuant2.Misc
         {
             // The file name without its extension, in the folder: d/run.raw in folder out gives
             // out/run.
-            string basename = System.IO.Path.Combine(folder, System.IO.Path.GetFileNameWithoutExtension(filepath));
-            return basename;
+            return System.IO.Path.Combine(folder, System.IO.Path.GetFileNameWithoutExtension(filepath));
         }
 
         /// <summary>

@@ -383,8 +383,7 @@ namespace MaxQuant2.Parser
 
       reader.Close();
 
-      var results = queries.ToArray();
-      return results;
+      return queries.ToArray();
     }
 
     public static SearchEngineQueryAif[] ParseResAif(string[] resFiles, int minPepLen, ProteinSet proteinSet)
@@ -465,8 +464,7 @@ namespace MaxQuant2.Parser
         reader.Close();
       }
 
-      var results = queries.ToArray();
-      return results;
+      return queries.ToArray();
     }
 
     public static SearchEngineQueryStandard[] ParseRes(string resFile, int minPepLen, ProteinSet proteinSet)
@@ -522,8 +520,7 @@ namespace MaxQuant2.Parser
       if (query != null)
         queries.Add(query);
 
-      var results = queries.ToArray();
-      return results;
+      return queries.ToArray();
     }
   }
 }

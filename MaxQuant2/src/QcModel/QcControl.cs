@@ -617,8 +617,7 @@ namespace MaxQuant2.QcModel
                         var valuepre = chrom.GradientMixtureB[index - 1];
                         var valuepost = chrom.GradientMixtureB[index];
 
-                        var ret = ((timepost - timepre)/(valuepost - valuepre))*(limit - valuepre) + timepre + delay;
-                        return ret;
+                        return ((timepost - timepre)/(valuepost - valuepre))*(limit - valuepre) + timepre + delay;
                     }
                 }
             }

@@ -1707,8 +1707,7 @@ namespace MaxQuant2.Realtime
         private double Correlate(int[] isoInd, double[][][] diffDistr, int[] offsets)
         {
             Dictionary<Tuple<int, int>, double>[] vectorized = Vectorize(isoInd, diffDistr, offsets);
-            double result = LabelAssembly.Correlate(vectorized[0], vectorized[1]);
-            return result;
+            return LabelAssembly.Correlate(vectorized[0], vectorized[1]);
         }
 
         private Dictionary<Tuple<int, int>, double>[] Vectorize(int[] isoInd,
@@ -1981,8 +1980,7 @@ namespace MaxQuant2.Realtime
             indices = ArrayUtils.SubArray(indices, len);
             intsI = ArrayUtils.SubArray(intsI, indices);
             intsJ = ArrayUtils.SubArray(intsJ, indices);
-            double correlation = ArrayUtils.Cosine(intsI, intsJ);
-            return correlation;
+            return ArrayUtils.Cosine(intsI, intsJ);
         }
 
         // First has to be heavier than second

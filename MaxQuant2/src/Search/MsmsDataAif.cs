@@ -124,8 +124,7 @@ namespace MaxQuant2.Search
                     spectrumReader = FileUtils.GetBinaryReader(filename);
                 }
                 spectrumReader.BaseStream.Seek(filePointers[ind], SeekOrigin.Begin);
-                int peakCount = spectrumReader.ReadInt32();
-                return peakCount;
+                return spectrumReader.ReadInt32();
             }
         }
 

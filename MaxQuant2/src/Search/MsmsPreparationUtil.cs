@@ -444,8 +444,7 @@ namespace MaxQuant2.Search
             }
             var peakIndex = peakList.GetPeakIndexForMsmsScanNumber(scanNumber, precursor);
             charge = -1;
-            var res = peakIndex != -1 ? peakList.GetMz(peakIndex) : simpleMz;
-            return res;
+            return peakIndex != -1 ? peakList.GetMz(peakIndex) : simpleMz;
         }
 
         /// <summary>
@@ -470,8 +469,7 @@ namespace MaxQuant2.Search
             }
             var peakIndex = peakList.GetPeakIndexForMsmsScanNumber(scanNumber, precursor);
             charge = -1;
-            var res = peakIndex != -1 ? peakList.GetMz(peakIndex) : simpleMz;
-            return res;
+            return peakIndex != -1 ? peakList.GetMz(peakIndex) : simpleMz;
         }
 
         public static Spectrum ProcessMsmsSpectrum(MsInstrument instrument, Spectrum spectrum, SignalType signalType, int topx,

@@ -426,8 +426,7 @@ namespace ViewerImpl.Msms
         {
             var x = p1.X - p2.X;
             var y = p1.Y - p2.Y;
-            var dist = 2d * Math.Abs(x) + Math.Abs(y);
-            return dist;
+            return 2d * Math.Abs(x) + Math.Abs(y);
         }
 
         private bool Intersect(RectangleF rect, out RectangleF intersection)

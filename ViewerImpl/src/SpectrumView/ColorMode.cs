@@ -167,8 +167,7 @@ namespace ViewerImpl.SpectrumView {
         private static int ModelToView(double val, int length) {
             // Positions from 0 to 1 map to columns 0 to length-1. For example, with a width of
             // 100, position 0.5 gives round(49.5) = 50.
-            var result = (int)Math.Round(val * (length - 1));
-            return result;
+            return (int)Math.Round(val * (length - 1));
         }
 
         public void ShowDialog(string colName) {

@@ -192,8 +192,7 @@ namespace MaxQuant2.Forms.Ms2
 		public ColorStrip GetColorStrip(string type, bool expert, int source) {
 			// The fallback gradient runs from the type's default colour to white.
 			ColorStrip defaultStrip = new ColorStrip(Get(solidColorOfDefault, type, source, Color.Empty), Color.White);
-			ColorStrip cs = expert ? Get(gradientColorOfExpert, type, source, defaultStrip) : Get(gradientColorOfRegular, type, source, defaultStrip);
-			return cs;
+			return expert ? Get(gradientColorOfExpert, type, source, defaultStrip) : Get(gradientColorOfRegular, type, source, defaultStrip);
 		}
 
 		public void SetColorStrip(string type, bool expert, int source, ColorStrip value) {
