@@ -457,14 +457,14 @@ namespace MaxQuant2.Basic {
         }
 
         public static void SecpepSearchFile(string searchFolder, string combinedFolder, int jobIndex, int jobCount, int delay) {
-            List<string> searchEngineCommands;
             List<string> aplFiles;
-            ReadAndromedaResults.ReadSecpepAplFiles(combinedFolder, out searchEngineCommands, out aplFiles);
-            // The same round-robin split as the first and main search. Each second-peptide file is
-            // paired with the command at the same position.
-            for (int i = jobIndex; i < aplFiles.Count; i += jobCount) {
+            List<string> aparFiles;
+            ReadAndromedaResults.ReadSecpepAplFiles(combinedFolder, out aplFiles, out aparFiles);
+            // The same round-robin split as the first and main search. Each second-peptide peak
+            // list is paired with the parameter file at the same position.
+            for (int i = jobIndex; i < aparFiles.Count; i += jobCount) {
                 Thread.Sleep(delay);
-                SearchEngineAnalysis.SearchFile(searchFolder, aplFiles[i], searchEngineCommands[i], delay, SearchType.MainSearch, BuildType.externalCalculations);
+                SearchEngineAnalysis.SearchFile(searchFolder, aparFiles[i], aplFiles[i], delay, SearchType.MainSearch, BuildType.externalCalculations);
             }
         }
 
