@@ -2429,8 +2429,8 @@ namespace MaxQuant2.Features
         public static void FindLabelPartnersMulti(MaxQuantParams mqpar, GroupParams param, int maxTolerance,
             IRawFileLayer rawFile, IPeakListLayer peakList, bool sim, string tmpFile)
         {
-            // Simulated data uses a fixed 2 ppm isotope tolerance.
-            var tolerance = new Tolerance(sim ? 2.0 : param.msInstrument.IsotopePpmTol, Unit.Ppm);
+            // SIM scans use a fixed isotope tolerance of 2 ppm (simPpm).
+            var tolerance = new Tolerance(sim ? MaxQuantConstants.simPpm : param.msInstrument.IsotopePpmTol, Unit.Ppm);
             switch (param.multiplicity)
             {
                 case 2:
