@@ -62,7 +62,7 @@ namespace Tests
 			{
 				form.Show();
 				form.LoadParameterFile(parFile);
-				form.ExperimentPanel.SetSettings(1, new ExperimentSetting { QcTemplate = QcTemplate.phospho, columnlength = 25 });
+				form.ExperimentPanel.SetSettings(1, new ExperimentSetting { QcTemplate = QcTemplate.phospho, columnlength = 25, startWith = MaxQuant2.QcModel.Chromatography.StartWith.SampleLoad });
 				form.SaveParameterFile(parFile);
 			}
 			// A longer table left beside the raw file by an earlier run.
@@ -95,6 +95,7 @@ namespace Tests
 			}
 			Assert.NotEqual(Cell("Raw file", "run0.raw", "Peptide Sequences Identified"), Cell("Raw file", "run1.raw", "Peptide Sequences Identified"));
 			Assert.Equal("25", Cell("rawfile", "0-1", "Column length [cm]"));
+			Assert.Equal("SampleLoad", Cell("rawfile", "0-1", "Startwith"));
 			// Each bar chart is an image; the six whose figures are above zero in this run show
 			// their bars in the first colour, pure blue.
 			PdfReader pdf = new PdfReader(Path.Combine(folder, "combined", "qc.pdf"));

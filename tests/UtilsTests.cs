@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using Utils.Num.Classification;
 using Utils.Util;
@@ -73,6 +75,16 @@ namespace Tests
 			Assert.Equal(1, model.PredictClass(new[] { 4.8, 5.1 }));
 			Assert.Equal(0, model.PredictClass(new[] { 0.2, 0.0 }));
 			Assert.Null(knn.CheckInput(x, y, 2));
+			// Both kinds of model file read back as written.
+			string path = Path.GetTempFileName();
+			foreach (ClassificationModel written in new[] { model, new LinearClassificationModel(new[] { new[] { 1.0, 0.0 }, new[] { 0.0, 1.0 } }, new[] { 0.0, 0.5 }) })
+			{
+				written.Write(path);
+				Assert.Equal(written.PredictStrength(new[] { 4.8, 5.1 }), ClassificationModel.Read(path).PredictStrength(new[] { 4.8, 5.1 }));
+			}
+			// A file holding anything else is refused before it is built.
+			using (Stream stream = File.Create(path)) new BinaryFormatter().Serialize(stream, new Version(1, 2));
+			Assert.Throws<SerializationException>(() => ClassificationModel.Read(path));
 		}
 
 		[Fact]

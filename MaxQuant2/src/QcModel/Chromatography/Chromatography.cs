@@ -84,7 +84,7 @@ namespace MaxQuant2.QcModel.Chromatography {
         /// Startwith is stored as its integer value in the StartWith attribute.
         /// </summary>
         [XmlAttribute("StartWith")]
-        protected int StartWith {
+        public int StartWith {
             get { return (int) Startwith; }
             set { Startwith = (StartWith) value; }
         }

@@ -2,6 +2,7 @@ using BasicLib.Util;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 namespace Utils.Num.Classification
@@ -43,9 +44,30 @@ namespace Utils.Num.Classification
         {
             Stream inputStream = File.Open(filePath, FileMode.Open);
             BinaryFormatter bFormatter = new BinaryFormatter();
+            bFormatter.Binder = new ModelBinder();
             ClassificationModel result = (ClassificationModel)bFormatter.Deserialize(inputStream);
             inputStream.Close();
             return result;
+        }
+
+        /// <summary>
+        /// Lets a model file create only the model classes that Write stores and the arrays they hold.
+        /// </summary>
+        private class ModelBinder : SerializationBinder
+        {
+            private static readonly Type[] modelTypes = { typeof(KnnClassificationModel), typeof(LinearClassificationModel), typeof(double[]), typeof(double[][]), typeof(int[]), typeof(int[][]) };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                foreach (Type type in modelTypes)
+                {
+                    if (type.FullName == typeName)
+                    {
+                        return type;
+                    }
+                }
+                throw new SerializationException("A model file cannot hold " + typeName + ".");
+            }
         }
     }
 }
