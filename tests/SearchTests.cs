@@ -195,6 +195,16 @@ namespace Tests
 			var steps = new PossibleSteps(si, new DenovoScores(groupParams, false, 100.0, 0.035, new MaxQuantParams {fixedModifications = new string[0]})[0]);
 			// The lone peak is b1, the P from the N-terminus.
 			Assert.Equal(new[] { 0 }, steps.firstOneStepTargets);
+			// A b path from the P onto b1 that ends with a K at the C-terminus earns trypsin's bonus.
+			si.peptideMassError = double.NaN;
+			var ds = new DenovoScore(new double[0][], new string[0][], new[] { new[] { residue['P'] } }, new[] { new[] { "P" } },
+				new[] { new[] { residue['K'] } }, new[] { new[] { "K" } }, new double[0][], new string[0][], new int[0][][], 0, 0, 0, 0, 0);
+			var path = new SequencePath(0, 1.0, 0, false, false);
+			path.AddLast(0, 1.0, 0, false, false);
+			path.CalcAdditionalScores(si, steps, ds, new Dictionary<Tuple<int, int>, int[][][]>(), new Enzyme[0], EnzymeMode.Normal, 1.0);
+			double withoutEnzyme = path.TotalScore;
+			path.CalcAdditionalScores(si, steps, ds, new Dictionary<Tuple<int, int>, int[][][]>(), new[] { Tables.ToEnzyme("Trypsin") }, EnzymeMode.Normal, 1.0);
+			Assert.Equal(Math.Log10(1.05), path.TotalScore - withoutEnzyme, 9);
 		}
 
 		[Fact]

@@ -100,6 +100,23 @@ namespace Tests
 		}
 
 		[Fact]
+		public void APeptideIsCutOnlyByTheEnzymeSetsThatYieldIt()
+		{
+			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tabletests_cuts" + Path.GetRandomFileName())).FullName;
+			string fasta = Path.Combine(folder, "p.fasta");
+			File.WriteAllText(fasta, ">P1 one\nPEPTIDEKAAAAAAR\n");
+			var proteins = new ProteinSet(folder, new[] { fasta }, new[] { ">([^ ]*)" }, null, null, null, false, false);
+			var mqpar = new MaxQuant2.Basic.MaxQuantParams { decoyMode = "revert", fixedModifications = new string[0], groups = new[] {
+				new MaxQuant2.Basic.GroupParams { enzymes = new[] { "Trypsin" } }, new MaxQuant2.Basic.GroupParams { enzymes = new[] { "AspN" } } } };
+			var enzymes = new[] { new BasicLib.Data.EquatableArray<string>(new[] { "Trypsin" }), new BasicLib.Data.EquatableArray<string>(new[] { "AspN" }) };
+			var cdata = new MaxQuant2.Data.CombinedData(folder, false) { AllEnzymes = enzymes };
+			var peptide = ProteinProcessing.CreatePeptides(new[] { new TmpProteinGroup(new[] { "P1" }, new[] { "PEPTIDEK" }) }, mqpar, proteins, cdata)[0];
+			// Trypsin yields PEPTIDEK; AspN, which cuts before D, does not.
+			Assert.Equal(0, peptide.GetMissedCleavages(enzymes[0]));
+			Assert.Equal(-1, peptide.GetMissedCleavages(enzymes[1]));
+		}
+
+		[Fact]
 		public void OfProteinsWithEqualPeptideCountsTheLongerLeadsTheGroup()
 		{
 			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tabletests_lead" + Path.GetRandomFileName())).FullName;

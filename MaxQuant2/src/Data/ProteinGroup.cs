@@ -134,10 +134,10 @@ namespace MaxQuant2.Data
 
         /// <summary>
         /// Collects every distinct peptide from digesting the protein under each parameter group's
-        /// enzyme settings. Decoy peptides are passed through the decoy strategy first, so they
-        /// compare against the stored sequences.
+        /// enzyme settings, or only of the groups that use the given enzymes. Decoy peptides are
+        /// passed through the decoy strategy first, so they compare against the stored sequences.
         /// </summary>
-        public static HashSet<string> GetAllPeptides(Protein p, MaxQuantParams mqpar)
+        public static HashSet<string> GetAllPeptides(Protein p, MaxQuantParams mqpar, IEnumerable<Enzyme> enzymes = null)
         {
             var decoyStrategy = mqpar.GetDecoyStrategy();
             var allPeptides = new HashSet<string>();
@@ -148,6 +148,7 @@ namespace MaxQuant2.Data
             };
             foreach (var group in mqpar.groups)
             {
+                if (enzymes != null && !Tables.ToEnzymes(group.enzymes).SequenceEqual(enzymes)) continue;
                 // Specific digestion is given no practical length cap, while other enzyme modes
                 // are capped by maxPeptideLengthForUnspecificSearch.
                 p.Digest(group.enzymeMode, mqpar.minPepLen, group.enzymeMode != EnzymeMode.Specific ? mqpar.maxPeptideLengthForUnspecificSearch : 65535, group.maxMissedCleavages, Tables.ToEnzymes(group.enzymes), action);

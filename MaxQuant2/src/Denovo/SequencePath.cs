@@ -676,7 +676,7 @@ namespace MaxQuant2.Denovo
 				return null;
 			if (isTwoStepEnd)
 				return resolvedTwoStepEnd != null ? ds.aalett[resolvedTwoStepEnd.aaind2] : ds.dilett[aaIndEnd];
-			return isYEnd ? ds.aalettCterm[aaIndEnd] : ds.aalettNterm[aaIndEnd];
+			return isYEnd ? ds.aalettNterm[aaIndEnd] : ds.aalettCterm[aaIndEnd];
 		}
 
 		private string[] GetFirstAa(DenovoScore ds)

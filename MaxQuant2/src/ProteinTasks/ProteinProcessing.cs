@@ -273,7 +273,7 @@ namespace MaxQuant2.ProteinTasks
         {
             // With no enzyme the peptide is always treated as cut.
             if (enzyme == null) return true;
-            var pepSeqs = ProteinGroup.GetAllPeptides(p, mqpar);
+            var pepSeqs = ProteinGroup.GetAllPeptides(p, mqpar, enzyme.Cast<Enzyme>());
             return pepSeqs.Contains(pepSeq);
         }
 
