@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using MaxQuant2.Basic;
 using MaxQuant2.Data;
 using MaxQuant2.Features;
@@ -96,6 +98,27 @@ namespace Tests
 			var read = new Peak(new BinaryReader(stream));
 			Assert.Equal(peak.ScanIndex, read.ScanIndex);
 			Assert.Equal(peak.CenterMz, read.CenterMz);
+		}
+
+		/// <summary>
+		/// A peak list whose peak i lies at 500 + i isotope spacings of charge 2.
+		/// </summary>
+		private class IsotopePeakList : RealProxy
+		{
+			public IsotopePeakList() : base(typeof(IPeakListLayer)) { }
+			public override IMessage Invoke(IMessage msg)
+			{
+				double mz = 500 + 0.50167 * (int)((IMethodCallMessage)msg).Args[0];
+				return new ReturnMessage(new Peak(new[] { 3, 4 }, new[] { mz, mz }, new[] { mz, mz }, new[] { mz, mz }, new[] { 1f, 2f }, 0.01f), null, 0, null, (IMethodCallMessage)msg);
+			}
+		}
+
+		[Fact]
+		public void MassErrorOfAClusterBelowTheMonoisotopeTakesAllItsPeaks()
+		{
+			var layer = (IPeakListLayer)new IsotopePeakList().GetTransparentProxy();
+			var clusters = new[] { new IsotopeCluster(new[] { 0, 1 }, 2, -3) };
+			Assert.InRange(MassCalc.GetMassErrorEstimate(new[] { 0 }, new[] { -3 }, new double[1], clusters, layer), 0, 0.01);
 		}
 
 		[Fact]

@@ -77,8 +77,8 @@ namespace MaxQuant2.Features {
             return peaksH;
         }
         /// <summary>
-        /// This applies the same below-monoisotope skip as the first pass, so the fallback pass can
-        /// ask for peaks that were never loaded here.
+        /// Every member is taken, also those below the monoisotope, because the fallback pass uses
+        /// them when no member lies at or above it.
         /// </summary>
         private static IEnumerable<int> GetAllPeakIndices(IList<int> isoClusterIndices, IList<IsotopeCluster> isotopeClusters, IList<int> isotopePatternStart) {
             List<int> peakIndices = new List<int>();
@@ -86,7 +86,6 @@ namespace MaxQuant2.Features {
                 if (isoClusterIndices[i] < 0) continue;
                 IsotopeCluster clust = isotopeClusters[isoClusterIndices[i]];
                 for (int j = 0; j < clust.Count; j++) { // j=0 is mono iso!!!                   
-                    if (j + isotopePatternStart[i] < 0) continue;
                     peakIndices.Add(clust.Members[j]);       
                 }
             }
