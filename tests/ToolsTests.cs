@@ -137,6 +137,73 @@ namespace Tests
 		}
 
 		[Fact]
+		public void UniprotSequenceExtractorListsTheSpeciesAndKeepsTheRecordsWritten()
+		{
+			string folder = NewFolder();
+			string species = Path.Combine(FileUtils.executablePath, "conf", "spSpecies.txt");
+			File.Delete(species);
+			string sp = Path.Combine(folder, "sp.fasta"), tr = Path.Combine(folder, "tr.fasta");
+			File.WriteAllLines(sp, new[] { ">sp|P1|A_HUMAN A OS=Homo sapiens GN=A PE=1", "MKA", ">sp|P2|B_MOUSE B OS=Mus musculus GN=B PE=1", "MKB" });
+			File.WriteAllLines(tr, new[] { ">tr|Q1|Q1_HUMAN Q OS=Homo sapiens GN=Q PE=4", "MKQ" });
+			try
+			{
+				using (MainForm main = new MainForm())
+				{
+					main.Show();
+					UniprotSequenceExtractionForm form = OpenTool<UniprotSequenceExtractionForm>(main, "Uniprot sequence extractor...");
+					Func<string, Control> control = name => form.Controls.Find(name, true)[0];
+					control("spTextBox").Text = sp;
+					control("trTextBox").Text = control("spliceTextBox").Text = tr;
+					control("outputFolderTextBox").Text = folder;
+					TableView view = (TableView)control("tableView1");
+					// Each task ends in a message box, which is closed as a user would.
+					Timer closer = new Timer { Interval = 100 };
+					closer.Tick += (s, e) =>
+					{
+						foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList()) f.Close();
+					};
+					closer.Start();
+					Action<string> run = name =>
+					{
+						((Button)control(name)).PerformClick();
+						DateTime end = DateTime.Now.AddSeconds(60);
+						while (!control(name).Enabled && DateTime.Now < end)
+						{
+							Application.DoEvents();
+							System.Threading.Thread.Sleep(20);
+						}
+					};
+					// With no species file yet, the update fills the table.
+					run("updateSpeciesButton");
+					Assert.Equal(2, view.RowCount);
+					// An output folder or a TrEMBL file that is gone stops the run, the latter after the
+					// Swiss-Prot records, which are kept; the form can be used again.
+					view.SetSelectedRowsAndMove(new[] { 0 });
+					control("outputFolderTextBox").Text = Path.Combine(folder, "gone");
+					run("startButton");
+					Assert.True(control("startButton").Enabled);
+					control("outputFolderTextBox").Text = folder;
+					control("trTextBox").Text = Path.Combine(folder, "gone.fasta");
+					run("startButton");
+					Assert.True(control("startButton").Enabled);
+					// So does an update, which leaves the table as it was.
+					run("updateSpeciesButton");
+					closer.Stop();
+					Assert.True(control("updateSpeciesButton").Enabled);
+					Assert.Equal(2, view.RowCount);
+					// The tool's window stays open after the main window; closed, it leaves no table behind.
+					form.Dispose();
+				}
+				Assert.Equal(new[] { "#>.*\\|(.*)\\|", ">sp|P1|A_HUMAN A OS=Homo sapiens GN=A PE=1", "MKA" },
+					File.ReadAllLines(Directory.GetFiles(folder, "Uniprot.*").Single()));
+			}
+			finally
+			{
+				File.Delete(species);
+			}
+		}
+
+		[Fact]
 		public void ConvertRawFilesWritesSpectraThatReadBack()
 		{
 			string folder = NewFolder();

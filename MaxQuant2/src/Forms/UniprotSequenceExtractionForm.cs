@@ -131,42 +131,58 @@ namespace MaxQuant2.Forms
         /// </summary>
         private void UpdateList()
         {
-            var spMap = GetSpeciesMap(spTextBox.Text);
-            var trMap = GetSpeciesMap(trTextBox.Text);
-            var spliceMap = GetSpeciesMap(spliceTextBox.Text);
-            // This is the union of species across the three files, sorted with duplicates removed.
-            // A species found in any one file gets a row.
-            var allKeys = ArrayUtils.Concat(ArrayUtils.Concat(ArrayUtils.GetKeys(spMap), ArrayUtils.GetKeys(trMap)), ArrayUtils.GetKeys(spliceMap));
-            allKeys = ArrayUtils.UniqueValuesSorted(allKeys);
-            string filepath = FileUtils.executablePath + "\\conf\\spSpecies.txt";
-            if (File.Exists(filepath)) File.Delete(filepath);
-            var sw = new StreamWriter(filepath);
-            // FillTable skips this header line and reads the columns by position, so the column
-            // order here must stay the same as there.
-            sw.WriteLine("Species\tSwiss-Prot\tTrEMBL\tSplice var\tTotal");
-            foreach (string sp in allKeys)
+            // A file that fails to parse ends the update with its error, and the table stays as it was.
+            string message = "Done.";
+            try
             {
-                int sum = 0;
-                var sb = new StringBuilder(sp + "\t");
-                // A species missing from a file counts as 0 for that column. Total is the sum of
-                // the three counts.
-                int sps = spMap.ContainsKey(sp) ? spMap[sp] : 0;
-                sb.Append(sps);
-                sum += sps;
-                sb.Append("\t");
-                int trs = trMap.ContainsKey(sp) ? trMap[sp] : 0;
-                sb.Append(trs);
-                sum += trs;
-                sb.Append("\t");
-                int spls = spliceMap.ContainsKey(sp) ? spliceMap[sp] : 0;
-                sb.Append(spls);
-                sum += spls;
-                sb.Append("\t");
-                sb.Append(sum);
-                sw.WriteLine(sb);
+                var spMap = GetSpeciesMap(spTextBox.Text);
+                var trMap = GetSpeciesMap(trTextBox.Text);
+                var spliceMap = GetSpeciesMap(spliceTextBox.Text);
+                // This is the union of species across the three files, sorted with duplicates removed.
+                // A species found in any one file gets a row.
+                var allKeys = ArrayUtils.Concat(ArrayUtils.Concat(ArrayUtils.GetKeys(spMap), ArrayUtils.GetKeys(trMap)), ArrayUtils.GetKeys(spliceMap));
+                allKeys = ArrayUtils.UniqueValuesSorted(allKeys);
+                string filepath = FileUtils.executablePath + "\\conf\\spSpecies.txt";
+                if (File.Exists(filepath)) File.Delete(filepath);
+                var sw = new StreamWriter(filepath);
+                // FillTable skips this header line and reads the columns by position, so the column
+                // order here must stay the same as there.
+                sw.WriteLine("Species\tSwiss-Prot\tTrEMBL\tSplice var\tTotal");
+                foreach (string sp in allKeys)
+                {
+                    int sum = 0;
+                    var sb = new StringBuilder(sp + "\t");
+                    // A species missing from a file counts as 0 for that column. Total is the sum of
+                    // the three counts.
+                    int sps = spMap.ContainsKey(sp) ? spMap[sp] : 0;
+                    sb.Append(sps);
+                    sum += sps;
+                    sb.Append("\t");
+                    int trs = trMap.ContainsKey(sp) ? trMap[sp] : 0;
+                    sb.Append(trs);
+                    sum += trs;
+                    sb.Append("\t");
+                    int spls = spliceMap.ContainsKey(sp) ? spliceMap[sp] : 0;
+                    sb.Append(spls);
+                    sum += spls;
+                    sb.Append("\t");
+                    sb.Append(sum);
+                    sw.WriteLine(sb);
+                }
+                sw.Close();
+                // The table is filled again from the file just written.
+                this.Invoke(new Action(() =>
+                {
+                    ITableModel table = CreateTable();
+                    FillTable((IDataTable)table);
+                    tableView1.TableModel = table;
+                }));
             }
-            sw.Close();
-            this.Invoke(new Action(() => MessageBox.Show("Done.")));
+            catch (Exception ex)
+            {
+                message = ex.Message;
+            }
+            this.Invoke(new Action(() => MessageBox.Show(message)));
             this.Invoke(new Action(Enable));
         }
 
@@ -220,32 +236,45 @@ namespace MaxQuant2.Forms
             Array.Sort(selSpecies);
             string outFolder = outputFolderTextBox.Text;
             bool singleFile = singleFileCheckBox.Checked;
-            StreamWriter[] writer;
-            if (singleFile)
+            // An output file that can't be created or an input file that fails to parse ends the
+            // run with its error; the records written so far are kept.
+            StreamWriter[] writer = { };
+            string message = "Done.";
+            try
             {
-                writer = new[] { new StreamWriter(outFolder + "\\Uniprot.combined.fasta") };
-                // Every output file starts with this line before any record. It holds a pattern
-                // that captures the text between the first two '|' characters of a header.
-                writer[0].WriteLine("#>.*\\|(.*)\\|");
-            }
-            else
-            {
-                writer = new StreamWriter[selSpecies.Length];
-                for (int i = 0; i < writer.Length; i++)
+                if (singleFile)
                 {
-                    string s1 = outFolder + "\\Uniprot." + StringUtil.ReplaceCharactersForFilename(selSpecies[i]) + ".fasta";
-                    writer[i] = new StreamWriter(s1);
-                    writer[i].WriteLine("#>.*\\|(.*)\\|");
+                    writer = new[] { new StreamWriter(outFolder + "\\Uniprot.combined.fasta") };
+                    // Every output file starts with this line before any record. It holds a pattern
+                    // that captures the text between the first two '|' characters of a header.
+                    writer[0].WriteLine("#>.*\\|(.*)\\|");
                 }
+                else
+                {
+                    writer = new StreamWriter[selSpecies.Length];
+                    for (int i = 0; i < writer.Length; i++)
+                    {
+                        string s1 = outFolder + "\\Uniprot." + StringUtil.ReplaceCharactersForFilename(selSpecies[i]) + ".fasta";
+                        writer[i] = new StreamWriter(s1);
+                        writer[i].WriteLine("#>.*\\|(.*)\\|");
+                    }
+                }
+                // Records are written in this order: all Swiss-Prot, then TrEMBL, then splice
+                // variants. The order holds within each output file.
+                ParseFile(spTextBox.Text, writer, selSpecies, singleFile);
+                ParseFile(trTextBox.Text, writer, selSpecies, singleFile);
+                ParseFile(spliceTextBox.Text, writer, selSpecies, singleFile);
             }
-            // Records are written in this order: all Swiss-Prot, then TrEMBL, then splice
-            // variants. The order holds within each output file.
-            ParseFile(spTextBox.Text, writer, selSpecies, singleFile);
-            ParseFile(trTextBox.Text, writer, selSpecies, singleFile);
-            ParseFile(spliceTextBox.Text, writer, selSpecies, singleFile);
-            foreach (var wr in writer)
-                wr.Close();
-            this.Invoke(new Action(() => MessageBox.Show("Done.")));
+            catch (Exception ex)
+            {
+                message = ex.Message;
+            }
+            finally
+            {
+                foreach (var wr in writer)
+                    wr?.Close();
+            }
+            this.Invoke(new Action(() => MessageBox.Show(message)));
             this.Invoke(new Action(Enable));
         }
 
