@@ -240,6 +240,10 @@ namespace Tests
 				double r = double.Parse(table.Single(l => l[0] == protein)[ratio], CultureInfo.InvariantCulture);
 				Assert.InRange(r > 1 ? r : 1 / r, 1.8, 2.2);
 			}
+			// The MS/MS scan of each unpaired feature is taken on its monoisotopic peak.
+			string[][] all = ReadTable(folder, "allPeptides.txt");
+			int type = Array.IndexOf(all[0], "Type"), iso = Array.IndexOf(all[0], "MSMS Isotope Indices");
+			Assert.Equal(new[] { "0" }, all.Where(l => l[type] == "ISO" && l[iso] != "").Select(l => l[iso]).Distinct());
 		}
 
 		/// <summary>

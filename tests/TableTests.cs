@@ -154,6 +154,23 @@ namespace Tests
 		}
 
 		[Fact]
+		public void SimTablesListTheirOwnRows()
+		{
+			string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tabletests_sim" + Path.GetRandomFileName())).FullName;
+			var writer = new DataTableWriterSerializer(Path.Combine(folder, "simScans.txt"), Path.Combine(folder, "simScans.ser"), false);
+			var combined = new MaxQuant2.Data.CombinedData(folder, false) { MsScansTableFilePos = new long[3], AllPeptidesTableFilePos = new long[3], SimPeptidesTableFilePos = new long[0] };
+			SimScansTable.CreateColumns(writer, combined, new MaxQuant2.Basic.MaxQuantParams { Fractions = new[] { short.MaxValue }, Experiments = new[] { "" } });
+			DataRow2 row = writer.NewRow();
+			row["Scan Number"] = 7;
+			writer.AddRow(row);
+			writer.Close();
+			combined.SimScansTableFilePos = writer.GetFilePos();
+			var sim = new SimScansTable("SIM scans", combined);
+			Assert.Equal(new object[] { 7 }, Enumerable.Range(0, sim.RowCount).Select(r => sim.GetEntry(r, 3)));
+			Assert.Equal(0, new SimPeptidesTable("SIM peptides", combined).RowCount);
+		}
+
+		[Fact]
 		public void ATableRejectsATwiceNamedColumn()
 		{
 			var table = new DataTableWriter(Path.GetTempFileName());

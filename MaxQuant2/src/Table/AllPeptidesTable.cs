@@ -412,7 +412,10 @@ namespace MaxQuant2.Table
                     // The position of this cluster among the scan's precursor clusters.
                     // Array.IndexOf gives -1 when it is not among them.
                     precursors[j] = Array.IndexOf(clusterIndices, i);
-                    isotopeIndices[j] = i;
+                    // The isotope number of the member peak the scan was matched to, counted from
+                    // the monoisotopic peak as for multiplets.
+                    isotopeIndices[j] = ic.IsotopePatternStart + Array.FindIndex(ic.Members,
+                        m => peakList.MsmsMatches[m] != null && Array.IndexOf(peakList.MsmsMatches[m], msmsArr[j]) >= 0);
                 }
                 row["MS/MS Count"] = msmsArr.Count;
                 row["MSMS Scan Numbers"] = StringUtils.Concat(";", scanNumbers);

@@ -18,14 +18,14 @@ namespace MaxQuant2.Table
 {
     /// <summary>
     /// Virtual table of SIM peptide features; rows are fetched on demand from the combined data,
-    /// and the row count is fixed at construction from the combined peptide count.
+    /// and the row count is fixed at construction from the SIM peptide count.
     /// </summary>
     public class SimPeptidesTable : VirtualDataTable
     {
         private readonly CombinedData combinedData;
 
         public SimPeptidesTable(string name, CombinedData combinedData)
-            : base(name, "", combinedData.GetAllPeptideCount())
+            : base(name, "", combinedData.GetSimPeptideCount())
         {
             this.combinedData = combinedData;
         }
@@ -153,7 +153,7 @@ namespace MaxQuant2.Table
         /// id keeps counting across files, and each file's SIM scan ids start after the previous
         /// file's SIM scan count. For example, files with 40 and 25 SIM scans get offsets 0 and 40.
         /// </summary>
-        public static void Fill(IDataTable table, MaxQuantParams mqpar)
+        public static void Fill(IDataTable table, CombinedData combinedData, MaxQuantParams mqpar)
         {
             int id = 0;
 
@@ -167,7 +167,7 @@ namespace MaxQuant2.Table
 
                 // Must run before the offset is advanced, because this file's rows use the offset
                 // that was in force before it.
-                FillTable(table, runLayer, ref id, firstSimScanId, param);
+                FillTable(table, runLayer, ref id, firstSimScanId, param, combinedData.MaxMultiplicity);
 
                 firstSimScanId = firstSimScanId + runLayer.RawFileLayer.SimCount;
 
@@ -181,7 +181,7 @@ namespace MaxQuant2.Table
         /// An id is taken for every multiplet, even for one the filter drops. Row ids therefore
         /// stay consecutive per multiplet but can have gaps in the written table.
         /// </summary>
-        public static void FillTable(IDataTable table, RunLayer run, ref int id, int firstSimScanId, GroupParams param)
+        public static void FillTable(IDataTable table, RunLayer run, ref int id, int firstSimScanId, GroupParams param, byte maxMultiplicity)
         {
             PeakListLayer peakListLayer = run.PeakListLayer;
             int n = peakListLayer.MultipletCountSim;
@@ -192,7 +192,7 @@ namespace MaxQuant2.Table
 
                 row["id"] = id++;
 
-                if (FillSimPeptideEvidenceTableRowSilac(i, row, peakListLayer, param, run, firstSimScanId))
+                if (FillSimPeptideEvidenceTableRowSilac(i, row, peakListLayer, param, run, firstSimScanId, maxMultiplicity))
                     table.AddRow(row);
             }
         }
@@ -204,7 +204,7 @@ namespace MaxQuant2.Table
         /// peak.
         /// </summary>
         private static bool FillSimPeptideEvidenceTableRowSilac(int i, DataRow2 row, PeakListLayer peakList,
-                                                             Basic.GroupParams param, RunLayer run, int firstSimScanId)
+                                                             Basic.GroupParams param, RunLayer run, int firstSimScanId, byte maxMultiplicity)
         {
             // The tolerance of 20 is applied relative to the precursor m/z through Delta, so the
             // allowed window grows with m/z.
@@ -344,12 +344,17 @@ namespace MaxQuant2.Table
             }
 
             // Profiles are indexed by label in the same L, M, H order, one array per label. Each
-            // array is written out as a list separated by ";".
+            // array is written out as a list separated by ";". In a combined set of higher
+            // multiplicity no plain "Intensities" column exists, so an unlabeled group writes its
+            // profile under "Intensities L".
             float[][] profiles = multiplet.Profiles;
             switch (param.multiplicity)
             {
                 case 1: // L
-                    row["Intensities"] = StringUtils.Concat(";", profiles[0]);
+                    if (maxMultiplicity == 1)
+                        row["Intensities"] = StringUtils.Concat(";", profiles[0]);
+                    else
+                        row["Intensities L"] = StringUtils.Concat(";", profiles[0]);
                     break;
                 case 2: // L, H
                     row["Intensities L"] = StringUtils.Concat(";", profiles[0]);

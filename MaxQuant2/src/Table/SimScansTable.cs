@@ -21,7 +21,7 @@ namespace MaxQuant2.Table
         private readonly CombinedData combinedData;
 
         public SimScansTable(string name, CombinedData combinedData)
-            : base(name, "", combinedData.GetMsScansTableCount())
+            : base(name, "", combinedData.GetSimScansTableCount())
         {
             this.combinedData = combinedData;
         }

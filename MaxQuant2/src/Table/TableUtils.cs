@@ -462,7 +462,7 @@ namespace MaxQuant2.Table
             string nameSer = serFolder + "\\simPeptides.ser";
             DataTableWriterSerializer table = new DataTableWriterSerializer(nameTxt, nameSer, mqpar.verboseColumnHeaders);
             SimPeptidesTable.CreateColumns(table, combData);
-            SimPeptidesTable.Fill(table, mqpar);
+            SimPeptidesTable.Fill(table, combData, mqpar);
             table.Close();
             combData.SimPeptidesTableFilePos = table.GetFilePos();
             combData.WriteSimPeptidesTableFilePos();
