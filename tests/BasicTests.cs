@@ -66,6 +66,17 @@ namespace Tests
 		}
 
 		[Fact]
+		public void LabileCrossLinkWithoutGeneNamesIsUnassigned()
+		{
+			var peakList = new PeakListLayer("crosslink") { IsotopeClusters = new[] { new IsotopeCluster(new[] { 0 }, 2, 0) } };
+			var set = new PseudoMs3FragmentSet { fragments = new[] { new PseudoMs3Fragment { Sequence = "AKR" },
+				new PseudoMs3Fragment { Sequence = "LKEK", GeneNames = new[] { "ALB" } } } };
+			var evidence = new PseudoMs3LabileCrosslinker.CrosslinkEvidence(new PseudoMs3Hit(), set, peakList, null);
+			Assert.Equal(PseudoMs3LabileCrosslinker.LinkerType.Unassigned, evidence.LinkType);
+			Assert.Equal("ALB-", evidence.CompleteGeneNames);
+		}
+
+		[Fact]
 		public void CentroidOfAProfilePeakIsItsTop()
 		{
 			// A Gaussian profile around m/z 500.25 sampled every 0.01; the top of the parabola

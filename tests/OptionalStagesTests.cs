@@ -100,6 +100,25 @@ namespace Tests
 		}
 
 		[Fact]
+		public void RealTimeClusterIsSequencedOnlyWhenAMemberWas()
+		{
+			double[] mz = { 500.0, 500.5 };
+			float[] intens = { 100f, 50f };
+			var centroids = new MaxQuant2.Realtime.RealTimeCentroidList(mz, intens, new float[2], new float[2]);
+			var peaks = new[] { new MaxQuant2.Realtime.RealTimePeak(), new MaxQuant2.Realtime.RealTimePeak() };
+			peaks[0].Grow(0, 0, centroids);
+			peaks[1].Grow(0, 1, centroids);
+			var cluster = new MaxQuant2.Realtime.RealTimeIsotopeCluster(new[] { 0, 1 }, 2);
+			var list = new MaxQuant2.Realtime.RealTimePeakList();
+			list.AddIso(cluster, -1, -1, mz, new float[2], peaks, intens, new List<double> { 1 }, 0, MaxQuant2.Realtime.RealTimeTargetingMode.Sequenced);
+			peaks[1].Sequenced = true;
+			peaks[1].SequenceCount = 1;
+			list.AddIso(cluster, -1, -1, mz, new float[2], peaks, intens, new List<double> { 1 }, 0, MaxQuant2.Realtime.RealTimeTargetingMode.Sequenced);
+			Assert.False(list.IsSequenced(0));
+			Assert.True(list.IsSequenced(1));
+		}
+
+		[Fact]
 		public void ReporterIonRunQuantifiesTheReporterPeaks()
 		{
 			// 6plex TMT: the peptides of P1 carry reporter peaks rising 1:2:...:6, those of P2 falling 6:5:...:1.

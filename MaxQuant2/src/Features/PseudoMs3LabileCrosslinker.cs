@@ -766,8 +766,10 @@ namespace MaxQuant2.Features
 			{
 				get
 				{
+					string geneNameA = GeneNamesA.Length > 0 ? GeneNamesA[0] : "";
+					string geneNameB = GeneNamesB.Length > 0 ? GeneNamesB[0] : "";
 					return SequenceA.Length > SequenceB.Length ?
-						GeneNamesA[0] + "-" + GeneNamesB[0] : GeneNamesB[0] + "-" + GeneNamesA[0];
+						geneNameA + "-" + geneNameB : geneNameB + "-" + geneNameA;
 				}
 			}
 
@@ -829,8 +831,10 @@ namespace MaxQuant2.Features
 						Tables.ToEnzymes(enzymes), 0, false).Length - 1;
 				}
 
-				// Intra- versus inter-protein is decided only by equality of the first gene names.
-				LinkType = GeneNamesA[0].CompareTo(GeneNamesB[0]) == 0 ? LinkerType.IntraProtein : LinkerType.InterProtein;
+				// Intra- versus inter-protein is decided only by equality of the first gene names;
+				// without a gene name on either side the type stays unassigned.
+				LinkType = GeneNamesA.Length == 0 || GeneNamesB.Length == 0 ? LinkerType.Unassigned :
+					GeneNamesA[0].CompareTo(GeneNamesB[0]) == 0 ? LinkerType.IntraProtein : LinkerType.InterProtein;
 				Reverse = false;
 				Contaminant = false;
 			}

@@ -242,9 +242,9 @@ namespace MaxQuant2.Realtime
             silacIndex.Add(silacInd);
             whichSilac.Add(whichSil);
             bool seq = false;
-            // sequenced becomes true as soon as any member has been sequenced fewer than twice.
+            // sequenced becomes true as soon as any member has been sequenced.
             foreach (int temp in ic.Members)
-                if (peaks[temp].SequenceCount < 2)
+                if (peaks[temp].Sequenced)
                 {
                     seq = true;
                     break;

@@ -29,9 +29,9 @@ namespace MaxQuant2.Realtime
             this.isotopeClusterIndex1 = pair.Index1;
             this.isotopeClusterIndex2 = pair.Index2;
             this.aaCounts = pair.LabelCounts;
-            // A single pair stores its counts in slot 1 of _aaCountsAll. The other slots stay
-            // null.
-            _aaCountsAll[1] = pair.LabelCounts;
+            // A single pair of the first and second clusters stores its counts in slot 0 of
+            // _aaCountsAll, as in the three-pair constructor. The other slots stay null.
+            _aaCountsAll[0] = pair.LabelCounts;
             this.silacTimeCorr = (float)pair.TimeCorrelation;
         }
 
