@@ -104,6 +104,44 @@ namespace Tests
 			}
 		}
 
+		[Fact]
+		public void LegendKeepsEachHitsCellsInItsRowAndColumnAndOpensTheClickedHit()
+		{
+			Spectra noHits = MadeUpSpectra(), hits = MadeUpSpectra();
+			PeptideHit first = new PeptideHit("PEPTIDE", 2) { Score = 50, ProteinIDs = new[] { "P1" } };
+			PeptideHit second = new PeptideHit("PEPTIDEK", 2) { Score = 80, GeneNames = new[] { "G2" } };
+			hits.Hits.AddRange(new[] { first, second, new PeptideHit("PEPTIDER", 2) { ProteinIDs = new[] { "P3" } } });
+			hits.RawFilePath = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "legend" + Path.GetRandomFileName())).FullName, "run.raw");
+			hits.ScanNumber = 2;
+			File.WriteAllLines(hits.RawFilePath, new[] { "S 1 1 0.5", "400.2 1000", "S 2 2 0.6 400.2 2", "120.1 50" });
+			SpectrumHeader header = new SpectrumHeader { Size = new Size(800, 60) };
+			Action<int> click = y => typeof(Control).GetMethod("OnMouseClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+				.Invoke(header, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 5, y, 0) });
+			click(5);
+			// Null entries and spectra without hits add no rows.
+			header.Spectra = new List<Spectra> { null, noHits, hits };
+			System.Reflection.FieldInfo field = typeof(SpectrumHeader).GetField("matrix", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+			Control[,] matrix = (Control[,]) field.GetValue(header);
+			string[] headers = Enumerable.Range(0, matrix.GetLength(0)).Select(x => matrix[x, 0].Text).ToArray();
+			Assert.Equal(new[] { null, "G2", null }, new[] { 1, 2, 3 }.Select(y => matrix[Array.IndexOf(headers, "Gene names"), y]?.Text));
+			Assert.Equal(new[] { "P1", null, "P3" }, new[] { 1, 2, 3 }.Select(y => matrix[Array.IndexOf(headers, "Uniprot"), y]?.Text));
+			for (int x = 0; x < matrix.GetLength(0); x++)
+				for (int y = 1; y < matrix.GetLength(1); y++)
+					Assert.True(matrix[x, y] == null || matrix[x, y].Location == new Point(matrix[x, 0].Left, matrix[0, y].Top));
+			// The second row opens the second hit.
+			click(matrix[0, 2].Top + 1);
+			Form info = Application.OpenForms.Cast<Form>().Single(f => f.Text == "Peptide info");
+			Assert.Same(second, typeof(InformationPanel).GetField("pepHit", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(info.Controls[0]));
+			info.Dispose();
+			// The legend can shrink again, and spectra without hits clear it.
+			header.Width = 300;
+			Assert.Equal(300, header.Width);
+			header.Spectra = new List<Spectra> { noHits };
+			Assert.Null(field.GetValue(header));
+			click(matrix[0, 1].Top + 1);
+			Assert.Empty(Application.OpenForms.Cast<Form>().Where(f => f.Text == "Peptide info"));
+		}
+
 		private static IEnumerable<T> Find<T>(Control control) where T : Control
 		{
 			return control.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : new T[0]).Concat(Find<T>(c)));

@@ -760,11 +760,12 @@ namespace ViewerImpl.Forms {
         Invalidate();
         return;
       }
+      Dictionary<string, float[,]> buffer = valuesBuffer;
       if (gridValues != null) {
         gridValues.Abort();
         gridValues = null;
       }
-      gridValues = new GridValues(RunLayer,
+      GridValues grid = gridValues = new GridValues(RunLayer,
         ZoomYMin,
         (ZoomYMax - ZoomYMin) / height,
         height,
@@ -775,13 +776,16 @@ namespace ViewerImpl.Forms {
         visibleData,
         Positive,
         RecalMasses, RecalTimes);
-      gridValues.Start();
-      // values is taken from the GridValues object right after Start. Invalidate then requests a
-      // repaint, and the grid is cached under the raw file path.
-      values = gridValues.Values;
+      grid.Start();
+      // values is taken from this thread's GridValues object once Start has computed it. A grid
+      // that was aborted, or whose zoom, size or data changed meanwhile (which replaces the cache),
+      // is dropped. Invalidate then requests a repaint, and the grid is cached under the raw file
+      // path.
+      if (grid.Values == null || buffer != valuesBuffer) { return; }
+      values = grid.Values;
       InvalidateImage();
       Invalidate();
-      valuesBuffer[Run.RawFilePath] = values;
+      buffer[Run.RawFilePath] = values;
     }
 
     public void Select(int x1, int x2, int y1, int y2, bool add, int width, int height) {

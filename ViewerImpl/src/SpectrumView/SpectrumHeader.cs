@@ -158,17 +158,17 @@ namespace ViewerImpl.SpectrumView
                     {
                         m[xx, yy].Location = new Point(x, y);
                         m[xx, yy].Size = new Size(newMaxW[xx], newMaxH);
-                        // Null cells add no width, so the cells after a hole in a row move left.
-                        x += newMaxW[xx];
                     }
+                    // Null cells still take their column's width, so later cells stay under their headers.
+                    x += newMaxW[xx];
                 }
                 y += newMaxH;
                 x = 0;
             }
 
             // The minimum height is rows times row height, so the parent can scroll instead of
-            // clipping rows.
-            this.MinimumSize = new Size(Math.Max(this.Width, newMaxW.Sum()), m.GetLength(1) * newMaxH);
+            // clipping rows. The width stays free, as the columns shrink to share it.
+            this.MinimumSize = new Size(0, m.GetLength(1) * newMaxH);
         }
 
         protected override void OnPaintBackground(PaintEventArgs e)
@@ -220,12 +220,12 @@ namespace ViewerImpl.SpectrumView
         /// <summary>
         /// Columns are optional. Peptide, raw file, scan and method appear when they have entries.
         /// Score, mass, gene names and Uniprot appear only when there is at least one hit. The
-        /// matrix is built only when peptideCount &gt; 0; otherwise the previous matrix stays.
+        /// matrix is built only when peptideCount &gt; 0; otherwise it is cleared.
         /// </summary>
         private void Init()
         {
             //X: Col labels, Y: peptide num
-            int peptideCount = spectra.Sum(x => x.Hits.Count);
+            int peptideCount = spectra.Sum(x => x == null ? 0 : x.Hits.Count);
 
             Dictionary<Control, List<Control>> controlDictionary = new Dictionary<Control, List<Control>>();
 
@@ -376,14 +376,13 @@ namespace ViewerImpl.SpectrumView
                         continue;
                     foreach (PeptideHit hit in tmp.Hits)
                     {
-                        // Hits without gene names add no cell. This column can then be shorter
-                        // than the others, and its entries move up out of line with their
-                        // peptides.
-                        if (hit.GeneNames != null && hit.GeneNames.Length > 0)
-                            controlList.Add(CreateControl(StringUtils.Concat(";", hit.GeneNames), ContentAlignment.TopLeft, false));
+                        // Hits without gene names add an empty cell, so the entries stay in line
+                        // with their peptides.
+                        controlList.Add(hit.GeneNames != null && hit.GeneNames.Length > 0 ?
+                            CreateControl(StringUtils.Concat(";", hit.GeneNames), ContentAlignment.TopLeft, false) : null);
                     }
                 }
-                if (controlList.Count > 0)
+                if (controlList.Any(c => c != null))
                     controlDictionary.Add(control, controlList);
                 # endregion
 
@@ -398,11 +397,11 @@ namespace ViewerImpl.SpectrumView
                         continue;
                     foreach (PeptideHit hit in tmp.Hits)
                     {
-                        if (hit.ProteinIDs != null && hit.ProteinIDs.Length > 0) 
-                            controlList.Add(CreateControl(StringUtils.Concat(";", hit.ProteinIDs), ContentAlignment.TopLeft, false));
+                        controlList.Add(hit.ProteinIDs != null && hit.ProteinIDs.Length > 0 ?
+                            CreateControl(StringUtils.Concat(";", hit.ProteinIDs), ContentAlignment.TopLeft, false) : null);
                     }
                 }
-                if (controlList.Count > 0)
+                if (controlList.Any(c => c != null))
                     controlDictionary.Add(control, controlList);
                 # endregion
 
@@ -437,6 +436,8 @@ namespace ViewerImpl.SpectrumView
 
                 this.ResizeMatrix();
             }
+            else
+                this.matrix = null;
         }
 
         #region Implementation of ICloneable
@@ -487,11 +488,26 @@ namespace ViewerImpl.SpectrumView
 
         private void MouseDoubleClickEvent(object sender, MouseEventArgs e)
         {
+            if (this.matrix == null)
+                return;
+            // Row 0 holds the headers; row r below it shows the r-th hit counted across all spectra.
+            int k = e.Y / this.matrix[0, 0].Height - 1;
+            Spectra clicked = null;
+            foreach (Spectra s in spectra.Where(x => x != null))
+            {
+                if (k >= 0 && k < s.Hits.Count)
+                {
+                    clicked = s;
+                    break;
+                }
+                k -= s.Hits.Count;
+            }
+            if (clicked == null)
+                return;
             if (this.info != null)
                 info.Dispose();
-            // The info window always shows the first hit of the first spectrum, whichever cell was
-            // clicked. It throws if that spectrum has no hits.
-            InformationPanel panel = new InformationPanel(spectra.First(), spectra.First().Hits[0])
+            // The info window shows the hit of the clicked row.
+            InformationPanel panel = new InformationPanel(clicked, clicked.Hits[k])
             {
                 Dock = DockStyle.Fill
             };
