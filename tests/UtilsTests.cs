@@ -49,7 +49,8 @@ namespace Tests
 
 		/// <summary>
 		/// The bootstrap of a feature's mass error draws from one generator that the tasks of a
-		/// run on several threads share: drawn from two threads at once, it goes on drawing.
+		/// run on several threads share: drawn from two threads at once, it goes on drawing. Its
+		/// seed is fixed, so each run of the program draws the same.
 		/// </summary>
 		[Fact]
 		public void BootstrapIndicesStayRandomWhenDrawnOnTwoThreads()
@@ -61,6 +62,16 @@ namespace Tests
 			foreach (Thread thread in threads) thread.Start();
 			foreach (Thread thread in threads) thread.Join();
 			Assert.True(ArrayUtil.GetBootstrapIndices(150).Distinct().Count() > 50);
+			// Each run of the program draws the same indices.
+			int[][] firsts = Enumerable.Range(0, 2).Select(k =>
+			{
+				AppDomain run = AppDomain.CreateDomain("run" + k, null, AppDomain.CurrentDomain.SetupInformation);
+				run.DoCallBack(() => AppDomain.CurrentDomain.SetData("indices", ArrayUtil.GetBootstrapIndices(20).Concat(ArrayUtil.GetBootstrapIndices(150)).ToArray()));
+				int[] indices = (int[]) run.GetData("indices");
+				AppDomain.Unload(run);
+				return indices;
+			}).ToArray();
+			Assert.Equal(firsts[0], firsts[1]);
 		}
 
 		[Fact]

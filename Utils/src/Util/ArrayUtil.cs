@@ -24,12 +24,13 @@ namespace Utils.Util {
         /// <summary>
         /// Fills the bootstrap buffer once. For each of the 999 slots and each length j below 99,
         /// it stores j random indices drawn from 0 to j-1. Slot row 0 is filled but first reached
-        /// only after the cursor wraps.
+        /// only after the cursor wraps. The generator has a fixed seed, so a run on one thread
+        /// gives the same result each time.
         /// </summary>
         static ArrayUtil() {
             bootstrapBuffer = new int[bootstrapBufferLen, maxBootstrapVectorLen][];
 
-            random = new Random();
+            random = new Random(0);
             for (int i = 0; i < bootstrapBufferLen; i++) {
                 for (int j = 0; j < maxBootstrapVectorLen; j++) {
                     bootstrapBuffer[i, j] = new int[j];
